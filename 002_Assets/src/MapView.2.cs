@@ -274,7 +274,7 @@ namespace GameOrient {
 		Gfx.Fill(new Rect(box.x + 8f * cell - thin / 2f, box.y + cell, thin, (count + 3) * cell), grid);
 		var ink = new Color(0.08f, 0.08f, 0.08f);
 		ControlSymbols.DrawStart(Cell(0, 2), ink);
-		if (w.OnPath(c.Start.X, c.Start.Y, 3f))
+		if (w.OnPath(c.Start.X, c.Start.Y, 3f) != PathKind.None)
 			ControlSymbols.Draw(Cell(3, 2), ControlSymbols.Feature.Path, ink);
 		for (int i = 0; i < count; i++) {
 			var row = ControlSymbols.Of(c.Controls[i].Feature);
@@ -330,7 +330,7 @@ namespace GameOrient {
 				hitCol = (int)((p.x - box.x) / cell);
 			}
 		}
-		var startOnPath = w.OnPath(c.Start.X, c.Start.Y, 3f);
+		var startOnPath = w.OnPath(c.Start.X, c.Start.Y, 3f) != PathKind.None;
 		Gfx.Label(Words(2), hitRow == 2 ? ControlSymbols.ExplainStart(hitCol, startOnPath) : Lang.T("Start", "Start", "Start"),
 			px, ink, false, TextAnchor.MiddleLeft, false, false, false);
 		for (int i = 0; i < count; i++) {

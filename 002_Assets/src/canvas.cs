@@ -25,7 +25,7 @@ namespace GameOrient
     public float R(float a, float b) => a + (float)rnd.NextDouble() * (b - a);
 
     // Et antialiasert linjestykke fra a til b.
-    public void Line(Vector2 a, Vector2 b, float width, Color col, float opacity)
+    public void Line(Vector2 a, Vector2 b, float width, Color col, float opacity = 1f)
     {
       float ax = a.x, ay = a.y, dx = b.x - a.x, dy = b.y - a.y, rr = col.r, gg = col.g, bb = col.b;
       float len2 = dx * dx + dy * dy, len = (float)Math.Sqrt(len2), rad = width / 2f;
@@ -53,7 +53,7 @@ namespace GameOrient
       }
     }
 
-    public void Oval(Vector2 p, float rx, float ry, float angle, Color col, float opacity)
+    public void Oval(Vector2 p, float rx, float ry, float angle, Color col, float opacity = 1f)
     {
       float md = Math.Max(rx, ry);
       float cos = Mathf.Cos(angle), sin = Mathf.Sin(angle);

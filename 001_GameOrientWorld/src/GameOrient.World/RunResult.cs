@@ -39,7 +39,7 @@ public sealed record RunResult(DateTime When, int Seed, CourseType Type, Difficu
     internal Dictionary<string, object?> ToJson() => new()
     {
         ["When"] = When.ToString("o", System.Globalization.CultureInfo.InvariantCulture),
-        ["Seed"] = Seed, ["Type"] = Type.ToString(), ["Level"] = Level.ToString(),
+        ["Seed"] = Seed, ["Type"] = Enum.GetName(Type), ["Level"] = Enum.GetName(Level),
         ["Target"] = Target, ["Controls"] = Controls, ["Length"] = Length,
         ["Time"] = Time, ["Cheats"] = Cheats, ["Total"] = Total,
         ["Course"] = Course, ["MapVersion"] = MapVersion, ["ChosenPace"] = ChosenPace,

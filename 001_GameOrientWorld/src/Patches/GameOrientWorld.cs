@@ -10,7 +10,7 @@ namespace GameOrient;
 // ════════════ Vær ════════════
 public sealed class Weather
 {
-    public readonly record struct State(float Overcast, float Sight, float Rain, float Snow = 0f);
+    public readonly record struct State(float Overcast, float Sight, float Rain = 0f, float Snow = 0f);
     public enum Kind
     {
         Clear,
@@ -23,6 +23,12 @@ public sealed class Weather
         Dusk,
         Night,
         Sunrise,
+        HeavyRain,
+        LightDrizzle,
+        Hail,
+        ThickFog,
+        SeaFog,
+        Dawn = Sunrise,
     }
 
     public const float ClearSight = 330f;
@@ -68,6 +74,11 @@ public sealed class Weather
         Kind.Fog      => new State(1.0f, 75),
         Kind.Drizzle  => new State(0.95f, 250, 0.35f),
         Kind.Snow     => new State(1.0f, 140, 0, 1),
+        Kind.HeavyRain    => new State(1.0f, 110, 1.6f),
+        Kind.LightDrizzle => new State(0.9f, 290, 0.15f),
+        Kind.Hail     => new State(1.0f, 190, 0.6f, 0.4f),
+        Kind.ThickFog => new State(1.0f, 40),
+        Kind.SeaFog   => new State(0.7f, 60),
         _             => new State(1.0f, 170, 1.0f),
     };
 
@@ -82,6 +93,11 @@ public sealed class Weather
         Kind.Dusk => Lang.T("skumring i klart vær", "dusk in clear weather", "skymning i klart väder"),
         Kind.Night => Lang.T("natt med hodelykt", "night with a headlamp", "natt med pannlampa"),
         Kind.Sunrise => Lang.T("soloppgang i klart vær", "sunrise in clear weather", "soluppgång i klart väder"),
+        Kind.HeavyRain => Lang.T("styrtregn", "heavy rain", "skyfall"),
+        Kind.LightDrizzle => Lang.T("lett yr", "light drizzle", "lätt duggregn"),
+        Kind.Hail => Lang.T("hagl", "hail", "hagel"),
+        Kind.ThickFog => Lang.T("tett tåke", "thick fog", "tät dimma"),
+        Kind.SeaFog => Lang.T("havtåke", "sea fog", "havsdimma"),
         _ => Lang.T("regn", "rain", "regn"),
     };
 

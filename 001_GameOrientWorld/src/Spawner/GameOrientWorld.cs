@@ -27,6 +27,7 @@ public sealed partial class World
         float aa = ((uint)Px.Hash(seed, 77) & 65535) / 65536f * MathF.PI;
         float ca = MathF.Cos(aa), sa = MathF.Sin(aa);
         float drawn = 1f + HillyGrain * kup;
+        using var making = Making.Begin(w, seed, recipe, rnd, nz, nz2, area, kup, ca, sa, drawn);
         Parallel.For(0, n, ShapeRow);
         Rescale(H, 0, 60);
 
@@ -53,6 +54,7 @@ public sealed partial class World
             progress?.Report("Former rygger og koller …");
             var before = H.Max() - H.Min();
             var nz3 = new Noise(seed * 13 + 5);
+            making.Ridges = nz3;
             Parallel.For(0, n, RidgeRow);
             var after = H.Max() - H.Min();
             if (after > before)
@@ -320,6 +322,7 @@ public sealed partial class World
             else hiLog = mid;
         }
         strict = MathF.Exp(hiLog);
+        making.Wet(water, marsh, filled, dry, blur, silt, strict);
         Parallel.For(0, n, WetRow);
 
         var nm = new float[n * n];
@@ -464,6 +467,7 @@ public sealed partial class World
         denseScores.Sort();
         int denseCount = Math.Min((int)(recipe.Dense / 100f * spots), denseScores.Count);
         float denseFrom = denseCount == 0 ? float.MaxValue : denseScores[denseScores.Count - denseCount];
+        making.Forest(shelter, eRank, oRank, dRank, openFrom, denseFrom);
         Parallel.For(0, n, ForestRow);
 
         progress?.Report("Legger stier og traktorveier …");
@@ -535,6 +539,7 @@ public sealed partial class World
         for (int k = 0; k < rocky.Length; k++)
             rocky[k] = w.Rock[k] > 115 && !water[k] && !marsh[k];
         var toRock = WaterDistance(rocky, n, 0, 0, n, n);
+        making.ToRock = toRock;
 
         for (float ty = 0; ty < n; ty += 5)
             for (float tx = 0; tx < n; tx += 5)

@@ -4,7 +4,7 @@ using System.Drawing;
 using System.Threading.Tasks;
 using UnityEngine;
 
-namespace EvsaRen
+namespace GameOrient
 {
     // CPU rasteriser for lines, dashes, discs, arcs and digits into an RGBA buffer.
     // Anti-aliasing is analytic (coverage is the signed distance clamped to a pixel).
@@ -40,9 +40,9 @@ namespace EvsaRen
         }
 
         // Dashes by arc length across the whole line, so a turn does not put a gap in it.
-        public void Dashed(List<PointF> pts, float width, Color32 col, float on, float off)
+        public void Dashed(List<PointF> pts, float width, Color32 col, float dash, float gap)
         {
-            float on_ = on * width, off_ = off * width, phase = 0;
+            float on_ = dash * width, off_ = gap * width, phase = 0;
             bool ink = true;
             for (int i = 1; i < pts.Count; i++)
             {

@@ -30,15 +30,15 @@ namespace GameOrient
       if (lessonStep == LessonStep.Plate)
       {
         Vector2 o = HandlePoint;
-        Gfx.Line(null, dc0 + Dir(dPlate) * 202.8f, o, 2, Gfx.Purple.WithAlpha(160));
+        Gfx.Line(null, dc0 + Dir(dPlate) * 202.8f, o, 2, WithAlpha(Gfx.Purple, 160));
         Gfx.Disc(o, 20, Gfx.Purple);
         Gfx.Ring(o, ScaleChoicePad, BackSeconds, Color.white);
         Vector2 t = o + new Vector2(ScaleChoicePad, 0);
         Gfx.Tri(t + new Vector2(-5, -2), t + new Vector2(5, -2), t + new Vector2(0, 6), Color.white);
-        if (!plateTurned) { float ph = (deskClock * 1.2f) % 1f; Gfx.Ring(o, 20 + 26 * ph, 3, Gfx.Purple.WithAlpha((byte)(220 * (1 - ph)))); }
+        if (!plateTurned) { float ph = (deskClock * 1.2f) % 1f; Gfx.Ring(o, 20 + 26 * ph, 3, WithAlpha(Gfx.Purple, (byte)(220 * (1 - ph)))); }
       }
       if (lessonStep == LessonStep.House && !houseTurned)
-      { float ph = (deskClock * 1.2f) % 1f; Gfx.Ring(dc0, 108 + 22 * ph, 3, Gfx.Purple.WithAlpha((byte)(220 * (1 - ph)))); }
+      { float ph = (deskClock * 1.2f) % 1f; Gfx.Ring(dc0, 108 + 22 * ph, 3, WithAlpha(Gfx.Purple, (byte)(220 * (1 - ph)))); }
       Gfx.End();
       if (lessonStep == LessonStep.Plate && !plateTurned) Bubble(HandlePoint, Lang.T("Dra her for å dreie kompasset", "Drag here to turn the compass", "Dra här för att vrida kompassen"));
       if (lessonStep == LessonStep.House && !houseTurned) Bubble(dc0 + Dir(dPlate + Mathf.PI / 2) * BarH, Lang.T("Ta tak i huset og drei det", "Take hold of the housing and turn it", "Ta tag i huset och vrid det"));
@@ -74,6 +74,10 @@ namespace GameOrient
         case 2: Gfx.Ring(dc0, BarH, ScaleChoicePad, col); break;
         case 3: float h = dHouse; foreach (float off in new[] { -24f, 24f }) { float hw = Mathf.Sqrt(40f * 40f - off * off) - 2; Gfx.Line(null, nr(off, -hw), nr(off, hw), 10, col); } Piece(nr(0, ScaleChoiceH), nr(0, -31), 28.6f, 28.6f, col); break;
         default: float n = needle; Piece(ns(-35), ns(35), 9, 9, col); break;
+        // Points on the desk compass as CompassShape draws it: nq on the base plate, nr in the housing turned to h, ns along the needle at n.
+        Vector2 nq(float x, float y) => dc0 + (side * x + u * y) * DeskK;
+        Vector2 nr(float x, float y) => dc0 + new Vector2(x * Mathf.Cos(h) - y * Mathf.Sin(h), x * Mathf.Sin(h) + y * Mathf.Cos(h)) * DeskK;
+        Vector2 ns(float y) => dc0 + new Vector2(-y * Mathf.Sin(n), y * Mathf.Cos(n)) * DeskK;
       }
     }
     int StepIndex => lessonStep switch

@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 
-namespace EvsaRen
+namespace GameOrient
 {
     sealed partial class Menus
     {

@@ -300,5 +300,5 @@ internal sealed partial class Menus
     private float ownZoom = 1f;                                                        // the own-course view's zoom (1 = the whole map)
     private Vector2 ownMid = new(0.5f, 0.5f);                                          // the own-course view's centre, as fractions of the map
     private string ownCourseName = "";                                                 // the name the player typed for the course
-    private readonly List<(OwnCourses.Saved saved, Rect where)> ownSavedRows = new();  // this map's saved courses, for a click
+    private readonly List<(OwnCourses.Saved Saved, Rect Rect)> ownSavedRows = new();  // this map's saved courses, for a click
 }

@@ -158,6 +158,22 @@ namespace GameOrient
                      "New compass bearing\nThe compass housing has been turned to the north lines automatically.\nUse the side arrows to turn until the red needle runs parallel with the arrow.\nYou will then be looking towards the finish.",
                      "Ny kompasskurs\nKompasshuset har automatiskt vridits efter nordlinjerna.\nAnvänd sidopilarna för att vrida dig tills den röda nålen går parallellt med pilen.\nDå ser du i riktning mot mål.");
 
+        /// <summary>
+        /// How much of the top of the map the note of a new compass bearing covers, 0 when it is not up:
+        /// its first line, the rest of it unless the guidance is hidden, and the link that shows or hides that.
+        /// </summary>
+        private float NoteCover
+        {
+            get
+            {
+                if (!courseNote || !ThumbCompass || !Running || !InColumn || !Open) return 0f;
+                string[] text = CourseNoteText.Split(new[] { '\n' }, 2);
+                float inner = Frame().width - 2 * ScaleChoicePad;
+                float h = 2 * ScaleChoicePad + Gfx.Tall(text[0], 16f, inner, true) + KeysLineH;
+                return Menus.GuideHidden ? h : h + Gfx.Tall(text[1], 14f, inner) + 6f;
+            }
+        }
+
         private bool HandCompass => Running && Realistic && handCompassOn;
 
         private bool TakingBearing => race.AwaitGo || race.Held || courseNote;

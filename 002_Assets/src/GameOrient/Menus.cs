@@ -34,6 +34,11 @@ internal sealed partial class Menus
             case Weather.Kind.Drizzle: Gfx.Fill(full, new Color32(130, 138, 146, 120)); break;
             case Weather.Kind.Rain: Gfx.Fill(full, new Color32(95, 104, 114, 150)); break;
             case Weather.Kind.Snow: Gfx.Fill(full, new Color32(170, 176, 184, 120)); break;
+            case Weather.Kind.HeavyRain: Gfx.Fill(full, new Color32(72, 80, 90, 180)); break;
+            case Weather.Kind.LightDrizzle: Gfx.Fill(full, new Color32(150, 156, 162, 100)); break;
+            case Weather.Kind.Hail: Gfx.Fill(full, new Color32(120, 128, 138, 150)); break;
+            case Weather.Kind.ThickFog: Gfx.Fill(full, new Color32(224, 226, 229, 230)); break;
+            case Weather.Kind.SeaFog: Gfx.Fill(full, new Color32(206, 214, 220, 205)); break;
             case Weather.Kind.Dusk:
                 for (int i = 0; i < StepCount; i++)
                 {
@@ -63,9 +68,9 @@ internal sealed partial class Menus
                 break;
         }
 
-        if (kind is Weather.Kind.Drizzle or Weather.Kind.Rain)
+        if (kind is Weather.Kind.Drizzle or Weather.Kind.Rain or Weather.Kind.HeavyRain or Weather.Kind.LightDrizzle or Weather.Kind.Hail)
         {
-            int n = kind == Weather.Kind.Rain ? 420 : 140;
+            int n = kind == Weather.Kind.HeavyRain ? 680 : kind == Weather.Kind.Rain ? 420 : kind == Weather.Kind.LightDrizzle ? 60 : 140;
             float row = w + 100;
             for (int i = 0; i < n; i++)
             {
@@ -79,12 +84,12 @@ internal sealed partial class Menus
             }
         }
 
-        if (kind == Weather.Kind.Snow)
+        if (kind is Weather.Kind.Snow or Weather.Kind.Hail)
         {
-            for (int i = 0; i < 360; i++)
+            for (int i = 0; i < (kind == Weather.Kind.Hail ? 240 : 360); i++)
             {
-                float speed = 40 + 50 * Hash(i, 1);
-                float r = 1.5f + 3 * Hash(i, 2);
+                float speed = (40 + 50 * Hash(i, 1)) * (kind == Weather.Kind.Hail ? 14 : 1);   // hail falls as stones do
+                float r = kind == Weather.Kind.Hail ? 1.2f + Hash(i, 2) : 1.5f + 3 * Hash(i, 2);
                 float x = (Hash(i, 3) * (h + 20) + t * speed) % (h + 20) - 10;
                 float y = Hash(i, 4) * w + 18 * Mathf.Sin(t * (0.6f + Hash(i, 5)) + i);
                 Gfx.Disc(new Vector2(y, x), r, new Color32(255, 255, 255, 220));
@@ -106,7 +111,7 @@ internal sealed partial class Menus
         Gfx.End();
         float by = (680 + w) / 2;
         int dots = (int)(t * 3) % 4;
-        var ink = kind is Weather.Kind.Fog or Weather.Kind.Mist or Weather.Kind.Clear or Weather.Kind.Sunrise
+        var ink = kind is Weather.Kind.Fog or Weather.Kind.Mist or Weather.Kind.Clear or Weather.Kind.Sunrise or Weather.Kind.ThickFog or Weather.Kind.SeaFog
                       ? new Color32(40, 44, 48, 255)
                       : new Color32(240, 240, 235, 255);
         Gfx.Label(new Rect(by - 300, h / 2 - 20, 600, 40),
@@ -124,6 +129,11 @@ internal sealed partial class Menus
         Weather.Kind.Drizzle => Lang.T("Yr hele løpet: lett regn fra en grå himmel.", "Drizzle all through the race: light rain from a grey sky.", "Duggregn hela loppet: lätt regn från en grå himmel."),
         Weather.Kind.Rain => Lang.T("Regn hele løpet: tungt regn, mørkere skog og dårligere sikt.", "Rain all through the race: heavy rain, a darker forest and poorer views.", "Regn hela loppet: kraftigt regn, mörkare skog och sämre sikt."),
         Weather.Kind.Snow => Lang.T("Snø hele løpet, med vindkast som får den til å fyke. Snøen legger seg gradvis på bakken og greinene, og du ser sporene dine bak deg.", "Snow all through the race, with gusts that make it drift. It settles little by little on the ground and the branches, and you see your footprints behind you.", "Snö hela loppet, med vindbyar som får den att yra. Snön lägger sig gradvis på marken och grenarna, och du ser dina spår bakom dig."),
+        Weather.Kind.HeavyRain => Lang.T("Styrtregn hele løpet: regnet høljer ned, skogen blir mørk og du ser kort.", "Heavy rain all through the race: it pours down, the forest turns dark and you see only a short way.", "Skyfall hela loppet: regnet öser ner, skogen blir mörk och du ser kort."),
+        Weather.Kind.LightDrizzle => Lang.T("Lett yr hele løpet: noen få dråper fra en lys grå himmel, og nesten like god sikt som i klart vær.", "Light drizzle all through the race: a few drops from a light grey sky, and views almost as good as in clear weather.", "Lätt duggregn hela loppet: några få droppar från en ljusgrå himmel, och nästan lika god sikt som i klart väder."),
+        Weather.Kind.Hail => Lang.T("Hagl hele løpet: små iskorn og regn fra en tung himmel, og bakken blir hvitflekket.", "Hail all through the race: small ice stones and rain from a heavy sky, and the ground turns speckled white.", "Hagel hela loppet: små iskorn och regn från en tung himmel, och marken blir vitfläckig."),
+        Weather.Kind.ThickFog => Lang.T("Tett tåke hele løpet: du ser bare noen titalls meter, så kartet og kompasset må gjøre jobben.", "Thick fog all through the race: you see only a few tens of metres, so the map and compass must do the work.", "Tät dimma hela loppet: du ser bara några tiotal meter, så kartan och kompassen får göra jobbet."),
+        Weather.Kind.SeaFog => Lang.T("Havtåke hele løpet: lav, lys tåke som ligger tett i skogen under en lysere himmel.", "Sea fog all through the race: low, pale fog lying thick in the forest under a brighter sky.", "Havsdimma hela loppet: låg, ljus dimma som ligger tät i skogen under en ljusare himmel."),
         Weather.Kind.Dusk =>
             Lang.T("Himmelen over Innsbruck i kveld, med stjernene, planetene og månen der de står da. Klikk på himmelen, så ser du hva du klikket på.", "The sky over Innsbruck this evening, with the stars, the planets and the Moon where they stand then. Click on the sky to see what you clicked on.", "Himlen över Innsbruck i kväll, med stjärnorna, planeterna och månen där de står då. Klicka på himlen så ser du vad du klickade på."),
         Weather.Kind.Sunrise =>

@@ -381,6 +381,107 @@ namespace GameOrient
             return tex;
         }
 
+        /// <summary>
+        /// One frame of the weather: the light, the ambient and the haze for the sky kind set by SetDusk under
+        /// the grey of the overcast, the fog from the sight (never shorter than LeastSight), the cloud deck,
+        /// the rain and snow around the camera, the water's sky, and, while time is <paramref name="advancing"/>,
+        /// the gusts, the snow lying and melting and the plants bowing under rain, SettleSpeed times as fast.
+        /// </summary>
+        public void Show(Weather.State sky, float dt, bool advancing)
+        {
+            float grey = Mathf.Clamp01(sky.Overcast), clear = 1f - grey;
+            Vector3 eye = cam != null ? cam.transform.position : Vector3.zero;
+
+            Color aSky = ambSky, aEquator = ambEquator, aGround = ambGround, haze = fogColour;
+            Color waterTop = SkyTop, waterHorizon = SkyHorizon;
+            if (night)
+            {
+                aSky = NightAmbSky; aEquator = NightAmbEquator; aGround = NightAmbGround; haze = NightHaze;
+                waterTop = NightWaterTop; waterHorizon = NightWaterHorizon;
+            }
+            else if (dusk && dawn)
+            {
+                aSky = SunriseAmbSky; aEquator = SunriseAmbEquator; aGround = SunriseAmbGround; haze = SunriseHaze;
+                waterTop = SunriseWaterTop; waterHorizon = SunriseWaterHorizon;
+            }
+            else if (dusk)
+            {
+                aSky = DuskAmbSky; aEquator = DuskAmbEquator; aGround = DuskAmbGround; haze = DuskHaze;
+                waterTop = DuskWaterTop; waterHorizon = DuskWaterHorizon;
+            }
+            RenderSettings.ambientSkyColor = Color.Lerp(aSky, GreySky, grey);
+            RenderSettings.ambientEquatorColor = Color.Lerp(aEquator, GreyEquator, grey);
+            RenderSettings.ambientGroundColor = Color.Lerp(aGround, GreyGround, grey);
+            RenderSettings.fogColor = Color.Lerp(haze, GreyHaze, grey);
+            // Exponential-squared fog leaves 2 % at twice the inverse density: that is the sight, and the
+            // clear day's haze is all there is from the clear sight up.
+            float sight = Mathf.Max(1f, Mathf.Max(sky.Sight, LeastSight));
+            RenderSettings.fogDensity = Mathf.Lerp(ClearHaze, 2f / sight, Mathf.InverseLerp(Weather.ClearSight, Weather.ClearSight / 2f, sight));
+
+            if (sun != null)
+            {
+                sun.intensity = night ? 0f : dusk ? (dawn ? SunriseGlowIntensity : DuskGlowIntensity) * clear : sunIntensity * (1f - 0.8f * grey);
+                sun.shadowStrength = sunShadows * clear;
+            }
+            if (grade != null)
+            {
+                grade.saturation.Override(ClearSaturation * clear);
+                grade.contrast.Override(ClearContrast * clear);
+                grade.postExposure.Override(ClearExposure * clear);
+            }
+            if (Mathf.Abs(grey - shownGrey) > 0.01f)
+            {
+                shownGrey = grey;
+                DynamicGI.UpdateEnvironment();
+            }
+
+            deck.position = eye;
+            deckMat.SetFloat("_Cover", grey);
+            deckMat.SetColor("_Top", GreyTop);
+            deckMat.SetColor("_Horizon", GreyHorizon);
+            foreach (Material m in water)
+            {
+                m.SetColor("_SkyTop", Color.Lerp(waterTop, GreyTop, grey));
+                m.SetColor("_SkyHorizon", Color.Lerp(waterHorizon, GreyHorizon, grey));
+                m.SetFloat("_Rain", Mathf.Clamp01(sky.Rain));
+            }
+            Shader.SetGlobalVector("_HeadLamp", new Vector4(eye.x, eye.y, eye.z, night ? HeadLampPower : 0f));
+            Shader.SetGlobalVector("_HeadLampShape", new Vector4(HeadLampDown, HeadLampUp, 0f, 0f));
+            Shader.SetGlobalVector("_HeadLampColour", new Vector4(HeadLampColour.r, HeadLampColour.g, HeadLampColour.b, 1f));
+
+            if (advancing && dt > 0f)
+            {
+                float minutes = dt / 60f * SettleSpeed;
+                gustClock += dt;
+                wind = Mathf.PerlinNoise(gustClock * 0.12f, 0.5f);
+                float fell = sky.Snow * minutes / SnowMinutes;
+                SnowFallen += fell;
+                snowLying = Mathf.Min(MaxLying, snowLying + fell);
+                snowLying = Mathf.Max(0f, snowLying - sky.Rain * minutes / RainMeltMinutes
+                    - (sky.Snow > 0f ? 0f : clear * minutes / SunMeltMinutes));
+                wilting = Mathf.MoveTowards(wilting, RainWilt * Mathf.Clamp01(sky.Rain), minutes / WiltMinutes);
+            }
+            Shader.SetGlobalFloat("_SnowCover", SnowCover);
+            Shader.SetGlobalFloat("_SnowFallen", SnowFallen);
+            Shader.SetGlobalFloat("_Wilting", wilting);
+
+            // The rain falls from a sheet above the camera and slants with the wind; the snow drifts in the gusts.
+            rain.transform.position = eye + Vector3.up * 12f;
+            var rainRate = rain.emission;
+            rainRate.rateOverTime = RainRate * sky.Rain;
+            var slant = rain.velocityOverLifetime;
+            slant.x = new ParticleSystem.MinMaxCurve(1.2f + 2f * wind);
+            snow.transform.position = eye + Vector3.up * 4f;
+            var snowRate = snow.emission;
+            snowRate.rateOverTime = SnowRate * sky.Snow;
+            var drift = snow.velocityOverLifetime;
+            drift.x = new ParticleSystem.MinMaxCurve(-0.3f + 2.5f * wind, 0.3f + 2.5f * wind);
+        }
+
+        const float ClearHaze = 0.0007f;   // the fog density the game starts with (Main.Haze)
+        const float RainRate = 6000f, SnowRate = 3000f;   // particles a second in full rain and full snow
+        float shownGrey = -1f;
+
         public void ClearSnow() { snowLying = 0f; SnowFallen = 0f; }
 
         public string ConstellationAt(Vector3 dir)

@@ -163,7 +163,9 @@ namespace GameOrient
             MapSymbols,
             Tips,
             OwnPlan,
-            Mouse
+            Mouse,
+            Kanvas,
+            Tur = Course
         }
 
         private enum SendState

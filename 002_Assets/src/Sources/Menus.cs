@@ -46,14 +46,14 @@ namespace GameOrient
 				Color ink = i == settingsMenuRow ? Color.white : Gfx.Ink;
 				string name = Num(3) + "." + (i + 1) + "  " + PageName(p);
 				Gfx.Label(new Rect(r.x + 18, r.y, r.width - 36, r.height),
-					name, 18, ink, bold: true, anchor: TextAnchor.MiddleLeft);
+					name, 18, ink, bold: true, align: TextAnchor.MiddleLeft);
 				string value = Chosen(p);
 				if (value != "")
 				{
 					// The value starts at a fixed column, or past its own name if that runs longer.
 					float nameW = 18 + Gfx.Measure(name, 18, true).x + 20;
 					Gfx.Label(new Rect(r.x + Mathf.Max(330f, nameW), r.y, r.width - Mathf.Max(330f, nameW) - 18, r.height),
-						value, 16, i == settingsMenuRow ? new Color32(235, 225, 240, 255) : Gfx.Hint, anchor: TextAnchor.MiddleRight);
+						value, 16, i == settingsMenuRow ? new Color32(235, 225, 240, 255) : Gfx.Hint, align: TextAnchor.MiddleRight);
 				}
 			}
 			drawnBack = BackButton(panel, false);
@@ -141,7 +141,7 @@ namespace GameOrient
 				Gfx.RoundRect(cap, 7, new Color32(20, 30, 20, 170));
 				if (i == chosen) Gfx.RoundOutline(thumb, 7, 3, Gfx.Purple);
 				Gfx.End();
-				Gfx.Label(cap, CompassChoices[i].Item1, 15, Color.white, bold: true, anchor: TextAnchor.MiddleCenter);
+				Gfx.Label(cap, CompassChoices[i].Item1, 15, Color.white, bold: true, align: TextAnchor.MiddleCenter);
 				if (i == 0)
 				{
 					Vector2 at = new(thumb.center.x, thumb.y + 40 + 78f * 1.05f);
@@ -314,7 +314,7 @@ namespace GameOrient
 				if (swatch.yMin >= view.yMin && swatch.yMax <= view.yMax) MapSymbols.Swatch(shapes, swatch, sym);
 				GUI.BeginClip(new Rect(view.x * ui, view.y * ui, view.width * ui, view.height * ui));
 				float cx = x - view.x, cy = y - view.y;
-				Gfx.Label(new Rect(cx + 120 + 14, cy, cellW - 120 - 14, 44), sym.Name, SymNamePx, Gfx.Purple, bold: true, anchor: TextAnchor.MiddleLeft);
+				Gfx.Label(new Rect(cx + 120 + 14, cy, cellW - 120 - 14, 44), sym.Name, SymNamePx, Gfx.Purple, bold: true, align: TextAnchor.MiddleLeft);
 				Gfx.Label(new Rect(cx, cy + 44 + 6, cellW, headH - 44 - 6), sym.Text, SymTextPx, Gfx.Ink, wrap: true);
 				Rect pic = new(cx, cy + headH, cellW, picH);
 				// Where the picture shows on the screen, cut to the list, so a click can find it.
@@ -326,7 +326,7 @@ namespace GameOrient
 					GUI.DrawTexture(new Rect(pic.x * ui, pic.y * ui, pic.width * ui, pic.height * ui),
 						picture, ScaleMode.ScaleAndCrop, true, 0, Color.white, 0, 7 * ui);
 				else
-					Gfx.Label(pic, Lang.T("Bilde mangler", "Picture missing", "Bild saknas"), SymTextPx, Gfx.Hint, anchor: TextAnchor.MiddleCenter);
+					Gfx.Label(pic, Lang.T("Bilde mangler", "Picture missing", "Bild saknas"), SymTextPx, Gfx.Hint, align: TextAnchor.MiddleCenter);
 				GUI.EndClip();
 			}
 			if (SymMax(panel) > 0)
@@ -363,10 +363,10 @@ namespace GameOrient
 			float y = pic.yMax + 14;
 			Rect swatch = new(pic.x, y, 120, 44);
 			MapSymbols.Swatch(shapes, swatch, sym);
-			Gfx.Label(new Rect(swatch.xMax + 14, y, 360, 44), sym.Name, 22, Color.white, bold: true, anchor: TextAnchor.MiddleLeft);
+			Gfx.Label(new Rect(swatch.xMax + 14, y, 360, 44), sym.Name, 22, Color.white, bold: true, align: TextAnchor.MiddleLeft);
 			Gfx.Label(new Rect(swatch.xMax + 14 + 360, y, picW - 120 - 14 - 360, 74), sym.Text, 18, new Color32(225, 225, 215, 255), wrap: true);
 			Gfx.Label(new Rect(pic.x, h - 34, picW, 26), Lang.T("Klikk eller Esc for å lukke", "Click or Esc to close", "Klicka eller Esc för att stänga"),
-				15, new Color32(170, 170, 160, 255), anchor: TextAnchor.MiddleRight);
+				15, new Color32(170, 170, 160, 255), align: TextAnchor.MiddleRight);
 		}
 		/// <summary>The list of demos; one already finished gets a green tick after its name.</summary>
 		private void DrawDemo(Material shapes)
@@ -381,7 +381,7 @@ namespace GameOrient
 			{
 				Rect r = DemoRect(i);
 				string name = "1." + (i + 1) + "  " + DemoName(DemoPages[i]);
-				Gfx.Label(new Rect(r.x + 14, r.y, r.width - 28, r.height), name, SymNamePx, i == demoRow ? Gfx.Purple : Gfx.Ink, bold: true, anchor: TextAnchor.MiddleLeft);
+				Gfx.Label(new Rect(r.x + 14, r.y, r.width - 28, r.height), name, SymNamePx, i == demoRow ? Gfx.Purple : Gfx.Ink, bold: true, align: TextAnchor.MiddleLeft);
 				Page p = DemoPages[i];
 				bool done = Settings != null
 					&& (p == Page.VandringKart && Settings.ExploreDone

@@ -18,14 +18,14 @@ internal sealed partial class Menus
     private List<(CourseType Type, int Count)> ResultTypes()
     {
         return KeptRuns().Where(r => !resultsMap.HasValue || r.Seed == resultsMap).GroupBy(r => r.Type)
-            .Select(g => (g.Key, g.Count())).OrderBy(t => (int)t.Type).ToList();
+            .Select(g => (Type: g.Key, g.Count())).OrderBy(t => (int)t.Type).ToList();
     }
 
     private List<(bool Real, int Count)> ResultModes()
     {
         return KeptRuns().Where(r => (!resultsMap.HasValue || r.Seed == resultsMap)
                 && (!resultsType.HasValue || r.Type == resultsType)).GroupBy(r => r.Realistic.Value)
-            .Select(g => (g.Key, g.Count())).OrderBy(m => m.Real).ToList();
+            .Select(g => (Real: g.Key, g.Count())).OrderBy(m => m.Real).ToList();
     }
 
     // One card per course: the main results view's grouping

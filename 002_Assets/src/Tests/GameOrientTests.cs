@@ -312,14 +312,14 @@ namespace GameOrient
                     if (w.G[j] != Ground.Rock && w.StreamD[j] != 255)
                     {
                         var s = w.StreamAt(sx, sy);
-                        if (s.along < Far + s.halfWidth)
+                        if (s.dist < Far + s.half)
                         {
-                            float gx = w.StreamAt(sx + 0.05f, sy).along - w.StreamAt(sx - 0.05f, sy).along;
-                            float gy = w.StreamAt(sx, sy + 0.05f).along - w.StreamAt(sx, sy - 0.05f).along;
-                            float mag = Mathf.Sqrt(gx * gx + gy * gy), reach = Mathf.Min(s.along, Far);
+                            float gx = w.StreamAt(sx + 0.05f, sy).dist - w.StreamAt(sx - 0.05f, sy).dist;
+                            float gy = w.StreamAt(sx, sy + 0.05f).dist - w.StreamAt(sx, sy - 0.05f).dist;
+                            float mag = Mathf.Sqrt(gx * gx + gy * gy), reach = Mathf.Min(s.dist, Far);
                             if (mag > 1e-6f) { dx = -gx / mag * reach; dy = -gy / mag * reach; }
                             else dx = dy = 0;
-                            level = s.halfWidth; depth = s.Item3;
+                            level = s.half; depth = s.Item3;
                         }
                     }
                     bytes[4 * j] = (byte)Mathf.Clamp(Mathf.RoundToInt(128 + dx * 32), 0, 255);

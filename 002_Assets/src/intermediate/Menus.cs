@@ -3,7 +3,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
-namespace EvsaRen
+namespace GameOrient
 {
     /// <summary>
     /// The menu system. Everything here is drawn in code.
@@ -434,9 +434,9 @@ namespace EvsaRen
                 Rect row = drawnRows[i];
                 Color c = !DevEnabled(i) ? (Color)new Color32(0xA0, 0x9E, 0x96, 0xFF) : i == devRow ? Color.white : Gfx.Ink;
                 // Each row is numbered under the page's own number.
-                Gfx.Label(new Rect(row.x + 18f, row.y, VersionH, row.height), Num(DevItem) + "." + (i + 1), 18, c, bold: true, anchor: TextAnchor.MiddleLeft);
+                Gfx.Label(new Rect(row.x + 18f, row.y, VersionH, row.height), Num(DevItem) + "." + (i + 1), 18, c, bold: true, align: TextAnchor.MiddleLeft);
                 Gfx.Label(new Rect(row.x + 72f, row.y, row.width - 84f, row.height),
-                    items[i], 18, c, bold: true, anchor: TextAnchor.MiddleLeft);
+                    items[i], 18, c, bold: true, align: TextAnchor.MiddleLeft);
 
                 if (i == 0)
                 {
@@ -444,7 +444,7 @@ namespace EvsaRen
                     Gfx.Label(new Rect(row.x + 330f, row.y, row.width - 348f, row.height),
                         Spec.Title.ToLowerInvariant() + (Stroll ? Lang.T(", tur", ", walk", ", promenad") : ""),
                         SymTextPx, i == devRow && !making ? (Color)new Color32(0xEB, 0xE1, 0xF0, 0xFF) : Gfx.Hint,
-                        anchor: TextAnchor.MiddleRight);
+                        align: TextAnchor.MiddleRight);
                 }
             }
 

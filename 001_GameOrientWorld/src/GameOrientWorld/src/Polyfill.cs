@@ -3,6 +3,8 @@
 #nullable enable
 using System;
 using System.Diagnostics.CodeAnalysis;
+using System.Linq;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 
 namespace GameOrient
@@ -43,12 +45,22 @@ namespace GameOrient
         public static void Clear<T>(T[] a) => System.Array.Clear(a, 0, a.Length);
         public static void Fill<T>(T[] a, T value) => System.Array.Fill(a, value);
         public static void Fill<T>(T[] a, T value, int start, int count) => System.Array.Fill(a, value, start, count);
+
+        public static void Sort<T>(T[] a) => System.Array.Sort(a);
     }
 
-    /// <summary>Minimal slice of System.Enum with a typed GetValues.</summary>
+    /// <summary>Minimal slice of System.Enum with a typed GetValues. An alias (<c>ReEntrant = Reentrant</c>) is no value
+    /// of its own: GetValues holds each value once, and GetName gives the name declared first, never the alias after it.</summary>
     internal static class Enum
     {
-        public static T[] GetValues<T>() where T : struct, System.Enum => (T[])System.Enum.GetValues(typeof(T));
+        public static T[] GetValues<T>() where T : struct, System.Enum => ((T[])System.Enum.GetValues(typeof(T))).Distinct().ToArray();
+
+        public static string GetName<T>(T value) where T : struct, System.Enum
+        {
+            foreach (var f in typeof(T).GetFields(BindingFlags.Public | BindingFlags.Static).OrderBy(f => f.MetadataToken))
+                if (value.Equals(f.GetValue(null))) return f.Name;
+            return value.ToString();
+        }
     }
 
     /// <summary>A 4-ary min-heap priority queue.</summary>
@@ -131,6 +143,8 @@ namespace GameOrient
 
 namespace System.Runtime.CompilerServices
 {
+    /// <summary>Marks init-only setters, for records and <c>init</c>; netstandard2.1 lacks it.</summary>
+    internal static class IsExternalInit { }
     /// <summary>Local copies of the compiler attributes for required members, which netstandard2.1 lacks.</summary>
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Field | AttributeTargets.Property | AttributeTargets.Struct, Inherited=false)]
     internal sealed class RequiredMemberAttribute : Attribute { }

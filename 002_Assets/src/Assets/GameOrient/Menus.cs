@@ -7,19 +7,6 @@ namespace GameOrient
 {
     sealed partial class Menus
     {
-        public enum Page { Main, Input, Course, Results, Settings, CompassChoice, CourseMode, Demo, MapSymbols, OwnPlan, ResultsMenu, Help, Mouse, Timing, Tips, Backdrops, Quit, Weather, Scenery, Speed, Scale, About, Privacy, MapMaker, Workshop, Topptur, Vandring, VandringKart, Kompass, Jump, Avoid, Kanvas, Developer, Reset }
-        public enum Setting { RealPace, HoldClock, Music, ForestSound, Mountains, Graphics, Pace, MapScale, ScreenHeight, Weather }
-
-        sealed class CourseLayout
-        {
-            public Rect OwnLine, OwnHint, RealLine, ZoneLine, CourseHint;
-            public Rect[] GameHints = new Rect[2];
-            public Rect KmRow, CountRow;    // Custom's two fields
-            public readonly System.Collections.Generic.List<(int, Rect, string)> Heads = new System.Collections.Generic.List<(int, Rect, string)>();
-            public readonly System.Collections.Generic.List<(int, int, Rect)> Options = new System.Collections.Generic.List<(int, int, Rect)>();   // (group, value, rect)
-            public float Bottom;                                                                // where the lower column ends
-        }
-
         static bool IsDefault(int group, int value)
         {
             if (group == 1) return value == 1;

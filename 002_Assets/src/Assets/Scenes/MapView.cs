@@ -65,8 +65,8 @@ internal sealed partial class MapView
     private enum Grip { None, Move, Turn, House }
 
     /// <summary>Trinnene i leksjonen.</summary>
-    private enum LessonStep { Parts = 0, Plate = 1, House = 2, Ready = 3, Turn = 4, Walk = 5 }
+    private enum LessonStep { Parts = 0, Plate = 1, House = 2, Ready = 3, Turn = 4, Walk = 5, Title = Parts, Now = Turn }
 
     /// <summary>Hvordan oversiktskartet vises.</summary>
-    private enum Mode { Off, Side, Max }
+    private enum Mode { Off, Side, Max, Closed = Off, Full = Side }
 }

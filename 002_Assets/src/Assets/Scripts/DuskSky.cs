@@ -1,4 +1,3 @@
-using GameOrientWorld;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

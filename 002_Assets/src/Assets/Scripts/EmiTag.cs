@@ -10,7 +10,7 @@ namespace GameOrient
         private static float at = -100;
         private static Kind kind;
         private static string label;   // '+2' / '-5' / ... shown with the ring
-        public enum Kind { Right, Wrong, Finish }
+        public enum Kind { Right, Wrong, Finish, Found = Right }
 
         public static void Show(Kind k, string text = null) { kind = k; at = Time.unscaledTime; label = text; }
 

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Drawing; // PointF, shared with World/Core
 using UnityEngine;
-using GameOrientWorld;
 
 namespace GameOrient
 {

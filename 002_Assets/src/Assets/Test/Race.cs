@@ -27,7 +27,7 @@ namespace GameOrient
         public bool Vandring;
         public bool NoCompass;
 
-        public enum State { Briefing, Running, Paused, Review, Finished }
+        public enum State { Briefing, Running, Paused, Review, Finished, Idle = Briefing, Setup = Briefing }
         public State Now { get; private set; } = State.Briefing;
 
         public double Time { get; private set; }

@@ -7,7 +7,7 @@ using System.Text;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
-namespace EvsaRen
+namespace GameOrient
 {
     // Bildene som kjøreren tar vare på: skjermbilder av steder, med navn, klassifisering, indeks og
     // beskrivelse. Bildene skrives til en mappe på disken med opplysningene ved siden av, og vinduet

@@ -28,9 +28,9 @@ internal static class Gfx
         text.onNormal.textColor = text.onHover.textColor = text.onActive.textColor = text.onFocused.textColor = col;
         return text;
     }
-    public static void Label(Rect r, string s, float px, Color col, bool bold = false, TextAnchor anchor = TextAnchor.UpperLeft, bool wrap = false, bool italic = false, bool rich = false)
+    public static void Label(Rect r, string s, float px, Color col, bool bold = false, TextAnchor align = TextAnchor.UpperLeft, bool wrap = false, bool italic = false, bool rich = false)
     {
-        float u = MapView.Ui; GUIStyle st = Style(px, col, bold, anchor, wrap, italic);
+        float u = MapView.Ui; GUIStyle st = Style(px, col, bold, align, wrap, italic);
         st.richText = rich; GUI.Label(new Rect(r.x * u, r.y * u, r.width * u, r.height * u), s, st); st.richText = false;
     }
     public static Vector2 Measure(string s, float px, bool bold = false) { return Style(px, Color.black, bold).CalcSize(new GUIContent(s)) / MapView.Ui; }

@@ -200,6 +200,24 @@ namespace GameOrient
             saved = false;
         }
 
+        /// <summary>
+        /// Skygge i kroker: SSAO-trinnet i pipelinens renderere, eller null når ingen har det.
+        /// Listen over renderere er ikke offentlig i URP, så den leses med refleksjon.
+        /// </summary>
+        private static ScriptableRendererFeature Ssao(UniversalRenderPipelineAsset asset)
+        {
+            const System.Reflection.BindingFlags Hidden = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            if (!(typeof(UniversalRenderPipelineAsset).GetField("m_RendererDataList", Hidden)?.GetValue(asset) is System.Collections.IEnumerable renderers))
+                return null;
+            foreach (object data in renderers)
+            {
+                if (data?.GetType().GetProperty("rendererFeatures")?.GetValue(data) is not System.Collections.IEnumerable features) continue;
+                foreach (object f in features)
+                    if (f is ScriptableRendererFeature feature && f.GetType().Name == "ScreenSpaceAmbientOcclusion") return feature;
+            }
+            return null;
+        }
+
         private const string Key = "GameOrient.Grafikk";
     }
 }

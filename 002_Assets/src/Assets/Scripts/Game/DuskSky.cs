@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-namespace EvsaRen
+namespace GameOrient
 {
     internal static partial class DuskSky
     {
@@ -166,13 +166,14 @@ namespace EvsaRen
             Vector3 sun = Direction(ra, dec, d, out alt);
 
             var lights = new System.Collections.Generic.List<Light>();
+            var scope = new SkyScope { day = d, lights = lights };
 
             for (int i = 0; i < Catalogue.Length; i += 4)
             {
                 double pra, pdec;
                 Precessed(Catalogue[i], Catalogue[i + 1], d, out pra, out pdec);
                 mk(i / 4 < StarNames.Length ? StarNames[i / 4] : null, pra, pdec, Catalogue[i + 2],
-                    StarColour(Catalogue[i + 3]), ref lights);
+                    StarColour(Catalogue[i + 3]), ref scope);
             }
 
             foreach (var p in Planets)
@@ -181,7 +182,7 @@ namespace EvsaRen
                 Planet(p, d, sx, sy, r, out ar, out adec, out mag);
                 int c = ConstellationOf(ar, adec, d);
                 mk(Lang.T(p.No, p.En) + Lang.T(", i ", ", in ", ", i ") + ConstellationName(c, false),
-                    ar, adec, mag, p.Colour, ref lights);
+                    ar, adec, mag, p.Colour, ref scope);
             }
 
             lights.Sort((a, b) => a.Mag.CompareTo(b.Mag));

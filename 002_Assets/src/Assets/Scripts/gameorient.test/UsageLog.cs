@@ -243,6 +243,14 @@ namespace GameOrient
             }
         }
 
+        // The id the server gives this player for the day, kept to go with the run's end line
+        // (as daily_rotating_id), so the two lines of a run pair up; an answer without one keeps the last.
+        static void KeepDayId(UnityWebRequest req)
+        {
+            string id = req.GetResponseHeader("daily_rotating_id");
+            if (!string.IsNullOrEmpty(id)) dayId = id.Trim();
+        }
+
         // The day by the server rather than the computer's clock.
         static void TellDay(UnityWebRequest req)
         {

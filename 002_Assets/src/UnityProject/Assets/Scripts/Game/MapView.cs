@@ -361,6 +361,78 @@ namespace GameOrient
                 : Lang.T("Trykk MELLOMROM for å få det tilbake", "Press SPACE to get it back", "Tryck MELLANSLAG för att få tillbaka den"),
                 ScaleChoicePad, new Color(1f, 1f, 1f, 0.85f), false, TextAnchor.MiddleCenter);
         }
+        /// <summary>
+        /// What the column holds around the map: the head naming the mode, with the choices the input
+        /// answers (Gaming or realistic, automatic or fixed scale), the note of a new compass bearing over
+        /// the top of the map, and the buttons under it that put the map away, move it and pin it.
+        /// </summary>
+        private void DrawButtons()
+        {
+            Vector2? at = MousePoint();
+            bool Over(Rect r) => at is Vector2 m && r.Contains(m);
+            Color edge = new Color32(40, 35, 25, 170), paper = new Color32(245, 243, 235, 235), ink = new Color32(30, 30, 25, 255);
+            Rect head = ModeBox;
+            var choices = new[] { (GamingButton, "Gaming mode", !Realistic), (RealisticButton, Lang.T("Jeg er O-Løper", "I'm an orienteer", "Jag är orienterare"), Realistic),
+                (ScaleAutoButton, "Auto", !GamingFixed), (ScaleFixedButton, ScaleChoiceText, GamingFixed) };
+            var buttons = new[] { (RemoveButton, Lang.T("Fjern kartet (Mellomrom)", "Put the map away (Space)", "Ta bort kartan (Mellanslag)"), false),
+                (SizeButton, mode == Mode.Max ? Lang.T("Til høyre (Enter)", "To the right (Enter)", "Till höger (Enter)") : Lang.T("Midt på (Enter)", "In the middle (Enter)", "I mitten (Enter)"), false),
+                (PinButton, "", pinned) };
+            Gfx.Begin(shapeMat);
+            ColumnBox(head, edge, paper);
+            foreach (var (r, _, on) in choices)
+                if (r.width > 0) Gfx.RoundRect(r, 6f, on ? Gfx.Purple : Over(r) ? WithAlpha(Gfx.Purple, 60) : (Color)new Color32(225, 222, 212, 255), 15);
+            foreach (var (r, _, on) in buttons)
+                if (r.width > 0) ColumnBox(r, edge, WithAlpha(Gfx.Purple, (byte)(on || Over(r) ? 235 : 150)));
+            if (PinButton.width > 0)
+            {
+                Vector2 pin = PinButton.center;
+                Gfx.Line(null, pin + new Vector2(0f, -4f), pin + new Vector2(0f, 14f), 2.5f, Color.white);
+                Gfx.Disc(pin + new Vector2(0f, -6f), 8f, Color.white);
+            }
+            Gfx.End();
+            string name = race.Topptur ? "Topptur" : Walk ? Lang.T("Vandring", "Hiking", "Vandring")
+                : Realistic ? Lang.T("Jeg er O-Løper", "I'm an orienteer", "Jag är orienterare") : "Gaming mode";
+            Gfx.Label(new Rect(head.x + ScaleChoicePad, head.y, head.width - 2 * ScaleChoicePad, HeadH), name, 18f, ink, true, TextAnchor.MiddleLeft);
+            if (Realistic || Walk)
+                Gfx.Label(new Rect(head.x + ScaleChoicePad, head.y + HeadH - 10f, head.width - 2 * ScaleChoicePad, RealisticHeadH - HeadH), Walk
+                    ? Lang.T("Kartet er alltid fremme", "The map is always out", "Kartan är alltid framme")
+                    : Lang.T("Fast målestokk " + ScaleChoiceText + ", uten zoom", "Fixed scale " + ScaleChoiceText + ", no zoom", "Fast skala " + ScaleChoiceText + ", utan zoom"),
+                    14f, Gfx.Hint, false, TextAnchor.MiddleLeft);
+            foreach (var (r, text, on) in choices)
+                if (r.width > 0) Gfx.Label(r, text, 15f, on ? Color.white : ink, true, TextAnchor.MiddleCenter);
+            foreach (var (r, text, _) in buttons)
+                if (r.width > 0 && text.Length > 0) Gfx.Label(r, text, 16f, Color.white, true, TextAnchor.MiddleCenter);
+            DrawCourseNote();
+        }
+
+        /// <summary>The note of a new compass bearing across the top of the map, as high as <see cref="NoteCover"/>;
+        /// its link shows or hides the guidance.</summary>
+        private void DrawCourseNote()
+        {
+            courseNoteLink = default;
+            float cover = NoteCover;
+            if (cover <= 0f) return;
+            Rect f = Frame(), note = new Rect(f.x, f.y, f.width, cover);
+            float x = note.x + ScaleChoicePad, inner = note.width - 2 * ScaleChoicePad, y = note.y + ScaleChoicePad;
+            string[] text = CourseNoteText.Split(new[] { '\n' }, 2);
+            Gfx.Begin(shapeMat);
+            Gfx.Fill(note, new Color32(255, 255, 255, 235));
+            Gfx.Fill(new Rect(note.x, note.yMax - 1f, note.width, 1f), new Color32(70, 60, 40, 255));
+            Gfx.End();
+            float th = Gfx.Tall(text[0], 16f, inner, true);
+            Gfx.Label(new Rect(x, y, inner, th), text[0], 16f, Gfx.Purple, true, TextAnchor.UpperLeft, true);
+            y += th;
+            if (!Menus.GuideHidden)
+            {
+                float gh = Gfx.Tall(text[1], 14f, inner);
+                Gfx.Label(new Rect(x, y, inner, gh), text[1], 14f, Gfx.Ink, false, TextAnchor.UpperLeft, true);
+                y += gh + 6f;
+            }
+            string link = Menus.GuideHidden ? Lang.T("Vis veiledning", "Show guidance", "Visa vägledning") : Lang.T("Skjul veiledning", "Hide guidance", "Dölj vägledning");
+            courseNoteLink = new Rect(x, y, Gfx.Measure(link, 14f, true).x, KeysLineH);
+            Gfx.Label(courseNoteLink, link, 14f, Gfx.Purple, true, TextAnchor.MiddleLeft);
+        }
+
         private static Color WithAlpha(Color c, byte a) { var x = (Color32)c; x.a = a; return x; }
     }
 }

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-namespace EvsaRen
+namespace GameOrient
 {
     /// <summary>Byggmester for teksturer av gress, starr, bregne, lyng, blåbær og markblomster.</summary>
     public static class PlantTextures

@@ -71,7 +71,7 @@ namespace GameOrient
                 ("Steinur", Lang.T("Steinur", "Scree", "Stenur"), 0.01f)
             };
             grounds.Sort((a, b) => b.Speed.CompareTo(a.Speed));
-            var current = grounds.Find(g => g.Id == drawnMark.Id);
+            var current = grounds.Find(g => g.Id == hillGround);
             if (current.Text == null) current = grounds.Find(g => g.Id == "Traktorvei");
             foreach (var (id, text, speed) in grounds)
             {
@@ -126,6 +126,9 @@ namespace GameOrient
             Footnote(Lang.T(string.Format("Slakt nedover går fortere enn flatt, men aldri mer enn {0} % av farten på flat traktorvei.\n", Math.Round((double)(100f * World.DownhillFactor))) + "I bratt terreng nedover må du bremse.", string.Format("Gently downhill is faster than flat, but never more than {0} % of the speed on a flat vehicle track.\n", Math.Round((double)(100f * World.DownhillFactor))) + "In steep terrain downhill you must brake.", string.Format("Svagt nedför går fortare än flackt, men aldrig mer än {0} % av farten på flack traktorväg.\n", Math.Round((double)(100f * World.DownhillFactor))) + "I brant terräng nedför måste du bromsa."));
             return y - r.y + ListAir;
         }
+
+        /// <summary>The pace at a share of the flat vehicle track's speed, from the player's own pace there.</summary>
+        private static string CourseMetric(float speed) => Race.Fmt(Math.Round(Race.RealPace / World.Squeeze(speed))) + " /km";
 
         private void DrawInput(Material shapes)
         {

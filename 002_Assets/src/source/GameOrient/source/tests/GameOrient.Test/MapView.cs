@@ -225,9 +225,9 @@ namespace GameOrient
             Gfx.Fill(new Rect(r.x, r.y - 0.5f, 8 * cell, 1), ledger);
             Gfx.Fill(new Rect(r.x, r.y + cell - 0.5f, 8 * cell, 1), ledger);
             ControlSymbols.Draw(At(3), row.D, purple);
-            if (row.E != CornerMark.None) ControlSymbols.Draw(At(4), row.E, purple);
+            if (row.E != ControlSymbols.Feature.None) ControlSymbols.Draw(At(4), row.E, purple);
             if (row.Junction) ControlSymbols.DrawJunction(At(5), purple);
-            if (row.G != LineMark.None) ControlSymbols.Draw(At(6), row.G, row.Way, purple);
+            if (row.G != ControlSymbols.Place.None) ControlSymbols.Draw(At(6), row.G, row.Way, purple);
             Gfx.End();
             float tier = cell * 0.5f;
             Gfx.Label(At(0), $"{i + 1}", tier, purple, bold: true, TextAnchor.MiddleCenter);

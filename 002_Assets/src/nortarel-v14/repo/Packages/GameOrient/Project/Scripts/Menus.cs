@@ -16,6 +16,10 @@ namespace GameOrient
                 && note.Title == Lang.T("Klar til start", "Ready to start", "Redo att starta");
             string showGuide = Lang.T("Vis veiledning", "Show guidance", "Visa vägledning");
             float[] sumW = summary == null ? new float[0] : Menus.SumWidths(summary, 18f, 5, 34f, 26f);
+            // A table column's left edge: the widths of the columns before it.
+            float ama(int column) => sumW.Take(column).Sum();
+            // The leg rows shown: in realistic mode the distance row is left out, as PlaceRowShown counts it.
+            bool keepStep((string, string) step, int index) => !(MapView.Realistic && index == note.DistanceRow);
             float width = summary != null ? sumW.Sum() + Menus.VersionH
                 : secret && Menus.GuideHidden ? Gfx.Measure(showGuide, Menus.SymTextPx, true).x + Menus.VersionH : 620f;
             float inner = width - Menus.VersionH;
