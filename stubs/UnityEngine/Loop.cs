@@ -1,7 +1,8 @@
 // Stand-in for Unity's player loop, which runs a scene: the [RuntimeInitializeOnLoadMethod] methods, then each frame
 // Awake/Start, Update, coroutines, OnAudioFilterRead, OnGUI (Repaint), end of frame, destruction and quitting
-// (OnApplicationFocus, OnApplicationQuit, OnDestroy). Unity has no such class: the player program drives this one,
-// frame by frame, setting the keyboard and mouse and reading the texts drawn.
+// (OnApplicationFocus, OnApplicationQuit, OnDestroy), and loading the scene again (SceneManager.LoadScene). Unity has
+// no such class: the player program drives this one, frame by frame, setting the keyboard and mouse and reading the
+// texts drawn.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -27,7 +28,7 @@ namespace UnityEngine.StandIn
         static readonly List<AsyncOperation> operations = new List<AsyncOperation>();
         static readonly List<Object> doomed = new List<Object>();
         static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
-        internal static bool focused = true, quitAsked;
+        internal static bool focused = true, quitAsked, reloadAsked;
         static bool? focusNext;
 
         static readonly HashSet<Key> keysHeld = new HashSet<Key>(), keysTapped = new HashSet<Key>();
@@ -42,8 +43,12 @@ namespace UnityEngine.StandIn
         /// <summary>True once the game has quit (Application.Quit, not refused by Application.wantsToQuit).</summary>
         public static bool HasQuit { get; private set; }
 
+        /// <summary>Makes the scene's objects, as the scene file would: called by Boot, and again when the game loads
+        /// the scene anew (after the objects not kept by DontDestroyOnLoad are destroyed). Set by the player.</summary>
+        public static Action Scene { get; set; }
+
         /// <summary>Runs the game assembly's [RuntimeInitializeOnLoadMethod] methods: SubsystemRegistration, then
-        /// BeforeSceneLoad. The caller then makes the scene's objects and runs frames.</summary>
+        /// BeforeSceneLoad; then makes the scene (Scene). The caller then runs frames.</summary>
         public static void Boot(Assembly game)
         {
             var methods = game.GetTypes()
@@ -54,6 +59,7 @@ namespace UnityEngine.StandIn
                 foreach (var x in methods.Where(x => x.a.loadType == when))
                     Invoke(x.m, null);
             Flush();
+            Scene?.Invoke();
         }
 
         // Input for the next frame. Mouse positions are screen pixels from the bottom left, as Mouse.position gives them;
@@ -141,6 +147,13 @@ namespace UnityEngine.StandIn
 
             RunCoroutines(true);
             Flush();
+            if (reloadAsked)
+            {
+                reloadAsked = false;
+                foreach (var go in Objects.Where(g => g.transform.parent == null && !g.kept).ToList()) Destroy(go);
+                Flush();
+                Scene?.Invoke();
+            }
             if (quitAsked)
             {
                 quitAsked = false;

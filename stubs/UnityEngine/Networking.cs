@@ -2,6 +2,8 @@
 // DownloadHandlerBuffer, UploadHandler, UploadHandlerRaw), written from the game's call sites (Licence, Feedback,
 // UsageLog). It sends real HTTP with HttpClient; the request runs in the background and its operation is done when
 // the answer (or the failure) is in, for the player loop to resume the coroutine and raise completed.
+// GAMEORIENT_WEB (e.g. http://127.0.0.1:5077) sends the requests for the maker's hosts to the stand-in server in
+// stubs/WebServices, path and query kept; without it they go where the game says.
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
@@ -57,10 +59,15 @@ namespace UnityEngine.Networking
         readonly Dictionary<string, string> answerHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         readonly CancellationTokenSource cancel = new CancellationTokenSource();
 
+        static readonly string[] makerHosts = { "feedback.example", "logapp.example", "lisens.example" };
+
         public UnityWebRequest(string url, string method)
         {
             this.url = url;
             this.method = method;
+            string web = Environment.GetEnvironmentVariable("GAMEORIENT_WEB");
+            if (!string.IsNullOrEmpty(web) && Uri.TryCreate(url, UriKind.Absolute, out Uri at) && Array.IndexOf(makerHosts, at.Host) >= 0)
+                this.url = web.TrimEnd('/') + at.PathAndQuery;
         }
 
         public static UnityWebRequest Head(string u) => new UnityWebRequest(u, "HEAD");

@@ -24,8 +24,12 @@ namespace UnityEngine
         // Destroyed at the end of the frame, as in Unity.
         public static void Destroy(Object obj) => Engine.Destroy(obj);
 
-        // There is one scene, never unloaded: nothing to keep.
-        public static void DontDestroyOnLoad(Object target) { }
+        // Kept when the scene is loaded again (SceneManager.LoadScene): the object of a component, with its children.
+        public static void DontDestroyOnLoad(Object target)
+        {
+            GameObject g = target is Component c ? c.gameObject : target as GameObject;
+            if (g != null) g.kept = true;
+        }
 
         public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
 
@@ -44,6 +48,7 @@ namespace UnityEngine
     public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
+        internal bool kept;
         bool active = true;
 
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
