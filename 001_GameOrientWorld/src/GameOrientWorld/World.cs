@@ -119,7 +119,7 @@ namespace GameOrient
         public float DarkShare = -1f; // share of green read as dark; below zero, whatever the terrain finds
         [System.NonSerialized] private readonly object thickLock = new object();
 
-        private World(int size)
+        public World(int size)
         {
             Size = size;
             H = new float[size * size];

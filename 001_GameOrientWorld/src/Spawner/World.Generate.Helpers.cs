@@ -446,7 +446,7 @@ public sealed partial class World
     }
 
     /// A cliff at a pond's shore: the face is cut by raising the ground behind it, never by lowering
-    /// the water's edge, and a strip at its foot where the flag stands is made dry land.
+    /// the water's edge, and a little beach at its foot, where the flag stands, is made dry land.
     private static void ShoreCliff(float[] h, bool[] water, bool[] marsh, int n, Feature f)
     {
         float ax = MathF.Cos(f.Angle), ay = MathF.Sin(f.Angle), nx = -ay, ny = ax;
@@ -461,7 +461,8 @@ public sealed partial class World
                 {
                     float dx = x + 0.5f - f.X, dy = y + 0.5f - f.Y, t = dx * ax + dy * ay, s = dx * nx + dy * ny;
                     int i = y * n + x;
-                    if (MathF.Abs(t) > 4 || s > 0 || s < -(f.Lean + 3.5f) || !(water[i] || marsh[i])) continue;
+                    float u = t / 6f, v = (s + f.Lean + 2) / 2.5f;
+                    if (u * u + v * v > 1 || s > 0 || !(water[i] || marsh[i])) continue;
                     water[i] = marsh[i] = false;
                     h[i] = level + 0.2f;
                 }
@@ -510,6 +511,8 @@ public sealed partial class World
             var l = lobes[i];
             float ox = x + 0.5f - l.X, oy = y + 0.5f - l.Y;
             float u = (ox * l.dx + oy * l.dy) / l.size, v = (-ox * l.dy + oy * l.dx) / Math.Max(0.5f, l.reach);
+            if (u * u + v * v >= 1.44f) continue;
+            if (u * u + v * v < 0.64f) return true;
             float a = MathF.Atan2(v, u);
             float edge = 1 + 0.12f * MathF.Sin(3 * a + ph + i) + 0.08f * MathF.Sin(5 * a + 2 * ph - i);
             if (u * u + v * v < edge * edge) return true;
@@ -729,7 +732,7 @@ public sealed partial class World
             {
                 int i = y * n + x;
                 if (float.IsNaN(score[i]) || score[i] < from - 0.25f) continue;
-                rock[i] = Math.Max(rock[i], (byte)Math.Clamp(96 + (score[i] - from) * 400, 0, 255));
+                rock[i] = Math.Max(rock[i], (byte)Math.Clamp(BareRock + (score[i] - from) * 400, 0, 255));
             }
         });
     }
