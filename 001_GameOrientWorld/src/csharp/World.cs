@@ -267,12 +267,11 @@ public sealed partial class World
                     int i = y * m + x;
                     // The fine offsets are added when a way is laid, and the width
                     // they need is part of what a path's cost has to allow for.
-                    float bare = cliff[i] - clear, blocked = bare + (track ? 1.5f : 0f);
-                    if (ground[i] != Ground.Water && bare <= margin) { cost[i] = 2 + bare; on[i] = true; }
-                    else if (track && blocked <= margin) cost[i] = 5 + blocked;
-                    else if (trail && !(track && bare <= margin && blocked > margin) && wet[i] < 3f) cost[i] = 18;
-                    else if (trail) cost[i] = float.PositiveInfinity;
-                    else cost[i] = float.PositiveInfinity;
+                    float bare = cliff[i] - clear;
+                    int fine = Math.Min(Size - 1, (int)py) * Size + Math.Min(Size - 1, (int)px);
+                    if (ground[i] == Ground.Water || bare <= 0 || (!trail && wet[i] < PathFromWater)) cost[i] = float.PositiveInfinity;
+                    else if (PathK[fine] != 0 && PathD[fine] <= 40) { cost[i] = 0.6f; on[i] = true; }
+                    else cost[i] = ground[i] switch { Ground.Open => 1f, Ground.Marsh => 2.5f, Ground.Green => 3f, _ => 1.3f } + 3 * hill[i];
                 }
             });
         }

@@ -30,8 +30,8 @@ namespace GameOrient
         static int paintingSeed;
         static Task realPainter;
 
-        static Task<byte[]> loading;
-        static int loadingSeed;
+        static Task<byte[]> reading;
+        static int readingSeed;
         static Texture2D shown;
         static int shownSeed;
         static readonly System.Random lot = new System.Random();
@@ -69,26 +69,26 @@ namespace GameOrient
             }
             if (pick == shownSeed && shown != null)
             {
-                MenuBackground.loading = null;
+                reading = null;
                 menus.Background = shown;
                 return;
             }
             string path = WorldCache.Existing(dir, PieceFile(pick));
-            loadingSeed = pick;
-            MenuBackground.loading = Task.Run(() => File.ReadAllBytes(path));
+            readingSeed = pick;
+            reading = Task.Run(() => File.ReadAllBytes(path));
         }
 
         /// <summary>Once a frame: the backdrop read by <see cref="Choose"/> becomes the menu's.</summary>
         public static void Poll(Menus menus)
         {
-            if (loading == null || !loading.IsCompleted) return;
-            var read = loading;
-            loading = null;
-            var t = read.Status == TaskStatus.RanToCompletion ? Picture(read.Result, "Menybakgrunn " + loadingSeed) : null;
+            if (reading == null || !reading.IsCompleted) return;
+            var read = reading;
+            reading = null;
+            var t = read.Status == TaskStatus.RanToCompletion ? Picture(read.Result, "Menybakgrunn " + readingSeed) : null;
             if (t == null) return;
             if (shown != null) UnityEngine.Object.Destroy(shown);
             shown = t;
-            shownSeed = loadingSeed;
+            shownSeed = readingSeed;
             menus.Background = t;
         }
 
