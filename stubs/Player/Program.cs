@@ -12,7 +12,7 @@ using UnityEngine.StandIn;
 
 namespace Player
 {
-    static class Program
+    public static class Program
     {
         const double QuitSeconds = 60;
 
@@ -24,32 +24,17 @@ namespace Player
                 return 2;
             }
             UseDataFolder();
-            Type main = typeof(GameOrient.GameData).Assembly.GetType("GameOrient.Main");
-            if (main == null)
-            {
-                Console.Error.WriteLine("Player: GameOrient.Main is not in the GameOrient assembly " +
-                    "(002_Assets/GameOrient.csproj does not compile Genstandard/Main.cs yet).");
-                return 3;
-            }
+            if (!Boot()) return 3;
             TextReader input = args.Length == 1 ? File.OpenText(args[0]) : Console.In;
             bool typing = args.Length == 0 && !Console.IsInputRedirected;
-
-            Engine.Scene = () => new GameObject("Main", main);
-            Engine.Boot(main.Assembly);
 
             int number = 0;
             for (string line; (line = input.ReadLine()) != null;)
             {
                 number++;
-                line = line.Trim();
-                if (line.Length == 0 || line.StartsWith("#")) continue;
-                int cut = line.IndexOf(' ');
-                string word = (cut < 0 ? line : line.Substring(0, cut)).ToLowerInvariant();
-                string rest = cut < 0 ? "" : line.Substring(cut + 1).Trim();
-                if (word == "quit") return Quit() ? 0 : 1;
                 try
                 {
-                    if (!Run(word, rest)) return 1;
+                    if (!Line(line)) return 1;
                 }
                 catch (FormatException e)
                 {
@@ -61,10 +46,39 @@ namespace Player
             return Quit() ? 0 : 1;
         }
 
+        /// <summary>Makes the scene as the scene file would (a GameObject with the game's Main) and boots the game
+        /// assembly; false when Main is not built. Once a process: the player loop (Engine) is static.</summary>
+        public static bool Boot()
+        {
+            Type main = typeof(GameOrient.GameData).Assembly.GetType("GameOrient.Main");
+            if (main == null)
+            {
+                Console.Error.WriteLine("Player: GameOrient.Main is not in the GameOrient assembly " +
+                    "(002_Assets/GameOrient.csproj does not compile Genstandard/Main.cs yet).");
+                return false;
+            }
+            // The scene file also hands Main its compute shaders (the stand-in's run nothing but are there).
+            Engine.Scene = () => { var m = new GameObject("Main", main).GetComponent<MonoBehaviour>(); foreach (var f in main.GetFields()) if (f.FieldType == typeof(ComputeShader)) f.SetValue(m, new ComputeShader()); };
+            Engine.Boot(main.Assembly);
+            return true;
+        }
+
+        /// <summary>Plays one command line (README.md, "Start the game"); false when it failed (an until not drawn, a
+        /// quit not done). A line it can't read throws FormatException.</summary>
+        public static bool Line(string line)
+        {
+            line = line.Trim();
+            if (line.Length == 0 || line.StartsWith("#")) return true;
+            int cut = line.IndexOf(' ');
+            string word = (cut < 0 ? line : line.Substring(0, cut)).ToLowerInvariant();
+            string rest = cut < 0 ? "" : line.Substring(cut + 1).Trim();
+            return word == "quit" ? Quit() : Run(word, rest);
+        }
+
         // GAMEORIENT_DATA points a run at one folder: Application.persistentDataPath (PlayerPrefs) is that folder, and the
         // files the game keeps under the user's application data folder (PlayerFolder: the settings, results and own
         // maps) go in it too, through XDG_CONFIG_HOME, which .NET reads for that folder on Linux and macOS.
-        static void UseDataFolder()
+        public static void UseDataFolder()
         {
             string dir = Environment.GetEnvironmentVariable("GAMEORIENT_DATA");
             if (!string.IsNullOrEmpty(dir))
@@ -102,8 +116,12 @@ namespace Player
                     return true;
                 case "click":
                 case "rclick":
-                    Engine.Click(At(Args(a, 2)), word == "click" ? 0 : 1);
+                    // A third word names keys held with the click, as "click X Y alt".
+                    Key[] with = a.Length == 3 ? Keys(a[2]) : new Key[0];
+                    foreach (Key k in with) Engine.Hold(k);
+                    Engine.Click(At(a.Length == 3 ? a[..2] : Args(a, 2)), word == "click" ? 0 : 1);
                     Frames(2);
+                    foreach (Key k in with) Engine.Release(k);
                     return true;
                 case "move":
                     Engine.MoveMouse(At(Args(a, 2)));

@@ -153,14 +153,22 @@ namespace UnityEngine
         }
     }
 
-    // The public fields of an object to JSON and back.
+    // The public fields of an object to JSON and back; a null string is written as "", as Unity writes it.
     public static class JsonUtility
     {
         static readonly JsonSerializerOptions options = new JsonSerializerOptions
         {
             IncludeFields = true,
             Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
+            Converters = { new NullStringAsEmpty() },
         };
+
+        sealed class NullStringAsEmpty : System.Text.Json.Serialization.JsonConverter<string>
+        {
+            public override bool HandleNull => true;
+            public override string Read(ref Utf8JsonReader reader, Type type, JsonSerializerOptions o) => reader.GetString();
+            public override void Write(Utf8JsonWriter writer, string value, JsonSerializerOptions o) => writer.WriteStringValue(value ?? "");
+        }
 
         public static string ToJson(object obj) => obj == null ? "" : JsonSerializer.Serialize(obj, obj.GetType(), options);
 

@@ -1,15 +1,18 @@
 // Stand-in for UnityEngine.Networking (UnityWebRequest, UnityWebRequestAsyncOperation, DownloadHandler,
 // DownloadHandlerBuffer, UploadHandler, UploadHandlerRaw), written from the game's call sites (Licence, Feedback,
-// UsageLog). It sends real HTTP with HttpClient; the request runs in the background and its operation is done when
-// the answer (or the failure) is in, for the player loop to resume the coroutine and raise completed.
+// UsageLog). It sends real HTTP on a thread of its own; its operation is done when the answer (or the failure) is in,
+// for the player loop to resume the coroutine and raise completed.
 // GAMEORIENT_WEB (e.g. http://127.0.0.1:5077) sends the requests for the maker's hosts to the stand-in server in
 // stubs/WebServices, path and query kept; without it they go where the game says.
 using System;
 using System.Collections.Generic;
-using System.Net.Http;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 using UnityEngine.StandIn;
 
 namespace UnityEngine.Networking
@@ -52,12 +55,11 @@ namespace UnityEngine.Networking
 
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
 
-        static readonly HttpClient client = new HttpClient { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
-
         readonly string url, method;
         readonly Dictionary<string, string> headers = new Dictionary<string, string>();
         readonly Dictionary<string, string> answerHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        readonly CancellationTokenSource cancel = new CancellationTokenSource();
+        volatile Socket socket;
+        volatile bool aborted;
 
         static readonly string[] makerHosts = { "feedback.example", "logapp.example", "lisens.example" };
 
@@ -89,54 +91,83 @@ namespace UnityEngine.Networking
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             var op = new UnityWebRequestAsyncOperation();
-            Task.Run(async () =>
+            // On a thread of its own, as Unity runs its requests beside the scripts: not on .NET's pool, which the game
+            // caps (Main.LimitPool) and fills with its own work.
+            new Thread(() =>
             {
-                try { await Send(); }
+                try { Send(); }
                 finally { op.Finish(); }
-            });
+            }) { IsBackground = true, Name = "UnityWebRequest" }.Start();
             return op;
         }
 
-        async Task Send()
+        // HTTP/1.0 over a blocking socket (TLS for https): the answer is all the server sends before it closes. The timeout
+        // holds for the connection and for each read and write.
+        void Send()
         {
-            var msg = new HttpRequestMessage(new HttpMethod(method), url);
-            if (uploadHandler != null)
-            {
-                msg.Content = new ByteArrayContent(uploadHandler.data ?? new byte[0]);
-                msg.Content.Headers.TryAddWithoutValidation("Content-Type", uploadHandler.contentType);
-            }
-            foreach (KeyValuePair<string, string> h in headers)
-                if (!msg.Headers.TryAddWithoutValidation(h.Key, h.Value)) msg.Content?.Headers.TryAddWithoutValidation(h.Key, h.Value);
-            if (timeout > 0) cancel.CancelAfter(TimeSpan.FromSeconds(timeout));
             try
             {
-                using (HttpResponseMessage answer = await client.SendAsync(msg, cancel.Token))
+                var at = new Uri(url);
+                IPAddress address = Dns.GetHostAddresses(at.DnsSafeHost)[0];
+                socket = new Socket(address.AddressFamily, SocketType.Stream, ProtocolType.Tcp) { ReceiveTimeout = timeout * 1000, SendTimeout = timeout * 1000, Blocking = false };
+                try { socket.Connect(address, at.Port); }
+                catch (SocketException e) when (e.SocketErrorCode == SocketError.WouldBlock || e.SocketErrorCode == SocketError.InProgress) { }
+                if (!socket.Poll(timeout > 0 ? timeout * 1000000 : -1, SelectMode.SelectWrite)) throw new SocketException((int)SocketError.TimedOut);
+                int failed = (int)socket.GetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Error);
+                if (failed != 0) throw new SocketException(failed);
+                socket.Blocking = true;
+                Stream stream = new NetworkStream(socket, true);
+                if (at.Scheme == "https")
                 {
-                    responseCode = (long)answer.StatusCode;
-                    foreach (var h in answer.Headers) answerHeaders[h.Key] = string.Join(", ", h.Value);
-                    foreach (var h in answer.Content.Headers) answerHeaders[h.Key] = string.Join(", ", h.Value);
-                    if (downloadHandler != null) downloadHandler.data = await answer.Content.ReadAsByteArrayAsync();
-                    if (responseCode >= 400)
-                    {
-                        error = $"HTTP/{answer.Version} {responseCode} {answer.ReasonPhrase}";
-                        result = Result.ProtocolError;
-                    }
-                    else result = Result.Success;
+                    var tls = new SslStream(stream);
+                    tls.AuthenticateAsClient(at.DnsSafeHost);
+                    stream = tls;
                 }
-            }
-            catch (OperationCanceledException)
-            {
-                error = cancel.IsCancellationRequested && timeout > 0 ? "Request timeout" : "Request aborted";
-                result = Result.ConnectionError;
+                var head = new StringBuilder($"{method} {at.PathAndQuery} HTTP/1.0\r\nHost: {at.Authority}\r\n");
+                byte[] body = uploadHandler?.data ?? new byte[0];
+                if (uploadHandler != null) head.Append($"Content-Type: {uploadHandler.contentType}\r\nContent-Length: {body.Length}\r\n");
+                foreach (KeyValuePair<string, string> h in headers) head.Append($"{h.Key}: {h.Value}\r\n");
+                byte[] request = Encoding.ASCII.GetBytes(head.Append("\r\n").ToString());
+                stream.Write(request, 0, request.Length);
+                stream.Write(body, 0, body.Length);
+                var answer = new MemoryStream();
+                stream.CopyTo(answer);
+                stream.Dispose();
+                byte[] all = answer.ToArray();
+                int end = 0;
+                while (end + 3 < all.Length && !(all[end] == '\r' && all[end + 1] == '\n' && all[end + 2] == '\r' && all[end + 3] == '\n')) end++;
+                if (end + 3 >= all.Length) throw new IOException("Malformed HTTP answer");
+                string[] lines = Encoding.ASCII.GetString(all, 0, end).Split(new[] { "\r\n" }, StringSplitOptions.None);
+                responseCode = long.Parse(lines[0].Split(' ')[1]);
+                foreach (string line in lines.Skip(1))
+                {
+                    int colon = line.IndexOf(':');
+                    if (colon <= 0) continue;
+                    string n = line.Substring(0, colon), v = line.Substring(colon + 1).Trim();
+                    answerHeaders[n] = answerHeaders.TryGetValue(n, out string before) ? before + ", " + v : v;
+                }
+                if (downloadHandler != null) downloadHandler.data = all.Skip(end + 4).ToArray();
+                if (responseCode >= 400)
+                {
+                    error = lines[0];
+                    result = Result.ProtocolError;
+                }
+                else result = Result.Success;
             }
             catch (Exception e)
             {
-                error = (e.InnerException ?? e).Message;
+                error = aborted ? "Request aborted"
+                    : (e as SocketException ?? e.InnerException as SocketException)?.SocketErrorCode == SocketError.TimedOut ? "Request timeout"
+                    : (e.InnerException ?? e).Message;
                 result = Result.ConnectionError;
             }
         }
 
         /// <summary>Stops a request still under way.</summary>
-        public void Dispose() => cancel.Cancel();
+        public void Dispose()
+        {
+            aborted = true;
+            socket?.Close();
+        }
     }
 }

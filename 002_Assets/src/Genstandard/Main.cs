@@ -1987,7 +1987,7 @@ namespace GameOrient {
                   : Menus.SteamName());
           if (this.race.Dnf) {
             this.askKeep = true;
-          } else {
+          } else if (!this.testFinish) {
             this.KeepResult();
           }
 

@@ -214,7 +214,7 @@ namespace GameOrient
         static readonly double[] DefaultStepTimes = { 0.92, 2.31, 0.06, 1.11, 0.11, 2.54, 0.4, 0.36, 0.91, 0.38, 0.59, 4 };
 
         /// <summary>The weathers the menu offers, one of each, with null last.</summary>
-        public static readonly Weather.Kind?[] WeatherChoices = { Weather.Kind.Clear, Weather.Kind.Snow, Weather.Kind.Rain, Weather.Kind.HeavyRain, Weather.Kind.LightDrizzle, Weather.Kind.Drizzle, Weather.Kind.Hail, Weather.Kind.Fog, Weather.Kind.ThickFog, Weather.Kind.SeaFog, null };
+        public static readonly Weather.Kind?[] WeatherChoices = { Weather.Kind.Clear, Weather.Kind.Sunrise, Weather.Kind.Dusk, Weather.Kind.Night, Weather.Kind.Snow, Weather.Kind.Rain, Weather.Kind.HeavyRain, Weather.Kind.LightDrizzle, Weather.Kind.Drizzle, Weather.Kind.Hail, Weather.Kind.Fog, Weather.Kind.ThickFog, Weather.Kind.SeaFog, null };
 
         static int toppturBackdrop = -1;
         static readonly Rect[] pauseRects = new Rect[3];

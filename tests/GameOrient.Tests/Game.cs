@@ -1,0 +1,109 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using UnityEngine.StandIn;
+using Xunit;
+using Xunit.Sdk;
+
+[assembly: GameOrient.Tests.AtMainMenu]
+
+namespace GameOrient.Tests;
+
+// The game played as the player in stubs/ plays it (its scene, its loop, its commands: README.md, "Start the game"),
+// in this test process. The player loop (UnityEngine.StandIn.Engine) is static, so there is one game a process, booted
+// once and shared by the tests of the Game collection, which run one after another, apart from the other tests. A test:
+//
+//     [Collection(Game.Name)]
+//     public sealed class OwnCourseTests(Game game)
+//     {
+//         [Fact]
+//         public void TheRaceMenuOffersOwnCourses()
+//         {
+//             game.Play("key digit2", "until Run your own course 10"); // command lines; a failed until throws
+//             Assert.True(game.Shows("Set the course yourself"));      // a text drawn on the last frame (Engine.Texts)
+//             Assert.Equal(Menus.Page.CourseMode, game.Get<Menus>("menus").Now); // Main's own objects (its fields), to read
+//             Assert.DoesNotContain("Exception", game.TakeErrors());   // what the game logged since the last take
+//         }
+//     }
+//
+// Each test starts at the main menu, whatever the test before left (AtMainMenu). The run's files go to GAMEORIENT_DATA
+// (a folder of this run, TestData; PlayerFolder is its Orienteringsspill/) and stay there for the later tests. The
+// worlds the game makes (its Terreng/) are kept across runs in Worlds, beside the test build, so that only the first
+// run makes them (Granlia: a few minutes).
+[CollectionDefinition(Game.Name, DisableParallelization = true)]
+public sealed class GameCollection : ICollectionFixture<Game> { }
+
+/// <summary>Before each test of the Game collection (the only tests running while the game is up): the main menu.</summary>
+[AttributeUsage(AttributeTargets.Assembly)]
+public sealed class AtMainMenuAttribute : BeforeAfterTestAttribute
+{
+    public override void Before(MethodInfo test) => Game.Current?.ToMainMenu();
+}
+
+public sealed class Game : IDisposable
+{
+    public const string Name = "Game";
+    internal static Game Current;
+    public static readonly string Worlds = Path.Combine(AppContext.BaseDirectory, "kept-worlds");
+    readonly string terrain = Path.Combine(TestData.Folder, "Terreng");
+    readonly StringWriter errors = new();
+    readonly TextWriter log;
+
+    public Game()
+    {
+        Directory.CreateDirectory(Worlds);
+        Directory.CreateDirectory(TestData.Folder);
+        if (!Directory.Exists(terrain)) Directory.CreateSymbolicLink(terrain, Worlds);
+        Player.Program.UseDataFolder();
+        Console.SetError(log = TextWriter.Synchronized(errors));
+        Assert.True(Player.Program.Boot());
+        Play("until Quit the game 60");
+        Current = this;
+    }
+
+    /// <summary>Plays the command lines, as the player reads them from a script.</summary>
+    public void Play(params string[] lines)
+    {
+        foreach (string line in lines)
+            if (!Player.Program.Line(line)) throw new XunitException($"'{line}' failed. The screen:\n{Screen}\n{TakeErrors()}");
+    }
+
+    /// <summary>The texts drawn on the last frame, one a line.</summary>
+    public string Screen => string.Join("\n", Engine.Texts.Select(t => t.Text));
+
+    public bool Shows(string text) => Engine.Texts.Any(t => t.Text.Contains(text, StringComparison.Ordinal));
+
+    /// <summary>The scene's Main, and one of its fields (private and static ones too), to read.</summary>
+    public Main Main => UnityEngine.Object.FindFirstObjectByType<Main>();
+
+    public T Get<T>(string field) =>
+        (T)typeof(Main).GetField(field, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).GetValue(Main);
+
+    /// <summary>What the game wrote to standard error (warnings, errors, exceptions) since the last take.</summary>
+    public string TakeErrors()
+    {
+        lock (log)
+        {
+            string taken = errors.ToString();
+            errors.GetStringBuilder().Clear();
+            return taken;
+        }
+    }
+
+    /// <summary>Back to the main menu from a page, a race or its results: Esc, the pause menu's "Back to the menu", M.</summary>
+    public void ToMainMenu()
+    {
+        for (int i = 0; i < 12 && !(Shows("Map workshop") && Shows("Quit the game")); i++)
+            if (Shows("Pause") && Shows("Back to the menu")) Play("key down", "key enter", "frames 10");
+            else Play(i % 3 == 2 ? "key m" : "key esc", "frames 10");
+        Assert.True(Shows("Quit the game"), "not back at the main menu:\n" + Screen);
+    }
+
+    public void Dispose()
+    {
+        Current = null;
+        Play("quit");
+        Directory.Delete(terrain);
+    }
+}
