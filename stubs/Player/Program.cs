@@ -127,6 +127,17 @@ namespace Player
                     Engine.MoveMouse(At(Args(a, 2)));
                     Frames(1);
                     return true;
+                case "drag":
+                    // The left button down at the first point, held while the mouse moves to the second, then up.
+                    Args(a, 4);
+                    Engine.MoveMouse(At(a[..2]));
+                    Engine.HoldButton(0);
+                    Frames(1);
+                    Engine.MoveMouse(At(a[2..]));
+                    Frames(1);
+                    Engine.ReleaseButton(0);
+                    Frames(1);
+                    return true;
                 case "scroll":
                     Engine.Scroll(Number(Args(a, 1)[0]));
                     Frames(1);
