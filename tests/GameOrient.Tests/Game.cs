@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using UnityEngine.StandIn;
 using Xunit;
 using Xunit.Sdk;
@@ -56,6 +57,11 @@ public sealed class Game : IDisposable
         Directory.CreateDirectory(TestData.Folder);
         if (!Directory.Exists(terrain)) Directory.CreateSymbolicLink(terrain, Worlds);
         Player.Program.UseDataFolder();
+        // The game limits the thread pool to the processor count (Main.LimitPool), its own main thread being no pool
+        // thread; here the loop and the test runner hold pool threads too, which on two cores would leave the game's
+        // jobs none. A floor above the processor count keeps that limit from being set.
+        ThreadPool.GetMinThreads(out _, out int io);
+        ThreadPool.SetMinThreads(Environment.ProcessorCount + 2, io);
         Console.SetError(log = TextWriter.Synchronized(errors));
         Assert.True(Player.Program.Boot());
         Play("until Quit the game 60");

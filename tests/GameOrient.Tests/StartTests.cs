@@ -50,6 +50,9 @@ public sealed class StartTests(Game game)
         Assert.Contains(files, f => f.EndsWith(".png"));
         Assert.Contains(files, f => f.EndsWith("-ruter.txt"));
         Assert.DoesNotContain("Exception", game.TakeErrors());
+        // Put back: the run is forgotten, as the results page deletes one, so that later tests meet no kept runs.
+        game.Get<ResultStore>("results").Remove(game.Get<RunResult>("lastResult"));
+        RunMaps.Delete(kept.MapFolder, run);
     }
 
     // To each control and the finish in turn, with the keys: the runner turns with Left/Right toward the point of the
