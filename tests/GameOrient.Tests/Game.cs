@@ -1,8 +1,12 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 using Xunit.Sdk;
@@ -104,6 +108,45 @@ public sealed class Game : IDisposable
             if (Shows("Pause") && Shows("Back to the menu")) Play("key down", "key enter", "frames 10");
             else Play(i % 3 == 2 ? "key m" : "key esc", "frames 10");
         Assert.True(Shows("Quit the game"), "not back at the main menu:\n" + Screen);
+    }
+
+    /// <summary>Enter starts the race once it is made ready (the forest and the ground are made after the course).</summary>
+    internal Race StartWhenReady()
+    {
+        Race race;
+        for (var clock = Stopwatch.StartNew(); (race = Get<Race>("race")).Now == Race.State.Briefing && clock.Elapsed.TotalMinutes < 10;)
+            Play("key enter", "frames 30");
+        return race;
+    }
+
+    /// <summary>Runs the legs on their fastest routes, going on from each control with G, until <paramref name="done"/>
+    /// or the finish.</summary>
+    internal void Run(Race race, Func<bool> done = null)
+    {
+        for (int step = 0, steered = 0; race.Now == Race.State.Running && done?.Invoke() != true && step < 20000; step++)
+            if (race.AwaitGo) Play("key g");
+            else Steer(race, race.Course.FastestRoutes[race.Next], steered++ == 0);
+    }
+
+    List<PointF> steered;
+    int along, stuck;
+
+    /// <summary>One step of the runner toward the point of the route 6 m ahead (from its start when <paramref
+    /// name="anew"/>): a turn with Left/Right, or a run with Up; aside when blocked.</summary>
+    internal void Steer(Race race, List<PointF> route, bool anew = false)
+    {
+        Vector2 at = race.Pos;
+        if (anew || route != steered) (steered, along) = (route, 0);
+        while (along < route.Count - 1 && (at - new Vector2(route[along].X, route[along].Y)).magnitude < 6f) along++;
+        var goal = new Vector2(route[along].X, route[along].Y);
+        float d = (goal - at).magnitude;
+        float off = Mathf.DeltaAngle(Get<float>("yaw"), Mathf.Atan2(goal.x - at.x, at.y - goal.y) * Mathf.Rad2Deg);
+        if (Math.Abs(off) > (d < 8f ? 10f : 30f)) { Play($"hold {(off > 0 ? "right" : "left")} {Math.Max(1, (int)(Math.Abs(off) / 0.7f))}"); return; }
+        Play($"hold {(off > 4f ? "up+right" : off < -4f ? "up+left" : "up")} {(along == route.Count - 1 && d < 10f ? 2 : 10)}");
+        // Blocked (water, a cliff, a boulder): aside, to each side in turn and farther each time round.
+        if ((race.Pos - at).magnitude >= 0.05f) return;
+        stuck++;
+        Play($"hold {(stuck % 2 == 0 ? "left" : "right")} {40 + stuck / 2 % 4 * 25}", "hold up 90");
     }
 
     public void Dispose()
