@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.Json;
-using System.Threading;
 using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.StandIn;
@@ -84,15 +83,6 @@ public sealed class MenuTests(Game game)
         var clock = Stopwatch.StartNew();
         while (game.Shows(text) && clock.Elapsed.TotalSeconds < 120) game.Play("frames 10");
         Assert.False(game.Shows(text), text);
-    }
-
-    /// <summary>A frame each tenth of a second, as a screen's frame rate leaves the processor to the making of the world,
-    /// until the map workshop says the map is done (15 minutes at most).</summary>
-    void UntilMapDone()
-    {
-        var clock = Stopwatch.StartNew();
-        for (; !game.Shows("The map is done") && clock.Elapsed.TotalMinutes < 15; Thread.Sleep(100)) game.Play("frames 1");
-        Assert.True(game.Shows("The map is done"), game.Screen);
     }
 
     // 12: the three boxes filter the list: an area, then (the area let go) a mode.
@@ -224,9 +214,7 @@ public sealed class MenuTests(Game game)
     {
         string file = Path.Combine(PlayerFolder.Path, "egne-kart.json");
         game.Play("key 3", "until Empty place 10", "key enter", "until Write a name first 10", "type Testmark", "key down",
-            "key right", "key enter");
-        UntilMapDone();
-        game.Play("key enter", "frames 2");
+            "key right", "key enter", "until The map is done 900", "key enter", "frames 2");
         MapInfo made = Maps.Own[0];
         Assert.True(made.Name == "Testmark" && made.Recipe.Open > new MapRecipe().Open, made.Recipe.Open.ToString());
         Assert.Contains("\"Testmark\"", File.ReadAllText(file));
@@ -234,9 +222,7 @@ public sealed class MenuTests(Game game)
         game.Play("key esc", "key 2", "key 2", "until 6.  Testmark 10", "key esc", "key esc", "key 3", "key enter", "frames 2");
         // A new landscape with the same mix: asked first, then a new world in place of the old one; back to the list, and
         // the map opened again.
-        game.Play(At("New landscape"), "frames 2", "key enter");
-        UntilMapDone();
-        game.Play("key enter", "key enter", "frames 2");
+        game.Play(At("New landscape"), "frames 2", "key enter", "until The map is done 900", "key enter", "key enter", "frames 2");
         MapInfo old = made;
         made = Maps.Own[0];
         Assert.True(made.Seed != old.Seed && made.Recipe.Open == old.Recipe.Open, made.Seed.ToString());
