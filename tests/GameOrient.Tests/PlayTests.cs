@@ -67,8 +67,12 @@ public sealed class PlayTests(Game game)
         Assert.Equal((Race.State.Finished, false), (race.Now, race.Dnf));
         RunResult run = new ResultStore().All.Last();
         Assert.Equal((results + 1, CourseType.OwnOnline), (new ResultStore().All.Count, run.Type));
+        // Results, from the main menu, lists it under its course's card (not among the Steam races).
+        game.ToMainMenu();
+        game.Play("key digit6", "until «" + Own + "» 10");
         // The course page offers it again, and deletes it with its results.
-        game.Play("key esc", "key m", "key digit2", "key digit4", "until " + Own);
+        game.ToMainMenu();
+        game.Play("key digit2", "key digit4", "until " + Own);
         Click(Own);
         Click("Delete course");
         game.Play("key enter", "frames 5");

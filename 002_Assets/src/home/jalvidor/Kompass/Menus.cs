@@ -409,8 +409,8 @@ internal sealed partial class Menus
         }
     }
 
-    /// <summary>Løp på Steam-løyper har løypenummer fra en million og oppover.</summary>
-    private static bool IsSteamRun(RunResult r) { const long earthCourses = 1_000_000; return r.Course >= earthCourses; }
+    /// <summary>Løp på Steam-løyper har løypenummer fra en million og oppover; egne løyper har sine egne numre.</summary>
+    private static bool IsSteamRun(RunResult r) { const long earthCourses = 1_000_000; return r.Course >= earthCourses && r.Type != CourseType.Own; }
 
     private static string ResultsMenuName(int i) =>
         i == 0 ? Lang.T("Konkurranser", "Races", "Tävlingar") : Lang.T("Steam-konkurranser", "Steam races", "Steam-tävlingar");
