@@ -50,6 +50,7 @@ internal static class Mastery
 
     private static HashSet<string>? done;
     private static bool importing;
+    private static bool unreadable;
 
     private static string FilePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Lanmenia AS", GameData.Editor ? "GameOrient-mestring-Unity.json" : "GameOrient-mestring.json");
 
@@ -60,6 +61,7 @@ internal static class Mastery
         atStart = null;
         LastGain = null;
         importing = false;
+        unreadable = false;
     }
 
     public static int Score { get { Load(); return Math.Min(100, Steps.Where(s => done!.Contains(s.Id)).Sum(s => s.Points)); } }
@@ -124,7 +126,7 @@ internal static class Mastery
                 return;
             }
         }
-        catch (Exception e) { Debug.LogWarning("GameOrient: kunne ikke lese mestringen (" + e.Message + ")"); return; }
+        catch (Exception e) { Debug.LogWarning("GameOrient: kunne ikke lese mestringen (" + e.Message + ")"); unreadable = true; return; }
         try { FromBefore(); } catch (Exception e) { Debug.LogWarning("GameOrient: kunne ikke lese det som er gjort før (" + e.Message + ")"); }
         Save();
     }
@@ -152,7 +154,7 @@ internal static class Mastery
 
     private static void Save()
     {
-        if (importing) return;            // lagres samlet av {Load} når det gamle er lest inn
+        if (importing || unreadable) return;            // lagres samlet av {Load} når det gamle er lest inn
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
