@@ -181,6 +181,7 @@ namespace GameOrient
                     Px[i] = (byte)(Px[i] + (s.Col.r - Px[i]) * cov + .5f);
                     Px[i + 1] = (byte)(Px[i + 1] + (s.Col.g - Px[i + 1]) * cov + .5f);
                     Px[i + 2] = (byte)(Px[i + 2] + (s.Col.b - Px[i + 2]) * cov + .5f);
+                    Px[i + 3] = (byte)(Px[i + 3] + (255 - Px[i + 3]) * cov + .5f);
                 }
             }
         }
