@@ -237,7 +237,8 @@ internal sealed partial class Menus
             lookedFor.Remove(key);
         }
         // Melder om disken ikke tok imot; kartet finnes til spillet avsluttes
-        makerNote = Maps.SaveOwn()
+        bool saved = Maps.SaveOwn();
+        makerNote = saved
             ? Lang.T("Lagret.", "Saved.", "Sparad.")
             : Lang.T("Kartet kunne ikke lagres på disk; det finnes til du avslutter spillet.", "The map could not be saved to disk; it is there until you quit the game.", "Kartan kunde inte sparas på disk; den finns tills du avslutar spelet.");
         // Et nytt frø gir et nytt kart: det gamle glemmes, med linjene og bildene sine.
@@ -266,7 +267,7 @@ internal sealed partial class Menus
         makerTask.ContinueWith(delegate (Task t) { Debug.LogException(t.Exception); },
             TaskContinuationOptions.OnlyOnFaulted);
         makerTask.ContinueWith(delegate (Task _) { makerProgress.Building = null; return (World)null; });
-        makerNote = null;
+        if (saved) makerNote = null;
     }
 
     /// <summary>
