@@ -210,7 +210,7 @@ namespace GameOrient
 		}
 		/// <summary>One row of the list in full: its heading, its 16:9 pictures and the gap
 		/// to the next row.</summary>
-		private static float SymRowH(Rect r, int row) => SymHeadH(r, row) + SymCellW(r) * 9 / SymTextPx + SymRowGap;
+		private static float SymRowH(Rect r, int row) => SymHeadH(r, row) + SymCellW(r) * 9 / 16 + SymRowGap;
 		private static float SymRowY(Rect r, int row) { float y = 0; for (int i = 0; i < row; i++) y += SymRowH(r, i); return y; }
 		/// <summary>How many rows the symbols take, three to the row.</summary>
 		private static int SymRowsAll => (MapSymbols.All.Length + 3 - 1) / 3;
