@@ -30,6 +30,7 @@ namespace GameOrient
       float ax = a.x, ay = a.y, dx = b.x - a.x, dy = b.y - a.y, rr = col.r, gg = col.g, bb = col.b;
       float len2 = dx * dx + dy * dy, len = (float)Math.Sqrt(len2), rad = width / 2f;
       int steps = Math.Max(1, (int)(len * 2));
+      float[] cov = new float[w * h];                  // dekning fra denne streken per piksel
       for (int s = 0; s <= steps; s++)
       {
         float v = (float)s / steps, cx = ax + dx * v, cy = ay + dy * v;
@@ -46,7 +47,9 @@ namespace GameOrient
             float t = r + .5f - d; t = t < 0 ? 0 : t > 1 ? 1 : t; t *= opacity;
             if (t <= 0) continue;
             int i = 4 * (y * w + (opaque ? (x % w + w) % w : x));
-            px[i] += (rr - px[i]) * t; px[i + 1] += (gg - px[i + 1]) * t; px[i + 2] += (bb - px[i + 2]) * t;
+            if (t <= cov[i / 4]) continue;
+            float k = (t - cov[i / 4]) / (1f - cov[i / 4]); cov[i / 4] = t;
+            px[i] += (rr - px[i]) * k; px[i + 1] += (gg - px[i + 1]) * k; px[i + 2] += (bb - px[i + 2]) * k;
             if (t > px[i + 3]) px[i + 3] = t;
           }
         }
