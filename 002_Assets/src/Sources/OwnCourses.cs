@@ -14,6 +14,7 @@ namespace GameOrient
     static class OwnCourses
     {
         static List<Saved> all;
+        static string unreadable;
 
         static string FilePath => Path.Combine(PlayerFolder.Path, "egne-loyper.json");
 
@@ -62,6 +63,7 @@ namespace GameOrient
                 catch (Exception e)
                 {
                     Debug.LogWarning("GameOrient: kunne ikke lese egne løyper (" + e.Message + ")");
+                    unreadable = e.Message;
                 }
                 return all;
             }
@@ -95,6 +97,7 @@ namespace GameOrient
 
         static string Write()
         {
+            if (unreadable != null) return unreadable;    // the file could not be read, so it is not written over
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(FilePath));

@@ -75,6 +75,7 @@ public static class Maps
     public static int NewLayout() => new Random().Next(1000, 1000000000);
 
     private static string FilePath => Path.Combine(PlayerFolder.Path, "egne-kart.json");
+    private static bool unreadable;
 
     /// <summary>De kartene spilleren har laget, i plassene deres.</summary>
     public static void LoadOwn()
@@ -114,6 +115,7 @@ public static class Maps
         catch (Exception e) when (e is FormatException or IOException or UnauthorizedAccessException or OverflowException)
         {
             UnityEngine.Debug.LogWarning("GameOrient: kunne ikke lese egne kart (" + e.Message + ").");
+            unreadable = true;
         }
     }
 
@@ -124,6 +126,7 @@ public static class Maps
     {
         try
         {
+            if (unreadable) return false;      // fila fra før kunne ikke leses, og skrives ikke over
             List<object> list = [];
             for (int i = 0; i < Maps.Own.Length; i++)
             {
