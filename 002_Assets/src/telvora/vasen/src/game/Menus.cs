@@ -412,7 +412,7 @@ namespace GameOrient
             if (tex == null) return;
             float s = MapView.Ui;
             float w = r.width - SwedenW;
-            float h = w * 9f / SymTextPx;
+            float h = w * 9f / 16;
             GUI.DrawTexture(new Rect((r.x + ListAir) * s, (r.y + SymRowGap) * s, w * s, h * s), tex,
                             ScaleMode.ScaleAndCrop, true, 0, Color.white, 0, 7f * s);
         }
