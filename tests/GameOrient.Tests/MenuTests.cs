@@ -363,6 +363,24 @@ public sealed class MenuTests(Game game)
         Assert.True(game.Shows($"You master {Mastery.Score} % of the game") && game.Shows("Version: 0.1 - Latest version: "), game.Screen);
     }
 
+    // 31: a mastery file that can't be read is not saved over when a step is reached (the map symbols page is read).
+    [Fact]
+    public void AnUnreadableMasteryFileIsNotSavedOver()
+    {
+        const string Broken = "{\"Mestring\": 30, \"Steg\": [\"lop\", ";
+        string dir = Directory.CreateTempSubdirectory("gameorient-quit-").FullName;
+        string file = Path.Combine(dir, "Lanmenia AS", "GameOrient-mestring.json");
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, Broken);
+            QuitsIn(dir, "key 1", "key 2", "until Easy forest 10", "key esc", "until 1.1  Hike 10", "key esc",
+                "until Quit the game 10", "key 0", "until Do you want to quit the game? 60", "key enter");
+            Assert.Equal(Broken, File.ReadAllText(file));
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
     // 32: 10 asks, Esc stays; 10 and Enter quit the game by itself, from the menu and from the menu of a walk on Granlia
     // (a player process of its own each: it ends the game).
     [Fact]
@@ -381,22 +399,25 @@ public sealed class MenuTests(Game game)
     static void Quits(params string[] script)
     {
         string dir = Directory.CreateTempSubdirectory("gameorient-quit-").FullName;
-        try
-        {
-            Directory.CreateSymbolicLink(Path.Combine(dir, "Terreng"), Game.Worlds);
-            File.WriteAllLines(Path.Combine(dir, "quit.txt"), [.. script, "frames 3000", "screen"]);
-            var d = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(d.FullName, "GameOrient.slnx"))) d = d.Parent;
-            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false, WorkingDirectory = d.FullName };
-            start.ArgumentList.Add(Path.Combine(d.FullName, "stubs", "Player", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0", "Player.dll"));
-            start.ArgumentList.Add(Path.Combine(dir, "quit.txt"));
-            start.Environment["GAMEORIENT_DATA"] = dir;
-            using var p = Process.Start(start);
-            string shown = p.StandardOutput.ReadToEnd();
-            Assert.True(p.WaitForExit(120_000));
-            Assert.Equal(0, p.ExitCode);
-            Assert.DoesNotContain("screen, frame", shown);                // quit before the script's end
-        }
+        try { QuitsIn(dir, script); }
         finally { Directory.Delete(dir, true); }
+    }
+
+    /// <summary>As <see cref="Quits"/>, with the run's files in <paramref name="dir"/>, kept after it.</summary>
+    static void QuitsIn(string dir, params string[] script)
+    {
+        Directory.CreateSymbolicLink(Path.Combine(dir, "Terreng"), Game.Worlds);
+        File.WriteAllLines(Path.Combine(dir, "quit.txt"), [.. script, "frames 3000", "screen"]);
+        var d = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(d.FullName, "GameOrient.slnx"))) d = d.Parent;
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false, WorkingDirectory = d.FullName };
+        start.ArgumentList.Add(Path.Combine(d.FullName, "stubs", "Player", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0", "Player.dll"));
+        start.ArgumentList.Add(Path.Combine(dir, "quit.txt"));
+        start.Environment["GAMEORIENT_DATA"] = dir;
+        using var p = Process.Start(start);
+        string shown = p.StandardOutput.ReadToEnd();
+        Assert.True(p.WaitForExit(120_000));
+        Assert.Equal(0, p.ExitCode);
+        Assert.DoesNotContain("screen, frame", shown);                // quit before the script's end
     }
 }
