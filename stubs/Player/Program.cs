@@ -54,7 +54,7 @@ namespace Player
             if (main == null)
             {
                 Console.Error.WriteLine("Player: GameOrient.Main is not in the GameOrient assembly " +
-                    "(002_Assets/GameOrient.csproj does not compile Genstandard/Main.cs yet).");
+                    "(002_Assets/GameOrient.csproj does not compile src/Main.cs yet).");
                 return false;
             }
             // The scene file also hands Main its compute shaders (the stand-in's run nothing but are there).
