@@ -54,13 +54,13 @@ sealed partial class Menus
             foreach (var tri in EarClip(pts))
                 Gfx.Tri(tri.a, tri.b, tri.c, AvoidFill);
             for (int i = 0; i < pts.Count; i++)
-                Gfx.Line(avoidRect, pts[i], pts[(i + 1) % pts.Count], PreviewZoomStart, AvoidEdge);
+                Gfx.Line(avoidRect, pts[i], pts[(i + 1) % pts.Count], 2.5f, AvoidEdge);
         }
         if (avDraft.Count > 0)
         {
             var pts = avDraft.Select(AvToScreen).ToList();
             for (int i = 1; i < pts.Count; i++)
-                Gfx.Line(avoidRect, pts[i - 1], pts[i], PreviewZoomStart, AvoidEdge);
+                Gfx.Line(avoidRect, pts[i - 1], pts[i], 2.5f, AvoidEdge);
             Vector2 mouse = MouseNow();
             if (avoidRect.Contains(mouse))
                 Gfx.Dashed(avoidRect, pts[^1], mouse, 2, AvoidEdge, 8, 6);
@@ -77,7 +77,7 @@ sealed partial class Menus
         Gfx.Outline(avoidRect, 1.5f, new Color32(150, 145, 130, 255));
         Gfx.End();
 
-        Gfx.Label(new Rect(avoidRect.x, SymBarW, MapView.Width - 80, 40),
+        Gfx.Label(new Rect(avoidRect.x, 14, MapView.Width - 80, 40),
             $"{Num(DevItem)}.4 " + Lang.T("Områder løypa skal unngå – ", "Areas for the course to avoid – ",
                 "Områden banan ska undvika – ") + avName, 26.7f, Gfx.Purple, true);
         string guide = Lang.T(
@@ -96,7 +96,7 @@ sealed partial class Menus
             if (slot == avSlot)
                 Gfx.Fill(r, WithAlpha(Gfx.Purple, 34));
             else if (r.Contains(mouse2))
-                Gfx.Fill(r, WithAlpha(Gfx.Purple, DevItem));
+                Gfx.Fill(r, WithAlpha(Gfx.Purple, 16));
         }
         Gfx.End();
         foreach (var (slot, r) in rows)
@@ -104,21 +104,21 @@ sealed partial class Menus
             MapInfo m = SlotMap(slot);
             int areaCount = slot == avSlot ? avAreas.Count : Avoid.For(m.Seed).Count;
             bool chosen = slot == avSlot;
-            Gfx.Label(new Rect(r.x + FlagGap, r.y, r.width - SymNamePx, r.height), m.Name + (areaCount > 0 ? $" ({areaCount})" : ""),
+            Gfx.Label(new Rect(r.x + 10, r.y, r.width - 20, r.height), m.Name + (areaCount > 0 ? $" ({areaCount})" : ""),
                 15, chosen ? Gfx.Purple : Gfx.Ink, chosen, TextAnchor.MiddleLeft);
         }
         float y = bottom + 18;
-        Gfx.Label(new Rect(side.x, y, side.width, 230), guide, SymBarW, Gfx.Ink, false, TextAnchor.UpperLeft, true);
+        Gfx.Label(new Rect(side.x, y, side.width, 230), guide, 14, Gfx.Ink, false, TextAnchor.UpperLeft, true);
         y += 240;
         Gfx.Label(new Rect(side.x, y, side.width, 26),
             Lang.T($"{avAreas.Count} område(r)", $"{avAreas.Count} area(s)", $"{avAreas.Count} område(n)")
             + (avDraft.Count > 0 ? Lang.T($" · nytt område: {avDraft.Count} punkter", $" · new area: {avDraft.Count} points", $" · nytt område: {avDraft.Count} punkter") : "")
             + (avChanged ? Lang.T(" · ikke lagret", " · not saved", " · inte sparat") : ""), SymTextPx, Gfx.Hint, true);
         if (avNote != null)
-            Gfx.Label(new Rect(side.x, y + 32, side.width, BritainW), avNote,
-                SymTextPx, avNote.StartsWith(Lang.T("Kunne", "Could", "Kunde")) ? Gfx.Red : (Color)new Color32((byte)OwnNameMax, 120, 60, 255), wrap: true);
-        avSave = new Rect(side.x, side.yMax - BritainW, Math.Min(240, (side.width - SymNamePx) / 2f), BritainW);
-        avCancel = new Rect(avSave.xMax + SymNamePx, avSave.y, avSave.width, BritainW);
+            Gfx.Label(new Rect(side.x, y + 32, side.width, 50), avNote,
+                SymTextPx, avNote.StartsWith(Lang.T("Kunne", "Could", "Kunde")) ? Gfx.Red : (Color)new Color32(40, 120, 60, 255), wrap: true);
+        avSave = new Rect(side.x, side.yMax - 50, Math.Min(240, (side.width - 20) / 2f), 50);
+        avCancel = new Rect(avSave.xMax + 20, avSave.y, avSave.width, 50);
         MenuButton(shapes, avSave, Lang.T("Lagre og lukk", "Save and close", "Spara och stäng"), 18);
         MenuButton(shapes, avCancel, Lang.T("Avbryt", "Cancel", "Avbryt"), 18);
     }
@@ -197,25 +197,25 @@ sealed partial class Menus
     Rect MouseChoiceRect(int i)
     {
         Rect p = MousePanel();
-        return new Rect(p.x + DialogLeft, p.y + DialogGap + i * MouseTurnsH, p.width - 36, 86);
+        return new Rect(p.x + DialogLeft, p.y + DialogGap + i * 94f, p.width - 36, 86);
     }
 
     Rect MouseTryRect()
     {
         Rect p = MousePanel();
-        return new Rect(p.x + DialogLeft, MouseChoiceRect(1).yMax + StepAir, p.width - 36, 230);
+        return new Rect(p.x + DialogLeft, MouseChoiceRect(1).yMax + 12, p.width - 36, 230);
     }
 
     Rect MouseSpeedRect()
     {
         Rect p = MousePanel();
-        return new Rect(p.x + DialogLeft, MouseTryRect().yMax + SymNamePx, p.width - 36, MouseSpeedH);
+        return new Rect(p.x + DialogLeft, MouseTryRect().yMax + 20, p.width - 36, MouseSpeedH);
     }
 
     Rect MouseSpeedTrack()
     {
         Rect r = MouseSpeedRect();
-        return new Rect(r.x + AboutTextH, r.y + 46, r.width - 300, 6);
+        return new Rect(r.x + 150, r.y + 46, r.width - 300, 6);
     }
 
     static float SpeedAt(int speed) => (speed - 30) / 270f;
@@ -269,7 +269,7 @@ sealed partial class Menus
         if (mouseRow == 2 && Pressed(k.rightArrowKey, k.dKey)) MouseSettings.Speed += 10;
         if (mouse == null) return;
         Rect track = MouseSpeedTrack();
-        Rect hit = new Rect(track.x - SymBarW, track.y - SymTextPx, track.width + 28, track.height + 32);
+        Rect hit = new Rect(track.x - 14, track.y - 16, track.width + 28, track.height + 32);
         if (mouse.leftButton.wasPressedThisFrame && hit.Contains(mouse2))
         {
             mouseSpeedDragging = true;
@@ -279,7 +279,7 @@ sealed partial class Menus
         if (mouseSpeedDragging)
         {
             float t = Mathf.Clamp01((mouse2.x - track.x) / track.width);
-            int speed = Mathf.RoundToInt((30 + t * 270) / FlagGap) * 10;
+            int speed = Mathf.RoundToInt((30 + t * 270) / 10f) * 10;
             if (speed != MouseSettings.Speed) MouseSettings.Speed = speed;
         }
         if (hit.Contains(mouse2)) Pointer.Over();
@@ -304,22 +304,22 @@ sealed partial class Menus
         int chosen = MouseSettings.Steer ? 1 : 0;
         Gfx.Begin(shapes);
         Gfx.Panel(panel, 245);
-        Gfx.Fill(mouseRow < 2 ? MouseChoiceRect(mouseRow) : mouseRow == 2 ? MouseSpeedRect() : MouseTurnsRect(), WithAlpha(Gfx.Purple, OwnNameMax));
+        Gfx.Fill(mouseRow < 2 ? MouseChoiceRect(mouseRow) : mouseRow == 2 ? MouseSpeedRect() : MouseTurnsRect(), WithAlpha(Gfx.Purple, 40));
         for (int i = 0; i < 2; i++)
         {
-            Vector2 dot = new Vector2(MouseChoiceRect(i).x + 26, MouseChoiceRect(i).y + ListAir);
-            Gfx.Ring(dot, FlagGap, 2, i == chosen ? Gfx.Purple : Gfx.Ink);
+            Vector2 dot = new Vector2(MouseChoiceRect(i).x + 26, MouseChoiceRect(i).y + 24);
+            Gfx.Ring(dot, 10, 2, i == chosen ? Gfx.Purple : Gfx.Ink);
             if (i == chosen) Gfx.Disc(dot, 5.5f, Gfx.Purple);
         }
         Gfx.End();
-        Gfx.Label(new Rect(panel.x + ListAir, panel.y + SymTextPx, panel.width - SwedenW, 40), PageHead(Page.Mouse), 26.7f, Gfx.Purple, true);
+        Gfx.Label(new Rect(panel.x + ListAir, panel.y + 16, panel.width - 48, 40), PageHead(Page.Mouse), 26.7f, Gfx.Purple, true);
         var choices = MouseChoices;
         for (int i = 0; i < 2; i++)
         {
             Rect r = MouseChoiceRect(i);
-            Gfx.Label(new Rect(r.x + SwedenW, r.y + FlagGap, r.width - DroneSpeed, 26), choices[i].head,
+            Gfx.Label(new Rect(r.x + 48, r.y + 10, r.width - 60, 26), choices[i].head,
                 18, i == chosen ? Gfx.Purple : Gfx.Ink, true);
-            Gfx.Label(new Rect(r.x + SwedenW, r.y + 36, r.width - DroneSpeed, r.height - AboutEmailH), choices[i].hint,
+            Gfx.Label(new Rect(r.x + 48, r.y + 36, r.width - 60, r.height - 38), choices[i].hint,
                 15, Gfx.Hint, wrap: true);
         }
         DrawMouseTry(shapes, MouseTryRect());
@@ -351,7 +351,7 @@ sealed partial class Menus
         }
         Rect strip = new Rect(area.x, area.y, area.width, 30);
         Gfx.Begin(shapes);
-        Gfx.Fill(strip, new Color32((byte)RunnerNameMax, 30, (byte)RunnerNameMax, 170));
+        Gfx.Fill(strip, new Color32(20, 30, 20, 170));
         if (mouseTryDragging) Gfx.Outline(area, 3, Gfx.Purple);
         Gfx.End();
         Gfx.Label(strip, Lang.T("Prøv selv: hold inne venstre musknapp i bildet og dra opp og ned",
@@ -373,17 +373,17 @@ sealed partial class Menus
         Rect row = MouseTurnsRect();
         bool on = MouseSettings.Turns;
         Color c = mouseRow == 3 ? Gfx.Purple : Gfx.Ink;
-        Rect box = new Rect(row.x + SymBarW, row.y + 9, ListAir, ListAir);
+        Rect box = new Rect(row.x + 14, row.y + 9, 24, 24);
         Gfx.Begin(shapes);
         Gfx.Fill(box, Color.white);
         Gfx.Outline(box, 2, c);
-        if (on) Gfx.Fill(new Rect(box.x + 5, box.y + 5, box.width - FlagGap, box.height - FlagGap), Gfx.Purple);
+        if (on) Gfx.Fill(new Rect(box.x + 5, box.y + 5, box.width - 10, box.height - 10), Gfx.Purple);
         Gfx.End();
-        Gfx.Label(new Rect(box.xMax + StepAir, row.y + 8, row.width - 160, 26),
+        Gfx.Label(new Rect(box.xMax + 12, row.y + 8, row.width - 160, 26),
             Lang.T("Musa sideveis snur deg, som ← →", "The mouse moved sideways turns you, as ← →",
                 "Musen i sidled vänder dig, som ← →"), 18, c, true);
-        Gfx.Label(new Rect(row.x + SymBarW, row.y + 8, row.width - 28, 26), OnOff(on), 18, c, true, TextAnchor.MiddleRight);
-        Gfx.Label(new Rect(box.xMax + StepAir, row.y + 36, row.width - MouseSpeedH, row.height - AboutEmailH),
+        Gfx.Label(new Rect(row.x + 14, row.y + 8, row.width - 28, 26), OnOff(on), 18, c, true, TextAnchor.MiddleRight);
+        Gfx.Label(new Rect(box.xMax + 12, row.y + 36, row.width - 70, row.height - 38),
             Lang.T("Når kartet er borte, snur du deg mot venstre eller høyre når du flytter "
                 + "musa dit, uten å holde inne noen knapp.",
                 "With the map away, you turn left or right as you move the mouse that way, "
@@ -399,23 +399,23 @@ sealed partial class Menus
         Rect track = MouseSpeedTrack();
         int speed = MouseSettings.Speed;
         Color c = mouseRow == 2 ? Gfx.Purple : Gfx.Ink;
-        Gfx.Label(new Rect(row.x + SymBarW, row.y + 6, row.width - 28, 26),
+        Gfx.Label(new Rect(row.x + 14, row.y + 6, row.width - 28, 26),
             Lang.T("Musefart: hvor fort bildet snur når du drar",
                 "Mouse speed: how fast the view turns as you drag",
                 "Musfart: hur fort bilden vänder när du drar"), 18, c, true);
-        Gfx.Label(new Rect(row.x + SymBarW, row.y + 6, row.width - 28, 26), $"{speed} %", 18, c, true, TextAnchor.MiddleRight);
-        Gfx.Label(new Rect(row.x + SymBarW, track.y - FlagGap, track.x - row.x - 28, ListAir),
-            Lang.T("Saktere", "Slower", "Långsammare"), SymBarW, c, true, TextAnchor.MiddleRight);
-        Gfx.Label(new Rect(track.xMax + SymBarW, track.y - FlagGap, 120, ListAir),
-            Lang.T("Raskere", "Faster", "Snabbare"), SymBarW, c, true, TextAnchor.MiddleLeft);
+        Gfx.Label(new Rect(row.x + 14, row.y + 6, row.width - 28, 26), $"{speed} %", 18, c, true, TextAnchor.MiddleRight);
+        Gfx.Label(new Rect(row.x + 14, track.y - 10, track.x - row.x - 28, 24),
+            Lang.T("Saktere", "Slower", "Långsammare"), 14, c, true, TextAnchor.MiddleRight);
+        Gfx.Label(new Rect(track.xMax + 14, track.y - 10, 120, 24),
+            Lang.T("Raskere", "Faster", "Snabbare"), 14, c, true, TextAnchor.MiddleLeft);
         float knob = track.x + track.width * SpeedAt(speed);
         float cy = track.center.y;
         Gfx.Begin(shapes);
-        Gfx.RoundRect(track, 3, new Color32((byte)SizeMaxCm, 195, 185, 255), 15);
+        Gfx.RoundRect(track, 3, new Color32(200, 195, 185, 255), 15);
         Gfx.RoundRect(new Rect(track.x, track.y, Mathf.Max(6, knob - track.x), track.height), 3, Gfx.Purple, 15);
-        float mark = track.x + track.width * SpeedAt(OwnValue);
-        Gfx.Line(default, new Vector2(mark, cy - FlagGap), new Vector2(mark, cy + FlagGap), 2, Gfx.Ink);
-        Gfx.Disc(new Vector2(knob, cy), mouseSpeedDragging ? 13 : StepCount, Gfx.Purple);
+        float mark = track.x + track.width * SpeedAt(100);
+        Gfx.Line(default, new Vector2(mark, cy - 10), new Vector2(mark, cy + 10), 2, Gfx.Ink);
+        Gfx.Disc(new Vector2(knob, cy), mouseSpeedDragging ? 13 : 12, Gfx.Purple);
         Gfx.Disc(new Vector2(knob, cy), 5, Color.white);
         Gfx.End();
     }
@@ -443,7 +443,7 @@ sealed partial class Menus
             {
                 World real = realFile != null
                         ? WorldCache.GetReal(realFile, dir, out _)
-                        : WorldCache.Get(seed, 3600, dir, out _);
+                        : WorldCache.Get(seed, Maps.Size, dir, out _);
                 var things = Things.Place(real, recipe?.Things ?? 2, recipe?.Fences ?? 2);
                 PowerLines.Place(real, things, Maps.PowerLinesFor(seed));
                 return (real, Course.Places(real, Things.AsControls(things)));
@@ -466,6 +466,6 @@ sealed partial class Menus
     }
 
     /// <summary>The map with the course on it, shown square.</summary>
-    static Rect OwnMap { get { float s = MapView.Height - 2 * 40; return new Rect(40, DroneSpeed, s, s); } }
-    static Rect OwnSide { get { Rect m = OwnMap; return new Rect(m.xMax + 30, m.y, MapView.Width - m.xMax - MouseSpeedH, m.height); } }
+    static Rect OwnMap { get { float s = MapView.Height - 2 * 40; return new Rect(40, 60, s, s); } }
+    static Rect OwnSide { get { Rect m = OwnMap; return new Rect(m.xMax + 30, m.y, MapView.Width - m.xMax - 70, m.height); } }
 }

@@ -72,7 +72,7 @@ namespace GameOrient
 			float h = 602;
 			return new Rect((MapView.Width - 640) / 2, (1080 - h) / 2, 640, h);
 		}
-		private Rect CompassChoiceRect(int i) { Rect p = CompassChoicePanel(); return new Rect(p.x + 18, p.y + 76 + i * MouseTurnsH, p.width - 36, MouseTurnsH - 8); }
+		private Rect CompassChoiceRect(int i) { Rect p = CompassChoicePanel(); return new Rect(p.x + 18, p.y + 76 + i * 94f, p.width - 36, 94f - 8); }
 		private void CompassChoiceKeys(Keyboard k)
 		{
 			if (Pressed(k.escapeKey, k.backspaceKey) || Clicked(drawnBack)) { Back(); return; }
@@ -169,7 +169,7 @@ namespace GameOrient
 
 		private Rect DemoPanel()
 		{
-			float h = SymBottom + DemoPages.Length * ItemH + SymTextPx + 84;
+			float h = 96 + DemoPages.Length * ItemH + 16 + 84;
 			return new Rect((MapView.Width - 600) / 2, (1080 - h) / 2, 600, h);
 		}
 		private Rect DemoRect(int i) { Rect p = DemoPanel(); return new Rect(p.x + ListAir, p.y + 86 + i * ItemH, p.width - 48, ItemH - 7); }
@@ -206,7 +206,7 @@ namespace GameOrient
 			float text = 0;
 			for (int i = row * 3; i < Mathf.Min(MapSymbols.All.Length, (row + 1) * 3); i++)
 				text = Mathf.Max(text, Gfx.Tall(MapSymbols.All[i].Text, SymTextPx, SymCellW(r), false, false));
-			return BritainW + text + 4;
+			return 50 + text + 4;
 		}
 		/// <summary>One row of the list in full: its heading, its 16:9 pictures and the gap
 		/// to the next row.</summary>

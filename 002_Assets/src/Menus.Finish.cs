@@ -23,10 +23,10 @@ namespace GameOrient
             }
             Course course = race.Course;
             bool failed = results.Error != null;
-            float height = 396f + (runLine != null ? 32 : 0) + (course.Controls.Count + 1) * 34 + (race.Cheats > 0 ? NameMax : 0) + (failed ? NameMax : 0);
+            float height = 396f + (runLine != null ? 32 : 0) + (course.Controls.Count + 1) * 34 + (race.Cheats > 0 ? 24 : 0) + (failed ? 24 : 0);
             Rect panel = new Rect(ListAir, ListAir, ResultsW, Math.Min(height, 1032));
             (int gps, int err) = race.TotalScores();
-            Color32 gray = new Color32(110, (byte)OwnValue, 80, 255);
+            Color32 gray = new Color32(110, 100, 80, 255);
             Gfx.Begin(shapes);
             Gfx.Panel(panel, 240);
             Gfx.End();
@@ -37,61 +37,61 @@ namespace GameOrient
                 ? Lang.T($"{who} løp {dist} i {thisMap}", $"{who} ran {dist} in {thisMap}", $"{who} sprang {dist} i {thisMap}")
                 : Lang.T($"{who} løp {dist}", $"{who} ran {dist}", $"{who} sprang {dist}");
             string tags = (race.Cheats > 0 ? Lang.T(" med juks", " with cheating", " med fusk") : "") + (race.Dnf ? " – DNF" : "");
-            Gfx.Label(new Rect(panel.x + 18, panel.y + StepAir, 640, 36), head, 26.7f, Gfx.Purple, true);
+            Gfx.Label(new Rect(panel.x + 18, panel.y + 12, 640, 36), head, 26.7f, Gfx.Purple, true);
             if (tags != "")
             {
-                Gfx.Label(new Rect(panel.x + 18 + Gfx.Measure(head, 26.7f, true).x, panel.y + StepAir, ResultsW, 36), tags, 26.7f, Gfx.Red, true);
+                Gfx.Label(new Rect(panel.x + 18 + Gfx.Measure(head, 26.7f, true).x, panel.y + 12, ResultsW, 36), tags, 26.7f, Gfx.Red, true);
             }
             float y = panel.y + 56;
             if (runLine != null)
             {
                 PrevRun = new Rect(panel.xMax - 92, y - 2, 34, 28);
-                NextRun = new Rect(panel.xMax - VersionH, y - 2, 34, 28);
+                NextRun = new Rect(panel.xMax - 52, y - 2, 34, 28);
                 Gfx.Begin(shapes);
-                Gfx.Fill(PrevRun, WithAlpha(Gfx.Purple, OwnNameMax));
-                Gfx.Fill(NextRun, WithAlpha(Gfx.Purple, OwnNameMax));
+                Gfx.Fill(PrevRun, WithAlpha(Gfx.Purple, 40));
+                Gfx.Fill(NextRun, WithAlpha(Gfx.Purple, 40));
                 Gfx.End();
-                Gfx.Label(PrevRun, "◀", SymBarW, Gfx.Purple, true, TextAnchor.MiddleCenter);
-                Gfx.Label(NextRun, "▶", SymBarW, Gfx.Purple, true, TextAnchor.MiddleCenter);
-                Gfx.Label(new Rect(panel.x + SymNamePx, y, 540, ListAir), runLine, SymBarW, Gfx.Purple, true);
+                Gfx.Label(PrevRun, "◀", 14, Gfx.Purple, true, TextAnchor.MiddleCenter);
+                Gfx.Label(NextRun, "▶", 14, Gfx.Purple, true, TextAnchor.MiddleCenter);
+                Gfx.Label(new Rect(panel.x + 20, y, 540, 24), runLine, 14, Gfx.Purple, true);
                 y += 32;
             }
             List<(Vector2 at, float r, int hund)> would = new List<(Vector2, float, int)>();
             if (race.Cheats > 0)
             {
-                Gfx.Label(new Rect(panel.x + SymNamePx, y, 640, 22), Lang.T($"Juksetall: {race.Cheats}", $"Cheat count: {race.Cheats}", $"Fusktal: {race.Cheats}"), SymBarW, Gfx.Red);
-                y += ListAir;
+                Gfx.Label(new Rect(panel.x + 20, y, 640, 22), Lang.T($"Juksetall: {race.Cheats}", $"Cheat count: {race.Cheats}", $"Fusktal: {race.Cheats}"), 14, Gfx.Red);
+                y += 24;
             }
             if (failed)
             {
-                Gfx.Label(new Rect(panel.x + SymNamePx, y, 640, 22), results.Error, SymBarW, Gfx.Red);
-                y += ListAir;
+                Gfx.Label(new Rect(panel.x + 20, y, 640, 22), results.Error, 14, Gfx.Red);
+                y += 24;
             }
-            Gfx.Label(new Rect(panel.x + SymNamePx, y, 630, ListAir), Lang.T("Klikk på en post for å se strekket i detalj på kartet.", "Click a control to see its leg in detail on the map.", "Klicka på en kontroll för att se sträckan i detalj på kartan."), SymBarW, Gfx.Purple, true);
+            Gfx.Label(new Rect(panel.x + 20, y, 630, 24), Lang.T("Klikk på en post for å se strekket i detalj på kartet.", "Click a control to see its leg in detail on the map.", "Klicka på en kontroll för att se sträckan i detalj på kartan."), 14, Gfx.Purple, true);
             y += 30;
-            Gfx.Label(new Rect(panel.x + SymNamePx, y, 44, 22), Lang.T("Post", "Control", "Kontroll"), SymBarW, gray);
-            Gfx.Label(new Rect(panel.x + SymRowGap, y, 186, 22), Lang.T("Beskrivelse", "Description", "Beskrivning"), SymBarW, gray);
-            Gfx.Label(new Rect(panel.x + 250, y, 75, 22), Lang.T("Tid", "Time", "Tid"), SymBarW, gray);
-            Gfx.Label(new Rect(panel.x + 318, y, 80, 22), Lang.T("Strekk", "Leg", "Sträcka"), SymBarW, gray);
-            Gfx.Label(new Rect(panel.x + 390, y, MouseSpeedH, 22), Lang.T("KmTid", "Pace", "KmTid"), SymBarW, gray);
-            Gfx.Label(new Rect(panel.x + 462, y, DroneSpeed, 22), Lang.T("Tid %", "Time %", "Tid %"), SymBarW, gray);
-            Gfx.Label(new Rect(panel.x + 528, y, 90, 22), Lang.T("Veivalg %", "Route %", "Vägval %"), SymBarW, gray);
+            Gfx.Label(new Rect(panel.x + 20, y, 44, 22), Lang.T("Post", "Control", "Kontroll"), 14, gray);
+            Gfx.Label(new Rect(panel.x + 64, y, 186, 22), Lang.T("Beskrivelse", "Description", "Beskrivning"), 14, gray);
+            Gfx.Label(new Rect(panel.x + 250, y, 75, 22), Lang.T("Tid", "Time", "Tid"), 14, gray);
+            Gfx.Label(new Rect(panel.x + 318, y, 80, 22), Lang.T("Strekk", "Leg", "Sträcka"), 14, gray);
+            Gfx.Label(new Rect(panel.x + 390, y, 70, 22), Lang.T("KmTid", "Pace", "KmTid"), 14, gray);
+            Gfx.Label(new Rect(panel.x + 462, y, 60, 22), Lang.T("Tid %", "Time %", "Tid %"), 14, gray);
+            Gfx.Label(new Rect(panel.x + 528, y, 90, 22), Lang.T("Veivalg %", "Route %", "Vägval %"), 14, gray);
             Gfx.Begin(shapes);
-            Star(new Vector2(panel.x + 606 + SymTextPx, y + 11), 10.5f, 1, new Color32(205, 120, 30, 255));
-            Star(new Vector2(panel.x + 606 + SymTextPx, y + 11), 9, 1, new Color32(250, 185, (byte)RunnerNameMax, 255));
+            Star(new Vector2(panel.x + 606 + 16, y + 11), 10.5f, 1, new Color32(205, 120, 30, 255));
+            Star(new Vector2(panel.x + 606 + 16, y + 11), 9, 1, new Color32(250, 185, 20, 255));
             Gfx.End();
             y += 22;
-            Color32 faint = new Color32(110, (byte)OwnValue, 80, 160);
+            Color32 faint = new Color32(110, 100, 80, 160);
             Gfx.Begin(shapes);
-            Gfx.Fill(new Rect(panel.x + SymTextPx, y + 1, 638, 1.5f), faint);
+            Gfx.Fill(new Rect(panel.x + 16, y + 1, 638, 1.5f), faint);
             Gfx.End();
             y += 8;
             int fin = race.Splits.Count;
             int rows = fin + (race.Dnf && race.LegRoutes.Count > race.Splits.Count ? 1 : 0);
             List<Rect> marks = new List<Rect>();
-            for (int pos = 0; pos < rows && y < panel.yMax - AboutTextH; pos++)
+            for (int pos = 0; pos < rows && y < panel.yMax - 150; pos++)
             {
-                Rect rowBand = new Rect(panel.x + FlagGap, y - 6, 650, 34);
+                Rect rowBand = new Rect(panel.x + 10, y - 6, 650, 34);
                 marks.Add(rowBand);
                 if (pos == chosenLeg)
                 {
@@ -103,66 +103,66 @@ namespace GameOrient
                 if (pos == race.Splits.Count)
                 {
                     double tailLeg = race.ResultTime - (pos > 0 ? race.NormSplits[pos - 1] : 0);
-                    Gfx.Label(new Rect(panel.x + SymNamePx, y, 44, 22), pos < course.Controls.Count ? $"{pos + 1}" : Lang.T("Mål", "Finish", "Mål"), SymBarW, gray);
+                    Gfx.Label(new Rect(panel.x + 20, y, 44, 22), pos < course.Controls.Count ? $"{pos + 1}" : Lang.T("Mål", "Finish", "Mål"), 14, gray);
                     if (pos < course.Controls.Count)
                     {
-                        Gfx.Label(new Rect(panel.x + SymRowGap, y, 178, 22), course.Controls[pos].Description, 13.3f, gray);
+                        Gfx.Label(new Rect(panel.x + 64, y, 178, 22), course.Controls[pos].Description, 13.3f, gray);
                     }
-                    Gfx.Label(new Rect(panel.x + 250, y, 75, 22), "DNF", SymBarW, Gfx.Red, true);
-                    Gfx.Label(new Rect(panel.x + 318, y, 80, 22), "+" + Race.Fmt(tailLeg), SymBarW, gray);
+                    Gfx.Label(new Rect(panel.x + 250, y, 75, 22), "DNF", 14, Gfx.Red, true);
+                    Gfx.Label(new Rect(panel.x + 318, y, 80, 22), "+" + Race.Fmt(tailLeg), 14, gray);
                     y += 34;
                     continue;
                 }
                 double norm = race.ResultLeg(pos);
-                Gfx.Label(new Rect(panel.x + SymNamePx, y, 44, 22), pos < course.Controls.Count ? $"{pos + 1}" : Lang.T("Mål", "Finish", "Mål"), SymBarW, Color.black);
+                Gfx.Label(new Rect(panel.x + 20, y, 44, 22), pos < course.Controls.Count ? $"{pos + 1}" : Lang.T("Mål", "Finish", "Mål"), 14, Color.black);
                 if (pos < course.Controls.Count)
                 {
-                    Gfx.Label(new Rect(panel.x + SymRowGap, y, 178, 22), course.Controls[pos].Description, 13.3f, Gfx.Ink);
+                    Gfx.Label(new Rect(panel.x + 64, y, 178, 22), course.Controls[pos].Description, 13.3f, Gfx.Ink);
                 }
-                Gfx.Label(new Rect(panel.x + 250, y, 75, 22), Race.Fmt(race.NormSplits[pos]), SymBarW, Color.black);
-                Gfx.Label(new Rect(panel.x + 318, y, 80, 22), "+" + Race.Fmt(norm), SymBarW, gray);
+                Gfx.Label(new Rect(panel.x + 250, y, 75, 22), Race.Fmt(race.NormSplits[pos]), 14, Color.black);
+                Gfx.Label(new Rect(panel.x + 318, y, 80, 22), "+" + Race.Fmt(norm), 14, gray);
                 float ownAir = race.LegKmAir(pos);
-                Gfx.Label(new Rect(panel.x + 390, y, MouseSpeedH, 22), ownAir < 0.02f ? "–" : Race.Fmt(Math.Round(norm / ownAir)), SymBarW, gray);
+                Gfx.Label(new Rect(panel.x + 390, y, 70, 22), ownAir < 0.02f ? "–" : Race.Fmt(Math.Round(norm / ownAir)), 14, gray);
                 if (pos < race.LegScores.Count)
                 {
                     (double gap, float own, float best) = race.LegScores[pos];
                     int hund = Race.Percent(gap, race.Splits[pos] - (pos > 0 ? race.Splits[pos - 1] : 0));
                     int route = Race.Percent(own, best);
-                    Gfx.Label(new Rect(panel.x + 462, y, 40, 22), $"{hund}", SymBarW, Color.black);
-                    Gfx.Label(new Rect(panel.x + 528, y, 40, 22), $"{route}", SymBarW, Color.black);
-                    would.Add((new Vector2(panel.x + 462 + 40, y + FlagGap), 7, hund));
-                    would.Add((new Vector2(panel.x + 528 + 40, y + FlagGap), 7, route));
-                    Gfx.Label(new Rect(panel.x + 606, y, 40, 22), FinishTalk.StarText(FinishTalk.StarsOf(hund, route)), SymBarW, Color.black, false, TextAnchor.MiddleCenter);
+                    Gfx.Label(new Rect(panel.x + 462, y, 40, 22), $"{hund}", 14, Color.black);
+                    Gfx.Label(new Rect(panel.x + 528, y, 40, 22), $"{route}", 14, Color.black);
+                    would.Add((new Vector2(panel.x + 462 + 40, y + 10), 7, hund));
+                    would.Add((new Vector2(panel.x + 528 + 40, y + 10), 7, route));
+                    Gfx.Label(new Rect(panel.x + 606, y, 40, 22), FinishTalk.StarText(FinishTalk.StarsOf(hund, route)), 14, Color.black, false, TextAnchor.MiddleCenter);
                 }
                 y += 34;
             }
             ResultRows = marks.ToArray();
-            if (y < panel.yMax - AboutTextH)
+            if (y < panel.yMax - 150)
             {
                 float line = y - 6 + 2;
                 Gfx.Begin(shapes);
-                Gfx.Fill(new Rect(panel.x + SymTextPx, line, 638, 1.5f), faint);
+                Gfx.Fill(new Rect(panel.x + 16, line, 638, 1.5f), faint);
                 Gfx.End();
-                y = line + FlagGap;
+                y = line + 10;
                 if (race.Dnf)
                 {
-                    Gfx.Label(new Rect(panel.x + 250, y, 75, ListAir), "DNF", SymTextPx, Gfx.Red, true);
+                    Gfx.Label(new Rect(panel.x + 250, y, 75, 24), "DNF", SymTextPx, Gfx.Red, true);
                 }
                 else
                 {
                     double pace = race.ResultTime / (race.AirRun / 1000f);
-                    Gfx.Label(new Rect(panel.x + 250, y, 75, ListAir), Race.Fmt(race.ResultTotal), SymTextPx, Color.black, true);
-                    Gfx.Label(new Rect(panel.x + 390, y, MouseSpeedH, ListAir), Race.Fmt(Math.Round(pace)), SymTextPx, Color.black, true);
-                    Gfx.Label(new Rect(panel.x + 462, y, 40, ListAir), $"{gps}", SymTextPx, Color.black, true);
-                    Gfx.Label(new Rect(panel.x + 528, y, 40, ListAir), $"{err}", SymTextPx, Color.black, true);
+                    Gfx.Label(new Rect(panel.x + 250, y, 75, 24), Race.Fmt(race.ResultTotal), SymTextPx, Color.black, true);
+                    Gfx.Label(new Rect(panel.x + 390, y, 70, 24), Race.Fmt(Math.Round(pace)), SymTextPx, Color.black, true);
+                    Gfx.Label(new Rect(panel.x + 462, y, 40, 24), $"{gps}", SymTextPx, Color.black, true);
+                    Gfx.Label(new Rect(panel.x + 528, y, 40, 24), $"{err}", SymTextPx, Color.black, true);
                     would.Add((new Vector2(panel.x + 462 + 44, y + 11), 11, gps));
                     would.Add((new Vector2(panel.x + 528 + 44, y + 11), 11, err));
                     float stars = FinishTalk.MeanStars(race);
                     if (stars > 0)
                     {
-                        Gfx.Label(new Rect(panel.x + 606 - 4, y, SwedenW, ListAir), FinishTalk.StarText(stars), SymTextPx, Color.black, true, TextAnchor.MiddleCenter);
+                        Gfx.Label(new Rect(panel.x + 606 - 4, y, 48, 24), FinishTalk.StarText(stars), SymTextPx, Color.black, true, TextAnchor.MiddleCenter);
                         float starsL = panel.center.x - 189;
-                        float starsY = y + ListAir + 26 + 17;
+                        float starsY = y + 24 + 26 + 17;
                         Gfx.Begin(shapes);
                         for (int i = 0; i < 10; i++)
                         {
@@ -172,7 +172,7 @@ namespace GameOrient
                             float part = Mathf.Clamp01(stars - i);
                             if (part > 0)
                             {
-                                Star(c, 17, part, new Color32(250, 185, (byte)RunnerNameMax, 255));
+                                Star(c, 17, part, new Color32(250, 185, 20, 255));
                             }
                         }
                         Gfx.End();
@@ -185,14 +185,14 @@ namespace GameOrient
                 Gfx.Smiley(half, around, hund);
             }
             Gfx.End();
-            Gfx.Label(new Rect(panel.x + SymNamePx, panel.yMax - AboutTextH, 640, 88), Lang.T("Gul strek: der du løp.\nGrønn strek: beste veivalg.\nKlikk på en post: se strekket (klikk igjen: hele løypa).", "Yellow line: where you ran.\nGreen line: the best route.\nClick a control: see its leg (click again: the whole course).", "Gul linje: där du sprang.\nGrön linje: bästa vägvalet.\nKlicka på en kontroll: se sträckan (klicka igen: hela banan)."), SymBarW, Gfx.Ink);
-            MainMenuButton = new Rect(panel.x + SymNamePx, panel.yMax - ItemH, 630, 40);
+            Gfx.Label(new Rect(panel.x + 20, panel.yMax - 150, 640, 88), Lang.T("Gul strek: der du løp.\nGrønn strek: beste veivalg.\nKlikk på en post: se strekket (klikk igjen: hele løypa).", "Yellow line: where you ran.\nGreen line: the best route.\nClick a control: see its leg (click again: the whole course).", "Gul linje: där du sprang.\nGrön linje: bästa vägvalet.\nKlicka på en kontroll: se sträckan (klicka igen: hela banan)."), 14, Gfx.Ink);
+            MainMenuButton = new Rect(panel.x + 20, panel.yMax - 54, 630, 40);
             ResultsButton = Rect.zero;
             if (runLine == null && last != null)
             {
                 float half = 309;
-                ResultsButton = new Rect(panel.x + SymNamePx, panel.yMax - ItemH, half, 40);
-                MainMenuButton = new Rect(panel.x + SymNamePx + half + StepAir, panel.yMax - ItemH, half, 40);
+                ResultsButton = new Rect(panel.x + 20, panel.yMax - 54, half, 40);
+                MainMenuButton = new Rect(panel.x + 20 + half + 12, panel.yMax - 54, half, 40);
                 MenuButton(shapes, ResultsButton, Lang.T("Til resultatlisten (R)", "To the results (R)", "Till resultatlistan (R)"), 17);
                 MenuButton(shapes, MainMenuButton, Lang.T("Til hovedmeny (M)", "To the main menu (M)", "Till huvudmenyn (M)"), 17);
             }
@@ -220,14 +220,14 @@ namespace GameOrient
         public static void DrawFinishTalk(Material shapes, string talk, float stars)
         {
             float talkH = Gfx.Tall(talk, 17, 584, false, false);
-            Rect panel = new Rect((MapView.Width - 640) / 2f, 0, 640, 66 + talkH + StepAir + 56 + ListAir + BritainW + 28);
-            panel.y = Math.Max(StepAir, (1080 - panel.height) / 2f);
+            Rect panel = new Rect((MapView.Width - 640) / 2f, 0, 640, 66 + talkH + 12 + 56 + 24 + 50 + 28);
+            panel.y = Math.Max(12f, (1080 - panel.height) / 2f);
             Gfx.Begin(shapes);
             Gfx.Dim();
-            Gfx.RoundRect(panel, FlagGap, new Color32(255, 244, 205, 250), 15);
-            Gfx.RoundOutline(panel, FlagGap, 2, new Color32(235, 140, (byte)OwnNameMax, 255));
-            float corkL = panel.xMax - MouseSpeedH;
-            float corkT = panel.y + SymBarW;
+            Gfx.RoundRect(panel, 10, new Color32(255, 244, 205, 250), 15);
+            Gfx.RoundOutline(panel, 10, 2, new Color32(235, 140, 40, 255));
+            float corkL = panel.xMax - 70;
+            float corkT = panel.y + 14;
             Gfx.Tri(new Vector2(corkL, corkT), new Vector2(corkL + 18, corkT), new Vector2(corkL + 15, corkT + 26), new Color32(220, 225, 230, 255));
             Gfx.Tri(new Vector2(corkL, corkT), new Vector2(corkL + 15, corkT + 26), new Vector2(corkL + 3, corkT + 26), new Color32(220, 225, 230, 255));
             Gfx.Tri(new Vector2(corkL + 1.5f, corkT + 6), new Vector2(corkL + 16.5f, corkT + 6), new Vector2(corkL + 14.5f, corkT + 24), new Color32(240, 120, 30, 255));
@@ -238,22 +238,22 @@ namespace GameOrient
             Gfx.Disc(stopper + new Vector2(2, -6), 1.5f, new Color32(250, 245, 230, 255));
             Gfx.Disc(stopper + new Vector2(-4, -5), 1.5f, new Color32(250, 245, 230, 255));
             float starsL = panel.center.x - 234;
-            float starsY = panel.y + 66 + talkH + StepAir + 28;
+            float starsY = panel.y + 66 + talkH + 12 + 28;
             for (int i = 0; i < 10; i++)
             {
-                Vector2 c = new Vector2(starsL + i * VersionH, starsY);
+                Vector2 c = new Vector2(starsL + i * 52f, starsY);
                 Star(c, 23.5f, 1, new Color32(205, 120, 30, 255));
                 Star(c, 22, 1, new Color32(235, 225, 195, 255));
                 float part = Mathf.Clamp01(stars - i);
                 if (part > 0)
                 {
-                    Star(c, 22, part, new Color32(250, 185, (byte)RunnerNameMax, 255));
+                    Star(c, 22, part, new Color32(250, 185, 20, 255));
                 }
             }
             Gfx.End();
-            Gfx.Label(new Rect(panel.x + 28, panel.y + SymTextPx, panel.width - 56 - 90, 34), Lang.T("Kommentar til løpet ditt", "A word on your race", "Kommentar till ditt lopp"), ListAir, Gfx.Purple, true);
+            Gfx.Label(new Rect(panel.x + 28, panel.y + 16, panel.width - 56 - 90, 34), Lang.T("Kommentar til løpet ditt", "A word on your race", "Kommentar till ditt lopp"), 24, Gfx.Purple, true);
             Gfx.Label(new Rect(panel.x + 28, panel.y + 66, panel.width - 56, talkH + 4), talk, 17, Gfx.Ink, wrap: true);
-            TalkButton = new Rect(panel.center.x - 140, panel.yMax - 28 - BritainW + FlagGap, 280, BritainW);
+            TalkButton = new Rect(panel.center.x - 140, panel.yMax - 28 - 50 + 10, 280, 50);
             MenuButton(shapes, TalkButton, Lang.T("Se på løpet ditt", "Look at your race", "Titta på ditt lopp"), 20);
         }
 
@@ -296,37 +296,37 @@ namespace GameOrient
             int climb = Mathf.RoundToInt(race.World.Height(course.Finish.X, course.Finish.Y) - race.World.Height(course.Start.X, course.Start.Y));
             ToppturRun best = ToppturBest;
             List<double> times = race.Splits;
-            Rect panel = new Rect(ListAir, ListAir, 340, 300 + times.Count * SymNamePx);
+            Rect panel = new Rect(ListAir, ListAir, 340, 300 + times.Count * 20f);
             Gfx.Begin(shapes);
             Gfx.Panel(panel, 225);
             Gfx.End();
-            Gfx.Label(new Rect(panel.x + 18, panel.y + StepAir, 300, 36), "Kvitnuten", 26.7f, Gfx.Purple, true);
-            Gfx.Label(new Rect(panel.x + SymNamePx, panel.y + BritainW, 300, 22), Lang.T("Du er på toppen!", "You're at the summit!", "Du är på toppen!"), SymTextPx, Gfx.Ink, true);
-            Gfx.Label(new Rect(panel.x + SymNamePx, panel.y + 76, 300, 66), Lang.T("Tid: " + Race.Fmt(race.Time) + "\nStigning: " + climb + " m\nGått: " + $"{race.Walked() / 1000f:0.0} km", "Time: " + Race.Fmt(race.Time) + "\nClimbed: " + climb + " m\nWalked: " + $"{race.Walked() / 1000f:0.0} km", "Tid: " + Race.Fmt(race.Time) + "\nStigning: " + climb + " m\nGått: " + $"{race.Walked() / 1000f:0.0} km"), SymBarW, Color.black, true, TextAnchor.UpperLeft, wrap: true);
+            Gfx.Label(new Rect(panel.x + 18, panel.y + 12, 300, 36), "Kvitnuten", 26.7f, Gfx.Purple, true);
+            Gfx.Label(new Rect(panel.x + 20, panel.y + 50, 300, 22), Lang.T("Du er på toppen!", "You're at the summit!", "Du är på toppen!"), SymTextPx, Gfx.Ink, true);
+            Gfx.Label(new Rect(panel.x + 20, panel.y + 76, 300, 66), Lang.T("Tid: " + Race.Fmt(race.Time) + "\nStigning: " + climb + " m\nGått: " + $"{race.Walked() / 1000f:0.0} km", "Time: " + Race.Fmt(race.Time) + "\nClimbed: " + climb + " m\nWalked: " + $"{race.Walked() / 1000f:0.0} km", "Tid: " + Race.Fmt(race.Time) + "\nStigning: " + climb + " m\nGått: " + $"{race.Walked() / 1000f:0.0} km"), 14, Color.black, true, TextAnchor.UpperLeft, wrap: true);
             string beat = ToppturTest
                 ? Lang.T("Testtur (F9) – ikke lagret.", "Test climb (F9) – not kept.", "Testtur (F9) – inte sparad.")
                 : best == null ? Lang.T("Første tur – dette er rekorden din!", "First climb – this is your record!", "Första turen – det här är ditt rekord!")
                 : race.Time < best.Time ? Lang.T("Ny rekord! " + Race.Fmt(best.Time - race.Time) + " raskere enn før.", "New record! " + Race.Fmt(best.Time - race.Time) + " faster than before.", "Nytt rekord! " + Race.Fmt(best.Time - race.Time) + " snabbare än förut.")
                 : Lang.T("Beste tid: " + Race.Fmt(best.Time) + " (" + Diff(race.Time - best.Time) + ")", "Best time: " + Race.Fmt(best.Time) + " (" + Diff(race.Time - best.Time) + ")", "Bästa tid: " + Race.Fmt(best.Time) + " (" + Diff(race.Time - best.Time) + ")");
-            Gfx.Label(new Rect(panel.x + SymNamePx, panel.y + 146, 300, ListAir), beat, 15, Gfx.Purple, true);
+            Gfx.Label(new Rect(panel.x + 20, panel.y + 146, 300, 24), beat, 15, Gfx.Purple, true);
             float ty = panel.y + 176;
             for (int i = 0; i < times.Count; i++)
             {
                 string what = i == times.Count - 1 ? Lang.T("Toppen", "Summit", "Toppen") : Lang.T($"Utsiktspunkt {i + 1}", $"Viewpoint {i + 1}", $"Utsiktspunkt {i + 1}");
-                Gfx.Label(new Rect(panel.x + SymNamePx, ty, AboutTextH, SymNamePx), what, SymBarW, Gfx.Ink);
-                Gfx.Label(new Rect(panel.x + 170, ty, 70, SymNamePx), Race.Fmt(times[i]), SymBarW, Color.black, true);
+                Gfx.Label(new Rect(panel.x + 20, ty, 150, 20), what, 14, Gfx.Ink);
+                Gfx.Label(new Rect(panel.x + 170, ty, 70, 20), Race.Fmt(times[i]), 14, Color.black, true);
                 if (best != null && !ToppturTest && i < best.Splits.Length && best.Splits.Length == times.Count)
                 {
-                    Gfx.Label(new Rect(panel.x + 245, ty, 80, SymNamePx), Diff(times[i] - best.Splits[i]), SymBarW, times[i] <= best.Splits[i] ? new Color32(30, 120, 50, 255) : new Color32(170, (byte)OwnNameMax, (byte)OwnNameMax, 255), true);
+                    Gfx.Label(new Rect(panel.x + 245, ty, 80, 20), Diff(times[i] - best.Splits[i]), 14, times[i] <= best.Splits[i] ? new Color32(30, 120, 50, 255) : new Color32(170, 40, 40, 255), true);
                 }
-                ty += SymNamePx;
+                ty += 20;
             }
             if (!ToppturTest && ToppturCount > 0)
             {
-                Gfx.Label(new Rect(panel.x + SymNamePx, ty + 6, 300, 22), Lang.T($"Tur nummer {ToppturCount}", $"Climb number {ToppturCount}", $"Tur nummer {ToppturCount}"), SymBarW, Gfx.Ink);
+                Gfx.Label(new Rect(panel.x + 20, ty + 6, 300, 22), Lang.T($"Tur nummer {ToppturCount}", $"Climb number {ToppturCount}", $"Tur nummer {ToppturCount}"), 14, Gfx.Ink);
             }
-            Gfx.Label(new Rect(panel.x + SymNamePx, panel.yMax - 84, 300, 30), Lang.T("Gå rundt og nyt utsikten. Klokka står stille.", "Walk round and enjoy the view. The clock has stopped.", "Gå runt och njut av utsikten. Klockan står still."), SymBarW, Gfx.Ink, wrap: true);
-            MainMenuButton = new Rect(panel.x + SymNamePx, panel.yMax - ItemH, 300, 40);
+            Gfx.Label(new Rect(panel.x + 20, panel.yMax - 84, 300, 30), Lang.T("Gå rundt og nyt utsikten. Klokka står stille.", "Walk round and enjoy the view. The clock has stopped.", "Gå runt och njut av utsikten. Klockan står still."), 14, Gfx.Ink, wrap: true);
+            MainMenuButton = new Rect(panel.x + 20, panel.yMax - 54, 300, 40);
             MenuButton(shapes, MainMenuButton, Lang.T("Til hovedmeny (M)", "To the main menu (M)", "Till huvudmenyn (M)"), SymNamePx);
         }
     }

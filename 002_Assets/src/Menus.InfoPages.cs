@@ -22,7 +22,7 @@ namespace GameOrient
             Rect en = BritainFlag;
 
             // Bokmål: red with a blue cross fimbriated in white.
-            float u = no.height / SymTextPx;
+            float u = no.height / 16f;
             Gfx.Fill(no, new Color32(0xBA, 0x0C, 0x2F, 0xFF));
             Gfx.Fill(new Rect(no.x + 6f * u, no.y, 4f * u, no.height), Color.white);
             Gfx.Fill(new Rect(no.x, no.y + 6f * u, no.width, 4f * u), Color.white);
@@ -30,7 +30,7 @@ namespace GameOrient
             Gfx.Fill(new Rect(no.x, no.y + 7f * u, no.width, 2f * u), new Color32(0x00, 0x20, 0x5B, 0xFF));
 
             // Svenska: blue with the yellow cross.
-            float v = sv.height / FlagGap;
+            float v = sv.height / 10f;
             Gfx.Fill(sv, new Color32(0x00, 0x6A, 0xA7, 0xFF));
             Gfx.Fill(new Rect(sv.x + 5f * v, sv.y, 2f * v, sv.height), new Color32(0xFE, 0xCC, 0x00, 0xFF));
             Gfx.Fill(new Rect(sv.x, sv.y + 4f * v, sv.width, 2f * v), new Color32(0xFE, 0xCC, 0x00, 0xFF));
@@ -97,7 +97,7 @@ namespace GameOrient
 
         /// <summary>How tall one row on the guide is, whichever screen is asking.</summary>
         private static float GuidePartH((string head, string tip) p) =>
-            Math.Max(Gfx.Tall(p.head, 14.7f, GuideHeadW, bold: true), Gfx.Tall(p.tip, SymBarW, GuideText)) + StepAir;
+            Math.Max(Gfx.Tall(p.head, 14.7f, GuideHeadW, bold: true), Gfx.Tall(p.tip, 14f, GuideText)) + 12f;
 
         private void HelpKeys(Keyboard k)
         {
@@ -116,7 +116,7 @@ namespace GameOrient
         {
             float rawW = Guide.Max(g => g.rows.Sum(GuidePartH));
             float height = Math.Min(118f + rawW + 34f + 84f, 1056f);
-            Rect box = new Rect((MapView.Width - GuideW) / 2f, Math.Max(StepAir, (1080f - height) / 2f), GuideW, height);
+            Rect box = new Rect((MapView.Width - GuideW) / 2f, Math.Max(12f, (1080f - height) / 2f), GuideW, height);
 
             // The tabs share the width of the rule below them, six pixels apart.
             int count = Guide.Length;
@@ -139,15 +139,15 @@ namespace GameOrient
             Gfx.Fill(new Rect(box.x + 22f, box.y + 58f + 40f, 816f, 3f), Gfx.Purple);
             Gfx.End();
 
-            Gfx.Label(new Rect(box.x + 22f, box.y + SymBarW, 816f, 36f), Num(10) + ". " + Items[10], ListAir, Gfx.Purple, true);
-            for (int i = 0; i < count; i++) Gfx.Label(drawnTabs[i], Guide[i].tab, SymBarW, i == helpTab ? Color.white : Gfx.Ink, true, TextAnchor.MiddleCenter);
+            Gfx.Label(new Rect(box.x + 22f, box.y + 14f, 816f, 36f), Num(10) + ". " + Items[10], 24f, Gfx.Purple, true);
+            for (int i = 0; i < count; i++) Gfx.Label(drawnTabs[i], Guide[i].tab, 14f, i == helpTab ? Color.white : Gfx.Ink, true, TextAnchor.MiddleCenter);
 
-            float y = box.y + 58f + 40f + SymNamePx;
+            float y = box.y + 58f + 40f + 20f;
             foreach ((string line1, string tip) in Guide[helpTab].rows)
             {
                 float rowH = GuidePartH((line1, tip));
                 Gfx.Label(new Rect(box.x + 28f, y, GuideHeadW, rowH), line1, 14.7f, Gfx.Purple, true, wrap: true);
-                Gfx.Label(new Rect(box.x + 28f + GuideHeadW + StepAir, y, GuideText, rowH), tip, SymBarW, Gfx.Ink, wrap: true);
+                Gfx.Label(new Rect(box.x + 28f + GuideHeadW + 12f, y, GuideText, rowH), tip, 14f, Gfx.Ink, wrap: true);
                 y += rowH;
             }
 
@@ -184,21 +184,21 @@ namespace GameOrient
             float rawW = Tips.Sum(GuidePartH);
 
             float height = Math.Min(78f + rawW + 34f + 84f, 1056f);
-            Rect box = new Rect((MapView.Width - GuideW) / 2f, Math.Max(StepAir, (1080f - height) / 2f), GuideW, height);
+            Rect box = new Rect((MapView.Width - GuideW) / 2f, Math.Max(12f, (1080f - height) / 2f), GuideW, height);
 
             Gfx.Begin(shapes);
             Gfx.Panel(box, 245);
             Gfx.Fill(new Rect(box.x + 22f, box.y + 58f, 816f, 3f), Gfx.Purple);
             Gfx.End();
 
-            Gfx.Label(new Rect(box.x + 22f, box.y + SymBarW, 816f, 36f), DemoTitle(Page.Tips), ListAir, Gfx.Purple, true);
+            Gfx.Label(new Rect(box.x + 22f, box.y + 14f, 816f, 36f), DemoTitle(Page.Tips), 24f, Gfx.Purple, true);
 
-            float y = box.y + 58f + SymNamePx;
+            float y = box.y + 58f + 20f;
             foreach ((string line1, string tip) in Tips)
             {
                 float rowH = GuidePartH((line1, tip));
                 Gfx.Label(new Rect(box.x + 28f, y, GuideHeadW, rowH), line1, 14.7f, Gfx.Purple, true, wrap: true);
-                Gfx.Label(new Rect(box.x + 28f + GuideHeadW + StepAir, y, GuideText, rowH), tip, SymBarW, Gfx.Ink, wrap: true);
+                Gfx.Label(new Rect(box.x + 28f + GuideHeadW + 12f, y, GuideText, rowH), tip, 14f, Gfx.Ink, wrap: true);
                 y += rowH;
             }
 
@@ -211,21 +211,21 @@ namespace GameOrient
         private void DrawJump(Material shapes)
         {
             Rect pageRect = new Rect((MapView.Width - 620f) / 2f, 375f, 620f, 330f);
-            Rect jumpRow = new Rect(pageRect.x + SymBarW, pageRect.y + 74f, 592f, 40f);
-            Rect reqRow = new Rect(pageRect.xMax - 28f - 240f, pageRect.yMax - 72f, 240f, BritainW);   // Enter is always the right hand button.
+            Rect jumpRow = new Rect(pageRect.x + 14f, pageRect.y + 74f, 592f, 40f);
+            Rect reqRow = new Rect(pageRect.xMax - 28f - 240f, pageRect.yMax - 72f, 240f, 50f);   // Enter is always the right hand button.
 
             drawnRows = new[] { jumpRow, reqRow };
             Gfx.Begin(shapes);
             Gfx.Panel(pageRect, 245);
-            Gfx.Fill(jumpRow, WithAlpha(Gfx.Purple, OwnNameMax));
+            Gfx.Fill(jumpRow, WithAlpha(Gfx.Purple, 40));
             Gfx.End();
 
-            Gfx.Label(new Rect(pageRect.x + ListAir, pageRect.y + SymTextPx, 572f, 40f), Num(DevItem) + ".3 " + Items[13], 26.7f, Gfx.Purple, true);
-            Gfx.Label(new Rect(jumpRow.x + SymBarW, jumpRow.y + 8f, GuideHeadW, 26f),
+            Gfx.Label(new Rect(pageRect.x + ListAir, pageRect.y + 16f, 572f, 40f), Num(DevItem) + ".3 " + Items[13], 26.7f, Gfx.Purple, true);
+            Gfx.Label(new Rect(jumpRow.x + 14f, jumpRow.y + 8f, 170f, 26f),
                 Lang.T("Kart-tema-type", "Feature type", "Kartobjekttyp"), SymTextPx, Gfx.Purple, true);
             Gfx.Label(new Rect(jumpRow.x + 186f, jumpRow.y + 8f, 400f, 26f),
                 JumpKinds.Length == 0 ? "" : "◀  " + JumpKinds[JumpKind] + "  ▶", SymTextPx, Gfx.Purple, true);
-            Gfx.Label(new Rect(pageRect.x + 36f, pageRect.y + 128f, 548f, MouseSpeedH),
+            Gfx.Label(new Rect(pageRect.x + 36f, pageRect.y + 128f, 548f, 70f),
                 Lang.T("←→ eller klikk velger kart-tema-type, Enter hopper til den nærmeste du ikke har vært ved ennå. Menyen lukkes, og klokka går videre.", "←→ or a click chooses the feature type, Enter jumps to the nearest one you have not been to yet. The menu closes, and the clock runs on.", "←→ eller klick väljer kartobjekttyp, Enter hoppar till den närmaste du inte har varit vid ännu. Menyn stängs, och klockan går vidare.") +
                 (JumpNote != "" ? "  " + JumpNote : ""),
                 13.3f, Gfx.Hint, wrap: true);
@@ -238,14 +238,14 @@ namespace GameOrient
         private void DrawReset(Material shapes)
         {
             Rect pageRect = new Rect((MapView.Width - 600f) / 2f, 390f, 600f, 300f);
-            Rect resetRow = new Rect(pageRect.xMax - 28f - 240f, pageRect.yMax - 72f, 240f, BritainW);   // Enter is always the right hand button.
+            Rect resetRow = new Rect(pageRect.xMax - 28f - 240f, pageRect.yMax - 72f, 240f, 50f);   // Enter is always the right hand button.
 
             drawnRows = new[] { resetRow };
             Gfx.Begin(shapes);
             Gfx.Panel(pageRect, 245);
             Gfx.End();
 
-            Gfx.Label(new Rect(pageRect.x + ListAir, pageRect.y + SymTextPx, 552f, 40f), Num(14) + ". " + Items[14], 26.7f, Gfx.Purple, true);
+            Gfx.Label(new Rect(pageRect.x + ListAir, pageRect.y + 16f, 552f, 40f), Num(14) + ". " + Items[14], 26.7f, Gfx.Purple, true);
             Gfx.Label(new Rect(pageRect.x + 30f, pageRect.y + 76f, 540f, 130f),
                 Lang.T("Alle valgene settes tilbake til det en ny spiller får: målestokk 1:7 500, hastighet 3:00 /km, skjermhøyde, vær, grafikk, kulisser, lyd og musikk, tidtaking og Gaming mode. Resultatene, de egne kartene og språket beholdes.",
                        "Every choice goes back to what a new player gets: scale 1:7 500, speed 3:00 /km, screen height, weather, graphics, scenery, sound and music, timing and Gaming mode. Your results, your own maps and the language are kept.",
@@ -291,18 +291,18 @@ namespace GameOrient
         private void DrawQuit(Material shapes)
         {
             Rect pageRect = new Rect((MapView.Width - 560f) / 2f, 410f, 560f, 260f);
-            Rect quitRow = new Rect(pageRect.xMax - 28f - 240f, pageRect.yMax - 72f, 240f, BritainW);   // Enter is always the right hand button.
+            Rect quitRow = new Rect(pageRect.xMax - 28f - 240f, pageRect.yMax - 72f, 240f, 50f);   // Enter is always the right hand button.
 
             drawnRows = new[] { quitRow };
             Gfx.Begin(shapes);
             Gfx.Panel(pageRect, 245);
             Gfx.End();
 
-            Gfx.Label(new Rect(pageRect.x + ListAir, pageRect.y + SymTextPx, 512f, 40f), Num(15) + ". " + Items[15], 26.7f, Gfx.Purple, true);
+            Gfx.Label(new Rect(pageRect.x + ListAir, pageRect.y + 16f, 512f, 40f), Num(15) + ". " + Items[15], 26.7f, Gfx.Purple, true);
             string question = !InRace ? Lang.T("Vil du avslutte spillet?", "Do you want to quit the game?", "Vill du avsluta spelet?")
                 : RaceStroll ? Lang.T("Vil du avslutte? Turen blir ikke lagret.", "Do you want to quit? The walk is not saved.", "Vill du avsluta? Promenaden sparas inte.")
                 : Lang.T("Vil du avslutte? Løpet blir ikke lagret i resultatlista.", "Do you want to quit? The run is not saved in the results.", "Vill du avsluta? Loppet sparas inte i resultatlistan.");
-            Gfx.Label(new Rect(pageRect.x + 30f, pageRect.y + 80f, 500f, DroneSpeed), question, SymTextPx, Gfx.Ink, wrap: true);
+            Gfx.Label(new Rect(pageRect.x + 30f, pageRect.y + 80f, 500f, 60f), question, SymTextPx, Gfx.Ink, wrap: true);
 
             drawnBack = BackButton(pageRect, true);
             MenuButton(shapes, drawnBack, BackLabel, SymNamePx);
@@ -329,7 +329,7 @@ namespace GameOrient
                        "Frågor? Skriv till support@forestrun.example."),
             };
             float width = 696f;
-            float gap = StepAir;
+            float gap = 12f;
 
             float[] heights = new float[text.Length];
             float bodyH = 0;
@@ -338,14 +338,14 @@ namespace GameOrient
                 heights[i] = Gfx.Tall(text[i], SymTextPx, width, bold: i == 0);
                 bodyH += heights[i] + gap;
             }
-            float pageH = 76f + bodyH + StepAir + 84f;
-            Rect pageRect = new Rect((MapView.Width - 760f) / 2f, Math.Max(StepAir, (1080f - pageH) / 2f), 760f, pageH);
+            float pageH = 76f + bodyH + 12f + 84f;
+            Rect pageRect = new Rect((MapView.Width - 760f) / 2f, Math.Max(12f, (1080f - pageH) / 2f), 760f, pageH);
 
             Gfx.Begin(shapes);
             Gfx.Panel(pageRect, 245);
             Gfx.End();
 
-            Gfx.Label(new Rect(pageRect.x + ListAir, pageRect.y + SymTextPx, 712f, 40f), PageHead(Page.Privacy), 26.7f, Gfx.Purple, true);
+            Gfx.Label(new Rect(pageRect.x + ListAir, pageRect.y + 16f, 712f, 40f), PageHead(Page.Privacy), 26.7f, Gfx.Purple, true);
 
             float y = pageRect.y + 76f;
             for (int i = 0; i < text.Length; i++)
@@ -416,7 +416,7 @@ namespace GameOrient
         {
             string[] items = DevItems;
             bool making = MakingMap;
-            float pageH = SymBottom + items.Length * ItemH + 110f + (making ? 140 : devNote != null || Note != null ? OwnNameMax : 0);
+            float pageH = 96f + items.Length * ItemH + 110f + (making ? 140 : devNote != null || Note != null ? 40 : 0);
             Rect pageRect = new Rect((MapView.Width - GuideW) / 2f, (1080f - pageH) / 2f, GuideW, pageH);
             drawnRows = new Rect[items.Length];
             for (int i = 0; i < items.Length; i++) drawnRows[i] = new Rect(pageRect.x + ListAir, pageRect.y + 80f + i * ItemH, 812f, 47f);
@@ -428,13 +428,13 @@ namespace GameOrient
                 Gfx.Fill(drawnRows[i], !enabled ? (Color)new Color32(0x78, 0x78, 0x78, 0x16) : i == devRow ? Gfx.Purple : WithAlpha(Gfx.Purple, 28));
             }
             Gfx.End();
-            Gfx.Label(new Rect(pageRect.x + ListAir, pageRect.y + SymTextPx, 812f, 40f), Num(DevItem) + ". " + Items[DevItem], 26.7f, Gfx.Purple, true);
+            Gfx.Label(new Rect(pageRect.x + ListAir, pageRect.y + 16f, 812f, 40f), Num(DevItem) + ". " + Items[DevItem], 26.7f, Gfx.Purple, true);
             for (int i = 0; i < items.Length; i++)
             {
                 Rect row = drawnRows[i];
                 Color c = !DevEnabled(i) ? (Color)new Color32(0xA0, 0x9E, 0x96, 0xFF) : i == devRow ? Color.white : Gfx.Ink;
                 // Each row is numbered under the page's own number.
-                Gfx.Label(new Rect(row.x + 18f, row.y, VersionH, row.height), Num(DevItem) + "." + (i + 1), 18, c, bold: true, align: TextAnchor.MiddleLeft);
+                Gfx.Label(new Rect(row.x + 18f, row.y, 52f, row.height), Num(DevItem) + "." + (i + 1), 18, c, bold: true, align: TextAnchor.MiddleLeft);
                 Gfx.Label(new Rect(row.x + 72f, row.y, row.width - 84f, row.height),
                     items[i], 18, c, bold: true, align: TextAnchor.MiddleLeft);
 
@@ -449,8 +449,8 @@ namespace GameOrient
             }
 
             float notes = pageRect.y + 80f + items.Length * ItemH + 6f;
-            if (making) DrawMaking(shapes, new Rect(pageRect.x + ListAir, notes, 812f, MakerTop));
-            else if (devNote != null) Gfx.Label(new Rect(pageRect.x + 30f, notes, 800f, 30f), devNote, 15, new Color32((byte)OwnNameMax, 0x78, 0x3C, 0xFF), true);
+            if (making) DrawMaking(shapes, new Rect(pageRect.x + ListAir, notes, 812f, 124f));
+            else if (devNote != null) Gfx.Label(new Rect(pageRect.x + 30f, notes, 800f, 30f), devNote, 15, new Color32(0x28, 0x78, 0x3C, 0xFF), true);
             else if (Note != null) Gfx.Label(new Rect(pageRect.x + 30f, notes, 800f, 30f), Note, 15, Gfx.Red, true);
 
             drawnBack = BackButton(pageRect, false);
@@ -473,7 +473,7 @@ namespace GameOrient
                 "Börja röra dig med piltangenterna,\neller «ASWD»"), 26f, Gfx.Ink, true, TextAnchor.MiddleCenter);
             bool hot = WalkStartButton.Contains(MouseNow());
             Gfx.Begin(shapes);
-            Gfx.RoundRect(WalkStartButton, 7f, hot ? new Color32((byte)OwnNameMax, 0x9B, 0x4B, 0xFF) : new Color32(0x1E, 0x82, 0x3C, 0xFF), 15);
+            Gfx.RoundRect(WalkStartButton, 7f, hot ? new Color32(0x28, 0x9B, 0x4B, 0xFF) : new Color32(0x1E, 0x82, 0x3C, 0xFF), 15);
             Gfx.End();
             Gfx.Label(WalkStartButton, "Start :)", 36f, Color.white, true, TextAnchor.MiddleCenter);
         }

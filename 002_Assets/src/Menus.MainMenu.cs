@@ -19,7 +19,7 @@ namespace GameOrient
             drawnRows = new Rect[] { start };
 
             Gfx.Begin(shapes); Gfx.Panel(panel, 245); Gfx.End();
-            Gfx.Label(new Rect(panel.x + ListAir, panel.y + SymTextPx, panel.width - 2f * ListAir, 40f),
+            Gfx.Label(new Rect(panel.x + ListAir, panel.y + 16f, panel.width - 2f * ListAir, 40f),
                 DemoTitle(Now), 26.7f, Gfx.Purple, true, TextAnchor.UpperLeft);
 
             DrawDemoPicture(panel, number);
@@ -45,7 +45,7 @@ namespace GameOrient
                 SymTextPx, Gfx.Ink, false, TextAnchor.UpperLeft, true);
             if (!string.IsNullOrEmpty(Note))
                 Gfx.Label(new Rect(panel.x + 30f, panel.y + 206f + pict, panel.width - 60f, 26f),
-                    Note, SymBarW, Gfx.Purple, false, TextAnchor.UpperLeft, true);
+                    Note, 14f, Gfx.Purple, false, TextAnchor.UpperLeft, true);
 
             drawnBack = BackButton(panel, true);
             MenuButton(shapes, drawnBack, BackLabel, SymNamePx);
@@ -73,7 +73,7 @@ namespace GameOrient
             drawnRows = new Rect[] { start };
 
             Gfx.Begin(shapes); Gfx.Panel(panel, 245); Gfx.End();
-            Gfx.Label(new Rect(panel.x + ListAir, panel.y + SymTextPx, panel.width - 2f * ListAir, 40f),
+            Gfx.Label(new Rect(panel.x + ListAir, panel.y + 16f, panel.width - 2f * ListAir, 40f),
                 DemoTitle(Page.Topptur), 26.7f, Gfx.Purple, true, TextAnchor.UpperLeft);
             DrawDemoPicture(panel, 3); // Topptur's picture
             float pict = DemoPictureH(3);
@@ -194,9 +194,9 @@ namespace GameOrient
         {
             string text = Lang.T("I spillet har vi automatisert kompassrutinen litt for deg, da dette vil gi litt bedre flyt i spillet.\n\nDu slipper å sette kompasset i riktig retning på kartet, og du slipper å snu kompasshuset slik at linjene matcher nordmeridianen.", "In the game we have automated the compass routine a little for you, as this gives a better flow in the game.\n\nYou don't have to set the compass in the right direction on the map, and you don't have to turn the housing so the lines match the north meridian.", "I spelet har vi automatiserat kompassrutinen lite åt dig, eftersom det ger lite bättre flyt i spelet.\n\nDu slipper att lägga kompassen i rätt riktning på kartan, och du slipper att vrida kompasshuset så att linjerna matchar nordmeridianen.");
             float textH = Gfx.Tall(text, ReviewPx, 648f);
-            float boxH = 36f + textH + 30f + BritainW + 36f;
+            float boxH = 36f + textH + 30f + 50f + 36f;
             Rect box = new Rect((MapView.Width - 720f) / 2f, (1080f - boxH) / 2f, 720f, boxH);
-            Rect accept = new Rect(box.x + 240f, box.yMax - 36f - BritainW, 240f, BritainW);
+            Rect accept = new Rect(box.x + 240f, box.yMax - 36f - 50f, 240f, 50f);
             Gfx.Begin(shapes);
             Gfx.Dim();
             Gfx.Panel(box, 250);
@@ -233,10 +233,10 @@ namespace GameOrient
                   if (!Enabled(item) && !StartMenuOnly(item)) name += Lang.T("  (bare under løpet)", "  (only during a race)", "  (bara under loppet)");
                   Gfx.Label(new Rect(row.x + 18f, row.y, 40f, row.height), $"{i + 1}.", 18f, label,
                       true, TextAnchor.MiddleLeft);
-                  Gfx.Label(new Rect(row.x + 58f, row.y, row.width - MouseSpeedH, row.height), name, 18f, label,
+                  Gfx.Label(new Rect(row.x + 58f, row.y, row.width - 70f, row.height), name, 18f, label,
                       true, TextAnchor.MiddleLeft);
                   string shown = item == DevItem || item == 3 || (Page)(item + 1) == Page.Course ? "" : Chosen((Page)(item + 1));
-                  float nameW = Math.Max(330f, 58f + Gfx.Measure(name, 18f, true).x + SymNamePx);
+                  float nameW = Math.Max(330f, 58f + Gfx.Measure(name, 18f, true).x + 20f);
                   if (shown != "")
                       Gfx.Label(new Rect(row.x + nameW, row.y, row.width - nameW - 18f, row.height), shown, SymTextPx,
                           i == mainRow ? (Color)new Color32(235, 225, 240, 255) : Gfx.Hint,
@@ -256,19 +256,19 @@ namespace GameOrient
         void DrawMastery(Material shapes, Rect r)
         {
             int pct = Mastery.Score;
-            Rect bar = new Rect(r.x + ListAir, r.y + BritainW, 220f, FlagGap);
+            Rect bar = new Rect(r.x + ListAir, r.y + 50f, 220f, 10f);
 
             Gfx.Begin(shapes);
             Gfx.RoundRect(bar, bar.height / 2f, new Color32(225, 220, 208, 255), 15);
             if (pct > 0) Gfx.RoundRect(new Rect(bar.x, bar.y,
                 Mathf.Max(bar.height, bar.width * pct / 100f), bar.height), bar.height / 2f, Gfx.Purple, 15);
             Gfx.End();
-            Gfx.Label(new Rect(bar.x, r.y + SymNamePx, 260f, 26f),
+            Gfx.Label(new Rect(bar.x, r.y + 20f, 260f, 26f),
                 Lang.T($"Du mestrer {pct} % av spillet", $"You master {pct} % of the game",
                     $"Du behärskar {pct} % av spelet"), SymTextPx, Gfx.Purple, true, TextAnchor.MiddleLeft);
             string gain = Mastery.LastGain; // the latest gain, if any
-            if (gain != null) Gfx.Label(new Rect(r.x + r.width / 2f, r.yMax - VersionH - 8f, r.width / 2f - ListAir, ListAir),
-                gain, SymBarW, Gfx.Purple, false, TextAnchor.MiddleRight);
+            if (gain != null) Gfx.Label(new Rect(r.x + r.width / 2f, r.yMax - VersionH - 8f, r.width / 2f - ListAir, 24f),
+                gain, 14f, Gfx.Purple, false, TextAnchor.MiddleRight);
         }
 
         // The version line - and, if a newer build is out, its number over a slow gold pulse; the number
@@ -280,7 +280,7 @@ namespace GameOrient
             string latest = UsageLog.Latest ?? Lang.T("ukjent (ikke kontakt med serveren ennå)", "unknown (no contact with the server yet)", "okänd (ingen kontakt med servern ännu)");
             if (!UsageLog.Behind)
             {
-                Gfx.Label(new Rect(r.x, r.y, r.width, ListAir),
+                Gfx.Label(new Rect(r.x, r.y, r.width, 24f),
                     Lang.T("Versjon: " + v + " - Siste versjon: " + latest, "Version: " + v + " - Latest version: " + latest, "Version: " + v + " - Senaste version: " + latest),
                     15f, Gfx.Hint, false, TextAnchor.MiddleLeft);
                 return;
@@ -292,17 +292,17 @@ namespace GameOrient
             float startX = r.x + Gfx.Measure(pre, 15f, false).x;
             float w = Gfx.Measure(latest, 15f, true).x;
             Gfx.Begin(shapes);
-            Gfx.RoundRect(new Rect(startX - 6f, r.y + 1f, w + StepAir, 22f), 11f, new Color(1f, 0.82f, 0.25f, 0.45f * t), 15);
+            Gfx.RoundRect(new Rect(startX - 6f, r.y + 1f, w + 12f, 22f), 11f, new Color(1f, 0.82f, 0.25f, 0.45f * t), 15);
             Gfx.End();
-            Gfx.Label(new Rect(r.x, r.y, r.width, ListAir), pre, 15f, Gfx.Ink, false, TextAnchor.MiddleLeft);
-            versionLink = new Rect(startX - 6f, r.y, w + StepAir, ListAir);
+            Gfx.Label(new Rect(r.x, r.y, r.width, 24f), pre, 15f, Gfx.Ink, false, TextAnchor.MiddleLeft);
+            versionLink = new Rect(startX - 6f, r.y, w + 12f, 24f);
             bool hot = versionLink.Contains(MousePoint(out bool _));
             Color ink = hot ? (Color)new Color32(110, 20, 120, 255) : Color.Lerp(Gfx.Ink, Gfx.Purple, t);
-            Gfx.Label(new Rect(startX, r.y, w + 4f, ListAir), latest, 15f, ink, true, TextAnchor.MiddleLeft);
+            Gfx.Label(new Rect(startX, r.y, w + 4f, 24f), latest, 15f, ink, true, TextAnchor.MiddleLeft);
             if (hot)
             {
                 Gfx.Begin(shapes);
-                Gfx.Fill(new Rect(startX, r.y + SymNamePx, w, 1.5f), ink);
+                Gfx.Fill(new Rect(startX, r.y + 20f, w, 1.5f), ink);
                 Gfx.End();
             }
         }

@@ -37,7 +37,7 @@ internal sealed partial class Menus
         Gfx.End();
         Gfx.Label(new Rect(panel.x, panel.y + 30, w, 44),
             Lang.T("Kartet er ferdig", "The map is done", "Kartan är klar"), 30, Gfx.Purple, true, TextAnchor.MiddleCenter);
-        makerDoneButton = new Rect(panel.center.x - 160, panel.yMax - 82, 320, VersionH);
+        makerDoneButton = new Rect(panel.center.x - 160, panel.yMax - 82, 320, 52);
         MenuButton(shapes, makerDoneButton,
             Lang.T("Tilbake til kartlisten", "Back to the list of maps", "Tillbaka till kartlistan"), SymNamePx);
     }
@@ -57,7 +57,7 @@ internal sealed partial class Menus
             Gfx.Fill(MakerRow(makerRow), WithAlpha(Gfx.Purple, 40));
         Gfx.End();
 
-        Gfx.Label(new Rect(panel.x + ListAir, panel.y + (float)SymTextPx, width - 48, 40),
+        Gfx.Label(new Rect(panel.x + ListAir, panel.y + 16, width - 48, 40),
             Lang.T("Kartverksted", "Map workshop", "Kartverkstad"), 26.7f, Gfx.Purple, true);
 
         bool showCaret = makerRow == 0 && !making && Time.unscaledTime % 1f < 0.6f;
@@ -71,8 +71,8 @@ internal sealed partial class Menus
         Gfx.Fill(nameRect, Color.white);
         Gfx.Outline(nameRect, nameIsCurrent ? 2 : 1, nameIsCurrent ? Gfx.Purple : new Color32(150, 140, 120, 255));
         Vector2 tip = new Vector2(nameRect.xMax - 26, nameRect.yMax - 9);
-        Vector2 grip = tip + new Vector2((int)SymBarW, -14);
-        Gfx.Line(null, tip + new Vector2(PreviewZoomStart, -2.5f), grip, 5,
+        Vector2 grip = tip + new Vector2(14, -14);
+        Gfx.Line(null, tip + new Vector2(2.5f, -2.5f), grip, 5,
             nameIsCurrent ? Gfx.Purple : new Color32(150, 140, 120, 255));
         Gfx.Tri(tip, tip + new Vector2(5.5f, -1), tip + new Vector2(1, -5.5f), new Color32(60, 50, 40, 255));
         Gfx.End();
@@ -86,7 +86,7 @@ internal sealed partial class Menus
             : nameIsCurrent ? Lang.T("Skriv for å endre navnet", "Type to change the name", "Skriv för att ändra namnet")
             : Lang.T("Klikk for å endre navnet", "Click to change the name", "Klicka för att ändra namnet");
         Gfx.Label(new Rect(nameRect.xMax + 14, nameRect.y + 9, width - (nameRect.xMax - panel.x) - 30, 22), nameNote,
-            (int)SymBarW, missing ? Gfx.Red : Gfx.Hint, missing);
+            14, missing ? Gfx.Red : Gfx.Hint, missing);
 
         float top = panel.y + MakerTop;
         float SlotY(int slot) { return top + slot * MakerRowH; }
@@ -98,9 +98,9 @@ internal sealed partial class Menus
         Gfx.Begin(shapes);
         MakerSymbol(new Rect(panel.x + 28, SlotY(0) + 3, 36, 21), 0);
         Gfx.End();
-        Gfx.Label(new Rect(panel.x + 76, SlotY(0) + 4, GuideHeadW, 26), Lang.T("Lettløpt skog", "Easy forest", "Lättlöpt skog"),
+        Gfx.Label(new Rect(panel.x + 76, SlotY(0) + 4, 170, 26), Lang.T("Lettløpt skog", "Easy forest", "Lättlöpt skog"),
             (int)SymTextPx, Gfx.Ink, true);
-        Gfx.Label(new Rect(valueMid, SlotY(0) + 4, GuideHeadW, 26), makerRecipe.Forest + "%",
+        Gfx.Label(new Rect(valueMid, SlotY(0) + 4, 170, 26), makerRecipe.Forest + "%",
             (int)SymTextPx, Gfx.Ink, true);
         Gfx.Label(new Rect(panel.x + MakerValueX + 180, SlotY(0) + 6, width - MakerValueX - 200, 26),
             Lang.T("resten", "the rest", "resten"), 13.3f, Gfx.Hint);
@@ -119,8 +119,8 @@ internal sealed partial class Menus
             Gfx.Begin(shapes);
             MakerSymbol(new Rect(panel.x + 28, y + 3, 36, 21), i);
             Gfx.End();
-            Gfx.Label(new Rect(panel.x + 76, y + 4 + (SymTextPx - namePx) / 2, GuideHeadW, 26), s.Item1, namePx, ink, true);
-            Gfx.Label(new Rect(panel.x + MakerValueX, y + 4, GuideHeadW, 26), MakerValue(i), (int)SymTextPx, ink, true);
+            Gfx.Label(new Rect(panel.x + 76, y + 4 + (SymTextPx - namePx) / 2, 170, 26), s.Item1, namePx, ink, true);
+            Gfx.Label(new Rect(panel.x + MakerValueX, y + 4, 170, 26), MakerValue(i), (int)SymTextPx, ink, true);
             bool level = i >= 9 && i != PowerRow;
             string Shown(int v) { return level ? LevelName(v) : v + s.Item7; }
             Gfx.Label(new Rect(panel.x + MakerValueX + 180, y + 6, width - MakerValueX - 200, 26),
@@ -131,7 +131,7 @@ internal sealed partial class Menus
         string note;
         if (making)
         {
-            DrawMaking(shapes, new Rect(panel.x + ListAir, y + 6, width - 48, MakerTop));
+            DrawMaking(shapes, new Rect(panel.x + ListAir, y + 6, width - 48, 124));
             note = "";
         }
         else if (asking == Ask.Replace)
@@ -162,7 +162,7 @@ internal sealed partial class Menus
             "Give the map a name, choose the mix and press Enter to make it (a minute or more).",
             "Ge kartan ett namn, välj blandningen och tryck Enter för att skapa den (en minut eller mer).");
         Gfx.Label(new Rect(panel.x + 28, y + 6, width - 56, panel.yMax - 84 - 40 - y),
-            note, (int)SymBarW, status, false, TextAnchor.UpperLeft, true);
+            note, 14, status, false, TextAnchor.UpperLeft, true);
 
         MapInfo pictures = Saved != null && !Changed ? Saved : null;
         int hot = -1;
@@ -245,7 +245,7 @@ internal sealed partial class Menus
         if (old != null && old.Seed != m.Seed) Maps.Forget(old.Seed, TerrainDir);
         // Er terrenget og bildene der fra før, er kartet ferdig med en gang.
         makerDoneSlot = makerSlot;
-        if (WorldCache.Has(m.Seed, 3600, TerrainDir)
+        if (WorldCache.Has(m.Seed, Maps.Size, TerrainDir)
             && MenuBackground.LoadFigures(TerrainDir, m.Seed) != null)
         {
             makerDoneShown = true;
@@ -258,7 +258,7 @@ internal sealed partial class Menus
         makerTask = Task.Run(delegate
         {
             bool from;
-            World world = WorldCache.Get(seed, 3600, dir, out from, makerProgress);
+            World world = WorldCache.Get(seed, Maps.Size, dir, out from, makerProgress);
             makerProgress.Report(Lang.T("Tegner kartet …", "Drawing the map …", "Ritar kartan …"));
             MenuBackground.Prepare(world, seed, dir);
             makerProgress.Done();
@@ -338,13 +338,13 @@ internal sealed partial class Menus
                 Gfx.Fill(r, MapPicture.BareRock);
                 break;
             case 6:
-                Rect basin = new Rect(c.x - StepAir, c.y - 7, ListAir, 14);
+                Rect basin = new Rect(c.x - 12, c.y - 7, 24, 14);
                 for (float y = basin.y; y < basin.yMax; y++)
                 {
                     float t = (y + 0.5f - c.y) / 7, halved = 12 * Mathf.Sqrt(Mathf.Max(0, 1 - t * t));
                     Gfx.Fill(new Rect(c.x - halved, y, 2 * halved, 1), new Color32(90, 180, 235, 255));
                 }
-                Oval(c, StepAir, 7, 1.2f, ink);
+                Oval(c, 12, 7, 1.2f, ink);
                 break;
             case 7:
                 Oval(c + new Vector2(0, 2), 15, 8, 1.3f, pink);
@@ -360,7 +360,7 @@ internal sealed partial class Menus
                 Gfx.Line(null, new Vector2(r.x + 5, c.y - 3), new Vector2(r.xMax - 5, c.y - 5), 2.2f, ink);
                 for (int k = 0; k < 4; k++)
                 {
-                    float fx = r.x + 9 + k * 6.5f, fy = c.y - 3 - 2 * (fx - r.x - 5) / (r.width - (int)FlagGap);
+                    float fx = r.x + 9 + k * 6.5f, fy = c.y - 3 - 2 * (fx - r.x - 5) / (r.width - 10);
                     Gfx.Line(null, new Vector2(fx, fy), new Vector2(fx, fy + 6), 1.3f, ink);
                 }
                 break;
@@ -398,7 +398,7 @@ internal sealed partial class Menus
                 break;
             case 17:
                 Gfx.Line(null, new Vector2(r.x + 3, c.y), new Vector2(r.xMax - 3, c.y), 1.2f, ink);
-                for (float x = r.x + 8; x < r.xMax - 3; x += (int)FlagGap)
+                for (float x = r.x + 8; x < r.xMax - 3; x += 10)
                     Gfx.Line(null, new Vector2(x, c.y - 4), new Vector2(x, c.y + 4), 1.2f, ink);
                 break;
             case 0:

@@ -141,11 +141,11 @@ namespace GameOrient
         {
             if (MakingMap) return;
             string forUs = TerrainDir;
-            var todo = Maps.All.Where(m => !WorldCache.Has(m.Seed, 3600, forUs) || !MenuBackground.Ready(forUs, m.Seed)).ToList();
+            var todo = Maps.All.Where(m => !WorldCache.Has(m.Seed, Maps.Size, forUs) || !MenuBackground.Ready(forUs, m.Seed)).ToList();
             if (todo.Count == 0) { devNote = Lang.T("Alle kartområdene er laget.", "All the map areas are made.", "Alla kartområden är skapade."); return; }
             devNote = null; makingCount = todo.Count; makingIndex = 0; makingSlot = -1; makingName = todo[0].Name;
             makerSeed = todo[0].Seed; makerStarted = Time.unscaledTime; makerProgress.Reset();
-            makerTask = Task.Run(() => { for (int i = 0; i < todo.Count; i++) { var m = todo[i]; makerProgress.Reset(); makingName = m.Name; makerSeed = m.Seed; makingIndex = i; World made = WorldCache.Get(m.Seed, 3600, forUs, out _, makerProgress); makerProgress.Report(Lang.T("Tegner kartet …", "Drawing the map …", "Ritar kartan …")); MenuBackground.Prepare(made, m.Seed, forUs); makerProgress.Done(); } });
+            makerTask = Task.Run(() => { for (int i = 0; i < todo.Count; i++) { var m = todo[i]; makerProgress.Reset(); makingName = m.Name; makerSeed = m.Seed; makingIndex = i; World made = WorldCache.Get(m.Seed, Maps.Size, forUs, out _, makerProgress); makerProgress.Report(Lang.T("Tegner kartet …", "Drawing the map …", "Ritar kartan …")); MenuBackground.Prepare(made, m.Seed, forUs); makerProgress.Done(); } });
             makerTask.ContinueWith(t => UnityEngine.Debug.LogException(t.Exception), TaskContinuationOptions.OnlyOnFaulted);
             makerTask.ContinueWith(_ => { makerProgress.Building = null; });
             makerTask.ContinueWith(t => { if (t.Status == TaskStatus.RanToCompletion) devNote = Lang.T("Ferdig: alle kartområdene er laget.", "Done: all the map areas are made.", "Klart: alla kartområden är skapade."); });
@@ -179,18 +179,18 @@ namespace GameOrient
         private (string Name, int Value, int Lo, int Hi, int Own, int Step, string Unit) Slider(int row)
         {
             MapRecipe r = makerRecipe;
-            int Room(int own) => OwnValue - (r.Open + r.Dense + r.Marsh + r.Rock - own); // what this area may keep
+            int Room(int own) => 100 - (r.Open + r.Dense + r.Marsh + r.Rock - own); // what this area may keep
             MapRecipe defaults = new MapRecipe();
             switch (row)
             {
-                case 1: return (Lang.T("Åpen mark", "Open land", "Öppen mark"), r.Open, 0, Math.Min(OwnValue, Room(r.Open)), defaults.Open, 1, "%");
+                case 1: return (Lang.T("Åpen mark", "Open land", "Öppen mark"), r.Open, 0, Math.Min(100, Room(r.Open)), defaults.Open, 1, "%");
                 case 2: return (Lang.T("Litt tett skog", "Slightly dense forest", "Lite tät skog"), r.LightPart, 0, Math.Min(40 - r.DarkPart, Room(r.LightPart)), defaults.LightPart, 1, "%");
                 case 3: return (Lang.T("Tett skog", "Dense forest", "Tät skog"), r.DarkPart, 0, Math.Min(40 - r.LightPart, Room(r.DarkPart)), defaults.DarkPart, 1, "%");
                 case 4: return (Lang.T("Myr", "Marsh", "Myr"), r.Marsh, 0, Math.Min(35, Room(r.Marsh)), defaults.Marsh, 1, "%");
-                case 5: return (Lang.T("Bart fjell", "Bare rock", "Kalt berg"), r.Rock, 0, Math.Min(OwnValue, Room(r.Rock)), defaults.Rock, 1, "%");
+                case 5: return (Lang.T("Bart fjell", "Bare rock", "Kalt berg"), r.Rock, 0, Math.Min(100, Room(r.Rock)), defaults.Rock, 1, "%");
                 case 6: return (Lang.T("Tjern", "Ponds", "Tjärnar"), r.Ponds, 0, 40, defaults.Ponds, 1, "");
                 case 7: return (Lang.T("Høydeforskjell", "Height difference", "Höjdskillnad"), r.Height, 20, 500, defaults.Height, 10, " m");
-                case 8: return (Lang.T("Småkupering i terrenget", "Small-scale hilliness", "Småkuperad terräng"), r.Hilly, 0, OwnValue, defaults.Hilly, 5, "%");
+                case 8: return (Lang.T("Småkupering i terrenget", "Small-scale hilliness", "Småkuperad terräng"), r.Hilly, 0, 100, defaults.Hilly, 5, "%");
                 case 9: return (Lang.T("Stup", "Cliffs", "Stup"), r.Cliffs, 0, 3, defaults.Cliffs, 1, "");
                 case 10: return (Lang.T("Steinur", "Scree", "Stenur"), r.Scree, 0, 3, defaults.Scree, 1, "");
                 case 15: return (Lang.T("Stier", "Paths", "Stigar"), r.Paths, 1, 3, defaults.Paths, 1, "");
