@@ -13,7 +13,7 @@ namespace GameOrient
             const float shareX = 390f;
             float y = r.y + 4f;
             float x = r.x + 25f;
-            float width = r.width - BritainW;
+            float width = r.width - 50f;
             static string Share(float share) => string.Format("{0} %", Math.Round((double)(100f * World.Squeeze(share))));
             static void MapSwatch(Rect v, string ground)
             {
@@ -31,7 +31,7 @@ namespace GameOrient
                     for (float gy = v.yMin + 2f; gy < v.yMax - 1f; gy += 3f)
                         Gfx.Fill(new Rect(v.xMin, gy, v.width, 0.8f), MapPicture.MarshHatch);
                 else if (ground == "Steinur")
-                    for (int stone = 0; stone < MakerRows; stone++)
+                    for (int stone = 0; stone < 18; stone++)
                         Gfx.Disc(new Vector2(v.xMin + 3f + (stone * 7.3f % (v.width - 6f)), v.yMin + 3f + (stone * 4.1f % (v.height - 6f))), 0.9f, MapPicture.Black);
                 Gfx.Outline(v, 1f, new Color32(150, 145, 130, 255));
             }
@@ -57,7 +57,7 @@ namespace GameOrient
             Cell(0f, width, Lang.T("Underlag i flatt terreng", "Ground in flat terrain", "Underlag i flack terräng"), Gfx.Hint, true, TextAnchor.UpperLeft);
             y += 22.955f;
             Rule(y);
-            y += FlagGap;
+            y += 10f;
             var grounds = new List<(string Id, string Text, float Speed)> {
                 ("Traktorvei", Lang.T("Traktorvei", "Vehicle track", "Traktorväg"),  World.Speed(PathKind.VehicleTrack)),
                 ("Sti",        Lang.T("Sti", "Footpath", "Stig"),                    World.Speed(PathKind.Footpath)),
@@ -75,24 +75,24 @@ namespace GameOrient
             if (current.Text == null) current = grounds.Find(g => g.Id == "Traktorvei");
             foreach (var (id, text, speed) in grounds)
             {
-                var rowRect = new Rect(x - 6f, y - 1f, width + StepAir, 20.955f);
+                var rowRect = new Rect(x - 6f, y - 1f, width + 12f, 20.955f);
                 if (draw)
                 {
                     drawnGrounds.Add((rowRect, id));
                     if (id == current.Id || rowRect.Contains(MouseNow()))
                     {
                         Gfx.Begin(shapes);
-                        Gfx.RoundRect(rowRect, 4f, WithAlpha(Gfx.Purple, (byte)(id == current.Id ? OwnNameMax : MakerRows)), 15);
+                        Gfx.RoundRect(rowRect, 4f, WithAlpha(Gfx.Purple, (byte)(id == current.Id ? 40 : 18)), 15);
                         Gfx.End();
                     }
                 }
                 if (draw)
                 {
                     Gfx.Begin(shapes);
-                    MapSwatch(new Rect(x, y + 3f, SwedenW, 13.955f), id);
+                    MapSwatch(new Rect(x, y + 3f, 48f, 13.955f), id);
                     Gfx.End();
                 }
-                Cell(DroneSpeed, 200f, text, Gfx.Ink, false, TextAnchor.UpperLeft);
+                Cell(60f, 200f, text, Gfx.Ink, false, TextAnchor.UpperLeft);
                 Cell(260f, 120f, Pace(speed), Gfx.Ink, true, TextAnchor.UpperRight);
                 Cell(shareX, 200f, Share(speed) + Lang.T(" av traktorvei", " of a vehicle track", " av traktorväg"), Gfx.Hint, false, TextAnchor.UpperLeft);
                 y += 20.955f;
@@ -100,7 +100,7 @@ namespace GameOrient
 
             y += 22f;
             int[] downPct = { 0, -5, -10, -15, -20, -30, -40 };
-            int[] upPct = { 0, 5, 10, 15, RunnerNameMax, 25, 30 };
+            int[] upPct = { 0, 5, 10, 15, 20, 25, 30 };
             float half = width / 2f;
             string groundName = char.ToLowerInvariant(current.Text[0]) + current.Text.Substring(1);
             float flatSpeed = current.Speed;
@@ -108,23 +108,23 @@ namespace GameOrient
             Cell(half, half, Lang.T("Motbakke, ", "Uphill, ", "Uppförsbacke, ") + groundName, Gfx.Hint, true, TextAnchor.UpperLeft);
             y += 22.955f;
             Rule(y);
-            y += FlagGap;
+            y += 10f;
             for (int i = 0; i < downPct.Length; i++)
             {
                 float hillX = World.HillFactor(downPct[i] / 100f);
                 float hillY = World.HillFactor(upPct[i] / 100f);
-                Cell(0f, DroneSpeed, string.Format("{0} %", downPct[i]), Gfx.Ink, false, TextAnchor.UpperLeft);
-                Cell(DroneSpeed, 100f, Pace(flatSpeed * hillX), Gfx.Ink, true, TextAnchor.UpperRight);
+                Cell(0f, 60f, string.Format("{0} %", downPct[i]), Gfx.Ink, false, TextAnchor.UpperLeft);
+                Cell(60f, 100f, Pace(flatSpeed * hillX), Gfx.Ink, true, TextAnchor.UpperRight);
                 Cell(175f, 160f, Share(hillX) + Lang.T(" av flatt", " of flat", " av flackt"), Gfx.Hint, false, TextAnchor.UpperLeft);
-                Cell(half, DroneSpeed, upPct[i] == 0 ? "0 %" : string.Format("+{0} %", upPct[i]), Gfx.Ink, false, TextAnchor.UpperLeft);
-                Cell(half + DroneSpeed, 100f, Pace(flatSpeed * hillY), Gfx.Ink, true, TextAnchor.UpperRight);
+                Cell(half, 60f, upPct[i] == 0 ? "0 %" : string.Format("+{0} %", upPct[i]), Gfx.Ink, false, TextAnchor.UpperLeft);
+                Cell(half + 60f, 100f, Pace(flatSpeed * hillY), Gfx.Ink, true, TextAnchor.UpperRight);
                 Cell(half + 175f, 160f, Share(hillY) + Lang.T(" av flatt", " of flat", " av flackt"), Gfx.Hint, false, TextAnchor.UpperLeft);
                 y += 20.955f;
             }
 
             y += 4f;
             Footnote(Lang.T(string.Format("Slakt nedover går fortere enn flatt, men aldri mer enn {0} % av farten på flat traktorvei.\n", Math.Round((double)(100f * World.DownhillFactor))) + "I bratt terreng nedover må du bremse.", string.Format("Gently downhill is faster than flat, but never more than {0} % of the speed on a flat vehicle track.\n", Math.Round((double)(100f * World.DownhillFactor))) + "In steep terrain downhill you must brake.", string.Format("Svagt nedför går fortare än flackt, men aldrig mer än {0} % av farten på flack traktorväg.\n", Math.Round((double)(100f * World.DownhillFactor))) + "I brant terräng nedför måste du bromsa."));
-            return y - r.y + ListAir;
+            return y - r.y + 24f;
         }
 
         /// <summary>The pace at a share of the flat vehicle track's speed, from the player's own pace there.</summary>
@@ -143,15 +143,15 @@ namespace GameOrient
             float width = Mathf.Min(MapView.Width - 40f, Math.Max(560f, 28f + keyW + whatW + 32f));
             float whatRoom = width - 28f - keyW - ListAir;
             float[] rowH = rows.Select(x => Math.Max(17.955f, Gfx.Tall(x.Item3, 13.3f, whatRoom, false, false)) + 4f).ToArray();
-            float height = 76f + rowH.Sum() + SymNamePx + 84f;
-            var panel = new Rect((MapView.Width - width) / 2f, Math.Max(StepAir, (1080f - height) / 2f), width, height);
+            float height = 76f + rowH.Sum() + 20f + 84f;
+            var panel = new Rect((MapView.Width - width) / 2f, Math.Max(12f, (1080f - height) / 2f), width, height);
 
             Gfx.Begin(shapes);
             Gfx.Panel(panel, 245);
             Gfx.End();
-            Gfx.Label(new Rect(panel.x + ListAir, panel.y + SymTextPx, panel.width - SwedenW, 40f), Num(8) + ". " + Items[8], 26.7f, Gfx.Purple, true);
+            Gfx.Label(new Rect(panel.x + ListAir, panel.y + 16f, panel.width - 48f, 40f), Num(8) + ". " + Items[8], 26.7f, Gfx.Purple, true);
 
-            float y = panel.y + MouseSpeedH;
+            float y = panel.y + 70f;
             for (int i = 0; i < rows.Length; i++)
             {
                 Gfx.Label(new Rect(panel.x + 28f, y, keyW, rowH[i]), rows[i].Item2, 13.3f, Gfx.Purple);
@@ -234,14 +234,14 @@ namespace GameOrient
         private static Rect ModePanel()
         {
             float width = 520f;
-            float height = 72f + ModeOrder.Length * ItemH + ListAir + 84f;
+            float height = 72f + ModeOrder.Length * ItemH + 24f + 84f;
             return new Rect((MapView.Width - width) / 2f, (1080f - height) / 2f, width, height);
         }
 
         private static Rect ModeRect(int i)
         {
             Rect panel = ModePanel();
-            return new Rect(panel.x + ListAir, panel.y + 72f + i * ItemH, panel.width - SwedenW, 47f);
+            return new Rect(panel.x + ListAir, panel.y + 72f + i * ItemH, panel.width - 48f, 47f);
         }
 
         private void ModeKeys(Keyboard k)
@@ -277,13 +277,13 @@ namespace GameOrient
             Gfx.Panel(panel, 245);
             for (int i = 0; i < ModeOrder.Length; i++) Gfx.Fill(ModeRect(i), i == modeRow ? Gfx.Purple : WithAlpha(Gfx.Purple, 28));
             Gfx.End();
-            Gfx.Label(new Rect(panel.x + ListAir, panel.y + SymTextPx, panel.width - SwedenW, 40f), Num(1) + ". " + Items[1], 26.7f, Gfx.Purple, true);
+            Gfx.Label(new Rect(panel.x + ListAir, panel.y + 16f, panel.width - 48f, 40f), Num(1) + ". " + Items[1], 26.7f, Gfx.Purple, true);
             for (int i = 0; i < ModeOrder.Length; i++)
             {
                 Rect row = ModeRect(i);
                 Color ink = i == modeRow ? Color.white : Gfx.Ink;
                 Gfx.Label(new Rect(row.x + 18f, row.y, 40, row.height), Num(1) + "." + (i + 1), 18f, ink, true, TextAnchor.MiddleLeft);
-                Gfx.Label(new Rect(row.x + 58, row.y, row.width - MouseSpeedH, row.height), ModeName(ModeOrder[i]), 18f, ink, true, TextAnchor.MiddleLeft);
+                Gfx.Label(new Rect(row.x + 58, row.y, row.width - 70, row.height), ModeName(ModeOrder[i]), 18f, ink, true, TextAnchor.MiddleLeft);
             }
             MenuButton(shapes, BackButton(panel, false), BackLabel, SymNamePx);
         }
@@ -366,7 +366,7 @@ namespace GameOrient
                 else if (menuRow == 2) Choose(2, ((int)menuLevel + hor + 3) % 3);
                 else if (menuRow == 5) Choose(5, (runner + hor + Runners.Count) % Runners.Count);
                 else if (menuRow == 6) Choose(6, MapView.RealisticChosen ? 0 : 1);
-                else if (menuRow == 3) customKm = Mathf.Clamp(customKm + hor * 0.5f, 1.5f, FlagGap);
+                else if (menuRow == 3) customKm = Mathf.Clamp(customKm + hor * 0.5f, 1.5f, 10f);
                 else if (menuRow == 4) customControls += hor;
                 customControls = CourseSpec.Custom(customKm, customControls, menuLevel).Controls;
                 FixRow();
@@ -411,9 +411,9 @@ namespace GameOrient
             var tex = DemoPictures.Get(n);
             if (tex == null) return;
             float s = MapView.Ui;
-            float w = r.width - SwedenW;
+            float w = r.width - 48f;
             float h = w * 9f / 16;
-            GUI.DrawTexture(new Rect((r.x + ListAir) * s, (r.y + SymRowGap) * s, w * s, h * s), tex,
+            GUI.DrawTexture(new Rect((r.x + ListAir) * s, (r.y + 64f) * s, w * s, h * s), tex,
                             ScaleMode.ScaleAndCrop, true, 0, Color.white, 0, 7f * s);
         }
 
@@ -425,7 +425,7 @@ namespace GameOrient
             return sub < 0 ? Num((int)p - 1) + ". " + ItemName((int)p - 1) : Num(3) + "." + (sub + 1) + " " + PageName(p);
         }
 
-        private static string ItemName(int i) => i == StepCount ? Items[i] + " " + Application.version : Items[i];
+        private static string ItemName(int i) => i == 12 ? Items[i] + " " + Application.version : Items[i];
 
         private static string PageName(Page p) => p == Page.Mouse ? MouseName : p == Page.CompassChoice ? CompassChoiceName : Items[(int)p - 1];
 
@@ -445,14 +445,14 @@ namespace GameOrient
 
         private Rect SettingsPanel()
         {
-            float height = SymBottom + SettingPages.Length * ItemH + SymTextPx + 84f;
+            float height = 96f + SettingPages.Length * ItemH + 16f + 84f;
             return new Rect((MapView.Width - 820f) / 2f, (1080f - height) / 2f, 820f, height);
         }
 
         private Rect SettingsRect(int i)
         {
             Rect panel = SettingsPanel();
-            return new Rect(panel.x + ListAir, panel.y + 86f + i * ItemH, panel.width - SwedenW, 47f);
+            return new Rect(panel.x + ListAir, panel.y + 86f + i * ItemH, panel.width - 48f, 47f);
         }
     }
 }

@@ -20,15 +20,15 @@ namespace GameOrient
             float ama(int column) => sumW.Take(column).Sum();
             // The leg rows shown: in realistic mode the distance row is left out, as PlaceRowShown counts it.
             bool keepStep((string, string) step, int index) => !(MapView.Realistic && index == note.DistanceRow);
-            float width = summary != null ? sumW.Sum() + Menus.VersionH
-                : secret && Menus.GuideHidden ? Gfx.Measure(showGuide, Menus.SymTextPx, true).x + Menus.VersionH : 620f;
-            float inner = width - Menus.VersionH;
-            float sumH = summary != null ? summary.Length * 34f + Menus.SymBarW
+            float width = summary != null ? sumW.Sum() + 52f
+                : secret && Menus.GuideHidden ? Gfx.Measure(showGuide, Menus.SymTextPx, true).x + 52f : 620f;
+            float inner = width - 52f;
+            float sumH = summary != null ? summary.Length * 34f + 14f
                 : secret ? 0f : 42f;
             var leg = note.Leg.Where((step, index) => keepStep(step, index)).ToList();
             bool more = false; if (!more) leg.Clear();
             float h = 26f + sumH;
-            if (note.Found.Count > 0) h += note.Found.Count * 34f + Menus.SymBarW;
+            if (note.Found.Count > 0) h += note.Found.Count * 34f + 14f;
             bool offerOff = note.TrailOffer
                 && race.TrailShown;
             string hiddenNote = Lang.T(
@@ -44,10 +44,10 @@ namespace GameOrient
                         false,
                         false),
                     44f)
-                    + Menus.ListAir + Menus.StepAir : 0f;
+                    + 24f + 12f : 0f;
             h += ownH;
-            if (more && note.Heading != null) h += 48.8f + leg.Count * 34f + Menus.SymTextPx;
-            else h += secret ? 0 : Menus.DevItem;
+            if (more && note.Heading != null) h += 48.8f + leg.Count * 34f + 16f;
+            else h += secret ? 0 : 16;
             if (note.Clock != null && !Menus.GuideHidden) h += Gfx.Tall(note.Clock, 17f, inner, false, false) + Menus.StepAir;
             string[] table = MapView.Realistic && note.RealisticSteps != null ? note.RealisticSteps : note.Steps;
             string advice = MapView.Realistic ? null : note.Advice;
@@ -55,19 +55,19 @@ namespace GameOrient
             if (guide)
             {
                 foreach (string step in table) h += Gfx.Tall(step, 17f, inner, false, false) + Menus.StepAir;
-                if (advice != null) h += Gfx.Tall(advice, 17f, inner, false, false) + Menus.SymTextPx;
+                if (advice != null) h += Gfx.Tall(advice, 17f, inner, false, false) + 16f;
             }
             h += 28f;
-            h += Menus.SymNamePx;
-            Rect panel = new Rect(Mathf.Max(Menus.StepAir, centre - width / 2f), 62f, width, h);
+            h += 20f;
+            Rect panel = new Rect(Mathf.Max(12f, centre - width / 2f), 62f, width, h);
             Color ink = new Color32(52, 64, 72, 255), rule = new Color32(150, 140, 120, 255),
                 purple = Gfx.Purple;
             ink.a = rule.a = purple.a = fade;
             rule.a *= 0.45f;
             float x = panel.x + 26f, y = panel.y + 26f;
             Gfx.Begin(shapes);
-            Gfx.RoundRect(panel, Menus.FlagGap, new Color(0.972549f, 0.9647059f, 0.9411765f, 0.9411765f * fade));
-            Gfx.RoundOutline(panel, Menus.FlagGap, 1f, new Color(0.5882353f, 0.54901963f, 0.47058824f, 0.47058824f * fade));
+            Gfx.RoundRect(panel, 10f, new Color(0.972549f, 0.9647059f, 0.9411765f, 0.9411765f * fade));
+            Gfx.RoundOutline(panel, 10f, 1f, new Color(0.5882353f, 0.54901963f, 0.47058824f, 0.47058824f * fade));
             // The table's rules: under the header row and under the last row.
             if (summary != null)
             {
@@ -102,16 +102,16 @@ namespace GameOrient
                     {
                         int fs = fscore ?? default;
                         Gfx.Smiley(new Vector2(x + 250f + Gfx.Measure(fstatus, 18f, true).x
-                            + Menus.SymNamePx, gy + 34f * (k + 0.5f)), 11f, fs, fade);
+                            + 20f, gy + 34f * (k + 0.5f)), 11f, fs, fade);
                     }
                 }
-                gy += note.Found.Count * 34f + Menus.SymBarW;
+                gy += note.Found.Count * 34f + 14f;
                 Gfx.Fill(new Rect(x, gy - 7f, inner, 1.5f), rule);
             }
             Rect own = new Rect();
             if (offerOff)
             {
-                own = new Rect(x, gy + Menus.StepAir * 0.5f, inner, ownH - Menus.StepAir);
+                own = new Rect(x, gy + 12f * 0.5f, inner, ownH - 12f);
                 Gfx.Fill(own, new Color(1f, 0.972549f, 0.8039216f, fade));
                 Gfx.Fill(new Rect(own.x, own.y, 6f, own.height), new Color(1f, 0xE1 / 255f, 0f, fade));
                 gy += ownH;
@@ -125,7 +125,7 @@ namespace GameOrient
 
             // The control description symbol for the row that names the place.
             int place = more ? PlaceRowShown(note) : -1;
-            const float sc = Menus.SymTextPx + 12f;
+            const float sc = 16f + 12f;
             ControlSymbols.Row symbol = default(ControlSymbols.Row);
             if (place >= 0)
             {
@@ -141,7 +141,7 @@ namespace GameOrient
                 for (int ri = 0; ri < summary.Length; ri++)
                     for (int ci = 0; ci < summary[ri].Length; ci++)
                     {
-                        float room = ci < 5 ? 0 : ri == 0 ? 6f : Menus.AboutEmailH;
+                        float room = ci < 5 ? 0 : ri == 0 ? 6f : 38f;
                         var cell = new Rect(x + ama(ci), y + ri * 34f, sumW[ci] - room, 34f);
                         string hlp = ri == 0 && ci > 0 && ci < 5
                             ? summary[ri][ci] == Lang.T("Konkurransetid", "Race time", "Tävlingstid") ? Menus.RaceTimeHelp
@@ -149,7 +149,7 @@ namespace GameOrient
                         Gfx.Label(HasHelp(summary[0][ci]) ? new Rect(cell.x, cell.y, cell.width - 26f, cell.height) : cell,
                             summary[ri][ci], ri == 0 && ci == 0 ? Menus.SymNamePx : 18f, ri == 0 && ci == 0 ? purple : ink,
                             ri == 0 || ci == 0, ci == 0 ? TextAnchor.MiddleLeft : TextAnchor.MiddleRight, false);
-                        if (hlp != null) HelpMark(shapes, new Vector2(cell.xMax - FlagGap, cell.center.y),
+                        if (hlp != null) HelpMark(shapes, new Vector2(cell.xMax - 10f, cell.center.y),
                             fade, hlp);
                     }
             }
@@ -163,15 +163,15 @@ namespace GameOrient
                 Gfx.Label(new Rect(x + 250f, y, inner - 250f, 34f), status, 18f, ink, true, TextAnchor.MiddleLeft);
                 y += 34f;
             }
-            if (note.Found.Count > 0) y += Menus.SymBarW;
+            if (note.Found.Count > 0) y += 14f;
             Menus.TrailOffButton = Rect.zero;
             if (offerOff)
             {
                 Gfx.Label(
-                    new Rect(own.x + 6f + Menus.StepAir, own.y + Menus.StepAir,
-                        inner - 210f - 36f - 6f, own.height - Menus.ListAir),
+                    new Rect(own.x + 6f + 12f, own.y + 12f,
+                        inner - 210f - 36f - 6f, own.height - 24f),
                     hiddenNote, 17f, ink, false, TextAnchor.MiddleLeft, true);
-                var at = new Rect(own.xMax - Menus.StepAir - 210f,
+                var at = new Rect(own.xMax - 12f - 210f,
                     own.center.y - 22f, 210f, 44f);
                 if (fade >= 1f) Menus.TrailOffButton = at;
                 Menus.Button(shapes, at, Lang.T("Skru av sporet (T)", "Hide the trail (T)", "Stäng av spåret (T)"), 17f,
@@ -215,7 +215,7 @@ namespace GameOrient
                     18f, ink, false, TextAnchor.MiddleLeft);
                 y += 34f;
             }
-            y += secret ? 0 : Menus.DevItem;
+            y += secret ? 0 : 16;
             Menus.GuideLink = Rect.zero;
             if (!guide)
             {
@@ -237,7 +237,7 @@ namespace GameOrient
                 }
             if (advice != null && guide)
             {
-                y += Menus.FlagGap;
+                y += 10f;
                 float ch = Gfx.Tall(advice, 17f, inner, false, false);
                 Gfx.Label(new Rect(x, y, inner, ch), advice, 17f, ink, false, TextAnchor.UpperLeft, true);
                 y += ch + 6f;
@@ -245,13 +245,13 @@ namespace GameOrient
             if (guide) Menus.GuideLinkAt(shapes, x, panel.yMax - 26f + 6f - 28f,
                 Lang.T("Skjul veiledning", "Hide guidance", "Dölj vägledning"), fade);
             Menus.ReviewButton = race.CanReview && fade >= 1f
-                ? Menus.ReviewButtonAt(panel.center.x, panel.yMax + Menus.FlagGap) : Rect.zero;
+                ? Menus.ReviewButtonAt(panel.center.x, panel.yMax + 10f) : Rect.zero;
             if (Menus.ReviewButton.width > 0)
                 Menus.Button(shapes, Menus.ReviewButton, Menus.ReviewText, Menus.ReviewPx,
                     new Color32(30, 130, 60, 255));
             Menus.RerunButton = Rect.zero;
-            float hereY = race.CanReview ? panel.yMax + Menus.FlagGap
-                + Menus.BritainW + Menus.ListAir : panel.yMax + 28f;
+            float hereY = race.CanReview ? panel.yMax + 10f
+                + 50f + 24f : panel.yMax + 28f;
             if (race.Explore && !race.AwaitGo) return;
             if (MapView.LegTurning) return;
             var word = race.Explore && race.AllPlacesFound && race.Tur
@@ -270,10 +270,10 @@ namespace GameOrient
                     "Dina rörelser markeras med ett gult spår på kartan. Det tillåts för att du ska lära känna spelet. I ett riktigt lopp får du inte se var du är. Det är det som är hela poängen med tävlingen :)");
                 float tw = width, to = 18f;
                 float th = Gfx.Tall(trailNote, 17f, tw - 2 * to, false, false);
-                var tb = new Rect(panel.center.x - tw / 2f, arrowBottom + Menus.SymTextPx, tw, th + 2 * to);
+                var tb = new Rect(panel.center.x - tw / 2f, arrowBottom + 16f, tw, th + 2 * to);
                 Gfx.Begin(shapes);
-                Gfx.RoundRect(tb, Menus.FlagGap, new Color(0.972549f, 0.9647059f, 0.9411765f, 0.9411765f * fade));
-                Gfx.RoundOutline(tb, Menus.FlagGap, 1f, new Color(0.5882353f, 0.54901963f, 0.47058824f, 0.47058824f * fade));
+                Gfx.RoundRect(tb, 10f, new Color(0.972549f, 0.9647059f, 0.9411765f, 0.9411765f * fade));
+                Gfx.RoundOutline(tb, 10f, 1f, new Color(0.5882353f, 0.54901963f, 0.47058824f, 0.47058824f * fade));
                 Gfx.Fill(new Rect(tb.x, tb.y, 6f, tb.height), new Color(1f, 0xE1 / 255f, 0f, fade));
                 Gfx.End();
                 Gfx.Label(new Rect(tb.x + to, tb.y + to, tw - 2 * to, th), trailNote, 17f, ink, false,
@@ -287,8 +287,8 @@ namespace GameOrient
         {
             float droneH = 60f;
             Vector2 size = Gfx.Measure(word, 26f, true);
-            var at = new Rect(cx - size.x / 2f - Menus.SymTextPx, top + droneH + Menus.FlagGap,
-                size.x + 32f, size.y + Menus.FlagGap);
+            var at = new Rect(cx - size.x / 2f - 16f, top + droneH + 10f,
+                size.x + 32f, size.y + 10f);
             if (fade >= 1f) Menus.GoArrow = Rect.MinMaxRect(Math.Min(at.x, cx - 37f - 8f), top - 8f,
                 Math.Max(at.xMax, cx + 37f + 8f), at.yMax);
             Color outline = new Color32(15, 60, 25, 255);
@@ -312,12 +312,12 @@ namespace GameOrient
                 new Color(1f, 1f, 1f, 0.65f * fade), new Color(1f, 1f, 1f, 0.06f * fade),
                 new Color(1f, 1f, 1f, 0.06f * fade));
             float goalY = top + droneH - 4f, reach = 31.533333f;
-            Gfx.Tri(new Vector2(cx - reach, goalY), new Vector2(cx + reach, goalY), new Vector2(cx, goalY - Menus.FlagGap),
+            Gfx.Tri(new Vector2(cx - reach, goalY), new Vector2(cx + reach, goalY), new Vector2(cx, goalY - 10f),
                 new Color(1f, 1f, 1f, 0.22f * fade), new Color(1f, 1f, 1f, 0.22f * fade),
                 new Color(1f, 1f, 1f, 0f));
             RoundFill(new Rect(at.x - 1.5f, at.y - 1.5f, at.width + 3f, at.height + 3f),
                 11.5f, new Color(outline.r, outline.g, outline.b, 0.5f * fade));
-            RoundFill(at, Menus.FlagGap, new Color(1f, 1f, 1f, 0.96f * fade));
+            RoundFill(at, 10f, new Color(1f, 1f, 1f, 0.96f * fade));
             Gfx.End();
             Color wordColor = new Color32(30, 150, 55, 255);
             wordColor.a = fade;

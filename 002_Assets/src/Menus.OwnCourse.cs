@@ -317,7 +317,7 @@ namespace GameOrient
         Rect OwnDeleteButton(Rect panel)
         {
             Rect top = PreviewRect(panel);
-            float w = Gfx.Measure(OwnDeleteText, SymBarW).x + 4f;
+            float w = Gfx.Measure(OwnDeleteText, 14f).x + 4f;
             float y = top.yMax + 44f;
             float nameBottom = StartButton(panel).y;
             return new Rect(top.xMax - w, (y + nameBottom) / 2f - 11f, w, 22f);
@@ -390,7 +390,7 @@ namespace GameOrient
             {
                 Rect b = OwnDeleteButton(panel);
                 Color c = b.Contains(MouseNow()) ? Gfx.Red : Gfx.Purple;
-                Gfx.Label(b, OwnDeleteText, SymBarW, c, align: TextAnchor.MiddleRight);
+                Gfx.Label(b, OwnDeleteText, 14f, c, align: TextAnchor.MiddleRight);
                 Gfx.Begin(shapes);
                 Gfx.Fill(new Rect(b.x + 2, b.yMax - 2, b.width - 2, 1.2f), c);
                 Gfx.End();

@@ -85,10 +85,10 @@ internal sealed partial class Menus
         Gfx.End();
         for (int i = 1; i < m.Count - (ownFinish ? 1 : 0); i++) {
             if (!area.Contains(m[i])) continue;
-            Gfx.Label(new Rect(m[i].x + r + 2, m[i].y - r - 18, 40, ListAir), i.ToString(), 17, OwnPurple);
+            Gfx.Label(new Rect(m[i].x + r + 2, m[i].y - r - 18, 40, 24), i.ToString(), 17, OwnPurple);
         }
         if (snapAt != null) {
-            Gfx.Label(new Rect(cur.x + 16, cur.y + 10, 320, ListAir), new Post { Feature = snapAt }.Description, 14, Gfx.Ink);
+            Gfx.Label(new Rect(cur.x + 16, cur.y + 10, 320, 24), new Post { Feature = snapAt }.Description, 14, Gfx.Ink);
         }
         if (ready && ownPts.Count == 0) {
             var hint = new Rect(area.x + 40, area.y + 24, area.width - 80, 64);
@@ -146,7 +146,7 @@ internal sealed partial class Menus
                 Lang.T("Lagrede løyper på dette kartet (klikk for å åpne)", "Saved courses on this map (click to open)", "Sparade banor på den här kartan (klicka för att öppna)"), 14, Gfx.Ink);
             y += 24;
             foreach (var saved in onMap.Take(6)) {
-                Rect row = new Rect(panel.x, y, panel.width, ListAir);
+                Rect row = new Rect(panel.x, y, panel.width, 24);
                 bool chosen = string.Equals(saved.Name, ownCourseName.Trim(), StringComparison.CurrentCultureIgnoreCase);
                 if (chosen || row.Contains(cur)) {
                     Gfx.Begin(shapes);
@@ -191,7 +191,7 @@ internal sealed partial class Menus
             y += rowH;
         }
         if (total) {
-            Gfx.Label(new Rect(panel.x, y + 2, panel.width, ListAir),
+            Gfx.Label(new Rect(panel.x, y + 2, panel.width, 24),
                 ownFinish ? Lang.T($"Lengde: {legTotal / 1000:0.00} km · {OwnControls} poster",
                     $"Length: {legTotal / 1000:0.00} km · {OwnControls} controls", $"Längd: {legTotal / 1000:0.00} km · {OwnControls} kontroller")
                 : Lang.T($"Foreløpig lengde: {legTotal / 1000:0.00} km · {OwnControls} poster",

@@ -177,8 +177,8 @@ namespace GameOrient
                 Gfx.Fill(pauseRects[i], i == PauseRow ? (Color)Gfx.Purple : WithAlpha(Gfx.Purple, 28));
             Gfx.End();
 
-            Gfx.Label(new Rect(box.x + ListAir, box.y + SymTextPx, 372, 40), "Pause", 29.3f, Gfx.Purple, true);
-            Gfx.Label(new Rect(box.x + ListAir + 2, box.y + SymRowGap, 372, 26), line, 14.7f, Gfx.Ink);
+            Gfx.Label(new Rect(box.x + ListAir, box.y + 16, 372, 40), "Pause", 29.3f, Gfx.Purple, true);
+            Gfx.Label(new Rect(box.x + ListAir + 2, box.y + 64, 372, 26), line, 14.7f, Gfx.Ink);
             for (int i = 0; i < 3; i++)
                 Gfx.Label(pauseRects[i], labels[i], i < 2 ? 20f : 16f,
                     i == PauseRow ? Color.white : Gfx.Ink, true, TextAnchor.MiddleCenter);
@@ -219,7 +219,7 @@ namespace GameOrient
         public static void DrawReview(Material shapes, Race race, float centre)
         {
             // On the walk only the button to go on is shown
-            if (race.Topptur) { ContinueButton = new Rect(centre - 200, 505, 400f, MouseSpeedH); Button(shapes, ContinueButton, Lang.T("Fortsett (Enter)", "Continue (Enter)", "Fortsätt (Enter)"), 28f, (Color)new Color32(30, 130, 60, 255)); return; }
+            if (race.Topptur) { ContinueButton = new Rect(centre - 200, 505, 400f, 70f); Button(shapes, ContinueButton, Lang.T("Fortsett (Enter)", "Continue (Enter)", "Fortsätt (Enter)"), 28f, (Color)new Color32(30, 130, 60, 255)); return; }
             Course c = race.Course;
             int leg = race.LastLeg;
             double mine = race.Splits[leg] - (leg > 0 ? race.Splits[leg - 1] : 0);
@@ -231,7 +231,7 @@ namespace GameOrient
             string fromName = leg == 0 ? Lang.T("Start", "Start", "Start") : Lang.T("Post " + leg, "Control " + leg, "Kontroll " + leg);
             string toName = final ? Lang.T("Mål", "Finish", "Mål") : Lang.T("Post " + (leg + 1), "Control " + (leg + 1), "Kontroll " + (leg + 1));
             string head = fromName + " → " + metres + " m → " + toName;
-            Rect card = new Rect(System.Math.Max(StepAir, centre - 360), 339, 720, 402f);
+            Rect card = new Rect(System.Math.Max(12, centre - 360), 339, 720, 402f);
             Color32 ink = new Color32(52, 64, 72, 255);
             // The score rows, the percent column, the smileys, and the legend of the two trails below
             float rowY = card.y + 188;
@@ -264,9 +264,9 @@ namespace GameOrient
             Gfx.Label(new Rect(card.x + 90, legendY - 14, 150, 28), Lang.T("der du løp", "where you ran", "där du sprang"), ReviewPx, Gfx.Ink, false, TextAnchor.MiddleLeft);
             Gfx.Label(new Rect(card.x + 312, legendY - 14, 180, 28), Lang.T("raskeste vei", "fastest route", "snabbaste vägen"), ReviewPx, Gfx.Ink, false, TextAnchor.MiddleLeft);
             bool rerun = race.CanRerun;
-            ContinueButton = rerun ? new Rect(card.center.x - 360, card.yMax + 18, 350, MouseSpeedH) : new Rect(card.center.x - 230, card.yMax + 18, 460, MouseSpeedH);
+            ContinueButton = rerun ? new Rect(card.center.x - 360, card.yMax + 18, 350, 70) : new Rect(card.center.x - 230, card.yMax + 18, 460, 70);
             Button(shapes, ContinueButton, Lang.T("Tilbake til løpet (Enter)", "Back to the race (Enter)", "Tillbaka till loppet (Enter)"), rerun ? 24 : 28, (Color)new Color32(30, 130, 60, 255));
-            RerunButton = rerun ? new Rect(card.center.x + 10, card.yMax + 18, 350, MouseSpeedH) : Rect.zero;
+            RerunButton = rerun ? new Rect(card.center.x + 10, card.yMax + 18, 350, 70) : Rect.zero;
             if (rerun)
                 Button(shapes, RerunButton, Lang.T("Løp strekket på nytt (R)", "Run the leg again (R)", "Spring sträckan igen (R)"), 24, (Color)new Color32(40, 90, 170, 255));
         }

@@ -46,7 +46,7 @@ internal sealed partial class Menus
     // per kind, the row's height
     private static float RowHeight(int kind)
     {
-        if (kind == 0) return MakerRows;
+        if (kind == 0) return 18;
         return kind == 2 ? 26 : 36;
     }
 

@@ -12,16 +12,16 @@ namespace GameOrient
         {
             FitChoices();
             var rows = RunRows();
-            float w = Math.Min(1100f, MapView.Width - ListAir);
+            float w = Math.Min(1100f, MapView.Width - 24f);
             float h = Math.Min(1056f, 1000f);
-            Rect panel = new Rect((MapView.Width - w) / 2f, Math.Max(StepAir, (1080f - h) / 2f), w, h);
-            float boxW = (w - SwedenW - 40f) / 3f;
+            Rect panel = new Rect((MapView.Width - w) / 2f, Math.Max(12f, (1080f - h) / 2f), w, h);
+            float boxW = (w - 48f - 40f) / 3f;
             float boxY = panel.y + 76f + 30f;
             float boxH = 136f;
-            float listY = boxY + boxH + ListAir;
-            float listBottom = panel.yMax - 84f - SymTextPx;
+            float listY = boxY + boxH + 24f;
+            float listBottom = panel.yMax - 84f - 16f;
             listH = Math.Max(36f, listBottom - listY);
-            listFrame = new Rect(panel.x + ListAir, listY, w - SwedenW, listH);
+            listFrame = new Rect(panel.x + ListAir, listY, w - 48f, listH);
             resultsScroll = Math.Max(0, Math.Min(resultsScroll, MaxResultsScroll(rows)));
             var boxes = new[] { ResultBox(0), ResultBox(1), ResultBox(2) };
 
@@ -29,8 +29,8 @@ namespace GameOrient
             Gfx.Panel(panel, 245);
             for (int b = 0; b < 3; b++)
             {
-                Rect frame = boxFrames[b] = new Rect(panel.x + ListAir + b * (boxW + SymNamePx), boxY, boxW, boxH);
-                Gfx.Fill(frame, WithAlpha(Gfx.Purple, MakerRows));
+                Rect frame = boxFrames[b] = new Rect(panel.x + ListAir + b * (boxW + 20f), boxY, boxW, boxH);
+                Gfx.Fill(frame, WithAlpha(Gfx.Purple, 18));
                 if (resultsFocus == b)
                 {
                     Gfx.Fill(new Rect(frame.x, frame.y, frame.width, 2), Gfx.Purple);
@@ -53,7 +53,7 @@ namespace GameOrient
             for (int i = resultsScroll; i < rows.Count && y + RowHeight(rows[i].Item4) <= listY + listH; i++)
             {
                 float rowH = RowHeight(rows[i].Item4);
-                Rect row = new Rect(panel.x + ListAir, y, w - SwedenW, rows[i].Item4 == 3 ? rowH - 6 : rowH);
+                Rect row = new Rect(panel.x + ListAir, y, w - 48f, rows[i].Item4 == 3 ? rowH - 6 : rowH);
                 y += rowH;
                 resultsRects.Add(row);
                 if (rows[i].Item2 != null)
@@ -61,28 +61,28 @@ namespace GameOrient
             }
             Gfx.End();
 
-            Gfx.Label(new Rect(panel.x + ListAir, panel.y + SymTextPx, w - SwedenW, 40),
+            Gfx.Label(new Rect(panel.x + ListAir, panel.y + 16f, w - 48f, 40),
                 string.Format("{0}. ", Num(9)) + Lang.T("Resultater", "Results", "Resultat"), 26.7f, Gfx.Purple, true, TextAnchor.UpperLeft);
             for (int b = 0; b < 3; b++)
             {
                 Rect frame = boxFrames[b];
                 var box = boxes[b];
-                Gfx.Label(new Rect(frame.x + 4, frame.y - 28, frame.width - 8, ListAir), box.Item1, SymTextPx, Gfx.Ink, true, TextAnchor.UpperLeft);
+                Gfx.Label(new Rect(frame.x + 4, frame.y - 28, frame.width - 8, 24), box.Item1, SymTextPx, Gfx.Ink, true, TextAnchor.UpperLeft);
                 int count = box.Item2.Count;
                 if (count > 4)
-                    Gfx.Label(new Rect(frame.x + 4, frame.y - 28, frame.width - 8, ListAir),
+                    Gfx.Label(new Rect(frame.x + 4, frame.y - 28, frame.width - 8, 24),
                         string.Format("{0}–{1} ", boxScroll[b] + 1, boxScroll[b] + 4) + Lang.T("av", "of", "av") + string.Format(" {0}", count),
                         13.3f, Gfx.Hint, false, TextAnchor.MiddleRight);
                 for (int i = 0; i < boxRects[b].Count; i++)
                 {
                     Rect r = boxRects[b][i];
                     bool chosen = boxScroll[b] + i == box.Item3;
-                    Gfx.Label(new Rect(r.x + FlagGap, r.y, r.width - SymNamePx, r.height), box.Item2[boxScroll[b] + i], 15f,
+                    Gfx.Label(new Rect(r.x + 10f, r.y, r.width - 20f, r.height), box.Item2[boxScroll[b] + i], 15f,
                         chosen ? Color.white : Gfx.Ink, true, TextAnchor.MiddleLeft);
                 }
                 if (count == 0 && b == 0)
-                    Gfx.Label(new Rect(frame.x + SymBarW, frame.y + 8, frame.width - 28, 32),
-                        Lang.T("Ingen løp ennå", "No runs yet", "Inga lopp ännu"), SymBarW, Gfx.Hint, false, TextAnchor.MiddleLeft);
+                    Gfx.Label(new Rect(frame.x + 14, frame.y + 8, frame.width - 28, 32),
+                        Lang.T("Ingen løp ennå", "No runs yet", "Inga lopp ännu"), 14f, Gfx.Hint, false, TextAnchor.MiddleLeft);
             }
 
             if (rows.Count == 0)
@@ -94,7 +94,7 @@ namespace GameOrient
             }
             else
             {
-                float[] cols = { 44, 90, 290, 390, 540, 650, AboutW };
+                float[] cols = { 44, 90, 290, 390, 540, 650, 780 };
                 againRects.Clear();
                 binRects.Clear();
                 tickRects.Clear();
@@ -104,7 +104,7 @@ namespace GameOrient
                     Rect row = resultsRects[i];
                     bool anyCheat = item.Item1.Any(x => x.Cheated);
                     if (item.Item4 == 1)
-                        Gfx.Label(new Rect(row.x + 8, row.y, row.width - SymTextPx, row.height), CourseHead(item.Item1), 17f, Gfx.Purple, true, TextAnchor.MiddleLeft);
+                        Gfx.Label(new Rect(row.x + 8, row.y, row.width - 16, row.height), CourseHead(item.Item1), 17f, Gfx.Purple, true, TextAnchor.MiddleLeft);
                     if (item.Item4 == 2)
                     {
                         var heads = new List<string> {
@@ -118,7 +118,7 @@ namespace GameOrient
                         if (anyCheat) heads.Add(Lang.T("Juksetall", "Cheat count", "Fusktal"));
                         for (int c = 0; c < heads.Count; c++)
                             Gfx.Label(new Rect(row.x + cols[c], row.y, 160, row.height), heads[c], 13.3f, Gfx.Hint, true, TextAnchor.MiddleLeft);
-                        Gfx.Label(new Rect(row.xMax - 40 - AboutTextH, row.y, AboutTextH, row.height), Lang.T("Dato", "Date", "Datum"), 13.3f, Gfx.Hint, true, TextAnchor.MiddleLeft);
+                        Gfx.Label(new Rect(row.xMax - 40 - 150, row.y, 150, row.height), Lang.T("Dato", "Date", "Datum"), 13.3f, Gfx.Hint, true, TextAnchor.MiddleLeft);
                     }
                     if (item.Item2 == null)
                     {
@@ -131,7 +131,7 @@ namespace GameOrient
                     RunResult run = item.Item2;
                     bool selected = resultsScroll + i == resultsRow && resultsFocus == 3;
                     Rect tick = item.Item1.Count >= 2
-                        ? new Rect(row.x + StepAir, row.y + (row.height - SymNamePx) / 2f, SymNamePx, SymNamePx)
+                        ? new Rect(row.x + 12f, row.y + (row.height - 20f) / 2f, 20f, 20f)
                         : Rect.zero;
                     tickRects.Add(tick);
                     if (tick.width > 0)
@@ -140,8 +140,8 @@ namespace GameOrient
                         Color inside = selected ? Gfx.Purple : Color.white;
                         Gfx.Begin(shapes);
                         Gfx.Fill(tick, edge);
-                        Gfx.Fill(new Rect(tick.x + 2, tick.y + 2, SymTextPx, SymTextPx), inside);
-                        if (RunsTicked.Contains(run.When)) Gfx.Fill(new Rect(tick.x + 5, tick.y + 5, FlagGap, FlagGap), edge);
+                        Gfx.Fill(new Rect(tick.x + 2, tick.y + 2, 16, 16), inside);
+                        if (RunsTicked.Contains(run.When)) Gfx.Fill(new Rect(tick.x + 5, tick.y + 5, 10, 10), edge);
                         Gfx.End();
                     }
 
@@ -173,7 +173,7 @@ namespace GameOrient
                     if (anyCheat) cells.Add(run.Cheated ? string.Format("{0}", run.Cheats) : "0");
                     for (int c = 0; c < cells.Count; c++)
                         Gfx.Label(new Rect(row.x + cols[c], row.y, c + 1 < cols.Length ? cols[c + 1] - cols[c] : 300, row.height), cells[c], SymTextPx, ink, true, TextAnchor.MiddleLeft);
-                    Gfx.Label(new Rect(row.xMax - 40 - AboutTextH, row.y, AboutTextH, row.height), run.When.ToString("dd.MM.yy HH:mm"), SymTextPx, ink, true, TextAnchor.MiddleLeft);
+                    Gfx.Label(new Rect(row.xMax - 40 - 150, row.y, 150, row.height), run.When.ToString("dd.MM.yy HH:mm"), SymTextPx, ink, true, TextAnchor.MiddleLeft);
                 }
             }
 
@@ -191,13 +191,13 @@ namespace GameOrient
         {
             Rect p = PublishPanel();
             bool have = name != null;
-            PublishYes = new Rect(p.x + 28, p.yMax - 72, (p.width - 56 - SymNamePx) / 2f, BritainW);
-            PublishNo = have ? new Rect(PublishYes.xMax + SymNamePx, PublishYes.y, PublishYes.width, BritainW) : Rect.zero;
-            if (!have) PublishYes = new Rect(p.x + (p.width - 2f * 120) / 2f, p.yMax - 72, 240, BritainW);
+            PublishYes = new Rect(p.x + 28, p.yMax - 72, (p.width - 56 - 20) / 2f, 50);
+            PublishNo = have ? new Rect(PublishYes.xMax + 20, PublishYes.y, PublishYes.width, 50) : Rect.zero;
+            if (!have) PublishYes = new Rect(p.x + (p.width - 2f * 120) / 2f, p.yMax - 72, 240, 50);
             Gfx.Begin(shapes);
             Gfx.Fill(new Rect(0, 0, MapView.Width, 1080), new Color(0, 0, 0, 0.35f));
             Gfx.Panel(p, 252);
-            Gfx.RoundOutline(p, FlagGap, 2, Gfx.Purple);
+            Gfx.RoundOutline(p, 10, 2, Gfx.Purple);
             Gfx.End();
             Gfx.Label(new Rect(p.x + 28, p.y + 18, p.width - 56, 40),
                 have ? Lang.T("Vil du publisere resultatet ditt?", "Do you want to publish your result?", "Vill du publicera ditt resultat?")
@@ -206,11 +206,11 @@ namespace GameOrient
             Gfx.Label(new Rect(p.x + 28, p.y + 66, p.width - 56, 26), title + " · " + Race.Fmt(total), SymTextPx, Gfx.Ink, true, TextAnchor.MiddleLeft);
             if (have)
             {
-                Gfx.Label(new Rect(p.x + 28, p.y + 100, GuideHeadW, 34), Lang.T("Navn på Steam:", "Name on Steam:", "Namn på Steam:"), SymTextPx, Gfx.Hint, false, TextAnchor.MiddleLeft);
+                Gfx.Label(new Rect(p.x + 28, p.y + 100, 170, 34), Lang.T("Navn på Steam:", "Name on Steam:", "Namn på Steam:"), SymTextPx, Gfx.Hint, false, TextAnchor.MiddleLeft);
                 Gfx.Label(new Rect(p.x + 198, p.y + 100, p.width - 226, 34), name, 22, Gfx.Purple, true, TextAnchor.MiddleLeft);
-                Gfx.Label(new Rect(p.x + 28, p.y + 140, p.width - 56, BritainW),
+                Gfx.Label(new Rect(p.x + 28, p.y + 140, p.width - 56, 50),
                     Lang.T("Tiden kommer på topplisten på Steam under dette navnet. Navnet endrer du i Steam.", "The time goes on the Steam leaderboard under this name. You change the name in Steam.", "Tiden hamnar på topplistan på Steam under det här namnet. Namnet ändrar du i Steam."),
-                    SymBarW, Gfx.Hint, false, TextAnchor.UpperLeft, true);
+                    14f, Gfx.Hint, false, TextAnchor.UpperLeft, true);
             }
             else
                 Gfx.Label(new Rect(p.x + 28, p.y + 100, p.width - 56, 80),
@@ -224,12 +224,12 @@ namespace GameOrient
         public static void DrawKeepDnf(Material shapes)
         {
             Rect p = new Rect((MapView.Width - 600) / 2f, 425, 600, 230);
-            KeepYes = new Rect(p.x + 28, p.yMax - 72, (p.width - 56 - SymNamePx) / 2f, BritainW);
-            KeepNo = new Rect(KeepYes.xMax + SymNamePx, KeepYes.y, KeepYes.width, BritainW);
+            KeepYes = new Rect(p.x + 28, p.yMax - 72, (p.width - 56 - 20) / 2f, 50);
+            KeepNo = new Rect(KeepYes.xMax + 20, KeepYes.y, KeepYes.width, 50);
             Gfx.Begin(shapes);
             Gfx.Fill(new Rect(0, 0, MapView.Width, 1080), new Color(0, 0, 0, 0.35f));
             Gfx.Panel(p, 252);
-            Gfx.RoundOutline(p, FlagGap, 2, Gfx.Purple);
+            Gfx.RoundOutline(p, 10, 2, Gfx.Purple);
             Gfx.End();
             Gfx.Label(new Rect(p.x + 28, p.y + 18, p.width - 56, 40),
                 Lang.T("Du brøt løpet", "You gave up the race", "Du bröt loppet"), 24f, Gfx.Purple, true);
@@ -262,7 +262,7 @@ namespace GameOrient
             Gfx.Fill(new Rect(body.x, body.y, 2, body.height), cl);
             Gfx.Fill(new Rect(body.xMax - 2, body.y, 2, body.height), cl);
             Gfx.Fill(new Rect(body.x, body.yMax - 2, body.width, 2), cl);
-            for (int f = 0; f < 2; f++) Gfx.Fill(new Rect(body.x + 3.75f + f * 3, body.y + PreviewZoomStart, 1.5f, body.height - 6), cl);
+            for (int f = 0; f < 2; f++) Gfx.Fill(new Rect(body.x + 3.75f + f * 3, body.y + 2.5f, 1.5f, body.height - 6), cl);
             Gfx.End();
         }
 
@@ -274,7 +274,7 @@ namespace GameOrient
             Gfx.Begin(shapes);
             Gfx.Fill(new Rect(0, 0, MapView.Width, 1080), new Color(0, 0, 0, 0.35f));
             Gfx.Panel(p, 252);
-            Gfx.RoundOutline(p, FlagGap, 2, Gfx.Purple);
+            Gfx.RoundOutline(p, 10, 2, Gfx.Purple);
             Rect yes = DeleteYes();
             Gfx.Fill(yes, yes.Contains(MouseNow()) ? (Color)new Color32(200, 40, 40, 255) : Gfx.Red);
             Gfx.End();

@@ -35,7 +35,7 @@ internal sealed partial class Menus
             droneSceneSeed = seed;
         }
         if (!dronePlaced) PlaceDrone();
-        var side = Mathf.Clamp((int)(r.width * MapView.Ui), SizeMaxCm, Quality.DroneSide);
+        var side = Mathf.Clamp((int)(r.width * MapView.Ui), 200, Quality.DroneSide);
         var k = Keyboard.current;
         if (droneFlying && k != null && (Arrows.Up(k) || Arrows.Down(k) || Arrows.Left(k) || Arrows.Right(k)))
             side = side * 4 / 5;
@@ -259,10 +259,10 @@ internal sealed partial class Menus
         {
             GUI.DrawTexture(new Rect(r.x * ui, r.y * ui, r.width * ui, r.height * ui), painted);
             var note2 = Lang.T("Kartet tegnes mens det lages", "The map is drawn as it is made", "Kartan ritas medan den skapas");
-            var w = Gfx.Measure(note2, 12.5f).x + SymTextPx;
+            var w = Gfx.Measure(note2, 12.5f).x + 16f;
             var tip = new Rect(r.xMax - w - 4f, r.yMax - 26f, w, 22f);
             Gfx.Begin(shapes);
-            Gfx.Fill(tip, new Color32(248, 246, 238, SizeMaxCm));
+            Gfx.Fill(tip, new Color32(248, 246, 238, 200));
             Gfx.End();
             Gfx.Label(tip, note2, 12.5f, Gfx.Hint, false, TextAnchor.MiddleCenter);
         }
@@ -299,14 +299,14 @@ internal sealed partial class Menus
                     ? Lang.T(string.Format("×{0:0.0} · Hjul: zoom · Dra eller piltaster: flytt · Shift: fortere", 1f / side), string.Format("×{0:0.0} · Wheel: zoom · Drag or arrow keys: move · Shift: faster", 1f / side), string.Format("×{0:0.0} · Hjul: zoom · Dra eller piltangenter: flytta · Shift: fortare", 1f / side))
                     : Lang.T("Hjul: zoom", "Wheel: zoom", "Hjul: zoom");
             }
-            var w = Gfx.Measure(note, 12.5f).x + SymTextPx;
+            var w = Gfx.Measure(note, 12.5f).x + 16f;
             var tip = new Rect(r.xMax - w - 4f, r.yMax - 26f, w, 22f);
             Gfx.Begin(shapes);
-            Gfx.Fill(tip, new Color32(248, 246, 238, SizeMaxCm));
+            Gfx.Fill(tip, new Color32(248, 246, 238, 200));
             Gfx.End();
             Gfx.Label(tip, note, 12.5f, Gfx.Hint, false, TextAnchor.MiddleCenter);
         }
-        else Gfx.Label(new Rect(r.x + 30f, r.y + 30f, r.width - DroneSpeed, r.height - DroneSpeed), note, SymTextPx, Gfx.Hint, false, TextAnchor.MiddleCenter, true);
+        else Gfx.Label(new Rect(r.x + 30f, r.y + 30f, r.width - 60f, r.height - 60f), note, SymTextPx, Gfx.Hint, false, TextAnchor.MiddleCenter, true);
         if (map == null)
         {
             if (help != null) Gfx.Label(new Rect(r.x, r.yMax + 44f + 8f, r.width, 92f), help, 13.3f, Gfx.Ink, false, TextAnchor.UpperLeft, true);
@@ -334,9 +334,9 @@ internal sealed partial class Menus
             Gfx.Label(new Rect(r.x, y, r.width, 92f), help, 13.3f, Gfx.Ink, false, TextAnchor.UpperLeft, true);
             return;
         }
-        Gfx.Label(new Rect(r.x, y, r.width, ListAir), map.Name + ": " + map.About, 14.7f, Gfx.Purple, true, TextAnchor.UpperLeft);
+        Gfx.Label(new Rect(r.x, y, r.width, 24f), map.Name + ": " + map.About, 14.7f, Gfx.Purple, true, TextAnchor.UpperLeft);
         if (fig == null) return;
-        Gfx.Label(new Rect(r.x, y + ListAir, r.width, DroneSpeed),
+        Gfx.Label(new Rect(r.x, y + 24f, r.width, 60f),
             Lang.T("Lettløpt skog " + P(fig.Forest) + " · åpen mark " + P(fig.Open) + " · tett skog " + P(fig.Dense) + " · myr " + P(fig.Marsh) + " · bart fjell " + P(fig.Rock)
                 + "\n" + $"{fig.Ponds} tjern · høydeforskjell {Math.Round((double)fig.Height)} m · helning i snitt {P(fig.Slope)}",
                 "Easy forest " + P(fig.Forest) + " · open land " + P(fig.Open) + " · dense forest " + P(fig.Dense) + " · marsh " + P(fig.Marsh) + " · bare rock " + P(fig.Rock)
@@ -370,13 +370,13 @@ internal sealed partial class Menus
         var b = new Rect((MapView.Width - 760f) / 2f, 902f, 760f, 118f);
         Gfx.Begin(shapes);
         if (!scene) Gfx.Fill(new Rect(0f, 0f, MapView.Width, 1080f), new Color32(28, 34, 28, 255));
-        Gfx.Fill(b, new Color32(RunnerNameMax, NameMax, RunnerNameMax, 170));
+        Gfx.Fill(b, new Color32(20, 24, 20, 170));
         Gfx.End();
         var dots = (int)(Time.unscaledTime * 3f) % 4;
-        Gfx.Label(new Rect(b.x + ListAir, b.y + SymTextPx, 712f, 34f),
+        Gfx.Label(new Rect(b.x + 24f, b.y + 16f, 712f, 34f),
             Lang.T("Henter frem det gamle kartet", "Fetching the old map", "Hämtar den gamla kartan") + new string('.', dots),
             23f, Color.white, true, TextAnchor.MiddleCenter);
-        Gfx.Label(new Rect(b.x + ListAir, b.y + 56f, 712f, BritainW),
+        Gfx.Label(new Rect(b.x + 24f, b.y + 56f, 712f, 50f),
             Lang.T("Det tar litt tid å lage kartet og løypa på nytt. Nyt utsikten så lenge.",
                    "It takes a little while to make the map and the course again. Enjoy the view meanwhile.",
                    "Det tar en stund att skapa kartan och banan igen. Njut av utsikten så länge.")
@@ -386,8 +386,8 @@ internal sealed partial class Menus
 
     /// <summary>Ruten som spør om sletting, midt i bildet, med ja-knappen til venstre og nei-knappen til høyre.</summary>
     private static Rect DeletePanel() => new Rect((MapView.Width - 560f) / 2f, 425f, 560f, 230f);
-    private static Rect DeleteYes() { var p = DeletePanel(); return new Rect(p.x + 28f, p.yMax - 72f, (p.width - 56f - SymNamePx) / 2f, BritainW); }
-    private static Rect DeleteNo() { var y = DeleteYes(); return new Rect(y.xMax + SymNamePx, y.y, y.width, y.height); }
+    private static Rect DeleteYes() { var p = DeletePanel(); return new Rect(p.x + 28f, p.yMax - 72f, (p.width - 56f - 20f) / 2f, 50f); }
+    private static Rect DeleteNo() { var y = DeleteYes(); return new Rect(y.xMax + 20f, y.y, y.width, y.height); }
 
     /// <summary>Åpner resultatlisten med de samme filtrene som sist, og markerer løpet som nettopp ble løpt
     /// når det står i listen.</summary>
@@ -419,7 +419,7 @@ internal sealed partial class Menus
     private static Rect ResultsMenuRect(int i)
     {
         var panel = ResultsMenuPanel();
-        return new Rect(panel.x + ListAir, panel.y + 86f + i * ItemH, panel.width - SwedenW, 47f);
+        return new Rect(panel.x + ListAir, panel.y + 86f + i * ItemH, panel.width - 48f, 47f);
     }
 
     private void ResultsMenuKeys(Keyboard k)
@@ -451,11 +451,11 @@ internal sealed partial class Menus
         Gfx.Panel(d, 245);
         Gfx.Fill(ResultsMenuRect(resultsMenuRow), WithAlpha(Gfx.Purple, 40));
         Gfx.End();
-        Gfx.Label(new Rect(d.x + ListAir, d.y + SymTextPx, d.width - SwedenW, 40f), "10. " + Lang.T("Resultater", "Results", "Resultat"), 26.7f, Gfx.Purple, true, TextAnchor.UpperLeft);
+        Gfx.Label(new Rect(d.x + ListAir, d.y + 16f, d.width - 48f, 40f), "10. " + Lang.T("Resultater", "Results", "Resultat"), 26.7f, Gfx.Purple, true, TextAnchor.UpperLeft);
         for (var i = 0; i < 2; i++)
         {
             var r = ResultsMenuRect(i);
-            Gfx.Label(new Rect(r.x + SymBarW, r.y, r.width - 28f, r.height),
+            Gfx.Label(new Rect(r.x + 14f, r.y, r.width - 28f, r.height),
                 $"10.{i + 1}  {ResultsMenuName(i)}", SymNamePx, i == resultsMenuRow ? Gfx.Purple : Gfx.Ink, true, TextAnchor.MiddleLeft);
         }
         drawnBack = BackButton(d, false);

@@ -27,18 +27,18 @@ namespace GameOrient
 
             bool speed = Now == Page.Speed;
             bool tune = Now == Page.Timing;
-            float panel = speed ? GrowSide : 620, taller = speed ? panel + 640 : panel;
+            float panel = speed ? 600 : 620, taller = speed ? panel + 640 : panel;
             float valueCol = speed ? 250 : 200;
             // Built above the panel so its height is known: every page grows with what it lists.
             float below = tune ? 43.2f : 21.6f;                  // the name, and on the timing page the value under it
-            float fit = panel - BritainW;
+            float fit = panel - 50;
             float[] rowTall = new float[list.Length];
             float speedW = speed ? SpeedTables(new UnityEngine.Rect(0, 0, 640, 0), false, null) : 0;
-            float needed = SymBarW * (list.Length - 1);
+            float needed = 14f * (list.Length - 1);
             for (int i = 0; i < list.Length; i++)
             {
                 rowTall[i] = below + 4 + Gfx.Tall(list[i].Tall, 13.3f, fit)
-                    + FlagGap
+                    + 10
                     + ( UnderLine(i) ? 29.6f : 0 );                 // the Slower/Faster line under a pace row
                 needed += rowTall[i];
             }
@@ -65,12 +65,12 @@ namespace GameOrient
             float mapNoteH = Gfx.Tall(mapNote, 13.3f, fit);
             float partLines = 20.955f;
             float footH = Gfx.Tall(mapFoot, 13.3f, fit);
-            float mapPanel = speed ? 39.6f + mapNoteH + 6f + mapPart.Length * partLines + 4f + footH + FlagGap : 0f;
+            float mapPanel = speed ? 39.6f + mapNoteH + 6f + mapPart.Length * partLines + 4f + footH + 10f : 0f;
             needed += mapPanel;
             const float pageAir = 176;              // the pad above and below the rows in the panel
             float hh = pageAir + Math.Max(needed, speedW - 6);
-            Rect rect = new Rect(Now == Page.Weather ? DroneSpeed : (MapView.Width - taller) / 2,
-                Math.Max(StepAir, (1080 - hh) / 2), taller, hh);
+            Rect rect = new Rect(Now == Page.Weather ? 60 : (MapView.Width - taller) / 2,
+                Math.Max(12, (1080 - hh) / 2), taller, hh);
 
             // Where each row was drawn, for the touch controls.
             drawnRows = new Rect[list.Length];
@@ -80,8 +80,8 @@ namespace GameOrient
 
             for (int i = 0; i < list.Length; i++)
             {
-                drawnRows[i] = new Rect(rect.x + SymBarW, y - 6, panel - 28, rowTall[i] + 4);
-                y += rowTall[i] + SymBarW;
+                drawnRows[i] = new Rect(rect.x + 14, y - 6, panel - 28, rowTall[i] + 4);
+                y += rowTall[i] + 14;
             }
 
             // the panel, then the marked row on it
@@ -91,7 +91,7 @@ namespace GameOrient
             Gfx.End();
 
             int page = (int)Now;
-            Gfx.Label(new Rect(rect.x + ListAir, rect.y + SymTextPx, taller - SwedenW, 40),
+            Gfx.Label(new Rect(rect.x + ListAir, rect.y + 16, taller - 48, 40),
                 PageHead((Page)page), 26.7f, Gfx.Purple, true);
 
             y = rect.y + 76;
@@ -99,11 +99,11 @@ namespace GameOrient
             for (int i = 0; i < list.Length; i++)
             {
                 Color ink = (i == settingRow ? Gfx.Purple : Gfx.Ink);
-                Gfx.Label(new Rect(rect.x + 25, y, Now == Page.Timing ? panel - BritainW : valueCol - 25, 24), list[i].Head, SymTextPx, ink, true);
+                Gfx.Label(new Rect(rect.x + 25, y, Now == Page.Timing ? panel - 50 : valueCol - 25, 24), list[i].Head, SymTextPx, ink, true);
                 drawnMids[i] = (Now == Page.Timing ? rect.x + 25 : rect.x + valueCol) + Gfx.Measure(list[i].Sub, SymTextPx, true).x / 2;
                 if (Now == Page.Timing)
                 {
-                    Gfx.Label(new Rect(rect.x + 25, y + 21.6f, panel - BritainW, 24), list[i].Sub, SymTextPx, ink, true);
+                    Gfx.Label(new Rect(rect.x + 25, y + 21.6f, panel - 50, 24), list[i].Sub, SymTextPx, ink, true);
                 }
                 else if (rows[i] == Setting.Pace || rows[i] == Setting.RealPace)
                 {
@@ -112,20 +112,20 @@ namespace GameOrient
                     float left = under ? rect.x + 25 : rect.x + valueCol, tl = under ? y + below + 4 + Gfx.Tall(list[i].Tall, 13.3f, fit) + 6 : y;
                     float wf = Gfx.Measure(faster, 13.3f, false).x, wv = Gfx.Measure(list[i].Sub, SymTextPx, true).x;
                     Gfx.Label(new Rect(left, tl + 2, wf + 4, 24), faster, 13.3f, Gfx.Hint, false);
-                    Gfx.Label(new Rect(left + wf + FlagGap, tl, wv + 4, 24), list[i].Sub, SymTextPx, ink, true);
-                    drawnMids[i] = left + wf + FlagGap + wv / 2f;
-                    Gfx.Label(new Rect(left + wf + FlagGap + wv + FlagGap, tl + 2, Gfx.Measure(quicker, 13.3f, false).x + 4, 24), quicker, 13.3f, Gfx.Hint, false);
+                    Gfx.Label(new Rect(left + wf + 10, tl, wv + 4, 24), list[i].Sub, SymTextPx, ink, true);
+                    drawnMids[i] = left + wf + 10 + wv / 2f;
+                    Gfx.Label(new Rect(left + wf + 10 + wv + 10, tl + 2, Gfx.Measure(quicker, 13.3f, false).x + 4, 24), quicker, 13.3f, Gfx.Hint, false);
                 }
                 else
                     Gfx.Label(new Rect(rect.x + valueCol, y, panel - valueCol - 25, 24), list[i].Sub, SymTextPx, ink, true);
 
                 Gfx.Label(new Rect(rect.x + 25, y + below + 4, fit, rowTall[i]), list[i].Tall, 13.3f, Gfx.Hint, false, TextAnchor.UpperLeft, true);
-                y += rowTall[i] + SymBarW;
+                y += rowTall[i] + 14;
             }
 
             if (speed)
             {
-                Gfx.Label(new Rect(rect.x + 25, y, panel - BritainW, 24), mapHead, SymTextPx, Gfx.Ink, true);
+                Gfx.Label(new Rect(rect.x + 25, y, panel - 50, 24), mapHead, SymTextPx, Gfx.Ink, true);
                 y += 21.6f + 4;
                 Gfx.Label(new Rect(rect.x + 25, y, fit, mapNoteH + 4), mapNote, 13.3f, Gfx.Hint, false, TextAnchor.UpperLeft, true);
                 y += mapNoteH + 6;
@@ -139,7 +139,7 @@ namespace GameOrient
                 Gfx.Label(new Rect(rect.x + 25, y + 4, fit, footH + 4), mapFoot, 13.3f, Gfx.Hint, false, TextAnchor.UpperLeft, true);
             }
 
-            if (speed) SpeedTables(new Rect(rect.x + panel, rect.y + 76 - FlagGap, 640, speedW), true, shapes);
+            if (speed) SpeedTables(new Rect(rect.x + panel, rect.y + 76 - 10, 640, speedW), true, shapes);
 
             drawnBack = BackButton(rect, false);
             MenuButton(shapes, drawnBack, BackLabel, SymNamePx);
@@ -181,19 +181,19 @@ namespace GameOrient
             float rows = 0;
             for (int i = 0; i < steps.Length; i++)
             {
-                rowTall[i] = rowAir + Gfx.Tall(steps[i].sub, 13.3f, fit, false, true) + SymBarW;
+                rowTall[i] = rowAir + Gfx.Tall(steps[i].sub, 13.3f, fit, false, true) + 14;
                 rows += rowTall[i];
             }
 
             const float listTop = 76, pageAir = listTop + 84;       // head + the drawn shape below the last line
             float ph = pageAir + Math.Max(rows, 180);               // the ruler picture (400 px wide) is the tallest bit
-            Rect rect = new Rect((MapView.Width - taller) / 2, ListAir, taller, ph);
+            Rect rect = new Rect((MapView.Width - taller) / 2, 24, taller, ph);
             Gfx.Begin(shapes);
             Gfx.Panel(rect, 245);
             Gfx.End();
 
             int page = (int)Now;
-            Gfx.Label(new Rect(rect.x + ListAir, rect.y + SymTextPx, taller - SwedenW, 40),
+            Gfx.Label(new Rect(rect.x + ListAir, rect.y + 16, taller - 48, 40),
                 PageHead((Page)page), 26.7f, Gfx.Purple, true);
 
             float y = rect.y + listTop;
@@ -205,7 +205,7 @@ namespace GameOrient
                 Gfx.End();
                 Gfx.Label(new Rect(rect.x + 25, y - 2, number, 26), (i + 1).ToString(CultureInfo.InvariantCulture), SymTextPx,
                     UnityEngine.Color.white, true, TextAnchor.MiddleCenter);
-                Gfx.Label(new Rect(rect.x + 25 + 37, y, fit, ListAir), steps[i].head, SymTextPx, Gfx.Ink, true);
+                Gfx.Label(new Rect(rect.x + 25 + 37, y, fit, 24), steps[i].head, SymTextPx, Gfx.Ink, true);
                 Gfx.Label(new Rect(rect.x + 25 + 37, y + subGap + 4, fit, rowTall[i]), steps[i].sub, 13.3f, Gfx.Hint, false,
                     TextAnchor.UpperLeft, true, false, true);
                 y += rowTall[i];
@@ -229,7 +229,7 @@ namespace GameOrient
             float pt = len / Math.Max(1, cm);
             int cmsShown = (int)Math.Ceiling(cm + 1.2f);
             UnityEngine.Color32 paper = new UnityEngine.Color32(60, 45, 20, 255);
-            Rect band = new Rect(x0 - SymBarW, strip, Math.Min(a.xMax - (x0 - SymBarW), cmsShown * pt + SymBarW), stripH);
+            Rect band = new Rect(x0 - 14, strip, Math.Min(a.xMax - (x0 - 14), cmsShown * pt + 14), stripH);
 
             Gfx.Begin(shapes);
             Gfx.Line(null, new UnityEngine.Vector2(x0, scale), new UnityEngine.Vector2(x0 + len, scale), 2.5f, Gfx.Ink);
@@ -255,9 +255,9 @@ namespace GameOrient
             Gfx.Line(null, new UnityEngine.Vector2(x0 + len, scale + 4), new UnityEngine.Vector2(x0 + len, strip + stripH), 1.8f, edge);
             Gfx.End();
 
-            Gfx.Label(new Rect(x0 - 30, scale - 40, 60, 22), "0", SymBarW, Gfx.Ink, true, TextAnchor.UpperCenter);
+            Gfx.Label(new Rect(x0 - 30, scale - 40, 60, 22), "0", 14, Gfx.Ink, true, TextAnchor.UpperCenter);
             Gfx.Label(new Rect(x0 + len - 50, scale - 40, 100, 22), metres == 1000 ? "1 km" : metres + " m",
-                SymBarW, Gfx.Ink, true, TextAnchor.UpperCenter);
+                14, Gfx.Ink, true, TextAnchor.UpperCenter);
 
             // a digit at every centimetre, or at every second one where they stand close
             int every = pt >= 22 ? 1 : 2;
@@ -265,8 +265,8 @@ namespace GameOrient
             {
                 float x = x0 + cmI * pt;
                 if (x > band.xMax - 8) break;
-                Gfx.Label(new Rect(x - 15, strip + 15, 30, SymNamePx), cmI.ToString(CultureInfo.InvariantCulture),
-                    StepAir, paper, false, TextAnchor.UpperCenter);
+                Gfx.Label(new Rect(x - 15, strip + 15, 30, 20), cmI.ToString(CultureInfo.InvariantCulture),
+                    12, paper, false, TextAnchor.UpperCenter);
             }
 
             // what the two put together reads as: the number of centimetres to go by
@@ -299,7 +299,7 @@ namespace GameOrient
         {
             if (Settings == null) return;
             float want = Math.Max(1000, Settings.MapScale), secured = 108000 / (want * Math.Max(1, Settings.ScreenHeightCm));
-            float km = 1000 * secured, top = above.yMax + SymTextPx;
+            float km = 1000 * secured, top = above.yMax + 16;
             float avail = 1064 - top;
             float taller = UnityEngine.Mathf.Min(MapView.Width - 60, 1100);
             float panelH = avail;
@@ -309,21 +309,21 @@ namespace GameOrient
             Gfx.Panel(slot, 245);
             Gfx.End();
 
-            float labelW(string s) => Gfx.Measure(s, SymBarW, true).x + 6;
+            float labelW(string s) => Gfx.Measure(s, 14, true).x + 6;
             string bigger = Lang.T("Større målestokk", "Larger scale", "Större skala"),
                    smaller = Lang.T("Mindre målestokk", "Smaller scale", "Mindre skala"),
                    farther = Lang.T("Fjernere", "Farther", "Längre bort"),
                    nearer = Lang.T("Nærmere", "Closer", "Närmare");
             float lw = Math.Max(labelW(bigger), labelW(farther)), rw = Math.Max(labelW(smaller), labelW(nearer));
-            float track = Mathf.Min(380, slot.width - 28 - lw - rw - 28 - SymTextPx), x0 = slot.x + SymBarW + 8 + lw + SymBarW + (slot.width - 28 - SymTextPx - lw - rw - 28 - track) / 2;
+            float track = Mathf.Min(380, slot.width - 28 - lw - rw - 28 - 16), x0 = slot.x + 14 + 8 + lw + 14 + (slot.width - 28 - 16 - lw - rw - 28 - track) / 2;
             System.Func<float, float, string, string, bool, Setting, Rect> slider = (ty, at, left, right, held, which) =>
             {
                 Rect t = new Rect(x0, ty - 3, track, 6);
                 float thumbX = x0 + track * at;
                 Color ink = SettingsOn(Page.Scale)[Mathf.Clamp(settingRow, 0, 1)] == which ? Gfx.Purple : Gfx.Ink;
-                Gfx.Label(new Rect(x0 - SymBarW - lw, ty - 11, lw, 24), left, SymBarW, ink, true,
+                Gfx.Label(new Rect(x0 - 14 - lw, ty - 11, lw, 24), left, 14, ink, true,
                     TextAnchor.UpperRight);
-                Gfx.Label(new Rect(x0 + track + SymBarW, ty - 11, rw, 24), right, SymBarW, ink, true);
+                Gfx.Label(new Rect(x0 + track + 14, ty - 11, rw, 24), right, 14, ink, true);
                 Gfx.Begin(shapes);
                 Gfx.RoundRect(t, 3, new UnityEngine.Color32(200, 195, 185, 255), 15);
                 Gfx.RoundRect(new Rect(x0, ty - 3, Math.Max(6, thumbX - x0), 6), 3, Gfx.Purple, 15);
@@ -332,7 +332,7 @@ namespace GameOrient
                 Gfx.End();
                 return t;
             };
-            float track0 = top + SymBarW + SymNamePx - 2;
+            float track0 = top + 14 + 20 - 2;
             drawnScaleTrack = slider(track0, ScaleAt(Settings.MapScale), bigger,
                 smaller, dragging == Setting.MapScale, Setting.MapScale);
             drawnSizeTrack = slider(track0 + 40, SizeAt(Settings.ScreenHeightCm), farther,
@@ -341,7 +341,7 @@ namespace GameOrient
             // The picture of the screen sits between the sliders and the Back button,
             // and is no larger than a 1280x720 screen shown at this size.
             float pictW = slot.width - 88, pictH = slot.height - 28 - 84 - 86;
-            Rect picture = new Rect(slot.x + 44, slot.y + SymBarW + 86, pictW, pictH);
+            Rect picture = new Rect(slot.x + 44, slot.y + 14 + 86, pictW, pictH);
             if (picture.width > 1280 * secured) { picture.width = 1280 * secured; picture.x = slot.center.x - picture.width / 2; }
             if (picture.height > 720 * secured) { picture.y += (picture.height - 720 * secured) / 2; picture.height = 720 * secured; }
             if (Background != null)
@@ -357,23 +357,23 @@ namespace GameOrient
             int metres = km <= slot.width - 88 ? 1000 : km / 2 <= slot.width - 88 ? 500 : 200;
             rulerMetres = metres;
             float len = metres * secured;
-            float start = picture.center.x - len / 2, y = slot.yMax - SymBarW - 84 + 26, span = metres / 100;
+            float start = picture.center.x - len / 2, y = slot.yMax - 14 - 84 + 26, span = metres / 100;
             Gfx.Begin(shapes);
             Gfx.Line(null, new UnityEngine.Vector2(start, y), new UnityEngine.Vector2(start + len, y), 2.5f, Gfx.Ink);
             for (int i = 0; i <= span; i++)
             {
                 bool big = i == 0 || i == span, mid = metres == 1000 && i == 5;
-                float tall = big ? MakerRows : mid ? 13 : 7, x = start + len * i / span;
+                float tall = big ? 18 : mid ? 13 : 7, x = start + len * i / span;
                 Gfx.Line(null, new UnityEngine.Vector2(x, y - tall), new UnityEngine.Vector2(x, y + 1), big || mid ? 2.5f : 1.6f, Gfx.Ink);
             }
             Gfx.End();
-            Gfx.Label(new Rect(start - 30, y + 4, 60, 22), "0", SymBarW, Gfx.Ink, true, TextAnchor.UpperCenter);
-            if (metres == 1000) Gfx.Label(new Rect(start + len / 2 - 40, y + 4, 80, 22), "500 m", SymBarW, Gfx.Ink, true, TextAnchor.UpperCenter);
-            Gfx.Label(new Rect(start + len - 40, y + 4, 80, 22), metres == 1000 ? "1 km" : metres + " m", SymBarW, Gfx.Ink, true, TextAnchor.UpperCenter);
+            Gfx.Label(new Rect(start - 30, y + 4, 60, 22), "0", 14, Gfx.Ink, true, TextAnchor.UpperCenter);
+            if (metres == 1000) Gfx.Label(new Rect(start + len / 2 - 40, y + 4, 80, 22), "500 m", 14, Gfx.Ink, true, TextAnchor.UpperCenter);
+            Gfx.Label(new Rect(start + len - 40, y + 4, 80, 22), metres == 1000 ? "1 km" : metres + " m", 14, Gfx.Ink, true, TextAnchor.UpperCenter);
             string scale = (100000 / want).ToString("0.#", CultureInfo.InvariantCulture);
             string swedish = scale.Replace('.', ',');
             string ratio = string.Format("1:{0:# ###}", (int)want);
-            Gfx.Label(new Rect(slot.x + SymBarW, y + ListAir, slot.width - 28, 28),
+            Gfx.Label(new Rect(slot.x + 14, y + 24, slot.width - 28, 28),
                 Lang.T(ratio + " · 1 km = " + swedish + " cm på papiret", ratio + " · 1 km = " + scale + " cm on paper", ratio + " · 1 km = " + swedish + " cm på papperet"),
                 18, Gfx.Purple, true, TextAnchor.UpperCenter);
         }

@@ -97,7 +97,7 @@ namespace GameOrient
             {
                 Head(1, x0, col, 28, Lang.T("Løype", "Course", "Bana"));
                 var owns = MapOwnCourses();
-                for (int i = 0; i < owns.Count; i++) { l.Options.Add((1, OwnValue + i, new Rect(x0, y, col, ListAir))); y += SmallOptH; }
+                for (int i = 0; i < owns.Count; i++) { l.Options.Add((1, OwnValue + i, new Rect(x0, y, col, 24f))); y += SmallOptH; }
                 if (owns.Count == 0) { l.CourseHint = new Rect(x0, y, col, ItemH); y += ItemH; }
             }
             else if (!OwnOn)
@@ -106,8 +106,8 @@ namespace GameOrient
                 Opts(1, x0, col, SmallOptH, 3);
                 if (menuType == CourseType.Custom && !RankedOn)
                 {
-                    l.KmRow = new Rect(x0, y, col, ListAir); y += SmallOptH;
-                    l.CountRow = new Rect(x0, y, col, ListAir); y += SmallOptH;
+                    l.KmRow = new Rect(x0, y, col, 24f); y += SmallOptH;
+                    l.CountRow = new Rect(x0, y, col, 24f); y += SmallOptH;
                 }
             }
             float lBottom = y;

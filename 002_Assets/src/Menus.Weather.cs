@@ -40,11 +40,11 @@ internal sealed partial class Menus
             case Weather.Kind.ThickFog: Gfx.Fill(full, new Color32(224, 226, 229, 230)); break;
             case Weather.Kind.SeaFog: Gfx.Fill(full, new Color32(206, 214, 220, 205)); break;
             case Weather.Kind.Dusk:
-                for (int i = 0; i < StepCount; i++)
+                for (int i = 0; i < 12; i++)
                 {
                     float f = i / 11f;
-                    Gfx.Fill(new Rect(0, h * i / StepAir, w,
-                                          h / StepAir + 1),
+                    Gfx.Fill(new Rect(0, h * i / 12f, w,
+                                          h / 12f + 1),
                              Color.Lerp(new Color32(18, 26, 64, 190), new Color32(150, 80, 40, 150),
                                         f * f));
                 }
@@ -54,11 +54,11 @@ internal sealed partial class Menus
                 Gfx.Fill(full, new Color32(4, 6, 14, 225));
                 break;
             case Weather.Kind.Sunrise:
-                for (int i = 0; i < StepCount; i++)
+                for (int i = 0; i < 12; i++)
                 {
                     float f = i / 11f;
-                    Gfx.Fill(new Rect(0, h * i / StepAir, w,
-                                          h / StepAir + 1),
+                    Gfx.Fill(new Rect(0, h * i / 12f, w,
+                                          h / 12f + 1),
                              Color.Lerp(new Color32(110, 150, 210, 110), new Color32(250, 190, 110, 120),
                                         f * f));
                 }
@@ -180,13 +180,13 @@ internal sealed partial class Menus
         string help = WeatherHelp(WeatherChoices[chosen]);
         float helpW = 384f;
         float helpH = Gfx.Tall(help, 13.3f, helpW, false, false);
-        float H = 76 + (n + 1) * 30f + StepAir + helpH + 40 + 84;
-        var panel = weatherPanel = new Rect(DroneSpeed, Mathf.Max(StepAir, (1080f - H) / 2), 440, H);
+        float H = 76 + (n + 1) * 30f + 12 + helpH + 40 + 84;
+        var panel = weatherPanel = new Rect(60, Mathf.Max(12, (1080f - H) / 2), 440, H);
         weatherClearHead = new Rect(panel.x + 28, panel.y + 76, 384, SmallOptH);
         drawnRows = new Rect[n];
         for (int i = 0; i < n; i++)
         {
-            float x = panel.x + 28 + (i < 4 ? ListAir : 0f);
+            float x = panel.x + 28 + (i < 4 ? 24f : 0f);
             drawnRows[i] = new Rect(x, panel.y + 76 + (i + 1) * 30f, panel.x + 440 - 28 - x, SmallOptH);
         }
 
@@ -194,13 +194,13 @@ internal sealed partial class Menus
         Gfx.Begin(shapes);
         Gfx.Panel(panel, 245);
         if (chosen >= 4 && weatherClearHead.Contains(mouse))
-            Gfx.Fill(weatherClearHead, WithAlpha(Gfx.Purple, DevItem));
+            Gfx.Fill(weatherClearHead, WithAlpha(Gfx.Purple, 16));
         for (int i = 0; i < n; i++)
         {
             var r = drawnRows[i];
             bool on = i == chosen;
             if (on) Gfx.Fill(r, WithAlpha(Gfx.Purple, 34));
-            else if (r.Contains(mouse)) Gfx.Fill(r, WithAlpha(Gfx.Purple, DevItem));
+            else if (r.Contains(mouse)) Gfx.Fill(r, WithAlpha(Gfx.Purple, 16));
             var box = new Rect(r.xMax - 18 - 8, r.y + (r.height - 18) / 2, 18, 18);
             Gfx.Fill(box, Color.white);
             Gfx.Outline(box, 1.5f, on ? Gfx.Purple : (Color)new Color32(150, 145, 135, 255));
@@ -212,8 +212,8 @@ internal sealed partial class Menus
         }
 
         Gfx.End();
-        Gfx.Label(new Rect(panel.x + ListAir, panel.y + SymTextPx, 392, 40), PageHead(Now), 26.7f, Gfx.Purple, true);
-        Gfx.Label(new Rect(weatherClearHead.x + FlagGap, weatherClearHead.y, weatherClearHead.width - 44, weatherClearHead.height),
+        Gfx.Label(new Rect(panel.x + ListAir, panel.y + 16, 392, 40), PageHead(Now), 26.7f, Gfx.Purple, true);
+        Gfx.Label(new Rect(weatherClearHead.x + 10, weatherClearHead.y, weatherClearHead.width - 44, weatherClearHead.height),
             Lang.T("Klart", "Clear", "Klart"), 15f, chosen < 4 ? Gfx.Purple : Gfx.Ink, chosen < 4, TextAnchor.MiddleLeft);
         for (int i = 0; i < n; i++)
         {
@@ -221,11 +221,11 @@ internal sealed partial class Menus
             string label = i < 4 && WeatherChoices[i] is Weather.Kind kind
                 ? ClearTimeLabel(kind)
                 : WeatherLabel(WeatherChoices[i]);
-            Gfx.Label(new Rect(r.x + FlagGap, r.y, r.width - 44, r.height), label, 15f,
+            Gfx.Label(new Rect(r.x + 10, r.y, r.width - 44, r.height), label, 15f,
                 i == chosen ? Gfx.Purple : Gfx.Ink, i == chosen, TextAnchor.MiddleLeft);
         }
 
-        Gfx.Label(new Rect(panel.x + 28, panel.y + 76 + (n + 1) * 30f + StepAir, helpW, helpH + 4), help, 13.3f,
+        Gfx.Label(new Rect(panel.x + 28, panel.y + 76 + (n + 1) * 30f + 12, helpW, helpH + 4), help, 13.3f,
             Gfx.Hint, false, TextAnchor.UpperLeft, true);
         drawnBack = BackButton(panel, false);
         MenuButton(shapes, drawnBack, BackLabel, SymNamePx);
@@ -366,7 +366,7 @@ internal sealed partial class Menus
         var helps = BackdropHelp;
         int chosen = BackdropOf(Settings);
         float H = 76 + names.Length * 82f + 30 + 84;
-        var panel = backdropPanel = new Rect(DroneSpeed, Mathf.Max(StepAir, (1080f - H) / 2), 620, H);
+        var panel = backdropPanel = new Rect(60, Mathf.Max(12, (1080f - H) / 2), 620, H);
         drawnRows = new Rect[names.Length];
         for (int i = 0; i < names.Length; i++)
             drawnRows[i] = new Rect(panel.x + ListAir, panel.y + 76 + i * 82, panel.width - 2 * ListAir, 74f);
@@ -375,7 +375,7 @@ internal sealed partial class Menus
         for (int i = 0; i < names.Length; i++)
             Gfx.Fill(drawnRows[i], i == backdropRow ? Gfx.Purple : WithAlpha(Gfx.Purple, 28));
         Gfx.End();
-        Gfx.Label(new Rect(panel.x + ListAir, panel.y + SymTextPx, panel.width - 2 * ListAir, 40), Lang.T("Kulisser", "Scenery", "Kulisser"), 26.7f,
+        Gfx.Label(new Rect(panel.x + ListAir, panel.y + 16, panel.width - 2 * ListAir, 40), Lang.T("Kulisser", "Scenery", "Kulisser"), 26.7f,
             Gfx.Purple, true);
         for (int i = 0; i < names.Length; i++)
         {

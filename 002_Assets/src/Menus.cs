@@ -318,7 +318,7 @@ namespace GameOrient
         Rect MainPanel()
         {
             const float w = 820f;
-            var h = SymBottom + MainRows * ItemH + SymTextPx + VersionH + (InRace ? 72 : 0);
+            var h = 96f + MainRows * ItemH + 16f + VersionH + (InRace ? 72 : 0);
             return new Rect((MapView.Width - w) / 2f, System.Math.Max(12, (1080 - h) / 2f), w, h);
         }
 
