@@ -423,7 +423,7 @@ namespace GameOrient {
       menus.InRace = false;
       var terrains = WorldCache.Folder();
       menus.TerrainDir = terrains;
-      menus.MapReady = seed => WorldCache.Has(seed, 3600, terrains);
+      menus.MapReady = seed => WorldCache.Has(seed, Maps.Size, terrains);
       MenuBackground.Choose(menus, terrains, false, 0);
       this.shapeMat = new Material(this.mapShader != null
           ? this.mapShader
@@ -509,7 +509,7 @@ namespace GameOrient {
             Debug.Log("GameOrient Topptur: " + Topptur.LastTiming);
           }
         } else {
-          made = WorldCache.Get(req.Seed, 3600, cacheDir, out cacheHit, null);
+          made = WorldCache.Get(req.Seed, Maps.Size, cacheDir, out cacheHit, null);
         }
         this.readMs = watch.ElapsedMilliseconds;
         var controls = Things.Place(made,
