@@ -9,7 +9,7 @@ using Xunit;
 
 namespace GameOrient.Tests;
 
-/// <summary>The developer's tools (issue 12), reached with Ctrl+G and the password in Dev.cs: the overlay, the developer
+/// <summary>The developer's tools, reached with Ctrl+G and the password in Dev.cs: the overlay, the developer
 /// page, snapshots and the test keys. The races are on the real map Sognsvann (11.1), the quickest to make. Each test
 /// turns developer mode off again, so that the other tests see the game as a player does.</summary>
 [Collection(Game.Name)]

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace GameOrient.Tests;
 
-/// <summary>The results, the map workshop, the settings, the language and the info pages (issue 11), from the main menu
+/// <summary>The results, the map workshop, the settings, the language and the info pages, from the main menu
 /// with the keys and clicks a player uses. Kept runs are laid down through the game's own ResultStore (as a race's
 /// KeepResult keeps them); what a page keeps is read back from its file, as the next start reads it. Each test puts
 /// back what it changed, so that the other tests meet the game as it starts.</summary>

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace GameOrient.Tests;
 
-/// <summary>The other ways to play (issue 10), each from the main menu as a player plays it: the walk, an own course
+/// <summary>The other ways to play, each from the main menu as a player plays it: the walk, an own course
 /// set, run and deleted, the ranked race, and the game menu, the pause and the review and rerun of a leg in a race.</summary>
 [Collection(Game.Name)]
 public sealed class PlayTests(Game game)

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace GameOrient.Tests;
 
-/// <summary>The start (issue 8): the main menu, and a course race run from it with the keys, as a player runs it.</summary>
+/// <summary>The start: the main menu, and a course race run from it with the keys, as a player runs it.</summary>
 [Collection(Game.Name)]
 public sealed class StartTests(Game game)
 {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace GameOrient.Tests;
 
-/// <summary>Row 1 of the main menu, Demo and training (issue 10: jobs 6-11 and 36), from the main menu with the keys and
+/// <summary>Row 1 of the main menu, Demo and training (jobs 6-11 and 36), from the main menu with the keys and
 /// clicks a player uses. The walks are walked with the arrows (Walk), toward what the map shows; a done mark is put back
 /// to false first and read back from innstillinger.json, as the next start reads it.</summary>
 [Collection(Game.Name)]

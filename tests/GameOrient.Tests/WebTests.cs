@@ -9,7 +9,7 @@ using Xunit;
 
 namespace GameOrient.Tests;
 
-/// <summary>The game's web services (issue 9) as a player meets them: the stand-in server (stubs/WebServices) on a free
+/// <summary>The game's web services as a player meets them: the stand-in server (stubs/WebServices) on a free
 /// loopback port, and GAMEORIENT_WEB pointing the game at it. The feedback is sent from the shared game; the version
 /// check and the licence are asked at boot (and the build date read once a run), so those two jobs run the player
 /// (stubs/Player) as a process of their own, with a script.</summary>
