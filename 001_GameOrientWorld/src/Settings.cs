@@ -160,10 +160,10 @@ public static class Json
         if (Word(s, ref i, "true")) return true;
         if (Word(s, ref i, "false")) return false;
         if (Word(s, ref i, "null")) return null;
-        int start = i; while (i < s.Length && (char.IsDigit(s[i]) || c2s(s[i]))) i++;
+        int start = i; while (i < s.Length && (char.IsDigit(s[i]) || NumberChar(s[i]))) i++;
         if (i == start) throw new FormatException($"JSON: uventet tegn '{c}', tegn {i}");
         return double.Parse(s.Substring(start, i - start), NumberStyles.Float, CultureInfo.InvariantCulture);
-        static bool c2s(char x) => x is '-' or '+' or '.' or 'e' or 'E' or ',' ? x is not ',' : false;
+        static bool NumberChar(char x) => x is '-' or '+' or '.' or 'e' or 'E' or ',' ? x is not ',' : false;
     }
     static bool Word(string s, ref int i, string w) { if (string.CompareOrdinal(s, i, w, 0, w.Length) != 0) return false; i += w.Length; return true; }
     static void Expect(string s, ref int i, char c) { if (i >= s.Length || s[i] != c) throw new FormatException($"JSON: ventet '{c}', tegn {i}"); i++; }

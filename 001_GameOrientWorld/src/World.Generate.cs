@@ -281,9 +281,9 @@ public sealed partial class World
                 }
             if (bestRise <= 3.5f) continue;
             {
-                var erem = new Random(seed2);
-                float spanA = Math.Min(2 + FlatRange * (float)erem.NextDouble(), 0.8f * bestRise);
-                float alongB = Math.Min(MouthGap + FlatAcross * (float)erem.NextDouble(), reach * 1.2f);
+                var cliffRnd = new Random(seed2);
+                float spanA = Math.Min(2 + FlatRange * (float)cliffRnd.NextDouble(), 0.8f * bestRise);
+                float alongB = Math.Min(MouthGap + FlatAcross * (float)cliffRnd.NextDouble(), reach * 1.2f);
                 var cliff = new Feature
                 {
                     Kind = FeatureKind.Cliff, Size = spanA, Length = alongB, Seed = seed2, Where = "foten",

@@ -306,7 +306,7 @@ public sealed partial class World
 
     /// <summary>How far a point lies outside the edge of the way nearest it, measured exactly from the way's
     /// line; below zero the point is on that way, whose kind is given (None and a large value where no way is near).</summary>
-    float StreamAtExact(PointF p, out PathKind kind)
+    float PathEdgeExact(PointF p, out PathKind kind)
     {
         kind = PathKindAt(p.X, p.Y);
         if (kind == PathKind.None) return 12.7f;

@@ -45,8 +45,8 @@ public sealed partial class World
                 for (; pn > 0; pn--) wl.Add(new PointF(rd.ReadSingle(), rd.ReadSingle()));
                 paths.Add((pk, wl));
             }
-            int socn = rd.ReadInt32();
-            for (; socn > 0; socn--) boulderSpots.Add(new PointF(rd.ReadSingle(), rd.ReadSingle()));
+            int bouldern = rd.ReadInt32();
+            for (; bouldern > 0; bouldern--) boulderSpots.Add(new PointF(rd.ReadSingle(), rd.ReadSingle()));
             w.Start = new PointF(rd.ReadSingle(), rd.ReadSingle());
             w.FixedStart = true;
             if (version >= 2)

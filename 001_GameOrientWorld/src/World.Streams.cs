@@ -48,9 +48,9 @@ public sealed partial class World
         {
             for (int k = 0; k < line.Length; k++)
             {
-                if (StreamAtExact(line[k], out var first) >= 0) continue;
+                if (PathEdgeExact(line[k], out var first) >= 0) continue;
                 int j = k; float run = 0;
-                while (j + 1 < line.Length && StreamAtExact(line[j + 1], out _) < 0)
+                while (j + 1 < line.Length && PathEdgeExact(line[j + 1], out _) < 0)
                 { run += Dist(line[j], line[j + 1]); j++; }
                 var middle = line[(k + j) / 2];
                 k = j;
