@@ -19,7 +19,7 @@ namespace GameOrient {
 		Color line = new Color32(60, 70, 80, 170);
 		var light = new Vector2(-0.6f, -0.8f);
 
-		Color Nv(Color col) {
+		Color Faded(Color col) {
 			col.a *= opacity;
 			return col;
 		}
@@ -34,22 +34,22 @@ namespace GameOrient {
 			}
 			return ring;
 		}
-		Color Od(Vector2 normal) {
+		Color Shade(Vector2 normal) {
 			var dim = 1f - 0.15f * Mathf.Clamp01(-Vector2.Dot(normal, light));
 			return new Color(plateCol.r * dim, plateCol.g * dim, plateCol.b * dim, plateCol.a);
 		}
-		Vector2 Ss(float x, float y, float angle) =>
+		Vector2 Rotated(float x, float y, float angle) =>
 			c0 + new Vector2(x * Mathf.Cos(angle) - y * Mathf.Sin(angle),
 				x * Mathf.Sin(angle) + y * Mathf.Cos(angle)) * k;
 		List<Vector2> Of(float sx, float sy) => new List<Vector2> {
-			c0, Ss(0f, sy * 30f, needleAt), Ss(sx * 5f, 0f, needleAt) };
+			c0, Rotated(0f, sy * 30f, needleAt), Rotated(sx * 5f, 0f, needleAt) };
 		void Quarter(List<Vector2> wing, Color col) {
 			for (var i = 1; i + 1 < wing.Count; i++)
 				Gfx.Tri(wing[0], wing[i], wing[i + 1], col);
 		}
 
-		plateCol = Nv(plateCol);
-		line = Nv(line);
+		plateCol = Faded(plateCol);
+		line = Faded(line);
 		var body = Ring(0f);
 		var mid = Ortho(0f, -12f);
 		var shade = new Color(0, 0, 0, 0.14f * opacity *
@@ -70,9 +70,9 @@ namespace GameOrient {
                     var (b, bOuter) = body[(i + 1) % body.Count];
 			GL.Color(plateCol);
 			GL.Vertex3(mid.x, mid.y, 0);
-                    GL.Color(Od(aOuter));
+                    GL.Color(Shade(aOuter));
                     GL.Vertex3(a.x, a.y, 0);
-                    GL.Color(Od(bOuter));
+                    GL.Color(Shade(bOuter));
                     GL.Vertex3(b.x, b.y, 0);
 		}
 		GL.End();
@@ -88,14 +88,14 @@ namespace GameOrient {
 			if (lit <= 0.05f) continue;
 			Gfx.Line(default,
 				a, b, 1.3f * k,
-				Nv(new Color(1, 1, 1, 0.75f * lit)));
+				Faded(new Color(1, 1, 1, 0.75f * lit)));
 		}
 
 		// The fixed direction-of-travel arrow on the plate
-		Color red = Nv(new Color32(200, 40, 40, 220));
+		Color red = Faded(new Color32(200, 40, 40, 220));
 		        Gfx.Line(default, Ortho(0f, -44f), Ortho(0f, -62f), 2.4f * k, red);
 		        Gfx.Tri(Ortho(0f, -74f), Ortho(-8f, -60f), Ortho(8f, -60f), red);
-		var blank = Nv(new Color32(245, 248, 250,
+		var blank = Faded(new Color32(245, 248, 250,
 			(byte)Math.Min(255, plateAlpha + 15)));
 		Gfx.Disc(c0, 40f * k, blank);
 		// Shading band inside the capsule's edge
@@ -118,41 +118,41 @@ namespace GameOrient {
                     GL.Vertex3(c0.x + d1.x * 31f * k, c0.y + d1.y * 31f * k, 0);
                 }
                 GL.End();
-		Gfx.Ring(c0, 40f * k, 2 * k, Nv(new Color32(50, 55, 60, 220)));
-		Gfx.Ring(c0, 38.3f * k, 1 * k, Nv(new Color(1, 1, 1, 0.5f)));
+		Gfx.Ring(c0, 40f * k, 2 * k, Faded(new Color32(50, 55, 60, 220)));
+		Gfx.Ring(c0, 38.3f * k, 1 * k, Faded(new Color(1, 1, 1, 0.5f)));
 		// The orienting lines turn green as the needle settles into them
                 var towards = house;
                 var off = Mathf.Abs(Mathf.DeltaAngle(needleAt * Mathf.Rad2Deg,
                     towards * Mathf.Rad2Deg));
                 var ng = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(9f, 2f, off));
-                var chgA = Nv(linesCol ?? Color.Lerp(
+                var linesNow = Faded(linesCol ?? Color.Lerp(
                     new Color32(40, 90, 200, 200), new Color32(55, 215, 85, 255), ng));
 		foreach (float s in new[] { -24, 24 }) {
 			var e = Mathf.Sqrt(1600 - s*s) - 2;
-                    Gfx.SoftLine(Ss(s, -e, towards), Ss(s, e, towards), 1.4f*k, chgA);
+                    Gfx.SoftLine(Rotated(s, -e, towards), Rotated(s, e, towards), 1.4f*k, linesNow);
 		}
 		var nw = 2f * k;
-		        var nRed = Nv(new Color32(215, 35, 35, 255));
+		        var nRed = Faded(new Color32(215, 35, 35, 255));
 		foreach (float s in new[] { -9, 9 }) {
-                    Gfx.SoftLine(Ss(s, 28, towards), Ss(s, -12, towards), nw, chgA);
-                    Gfx.SoftLine(Ss(s, -12, towards), Ss(s, -30, towards), nw, nRed);
+                    Gfx.SoftLine(Rotated(s, 28, towards), Rotated(s, -12, towards), nw, linesNow);
+                    Gfx.SoftLine(Rotated(s, -12, towards), Rotated(s, -30, towards), nw, nRed);
 		}
-		var qRed = Nv(new Color32(215, 30, 30, 255));
-		var qWht = Nv(new Color32(245, 245, 240, 255));
+		var qRed = Faded(new Color32(215, 30, 30, 255));
+		var qWht = Faded(new Color32(245, 245, 240, 255));
                 Quarter(Of(-1, -1), qRed); Quarter(Of(1, -1), qRed);
                 Quarter(Of(-1, 1), qWht); Quarter(Of(1, 1), qWht);
-		var guide = Nv(new Color32(80, 80, 80, 255));
+		var guide = Faded(new Color32(80, 80, 80, 255));
                 foreach (var sx in new[] { -1f, 1f }) {
                     var wh = Of(sx, 1);
                     for (var i = 1; i + 1 < wh.Count; i++)
                         Gfx.Line(default, wh[i], wh[i + 1], 0.8f * k, guide);
                 }
 		Gfx.Disc(c0, 3.2f * k,
-			Nv(new Color32(50, 50, 55, 255)));
+			Faded(new Color32(50, 50, 55, 255)));
                 Gfx.SoftDisc(c0 + light * 1.1f * k, 1.6f * k,
-                    Nv(new Color32(170, 170, 180, 255)));
+                    Faded(new Color32(170, 170, 180, 255)));
                 Gfx.SoftDisc(c0 + light * 1.4f * k, 0.7f * k,
-                    Nv(new Color(1, 1, 1, 0.9f)));
+                    Faded(new Color(1, 1, 1, 0.9f)));
 	}
 
 	static void Piece(Vector2 a, Vector2 b, float wa, float wb, Color col) {

@@ -202,8 +202,8 @@ namespace GameOrient
                 if (gaming.Contains(p)) { Realistic = false; FitLeg(false); press = null; dragFrom = null; return; }
                 Rect gfit = ScaleAutoButton;
                 if (gfit.Contains(p)) { GamingFixed = false; FitLeg(); press = null; dragFrom = null; return; }
-                Rect gad = ScaleFixedButton;
-                if (gad.Contains(p)) { GamingFixed = true; FitLeg(); press = null; dragFrom = null; return; }
+                Rect gfixed = ScaleFixedButton;
+                if (gfixed.Contains(p)) { GamingFixed = true; FitLeg(); press = null; dragFrom = null; return; }
                 Rect real = RealisticButton;
                 if (real.Contains(p)) { if (DroneSeen) Notice(Lang.T("Du har sett løypa fra dronen, så dette løpet går i Gaming mode.", "You have seen the course from the drone, so this race is in Gaming mode.", "Du har sett banan från drönaren, så det här loppet går i Gaming mode."), 3f); else { Realistic = true; FitLeg(false); } press = null; dragFrom = null; return; }
                 Rect remove = RemoveButton;

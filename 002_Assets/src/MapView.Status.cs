@@ -215,25 +215,25 @@ namespace GameOrient
             Rect At(int col) => new Rect(r.x + col * cell, r.y, cell, cell);
             var row = ControlSymbols.Of(c.Controls[i].Feature);
             var purple = PurpleCol;
-            var ledger = new Color(0.1f, 0.1f, 0.1f);
+            var gridCol = new Color(0.1f, 0.1f, 0.1f);
 
             Gfx.Begin(shapeMat);
             Gfx.Fill(new Rect(r.x, r.y, 8 * cell, cell), Color.white);
             for (int i2 = 0; i2 <= 8; i2++)
                 Gfx.Fill(new Rect(r.x + i2 * cell - 0.5f, r.y, 1, cell),
-                         ledger);
-            Gfx.Fill(new Rect(r.x, r.y - 0.5f, 8 * cell, 1), ledger);
-            Gfx.Fill(new Rect(r.x, r.y + cell - 0.5f, 8 * cell, 1), ledger);
+                         gridCol);
+            Gfx.Fill(new Rect(r.x, r.y - 0.5f, 8 * cell, 1), gridCol);
+            Gfx.Fill(new Rect(r.x, r.y + cell - 0.5f, 8 * cell, 1), gridCol);
             ControlSymbols.Draw(At(3), row.D, purple);
             if (row.E != ControlSymbols.Feature.None) ControlSymbols.Draw(At(4), row.E, purple);
             if (row.Junction) ControlSymbols.DrawJunction(At(5), purple);
             if (row.G != ControlSymbols.Place.None) ControlSymbols.Draw(At(6), row.G, row.Way, purple);
             Gfx.End();
-            float tier = cell * 0.5f;
-            Gfx.Label(At(0), $"{i + 1}", tier, purple, bold: true, TextAnchor.MiddleCenter);
-            Gfx.Label(At(1), $"{c.Controls[i].Code}", tier, purple, bold: false, TextAnchor.MiddleCenter);
+            float px = cell * 0.5f;
+            Gfx.Label(At(0), $"{i + 1}", px, purple, bold: true, TextAnchor.MiddleCenter);
+            Gfx.Label(At(1), $"{c.Controls[i].Code}", px, purple, bold: false, TextAnchor.MiddleCenter);
             if (!row.Junction && row.F != "")
-                Gfx.Label(At(5), row.F, tier, purple, bold: false, TextAnchor.MiddleCenter);
+                Gfx.Label(At(5), row.F, px, purple, bold: false, TextAnchor.MiddleCenter);
             Gfx.Label(
               new Rect(r.x + 8 * cell + 10, r.y,
                        Mathf.Max(0, r.width - 8 * cell - 10), cell), c.Controls[i].Description, 14,
