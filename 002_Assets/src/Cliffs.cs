@@ -434,8 +434,8 @@ namespace GameOrient
                     got++;
                 }
                 // A few more on the top, just back from the brow.
-                int kelped = Mathf.RoundToInt(f.Length / 1.5f);
-                for (int t = 0; t < kelped; t++)
+                int onTop = Mathf.RoundToInt(f.Length / 1.5f);
+                for (int t = 0; t < onTop; t++)
                 {
                     float along = -half + 1 + (float)rnd.NextDouble() * Math.Max(0, f.Length - 2);
                     var (yFoot, yCrest, _, rocky) = Column(w, f, along);

@@ -15,7 +15,7 @@ namespace GameOrient
         }
 
         // adds a light at its right ascension/declination when it stands above the horizon, dimmed towards it
-        private static void mk(string name, double ra, double dec, double mag, Color colour, ref SkyScope scope)
+        private static void AddLight(string name, double ra, double dec, double mag, Color colour, ref SkyScope scope)
         {
             var dsky = Direction(ra, dec, scope.day, out var alt);
             if (alt < -0.5) return;

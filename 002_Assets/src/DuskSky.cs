@@ -172,7 +172,7 @@ namespace GameOrient
             {
                 double pra, pdec;
                 Precessed(Catalogue[i], Catalogue[i + 1], d, out pra, out pdec);
-                mk(i / 4 < StarNames.Length ? StarNames[i / 4] : null, pra, pdec, Catalogue[i + 2],
+                AddLight(i / 4 < StarNames.Length ? StarNames[i / 4] : null, pra, pdec, Catalogue[i + 2],
                     StarColour(Catalogue[i + 3]), ref scope);
             }
 
@@ -181,7 +181,7 @@ namespace GameOrient
                 double ar, adec, mag;
                 Planet(p, d, sx, sy, r, out ar, out adec, out mag);
                 int c = ConstellationOf(ar, adec, d);
-                mk(Lang.T(p.No, p.En) + Lang.T(", i ", ", in ", ", i ") + ConstellationName(c, false),
+                AddLight(Lang.T(p.No, p.En) + Lang.T(", i ", ", in ", ", i ") + ConstellationName(c, false),
                     ar, adec, mag, p.Colour, ref scope);
             }
 

@@ -269,13 +269,13 @@ namespace GameOrient
                 int count = Mathf.RoundToInt(f.Length / 3f) * 3;
                 for (int i = 0; i < count; i++)
                 {
-                    float slug = -half - 2f + (float)rng.NextDouble() * (f.Length + 4f);
+                    float along = -half - 2f + (float)rng.NextDouble() * (f.Length + 4f);
                     double roll = rng.NextDouble(), placed = rng.NextDouble();
-                    float back = World.CliffLean(f, slug) + Cliffs.Back;
+                    float back = World.CliffLean(f, along) + Cliffs.Back;
                     // Enten oppe på kanten eller nede ved foten av stupet.
                     float s = roll < 0.55 ? 0.4f + (float)rng.NextDouble() * 1.8f
                                            : -back - 0.6f - (float)rng.NextDouble() * 1.6f;
-                    float px = f.X + cos * slug + nx * s, py = f.Y + sin * slug + ny * s;
+                    float px = f.X + cos * along + nx * s, py = f.Y + sin * along + ny * s;
                     if (px < 2 || py < 2 || px > w.Size - 3 || py > w.Size - 3) continue;
                     float lean, height;
                     if (Cliffs.Softening(f, px, py, out lean, out height) < 0.3f || rng.NextDouble() > 0.34) continue;

@@ -391,7 +391,7 @@ namespace GameOrient
         }
 
         float Lp(float fc) { return 1 - Mathf.Exp(-2 * Mathf.PI * fc / rate); }
-        float Arn() { return (float)(rnd.NextDouble() * 2 - 1); }
+        float White() { return (float)(rnd.NextDouble() * 2 - 1); }
 
         void OnAudioFilterRead(float[] data, int channels)
         {
@@ -412,7 +412,7 @@ namespace GameOrient
                 if (rnd.Next(rate * 2) == 0) gustTarget = 0.25f + 0.75f * (float)rnd.NextDouble();  // nye vindkast
                 gust += (gustTarget - gust) * 0.00003f * vl;
                 rainNow += (rw - rainNow) * 0.00002f * vl;
-                float aw = Arn();
+                float aw = White();
                 windLp += aLp * (aw - windLp); windLp2 += bLp * (windLp - windLp2);
                 leafLo += l1Lp * (aw - leafLo); leafHi += l2Lp * (aw - leafHi);
                 float windHere = (windLp2 * 1.6f + (leafHi - leafLo) * 0.05f * gust) * gust * (0.25f + 0.75f * w);
@@ -435,7 +435,7 @@ namespace GameOrient
                 float rainHere = 0;
                 if (rainNow > 0.002f)
                 {
-                    float ar = Arn();
+                    float ar = White();
                     rainLo += rLp * (ar - rainLo); rainHi += rHp * (ar - rainHi);
                     if (rnd.NextDouble() < rainNow * 0.004 * vl) drop = Mathf.Max(drop, 0.3f + 0.7f * (float)rnd.NextDouble());
                     dropLp += dLp * (ar * drop - dropLp); drop *= Mathf.Pow(0.995f, vl);
@@ -446,7 +446,7 @@ namespace GameOrient
                 float water = 0;
                 if (brookNow > 0.002f)
                 {
-                    float ar = Arn();
+                    float ar = White();
                     brookLo += bLo * (ar - brookLo);
                     brookLo2 += bLo2 * (ar - brookLo2);
                     brookHi += bHi * (ar - brookHi);
@@ -580,7 +580,7 @@ namespace GameOrient
                 float level = amp * Rnd(0.5f, 1f);
                 for (int i = 0; i < len && at + i < s.Length; i++)
                 {
-                    float white = Arn();
+                    float white = White();
                     lp += lpf * (white - lp);
                     s[at + i] += (white - lp) * level * Mathf.Exp(-i / (rate * 0.004f));
                 }
@@ -605,7 +605,7 @@ namespace GameOrient
                     float x = i / (float)len;
                     ph += 2 * Mathf.PI * f0 * (1.15f - 0.35f * x) / rate;
                     float env = Mathf.Clamp01(x / 0.08f) * Mathf.Pow(1 - x, 1.5f);   // brå start, lang svak hale
-                    s[at + i] += (Saw(ph) * 0.7f + Arn() * 0.35f) * env * dur;
+                    s[at + i] += (Saw(ph) * 0.7f + White() * 0.35f) * env * dur;
                 }
             }
             return Distance(s, 0.1f);  // langt unna

@@ -1615,7 +1615,7 @@ namespace GameOrient {
       }
 
       // While a tool box is open it takes the keys.
-      var shell = Dev.Frame(keys) || this.SnapshotFrame(keys);
+      var toolOpen = Dev.Frame(keys) || this.SnapshotFrame(keys);
       MenuBackground.Poll(menus);
       this.SwitchMountains();
       menus.SceneryWaiting = menus.Now == Menus.Page.Backdrops &&
@@ -1632,7 +1632,7 @@ namespace GameOrient {
           return;
         }
 
-        if (shell) {
+        if (toolOpen) {
           this.Preview(Time.unscaledDeltaTime);
           return;
         }
@@ -1681,7 +1681,7 @@ namespace GameOrient {
 
       if (this.world == null) {
         LoadingScreen.Progress = this.making == null ? -1f : this.MakeProgress();
-        if (!shell && this.EscWhileMaking(keys)) {
+        if (!toolOpen && this.EscWhileMaking(keys)) {
           return;
         }
 
@@ -1691,7 +1691,7 @@ namespace GameOrient {
           LoadingScreen.CourseMade = this.making != null &&
                                      this.making.IsCompleted &&
                                      !this.making.IsFaulted;
-          if (!shell && Clicked(LoadingScreen.PauseButton)) {
+          if (!toolOpen && Clicked(LoadingScreen.PauseButton)) {
             LoadingScreen.Paused = !LoadingScreen.Paused;
           }
         }
@@ -1706,7 +1706,7 @@ namespace GameOrient {
               "The course is made. The route choices go on until you are ready.",
               "Banan är klar. Vägvalen visas tills du är redo.");
           // The map stays on the loading screen until the runner says they are ready.
-          if (shell ||
+          if (toolOpen ||
               !(keys != null && (keys.enterKey.wasPressedThisFrame ||
                                  keys.numpadEnterKey.wasPressedThisFrame) ||
                 Clicked(LoadingScreen.ReadyButton))) {
@@ -1758,7 +1758,7 @@ namespace GameOrient {
       // A run to watch has no clock and no controls of the race.
       this.mapView.PlaybackOn = request.Runs != null;
       if (request.Runs != null) {
-        if (!shell) {
+        if (!toolOpen) {
           this.ReplayFrame(keys);
         }
 
@@ -1766,11 +1766,11 @@ namespace GameOrient {
       }
 
       if (!this.ready) {
-        if (!shell && this.EscWhileMaking(keys)) {
+        if (!toolOpen && this.EscWhileMaking(keys)) {
           return;
         }
 
-        if (!shell) {
+        if (!toolOpen) {
           this.mapView.Input(Time.deltaTime, this.yaw);
         }
 
@@ -1850,7 +1850,7 @@ namespace GameOrient {
 
       var openingJump = TestJump.Open;
       if (keys != null && keys.f7Key.wasPressedThisFrame && Dev.On &&
-          !TestJump.Open && !shell && this.ready && !this.gameMenu &&
+          !TestJump.Open && !toolOpen && this.ready && !this.gameMenu &&
           !Ranked.Now && !this.race.Stroll &&
           (this.race.Now == Race.State.Idle ||
            this.race.Now == Race.State.Running)) {
@@ -1867,8 +1867,8 @@ namespace GameOrient {
       }
 
       var held = this.gameMenu || this.flight.Active || TestJump.Open ||
-                 Snapshots.Open || this.walkStartOpen || shell;
-      if (!shell) {
+                 Snapshots.Open || this.walkStartOpen || toolOpen;
+      if (!toolOpen) {
         if (this.gameMenu) {
           if (keys != null) {
             this.MenuInRace(keys);

@@ -56,7 +56,7 @@ namespace GameOrient
                 Gfx.Label(new Rect(panel.x + 20, y, 540, 24), runLine, 14, Gfx.Purple, true);
                 y += 32;
             }
-            List<(Vector2 at, float r, int hund)> would = new List<(Vector2, float, int)>();
+            List<(Vector2 at, float r, int score)> would = new List<(Vector2, float, int)>();
             if (race.Cheats > 0)
             {
                 Gfx.Label(new Rect(panel.x + 20, y, 640, 22), Lang.T($"Juksetall: {race.Cheats}", $"Cheat count: {race.Cheats}", $"Fusktal: {race.Cheats}"), 14, Gfx.Red);
@@ -126,13 +126,13 @@ namespace GameOrient
                 if (pos < race.LegScores.Count)
                 {
                     (double gap, float own, float best) = race.LegScores[pos];
-                    int hund = Race.Percent(gap, race.Splits[pos] - (pos > 0 ? race.Splits[pos - 1] : 0));
+                    int score = Race.Percent(gap, race.Splits[pos] - (pos > 0 ? race.Splits[pos - 1] : 0));
                     int route = Race.Percent(own, best);
-                    Gfx.Label(new Rect(panel.x + 462, y, 40, 22), $"{hund}", 14, Color.black);
+                    Gfx.Label(new Rect(panel.x + 462, y, 40, 22), $"{score}", 14, Color.black);
                     Gfx.Label(new Rect(panel.x + 528, y, 40, 22), $"{route}", 14, Color.black);
-                    would.Add((new Vector2(panel.x + 462 + 40, y + 10), 7, hund));
+                    would.Add((new Vector2(panel.x + 462 + 40, y + 10), 7, score));
                     would.Add((new Vector2(panel.x + 528 + 40, y + 10), 7, route));
-                    Gfx.Label(new Rect(panel.x + 606, y, 40, 22), FinishTalk.StarText(FinishTalk.StarsOf(hund, route)), 14, Color.black, false, TextAnchor.MiddleCenter);
+                    Gfx.Label(new Rect(panel.x + 606, y, 40, 22), FinishTalk.StarText(FinishTalk.StarsOf(score, route)), 14, Color.black, false, TextAnchor.MiddleCenter);
                 }
                 y += 34;
             }
@@ -180,9 +180,9 @@ namespace GameOrient
                 }
             }
             Gfx.Begin(shapes);
-            foreach ((Vector2 half, float around, int hund) in would)
+            foreach ((Vector2 at, float r, int score) in would)
             {
-                Gfx.Smiley(half, around, hund);
+                Gfx.Smiley(at, r, score);
             }
             Gfx.End();
             Gfx.Label(new Rect(panel.x + 20, panel.yMax - 150, 640, 88), Lang.T("Gul strek: der du løp.\nGrønn strek: beste veivalg.\nKlikk på en post: se strekket (klikk igjen: hele løypa).", "Yellow line: where you ran.\nGreen line: the best route.\nClick a control: see its leg (click again: the whole course).", "Gul linje: där du sprang.\nGrön linje: bästa vägvalet.\nKlicka på en kontroll: se sträckan (klicka igen: hela banan)."), 14, Gfx.Ink);

@@ -46,7 +46,7 @@ namespace GameOrient
                 Gfx.Fill(new Rect(x, at, width, 1f), WithAlpha(Gfx.Hint, 90));
                 Gfx.End();
             }
-            string Pace(float speed) => CourseMetric(speed);
+            string Pace(float speed) => PaceText(speed);
             void Footnote(string note)
             {
                 float h = Gfx.Tall(note, 13.3f, width, false, false);
@@ -128,7 +128,7 @@ namespace GameOrient
         }
 
         /// <summary>The pace at a share of the flat vehicle track's speed, from the player's own pace there.</summary>
-        private static string CourseMetric(float speed) => Race.Fmt(Math.Round(Race.RealPace / World.Squeeze(speed))) + " /km";
+        private static string PaceText(float speed) => Race.Fmt(Math.Round(Race.RealPace / World.Squeeze(speed))) + " /km";
 
         private void DrawInput(Material shapes)
         {

@@ -17,7 +17,7 @@ namespace GameOrient
             string showGuide = Lang.T("Vis veiledning", "Show guidance", "Visa vägledning");
             float[] sumW = summary == null ? new float[0] : Menus.SumWidths(summary, 18f, 5, 34f, 26f);
             // A table column's left edge: the widths of the columns before it.
-            float ama(int column) => sumW.Take(column).Sum();
+            float ColumnX(int column) => sumW.Take(column).Sum();
             // The leg rows shown: in realistic mode the distance row is left out, as PlaceRowShown counts it.
             bool keepStep((string, string) step, int index) => !(MapView.Realistic && index == note.DistanceRow);
             float width = summary != null ? sumW.Sum() + 52f
@@ -83,7 +83,7 @@ namespace GameOrient
                         for (int ci = 0; ci < srow.Length; ci++)
                             Gfx.Smiley(
                                 new Vector2(
-                                    x + ama(5 + ci) + sumW[5 + ci] - 17f,
+                                    x + ColumnX(5 + ci) + sumW[5 + ci] - 17f,
                                     y + 34f * (ri + 0.5f)),
                                 11f, srow[ci], fade);
                     }
@@ -142,7 +142,7 @@ namespace GameOrient
                     for (int ci = 0; ci < summary[ri].Length; ci++)
                     {
                         float room = ci < 5 ? 0 : ri == 0 ? 6f : 38f;
-                        var cell = new Rect(x + ama(ci), y + ri * 34f, sumW[ci] - room, 34f);
+                        var cell = new Rect(x + ColumnX(ci), y + ri * 34f, sumW[ci] - room, 34f);
                         string hlp = ri == 0 && ci > 0 && ci < 5
                             ? summary[ri][ci] == Lang.T("Konkurransetid", "Race time", "Tävlingstid") ? Menus.RaceTimeHelp
                             : summary[ri][ci] == Lang.T("Km-tid", "Pace", "Km-tid") ? Menus.PaceHelp : null : null;

@@ -82,7 +82,7 @@ namespace GameOrient
             var avoid = new List<PointF>();
             foreach (var f in w.Features) avoid.Add(new PointF(f.X, f.Y));
 
-            float Hei(float a, float b) => a + (float)rnd.NextDouble() * (b - a);
+            float R(float a, float b) => a + (float)rnd.NextDouble() * (b - a);
 
             {
                 bool Free(float x, float y, float room, bool rockOk = false)
@@ -129,14 +129,14 @@ namespace GameOrient
                 }
                 Add(Kind.Ruin, 9, () =>
                 {
-                    float x = Hei(100, n - 100), y = Hei(100, n - 100);
+                    float x = R(100, n - 100), y = R(100, n - 100);
                     if (w.GroundAt(x, y) != Ground.Forest && rnd.NextDouble() < 0.7) return null;
                     if (!Free(x, y, 4.5f) || Slope(x, y, 4f) > 0.15f) return null;
-                    return new Thing { X = x, Y = y, Angle = Hei(0f, Mathf.PI), HalfL = Hei(3, 4), HalfW = Hei(2.2f, 2.8f), Clear = 5.5f };
+                    return new Thing { X = x, Y = y, Angle = R(0f, Mathf.PI), HalfL = R(3, 4), HalfW = R(2.2f, 2.8f), Clear = 5.5f };
                 });
                 Add(Kind.Tower, 10, () =>
                 {
-                    float x = Hei(100, n - 100), y = Hei(100, n - 100);
+                    float x = R(100, n - 100), y = R(100, n - 100);
                     var g = w.GroundAt(x, y);
                     if (g != Ground.Soil && g != Ground.Rock) return null;
                     for (int i = 0; i < 8; i++)
@@ -198,12 +198,12 @@ namespace GameOrient
                 Add(Kind.Fence, 6, () => TryFence());
                 Thing TryFence()
                 {
-                    float x0 = Hei(100, n - 100), y0 = Hei(100, n - 100);
+                    float x0 = R(100, n - 100), y0 = R(100, n - 100);
                     float lf = LeafAround(x0, y0);
                     if (lf < 0.3f || lf > 0.7f || !TreadHere(x0, y0)) return null;
                     int lost = 0;
                     // Følger skogkanten
-                    var pts = LayLine(x0, y0, Hei(0, 2 * Mathf.PI), Hei(80f, 300f), (px, py, h) =>
+                    var pts = LayLine(x0, y0, R(0, 2 * Mathf.PI), R(80f, 300f), (px, py, h) =>
                     {
                         float gx = LeafAround(px + 4, py) - LeafAround(px - 4, py);
                         float gy = LeafAround(px, py + 4) - LeafAround(px, py - 4);
@@ -211,7 +211,7 @@ namespace GameOrient
                         float me = LeafAround(px, py);
                         lost = me < 0.06f || me > 0.94f ? lost + 1 : 0;
                         if (lost > 4) return float.NaN;
-                        if (len < 0.001f) return h + Hei(-0.05f, 0.05f);
+                        if (len < 0.001f) return h + R(-0.05f, 0.05f);
                         float tx = -gy / len, ty = gx / len;
                         if (tx * Mathf.Cos(h) + ty * Mathf.Sin(h) < 0) { tx = -tx; ty = -ty; }
                         float turn = (0.5f - me) * 1.5f;
@@ -228,24 +228,24 @@ namespace GameOrient
                         if (ruins.Count > 0 && rnd.NextDouble() < 0.5)
                         {
                             var r = ruins[rnd.Next(ruins.Count)];
-                            x = r.X + Hei(-80f, 80f); y = r.Y + Hei(-80f, 80f);
+                            x = r.X + R(-80f, 80f); y = r.Y + R(-80f, 80f);
                         }
-                        else { x = Hei(100, n - 100); y = Hei(100, n - 100); }
+                        else { x = R(100, n - 100); y = R(100, n - 100); }
                         if (w.GroundAt(x, y) != Ground.Soil || !TreadHere(x, y)) return null;
-                        var pts = LayLine(x, y, Hei(0, 2 * Mathf.PI), Hei(60f, 200f),
-                            (px, py, h) => h + Hei(-0.06f, 0.06f) + (rnd.NextDouble() < 0.04 ? Hei(-0.6f, 0.6f) : 0));
+                        var pts = LayLine(x, y, R(0, 2 * Mathf.PI), R(60f, 200f),
+                            (px, py, h) => h + R(-0.06f, 0.06f) + (rnd.NextDouble() < 0.04 ? R(-0.6f, 0.6f) : 0));
                         return GateHere(pts, 40f, 0.6f);
                     }
                     Add(Kind.StoneWall, 6, Start);
                 }
                 Add(Kind.Cairn, 10, () =>
                 {
-                    float x = Hei(100, n - 100), y = Hei(100, n - 100);
+                    float x = R(100, n - 100), y = R(100, n - 100);
                     if (!w.OnBareRock(x, y)) return null;
                     float hill = 0f; for (int i = 0; i < 8; i++)
                         hill += w.Height(x + 12 * Mathf.Cos(i * Mathf.PI / 4), y + 12 * Mathf.Sin(i * Mathf.PI / 4));
                     if (w.Height(x, y) - hill / 8 < 0.8f || !Free(x, y, 1.5f, true) || Slope(x, y, 1.5f) > 0.25f) return null;
-                    return new Thing { X = x, Y = y, Angle = Hei(0f, Mathf.PI), HalfL = 0.75f, HalfW = 0.75f, Clear = 2, Solid = true };
+                    return new Thing { X = x, Y = y, Angle = R(0f, Mathf.PI), HalfL = 0.75f, HalfW = 0.75f, Clear = 2, Solid = true };
                 });
             }
             return list;
@@ -618,8 +618,8 @@ namespace GameOrient
                 float top = ground + 3f;
                 foreach (var (a, c) in new[] { (-0.9f, -0.9f), (0.9f, -0.9f), (0.9f, 0.9f), (-0.9f, 0.9f) })
                 {
-                    float garg = Ground(a, c) - 0.3f;
-                    Beam(P(a, c, garg), P(a * 0.65f, c * 0.65f, top + 1.5f), 0.12f, 0.12f, Vary(Wood, 0.15f));
+                    float foot = Ground(a, c) - 0.3f;
+                    Beam(P(a, c, foot), P(a * 0.65f, c * 0.65f, top + 1.5f), 0.12f, 0.12f, Vary(Wood, 0.15f));
                 }
 
                 foreach (int side in new[] { -1, 1 })

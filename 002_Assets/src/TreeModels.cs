@@ -91,11 +91,11 @@ namespace GameOrient
 
             if (open > 0f)
             {
-                var velte = new SpruceFoot(shape, width * 0.07f * 0.21f / 0.26f);
-                b.CurvedStem(Surface.Bark, stem, SpruceFoot.Below, 0.97f, velte.R, foot, SpruceTop,
+                var footShape = new SpruceFoot(shape, width * 0.07f * 0.21f / 0.26f);
+                b.CurvedStem(Surface.Bark, stem, SpruceFoot.Below, 0.97f, footShape.R, foot, SpruceTop,
                     near ? 14 : 8, near ? 8 : 4, 0.03f,
-                    y => Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.4f, 0.8f, y)), 0.6f, velte.Bulge,
-                    null, 0f, near ? 7 : 3, 0.04f, Moss, velte.Moss);
+                    y => Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.4f, 0.8f, y)), 0.6f, footShape.Bulge,
+                    null, 0f, near ? 7 : 3, 0.04f, Moss, footShape.Moss);
             }
             else
             {
@@ -408,24 +408,24 @@ namespace GameOrient
             float start = 0.26f + 0.12f * ((shape * 0.618f + 0.3f) % 1f);
             System.Func<float, float> lift = y => Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.03f, 0.2f, y));
 
-            float aur = shape * 2.71f + 1.3f;
-            float worm = shape * 1.93f + 4.1f;
+            float phaseA = shape * 2.71f + 1.3f;
+            float phaseB = shape * 1.93f + 4.1f;
             var footShape = new BirchBase(shape);
             System.Func<float, float, float> bulge = (y, a) => footShape.Bulge(y, a)
-                * (1f + 0.07f * Mathf.Sin(2 * a + aur + y * 23f) + 0.05f * Mathf.Sin(3 * a + worm - y * 41f))
-                * (1f + 0.06f * Mathf.Sin(y * 61f + worm) + 0.04f * Mathf.Sin(y * 137f + aur));
-            System.Func<float, float, float> tivoli = (y, a) => -0.35f * Mathf.Max(0f, Mathf.Sin(y * 47f + aur) * Mathf.Sin(a + worm) - 0.3f)
-                - 0.12f * Mathf.Max(0f, Mathf.Sin(y * 113f + worm + 2 * a))
-                - 0.5f * (0.5f + 0.5f * Mathf.Sin(a + aur)) * (1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.1f, 0.32f, y)));
+                * (1f + 0.07f * Mathf.Sin(2 * a + phaseA + y * 23f) + 0.05f * Mathf.Sin(3 * a + phaseB - y * 41f))
+                * (1f + 0.06f * Mathf.Sin(y * 61f + phaseB) + 0.04f * Mathf.Sin(y * 137f + phaseA));
+            System.Func<float, float, float> tone = (y, a) => -0.35f * Mathf.Max(0f, Mathf.Sin(y * 47f + phaseA) * Mathf.Sin(a + phaseB) - 0.3f)
+                - 0.12f * Mathf.Max(0f, Mathf.Sin(y * 113f + phaseB + 2 * a))
+                - 0.5f * (0.5f + 0.5f * Mathf.Sin(a + phaseA)) * (1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.1f, 0.32f, y)));
             if (lod == Lod.Far)
             {
                 b.CurvedStem(Surface.BirchBark, stem, 0f, 0.9f, 0.013f, BirchFoot, BirchWhite, 4, 4, 0.3f, lift, 1f,
-                    null, tivoli);
+                    null, tone);
             }
             else
             {
                 b.CurvedStem(Surface.BirchBark, stem, BirchBase.Below, 0.9f, 0.013f, BirchFoot, BirchWhite, near ? 12 : 8, near ? 26 : 10, 0.3f, lift, 1f,
-                    bulge, tivoli, 0f, near ? 6 : 3, 0.035f);
+                    bulge, tone, 0f, near ? 6 : 3, 0.035f);
                 foreach (var (angle, len, bend, wave) in footShape.Roots)
                     b.Root(Surface.BirchBark, stem(0f), angle, 0.013f, len, bend, wave,
                         near ? 8 : 5, near ? 10 : 5, BirchFoot, BirchRoot);
@@ -1149,7 +1149,7 @@ namespace GameOrient
                     }
 
                 var moss = new Color(0.30f, 0.36f, 0.31f);
-                var lavendel = new Color(0.05f, 0.095f, 0.02f);
+                var algaeCol = new Color(0.05f, 0.095f, 0.02f);
                 var warm = new Vector3(R(-1f, 1f), 0f, R(-1f, 1f)).normalized;
                 int at = Count(s);
                 for (int k = 0; k < count; k++)
@@ -1162,7 +1162,7 @@ namespace GameOrient
                     c = Draw.Lerp(c, moss * (0.85f + 0.3f * Noise3(dir * 30f + chill)), mosses * 0.8f);
                     float algae = Mathf.Clamp01((nrm.y - 0.25f + 0.5f * Mathf.Max(0f, Vector3.Dot(dir, warm))) * 4f)
                         * Mathf.Clamp01((Noise3(dir * 2.5f + chill * 0.4f) - 0.35f) * 5f) * (1f - cut[k]);
-                    c = Draw.Lerp(c, lavendel * (0.8f + 0.4f * Noise3(dir * 18f + chill)), algae * 0.9f);
+                    c = Draw.Lerp(c, algaeCol * (0.8f + 0.4f * Noise3(dir * 18f + chill)), algae * 0.9f);
                     c.a = 1f;
                     Add(s, pos[k], nrm, Vector2.zero, c);
                 }

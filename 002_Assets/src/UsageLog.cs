@@ -150,7 +150,7 @@ namespace GameOrient
             if (Application.isFocused && sinceInput < IdleAfter) activeSeconds += dt;
         }
 
-        string Method()
+        string EndReport()
         {
             int percent = runSeconds > 0f ? Mathf.Clamp(Mathf.RoundToInt(100f * activeSeconds / runSeconds), 0, 100) : 0;
             return Json(("call", "update_checker_end"),
@@ -202,7 +202,7 @@ namespace GameOrient
         IEnumerator Send(Action quit)
         {
             // 4 seconds at most, and quit either way.
-            if (!Dev.WasOn && !Silent && !CheckFailed) yield return Post(Method(), WaitAtMost, null);
+            if (!Dev.WasOn && !Silent && !CheckFailed) yield return Post(EndReport(), WaitAtMost, null);
             sent = true;
             quit();
         }

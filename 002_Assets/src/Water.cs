@@ -529,12 +529,12 @@ public static class Water
                 Vector4 nextT = new(side.x, 0f, -side.y, 1f);
                 if (a.HasValue && b.HasValue)
                 {
-                    ri(a.Value, 1f, pu, pfm, psp, pt, pnw, ppond, ptr);
-                    ri(b.Value, -1f, pu, pfm, psp, pt, pnw, ppond, ptr);
-                    ri(nextA, 1f, along, foamHere, speed, nextT, thin, pondShare, foamBelow[i]);
-                    ri(b.Value, -1f, pu, pfm, psp, pt, pnw, ppond, ptr);
-                    ri(nextB, -1f, along, foamHere, speed, nextT, thin, pondShare, foamBelow[i]);
-                    ri(nextA, 1f, along, foamHere, speed, nextT, thin, pondShare, foamBelow[i]);
+                    RibbonVertex(a.Value, 1f, pu, pfm, psp, pt, pnw, ppond, ptr);
+                    RibbonVertex(b.Value, -1f, pu, pfm, psp, pt, pnw, ppond, ptr);
+                    RibbonVertex(nextA, 1f, along, foamHere, speed, nextT, thin, pondShare, foamBelow[i]);
+                    RibbonVertex(b.Value, -1f, pu, pfm, psp, pt, pnw, ppond, ptr);
+                    RibbonVertex(nextB, -1f, along, foamHere, speed, nextT, thin, pondShare, foamBelow[i]);
+                    RibbonVertex(nextA, 1f, along, foamHere, speed, nextT, thin, pondShare, foamBelow[i]);
                 }
                 a = nextA;
                 b = nextB;
@@ -547,7 +547,7 @@ public static class Water
                 ptr = foamBelow[i];
 
                 // one ribbon vertex; across is +1 on one bank, -1 on the other
-                void ri(Vector3 v, float across, float u, float fm, float sp, Vector4 t, float nw, float share, float tr)
+                void RibbonVertex(Vector3 v, float across, float u, float fm, float sp, Vector4 t, float nw, float share, float tr)
                 {
                     quadVerts.Add(v);
                     quadUvs.Add(new Vector2(across * wide, u));
