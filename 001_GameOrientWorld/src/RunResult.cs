@@ -7,7 +7,7 @@ namespace GameOrient;
 /// <summary>En fullført løpsvariant.</summary>
 public sealed record RunResult(DateTime When, int Seed, CourseType Type, Difficulty Level,
                                float Target, int Controls, float Length, double Time, int Cheats,
-                               double Total, int Course = 1, int MapVersion = 31,
+                               double Total, int Course = 1, int MapVersion = World.MapVersion,
                                double ChosenPace = 0, double[]? Splits = null,
                                int[]? TimeScores = null, float[]? Points = null,
                                double Played = 0, bool? Realistic = null, int Rules = 1,
@@ -76,7 +76,7 @@ public sealed class ResultStore
     /// <summary>Bare resultat fra dagens kartmotor, og bare om det finnes en fil for
     /// seedet.</summary>
     public System.Collections.Generic.IEnumerable<RunResult> Current
-        => All.Where(r => r.MapVersion == 31
+        => All.Where(r => r.MapVersion == World.MapVersion
                           && (MapExists is null || MapExists(r.Seed)));
 
     /// <summary>Om seedet fortsatt har en lagret kartfil.</summary>

@@ -9,7 +9,7 @@ namespace GameOrient;
 // Laptoppens egne toppturrekorder. Samme form som HS: De let å dele, ikke å forfalske — men de er det som finnes.
 public sealed record ToppturRun(DateTime When, int Seed, int Version, int MapVersion, double Time, double[] Splits)
 {
-    public bool IsCurrent => Seed == 101 && Version == 5 && MapVersion == 31;
+    public bool IsCurrent => Seed == 101 && Version == 5 && MapVersion == World.MapVersion;
 
     internal Dictionary<string, object> ToJson() => new()
     {

@@ -36,7 +36,7 @@ public static class Maps
     /// <summary>Første plass for egne kart.</summary>
     public const int FirstOwn = 5;
 
-    public static string MenuTag => string.Format("meny-v{0}-", 31);
+    public static string MenuTag => string.Format("meny-v{0}-", World.MapVersion);
 
     public static MapInfo At(int i) => i < Maps.FirstOwn ? Fixed[i] : Own[i - Maps.FirstOwn];
 
