@@ -168,8 +168,8 @@ namespace GameOrient
             {
                 if (!courseNote || !ThumbCompass || !Running || !InColumn || !Open) return 0f;
                 string[] text = CourseNoteText.Split(new[] { '\n' }, 2);
-                float inner = Frame().width - 2 * ScaleChoicePad;
-                float h = 2 * ScaleChoicePad + Gfx.Tall(text[0], 16f, inner, true) + KeysLineH;
+                float inner = Frame().width - 2 * 12f;
+                float h = 2 * 12f + Gfx.Tall(text[0], 16f, inner, true) + 21f;
                 return Menus.GuideHidden ? h : h + Gfx.Tall(text[1], 14f, inner) + 6f;
             }
         }
@@ -236,7 +236,7 @@ namespace GameOrient
 
         private Rect Frame()
         {
-            if (!InColumn) return new Rect(ScaleChoicePad, ScaleChoicePad, Width - 24f, 1056f);
+            if (!InColumn) return new Rect(12f, 12f, Width - 24f, 1056f);
             Rect col = Column;
             float top = col.y + ModeBox.height;
             return new Rect(col.x, top, col.width, col.yMax - ButtonsH - top);
@@ -483,7 +483,7 @@ namespace GameOrient
         private Rect SpeedButton(int i)
         {
             Rect bar = PlayBar;
-            return new Rect(bar.xMax - 10f - (Speeds.Length - i) * SpeedH + 4f, bar.y + 14f, 50f, 36f);
+            return new Rect(bar.xMax - 10f - (Speeds.Length - i) * 54f + 4f, bar.y + 14f, 50f, 36f);
         }
 
         private Rect PlayTrack

@@ -32,8 +32,8 @@ namespace GameOrient
         Vector2 o = HandlePoint;
         Gfx.Line(null, dc0 + Dir(dPlate) * 202.8f, o, 2, WithAlpha(Gfx.Purple, 160));
         Gfx.Disc(o, 20, Gfx.Purple);
-        Gfx.Ring(o, ScaleChoicePad, BackSeconds, Color.white);
-        Vector2 t = o + new Vector2(ScaleChoicePad, 0);
+        Gfx.Ring(o, 12, 2.5f, Color.white);
+        Vector2 t = o + new Vector2(12, 0);
         Gfx.Tri(t + new Vector2(-5, -2), t + new Vector2(5, -2), t + new Vector2(0, 6), Color.white);
         if (!plateTurned) { float ph = (deskClock * 1.2f) % 1f; Gfx.Ring(o, 20 + 26 * ph, 3, WithAlpha(Gfx.Purple, (byte)(220 * (1 - ph)))); }
       }
@@ -41,7 +41,7 @@ namespace GameOrient
       { float ph = (deskClock * 1.2f) % 1f; Gfx.Ring(dc0, 108 + 22 * ph, 3, WithAlpha(Gfx.Purple, (byte)(220 * (1 - ph)))); }
       Gfx.End();
       if (lessonStep == LessonStep.Plate && !plateTurned) Bubble(HandlePoint, Lang.T("Dra her for å dreie kompasset", "Drag here to turn the compass", "Dra här för att vrida kompassen"));
-      if (lessonStep == LessonStep.House && !houseTurned) Bubble(dc0 + Dir(dPlate + Mathf.PI / 2) * BarH, Lang.T("Ta tak i huset og drei det", "Take hold of the housing and turn it", "Ta tag i huset och vrid det"));
+      if (lessonStep == LessonStep.House && !houseTurned) Bubble(dc0 + Dir(dPlate + Mathf.PI / 2) * 104f, Lang.T("Ta tak i huset og drei det", "Take hold of the housing and turn it", "Ta tag i huset och vrid det"));
       if (lessonStep == LessonStep.Parts && partHover >= 0)
       {
         Vector2 m = MousePoint() ?? dc0;
@@ -56,10 +56,10 @@ namespace GameOrient
     void Bubble(Vector2 at, string text)
     {
       Vector2 size = Gfx.Measure(text, 16f); Rect desk = DeskMapRect;
-      bool right = at.x + WeatherButtonH + size.x + 24 < desk.xMax;
-      Rect box = new Rect(right ? at.x + WeatherButtonH : at.x - WeatherButtonH - size.x - 24, at.y - size.y / 2 - 8, size.x + 24, size.y + 16);
+      bool right = at.x + 34 + size.x + 24 < desk.xMax;
+      Rect box = new Rect(right ? at.x + 34 : at.x - 34 - size.x - 24, at.y - size.y / 2 - 8, size.x + 24, size.y + 16);
       box.y = Mathf.Clamp(box.y, desk.y + 4, desk.yMax - box.height - 4);
-      Vector2 tip = new Vector2(right ? box.x - ScaleChoicePad : box.xMax + ScaleChoicePad, at.y); float ty = right ? box.x + 1 : box.xMax - 1, tcy = Mathf.Clamp(at.y, box.y + 10, box.yMax - 10);
+      Vector2 tip = new Vector2(right ? box.x - 12 : box.xMax + 12, at.y); float ty = right ? box.x + 1 : box.xMax - 1, tcy = Mathf.Clamp(at.y, box.y + 10, box.yMax - 10);
       Gfx.Begin(shapeMat);
       Gfx.RoundRect(box, 8, new Color32(40, 40, 35, 235)); Gfx.Tri(tip, new Vector2(ty, tcy - 8), new Vector2(ty, tcy + 8), new Color32(40, 40, 35, 235));
       Gfx.End();
@@ -70,9 +70,9 @@ namespace GameOrient
       switch (i)
       {
         case 0: Piece(nq(0, -42), nq(0, -78), 11.7f, 14.3f, col); break;
-        case 1: Gfx.Line(null, nq(-48, -78), nq(-48, SpeedH), ScaleChoicePad, col); Gfx.Line(null, nq(48, -78), nq(48, SpeedH), ScaleChoicePad, col); break;
-        case 2: Gfx.Ring(dc0, BarH, ScaleChoicePad, col); break;
-        case 3: float h = dHouse; foreach (float off in new[] { -24f, 24f }) { float hw = Mathf.Sqrt(40f * 40f - off * off) - 2; Gfx.Line(null, nr(off, -hw), nr(off, hw), 10, col); } Piece(nr(0, ScaleChoiceH), nr(0, -31), 28.6f, 28.6f, col); break;
+        case 1: Gfx.Line(null, nq(-48, -78), nq(-48, 54), 12, col); Gfx.Line(null, nq(48, -78), nq(48, 54), 12, col); break;
+        case 2: Gfx.Ring(dc0, 104, 12, col); break;
+        case 3: float h = dHouse; foreach (float off in new[] { -24f, 24f }) { float hw = Mathf.Sqrt(40f * 40f - off * off) - 2; Gfx.Line(null, nr(off, -hw), nr(off, hw), 10, col); } Piece(nr(0, 28), nr(0, -31), 28.6f, 28.6f, col); break;
         default: float n = needle; Piece(ns(-35), ns(35), 9, 9, col); break;
         // Points on the desk compass as CompassShape draws it: nq on the base plate, nr in the housing turned to h, ns along the needle at n.
         Vector2 nq(float x, float y) => dc0 + (side * x + u * y) * DeskK;
@@ -103,7 +103,7 @@ namespace GameOrient
         Gfx.Disc(c, 15, om ? new Color32(30, 150, 60, 255) : now ? (Color32)Gfx.Purple : new Color32(200, 195, 180, 255));
         if (om) { Gfx.Line(null, c + new Vector2(-6, 0), c + new Vector2(-1, 5), 3, Color.white); Gfx.Line(null, c + new Vector2(-1, 5), c + new Vector2(7, -5), 3, Color.white); }
         Gfx.End();
-        if (!om) Gfx.Label(new Rect(c.x - 15, c.y - 15, RunnerRowH, RunnerRowH), $"{i + 1}", 16f, Color.white);
+        if (!om) Gfx.Label(new Rect(c.x - 15, c.y - 15, 30, 30), $"{i + 1}", 16f, Color.white);
         Gfx.Label(new Rect(c.x - sw / 2, c.y + 18, sw, 22), StepName(i), 13.3f, now ? Gfx.Purple : Gfx.Hint, now, TextAnchor.UpperCenter);
       }
     }
@@ -139,25 +139,25 @@ namespace GameOrient
       Gfx.Label(new Rect(px, py, pw, 40), LessonTitle, 26.7f, Gfx.Purple, true, TextAnchor.UpperLeft, true); py += Gfx.Tall(LessonTitle, 26.7f, pw, true) + 18;
       DrawSteps(px, py, pw); py += 74;
       var (main, help) = DeskWords;
-      Gfx.Label(new Rect(px, py, pw, 200), main, 20f, Gfx.Ink, true, TextAnchor.UpperLeft, true); py += Gfx.Tall(main, 20f, pw, true) + ScaleChoicePad;
+      Gfx.Label(new Rect(px, py, pw, 200), main, 20f, Gfx.Ink, true, TextAnchor.UpperLeft, true); py += Gfx.Tall(main, 20f, pw, true) + 12;
       helpLink = new Rect();
       if (Level == 0 || (Level == 1 && deskHelp) || (lessonStep == LessonStep.Ready && Level < 2))
       {
-        Gfx.Label(new Rect(px, py, pw, 400), help, 16f, Gfx.Ink, false, TextAnchor.UpperLeft, true); py += Gfx.Tall(help, 16f, pw, false) + ScaleChoicePad;
+        Gfx.Label(new Rect(px, py, pw, 400), help, 16f, Gfx.Ink, false, TextAnchor.UpperLeft, true); py += Gfx.Tall(help, 16f, pw, false) + 12;
       }
       if (Level == 1 && lessonStep != LessonStep.Ready)
       {
         string hl = deskHelp ? Lang.T("Skjul hjelp (H)", "Hide help (H)", "Dölj hjälp (H)") : Lang.T("Vis hjelp (H)", "Show help (H)", "Visa hjälp (H)");
         helpLink = new Rect(px, py, Gfx.Measure(hl, 16f).x, 24);
-        Gfx.Label(helpLink, hl, 16f, Gfx.Purple, true, TextAnchor.UpperLeft); py += WeatherButtonH;
+        Gfx.Label(helpLink, hl, 16f, Gfx.Purple, true, TextAnchor.UpperLeft); py += 34;
       }
       if (!string.IsNullOrEmpty(deskSay))
       {
         float th = Gfx.Tall(deskSay, 16f, pw - 24, true);
         Rect row = new Rect(px, py, pw, th + 18);
         Gfx.Begin(shapeMat); Gfx.RoundRect(row, 8, deskSayGood ? new Color32(220, 240, 222, 255) : new Color32(250, 225, 215, 255)); Gfx.End();
-        Gfx.Label(new Rect(px + ScaleChoicePad, py + 9, pw - 24, th), deskSay, 16f, deskSayGood ? new Color32(20, 110, 40, 255) : new Color32(160, 40, 20, 255), true, TextAnchor.UpperLeft, true);
-        py += th + RunnerRowH;
+        Gfx.Label(new Rect(px + 12, py + 9, pw - 24, th), deskSay, 16f, deskSayGood ? new Color32(20, 110, 40, 255) : new Color32(160, 40, 20, 255), true, TextAnchor.UpperLeft, true);
+        py += th + 30;
       }
       deskButton = new Rect();
       if (lessonStep == LessonStep.Ready)
@@ -184,7 +184,7 @@ namespace GameOrient
       }
       else if (Level < 2 && !(race.LegUnderway && Level == 1)) { why = Lang.T("Gå", "Walk", "Gå"); look = Lang.T($"Nå ser du mot {ToWhere}. Hold kompassnålen inne i den brede pilen hele veien.\nI spillet blir det ikke så enkelt. Da blir du dyttet ut av kurs av trær og hindringer, samt at du får tidsstraff for å ha kompasset fremme.", $"Now you face {ToWhere}. Keep the needle inside the broad arrow all the way.\nIn the game it won't be that easy. There you are pushed off course by trees and obstacles, and you get a time penalty for having the compass out.", $"Nu ser du mot {ToWhere}. Håll kompassnålen inne i den breda pilen hela vägen.\nI spelet blir det inte så enkelt. Där knuffas du ur kurs av träd och hinder, och du får tidsstraff för att ha kompassen framme."); }
       else return;
-      Rect b = new Rect(Math.Max(ScaleChoicePad, Width / 2 - 280), 52, DeskPanelW, 0);
+      Rect b = new Rect(Math.Max(12f, Width / 2 - 280), 52, 560, 0);
       float wh = Gfx.Tall(why, 20f, 520, true), lh = look == null ? 0 : Gfx.Tall(look, 16f, 520, false);
       b.height = 14 + wh + (look == null ? 14 : 4 + lh + 16);
       Gfx.Begin(shapeMat); Gfx.Panel(b, 235); Gfx.End();
@@ -251,7 +251,7 @@ namespace GameOrient
     float Angle => deskDrawing ? 0 : race.Explore ? exploreAngle : race.Now == Race.State.Review ? reviewAngle : Running ? legAngle : (race.Now == Race.State.Finished ? finishAngle : 0);
     bool ShowDescriptions => !race.Explore && (InColumn ? descriptions : race.Now != Race.State.Finished);
     bool OverResults(Vector2 p) => race.Now == Race.State.Finished && p.x < FinishRoom.x;
-    static Rect FinishRoom { get { float gap = 706; return new Rect(gap, ScaleChoicePad, Width - gap - ScaleChoicePad, 1056); } }
+    static Rect FinishRoom { get { float gap = 706; return new Rect(gap, 12, Width - gap - 12, 1056); } }
     void CentreIn(Rect room, Vector2 p) // the map point p, on the middle of the room, at the angle asked for
     {
       Vector2 d = (room.center - Frame().center) / zoom; float a = -Angle;

@@ -325,7 +325,7 @@ namespace GameOrient
 
         private void DrawPaniniButton()
         {
-            var rect = new Rect(Room / 2f - 100f, 10f, 200f, WeatherButtonH);
+            var rect = new Rect(Room / 2f - 100f, 10f, 200f, 34f);
             PaniniButton = rect;
             bool hover = MousePoint() is Vector2 c && rect.Contains(c);
             Gfx.Begin(shapeMat);
@@ -354,12 +354,12 @@ namespace GameOrient
                 Gfx.Fill(new Rect(pill.x + 3f, pill.y + 3f, pill.width - 6f, pill.height - 6f), WithAlpha(Gfx.Purple, 150));
             }
             Gfx.End();
-            Gfx.Label(new Rect(pill.x, pill.y + 7f, pill.width, RunnerRowH), Lang.T("Kartet er borte", "The map is away", "Kartan är borta"),
+            Gfx.Label(new Rect(pill.x, pill.y + 7f, pill.width, 30f), Lang.T("Kartet er borte", "The map is away", "Kartan är borta"),
                 18f, Color.white, true, TextAnchor.MiddleCenter);
             Gfx.Label(new Rect(pill.x, pill.y + 35f, pill.width, 20f),
                 HoldingMap ? Lang.T("Hold MELLOMROM nede for å se det", "Hold SPACE down to see it", "Håll MELLANSLAG nedtryckt för att se den")
                 : Lang.T("Trykk MELLOMROM for å få det tilbake", "Press SPACE to get it back", "Tryck MELLANSLAG för att få tillbaka den"),
-                ScaleChoicePad, new Color(1f, 1f, 1f, 0.85f), false, TextAnchor.MiddleCenter);
+                12f, new Color(1f, 1f, 1f, 0.85f), false, TextAnchor.MiddleCenter);
         }
         /// <summary>
         /// What the column holds around the map: the head naming the mode, with the choices the input
@@ -392,9 +392,9 @@ namespace GameOrient
             Gfx.End();
             string name = race.Topptur ? "Topptur" : Walk ? Lang.T("Vandring", "Hiking", "Vandring")
                 : Realistic ? Lang.T("Jeg er O-Løper", "I'm an orienteer", "Jag är orienterare") : "Gaming mode";
-            Gfx.Label(new Rect(head.x + ScaleChoicePad, head.y, head.width - 2 * ScaleChoicePad, HeadH), name, 18f, ink, true, TextAnchor.MiddleLeft);
+            Gfx.Label(new Rect(head.x + 12f, head.y, head.width - 2 * 12f, HeadH), name, 18f, ink, true, TextAnchor.MiddleLeft);
             if (Realistic || Walk)
-                Gfx.Label(new Rect(head.x + ScaleChoicePad, head.y + HeadH - 10f, head.width - 2 * ScaleChoicePad, RealisticHeadH - HeadH), Walk
+                Gfx.Label(new Rect(head.x + 12f, head.y + HeadH - 10f, head.width - 2 * 12f, RealisticHeadH - HeadH), Walk
                     ? Lang.T("Kartet er alltid fremme", "The map is always out", "Kartan är alltid framme")
                     : Lang.T("Fast målestokk " + ScaleChoiceText + ", uten zoom", "Fixed scale " + ScaleChoiceText + ", no zoom", "Fast skala " + ScaleChoiceText + ", utan zoom"),
                     14f, Gfx.Hint, false, TextAnchor.MiddleLeft);
@@ -413,7 +413,7 @@ namespace GameOrient
             float cover = NoteCover;
             if (cover <= 0f) return;
             Rect f = Frame(), note = new Rect(f.x, f.y, f.width, cover);
-            float x = note.x + ScaleChoicePad, inner = note.width - 2 * ScaleChoicePad, y = note.y + ScaleChoicePad;
+            float x = note.x + 12f, inner = note.width - 2 * 12f, y = note.y + 12f;
             string[] text = CourseNoteText.Split(new[] { '\n' }, 2);
             Gfx.Begin(shapeMat);
             Gfx.Fill(note, new Color32(255, 255, 255, 235));
@@ -429,7 +429,7 @@ namespace GameOrient
                 y += gh + 6f;
             }
             string link = Menus.GuideHidden ? Lang.T("Vis veiledning", "Show guidance", "Visa vägledning") : Lang.T("Skjul veiledning", "Hide guidance", "Dölj vägledning");
-            courseNoteLink = new Rect(x, y, Gfx.Measure(link, 14f, true).x, KeysLineH);
+            courseNoteLink = new Rect(x, y, Gfx.Measure(link, 14f, true).x, 21f);
             Gfx.Label(courseNoteLink, link, 14f, Gfx.Purple, true, TextAnchor.MiddleLeft);
         }
 

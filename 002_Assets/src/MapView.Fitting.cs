@@ -15,11 +15,11 @@ namespace GameOrient {
                 playLabels.Clear();
             }
             foreach ((Vector2 at, string text, Color colour) in playLabels) {
-                Rect label = new Rect(at.x + ScaleChoicePad, at.y - 11f, Gfx.Measure(text, SmileyR, true).x + 10f, 22f);
+                Rect label = new Rect(at.x + 12f, at.y - 11f, Gfx.Measure(text, 13f, true).x + 10f, 22f);
                 Gfx.Begin(shapeMat);
                 Gfx.RoundRect(label, 4f, new Color32(255, 255, 255, 220), 15);
                 Gfx.End();
-                Gfx.Label(label, text, SmileyR, colour, true, TextAnchor.MiddleCenter, false, false, false);
+                Gfx.Label(label, text, 13f, colour, true, TextAnchor.MiddleCenter, false, false, false);
             }
             Gfx.Begin(shapeMat);
             Gfx.RoundRect(bar, 10f, new Color32(245, 243, 235, 235), 15);
@@ -58,7 +58,7 @@ namespace GameOrient {
                 for (int t = 0; t < RunnerRows; t++) {
                     Rect row = RunnerRow(t);
                     bool shown = t == PlayShown || PlayChosen.Contains(PlayRuns[t].When);
-                    Rect box = new Rect(row.x + ScaleChoicePad, row.center.y - 9f, 18f, 18f);
+                    Rect box = new Rect(row.x + 12f, row.center.y - 9f, 18f, 18f);
                     Gfx.RoundRect(box, 3f, t == PlayShown ? (Color)new Color32(160, 155, 145, 255) : ink, 15);
                     Gfx.RoundRect(new Rect(box.x + 2f, box.y + 2f, 14f, 14f), 2f, shown ? RunnerCol(t) : Color.white, 15);
                     Gfx.Fill(new Rect(row.x + 40f, row.center.y - 3f, 24f, 6f), RunnerCol(t));
@@ -105,12 +105,12 @@ namespace GameOrient {
             Vector2 to = jumpTo.Value;
             Color colour = new Color32(185, 40, 175, 255);
             Gfx.Begin(shapeMat);
-            Gfx.Ring(from, ScaleChoicePad, 3f, colour);
+            Gfx.Ring(from, 12f, 3f, colour);
             Gfx.Disc(from, 3f, colour);
             if ((to - from).magnitude > 6f) {
                 Vector2 dir = (to - from).normalized;
                 Vector2 side = new Vector2(-dir.y, dir.x);
-                Gfx.Line(null, from + dir * ScaleChoicePad, to, 3f, colour);
+                Gfx.Line(null, from + dir * 12f, to, 3f, colour);
                 Gfx.Tri(to + dir * 4f, to - dir * 14f + side * 8f, to - dir * 14f - side * 8f, colour);
             }
             Gfx.End();
@@ -227,7 +227,7 @@ namespace GameOrient {
             float spanX = (maxX - minX) * 1.2f + margin;
             float spanY = (maxY - minY) * 1.2f + margin;
             zoom = Mathf.Clamp(Math.Min(frame.width / spanX, (frame.height - 120f) / spanY), 0.02f, 8f);
-            center.y += NeedleStiff / zoom;
+            center.y += 60f / zoom;
         }
 
         private void FitLastLeg() {

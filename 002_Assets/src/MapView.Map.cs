@@ -127,7 +127,7 @@ internal sealed partial class MapView
             float pulse = Mathf.Sin(Time.unscaledTime * 5f) * 0.5f + 0.5f;
             Rect fit = new(r.xMin + 19, r.yMin + 19, r.width - 38, r.height - 38);
             if (fit.Contains(smiley))
-                Gfx.Ring(smiley, 16, 5, new Color(20 / 255f, 160 / 255f, 50 / 255f, 0.3f + MaxHeight * pulse));
+                Gfx.Ring(smiley, 16, 5, new Color(20 / 255f, 160 / 255f, 50 / 255f, 0.3f + 0.7f * pulse));
             DrawPlaces(r);
         }
 
@@ -181,7 +181,7 @@ internal sealed partial class MapView
             Rect panel = DescriptionRect(r, a);
             Gfx.Fill(panel, new Color32(255, 255, 255, 235));
             DescriptionShapes(r, a);
-            Gfx.Outline(panel, Mathf.Max(2, DescriptionCell(a) * 0.1f), new Color(GlideHouseWait, GlideHouseWait, GlideHouseWait));
+            Gfx.Outline(panel, Mathf.Max(2, DescriptionCell(a) * 0.1f), new Color(0.1f, 0.1f, 0.1f));
         }
         if (race.Now == Race.State.Review) Rose(new Vector2(r.xMax - 44 * a, r.y + 44 * a), a);
         if (Running) Rose(new Vector2(r.xMax - 44 * a, r.y + 44 * a), a);
@@ -200,7 +200,7 @@ internal sealed partial class MapView
         }
 
         foreach (var (box, t) in boxesList)
-            Gfx.Label(box, t, ScaleChoicePad, PurpleCol, true, TextAnchor.MiddleCenter, false, false, false);
+            Gfx.Label(box, t, 12, PurpleCol, true, TextAnchor.MiddleCenter, false, false, false);
         if (ShowDescriptions) DescriptionTexts(r, a);
         RulerLabel(r);
         if (race.Now == Race.State.Review) RoseLetter(new Vector2(r.xMax - 44 * a, r.y + 44 * a), a);

@@ -12,7 +12,7 @@ namespace GameOrient
         private void DrawCompass()
         {
             const float w = 440;
-            float h = WeatherButtonH;
+            float h = 34;
             float mid = ViewMid, left = mid - w / 2, top = Height - h - 14;
             var r = new Rect(left, top, w, h);
             CompassBar = r;
@@ -34,14 +34,14 @@ namespace GameOrient
             float bearing = race.Explore ? exploreAngle : Reviewing ? reviewHeading : Running ? legHeading : Angle;
             float toControl = (-(bearing + card * Mathf.Deg2Rad) * Mathf.Rad2Deg % 360 + 540) % 360 - 180;
             float x = mid + toControl * 3.2f;
-            if (x > left + ScaleChoicePad && x < left + w - ScaleChoicePad)
+            if (x > left + 12 && x < left + w - 12)
             {
-                Gfx.Tri(new Vector2(x - ScaleChoicePad, top - 16), new Vector2(x + ScaleChoicePad, top - 16),
+                Gfx.Tri(new Vector2(x - 12, top - 16), new Vector2(x + 12, top - 16),
                         new Vector2(x, top), Gfx.Red);
             }
             Gfx.Tri(new Vector2(mid - 6, top - 8), new Vector2(mid + 6, top - 8), new Vector2(mid, top), Color.white);
             Gfx.End();
-            ScaleLabels(r, yaw, 1, ScaleChoicePad);
+            ScaleLabels(r, yaw, 1, 12);
 
             if (hover && !Realistic)
                 BarTip(r, race.AwaitGo ? FreeHere : Lang.T(
@@ -68,7 +68,7 @@ namespace GameOrient
 
         private void PinTip(Rect pin, string text)
         {
-            float w = Gfx.Measure(text, 14, true).x + 24, h = RunnerRowH;
+            float w = Gfx.Measure(text, 14, true).x + 24, h = 30;
             var r = new Rect(pin.xMax - w, pin.y - 8 - h, w, h);
             Gfx.Begin(shapeMat);
             Gfx.RoundRect(r, 10, new Color32(18, 44, 82, 240), 15);
@@ -78,7 +78,7 @@ namespace GameOrient
 
         private void BarTip(Rect box, string text)
         {
-            float w = Gfx.Measure(text, 14, true).x + 24, h = RunnerRowH;
+            float w = Gfx.Measure(text, 14, true).x + 24, h = 30;
             var r = new Rect(box.center.x - w / 2, box.y - 26 - h, w, h);
             Gfx.Begin(shapeMat);
             Gfx.RoundRect(r, 10, new Color32(18, 44, 82, 240), 15);
@@ -113,18 +113,18 @@ namespace GameOrient
             double used = race.NormalisedSoFar;
             string pace = run < 50
               ? Lang.T("–,– min/km", "–.– min/km", "–,– min/km")
-              : (used / (run / LargestScale) / TailSeconds)
+              : (used / (run / 1000f) / 60.0)
                 .ToString("0.0", CultureInfo.InvariantCulture)
                 .Replace(".", Lang.T(",", ".", ","))
                   + " min/km";
             float textW = Mathf.Max(
               14 + Gfx.Measure(clock, 27, true).x + Gfx.Measure(pace, 16, true).x
-                + ScaleChoiceH + (run < 50 ? 0 : 38),
+                + 28 + (run < 50 ? 0 : 38),
               Mathf.Max(Mathf.Max(Gfx.Measure(stat, 14, true).x, picW),
-                        Gfx.Measure(split, ScaleChoicePad, false).x) + ScaleChoiceH);
+                        Gfx.Measure(split, 12, false).x) + 28);
 
             float cap = Wide ? ViewMid - 220 - 24
-              : Room - ScaleChoiceH;
+              : Room - 28;
             float held = race.Held ? 36 : 0;
             var card = new Rect(14, 962 - lineH - held,
                                 Mathf.Max(300, Mathf.Min(textW, cap)), BarH + lineH + held);
@@ -155,22 +155,22 @@ namespace GameOrient
             {
                 Gfx.Begin(shapeMat);
                 Gfx.Smiley(new Vector2(after + SmileyR - 4, barTop + 26), SmileyR,
-                           Dev.On ? 100 : Race.PaceScore(used / (run / LargestScale)), 1);
+                           Dev.On ? 100 : Race.PaceScore(used / (run / 1000f)), 1);
                 Gfx.End();
 
-                after += WeatherButtonH;
+                after += 34;
             }
 
             if (race.Held)
             {
-                var hold = new Rect(26, card.y + 9, 150, ScaleChoiceH);
+                var hold = new Rect(26, card.y + 9, 150, 28);
                 float pulse = 0.75f + 0.25f * Sin(Time.unscaledTime * 4);
                 Gfx.Begin(shapeMat);
                 Gfx.RoundRect(hold, 5, new Color(0.1f, 0.5f * pulse + 0.12f, 0.2f, 1), 15);
                 Gfx.Fill(new Rect(hold.x + 10, hold.y + 7, 4, 14), Color.white);
                 Gfx.Fill(new Rect(hold.x + 18, hold.y + 7, 4, 14), Color.white);
                 Gfx.End();
-                Gfx.Label(new Rect(hold.x + ScaleChoiceH, hold.y, hold.width - 32, hold.height),
+                Gfx.Label(new Rect(hold.x + 28, hold.y, hold.width - 32, hold.height),
                           Lang.T("KLOKKA STÅR", "CLOCK STOPPED", "KLOCKAN STÅR"), 13.3f, Color.white, bold: true,
                           TextAnchor.MiddleCenter);
             }
@@ -178,22 +178,22 @@ namespace GameOrient
             if (race.Cheats > 0)
                 Gfx.Label(
                   new Rect(Mathf.Max(150, after), barTop + 16, 200, 20),
-                  Lang.T("juksetall ", "cheat count ", "fusktal ") + $"{race.Cheats}", ScaleChoicePad, Gfx.Red,
+                  Lang.T("juksetall ", "cheat count ", "fusktal ") + $"{race.Cheats}", 12, Gfx.Red,
                   align: TextAnchor.UpperLeft);
 
-            Gfx.Label(new Rect(ScaleChoiceH, barTop + HeadH, card.xMax - 38, 22), stat, 14,
+            Gfx.Label(new Rect(28, barTop + 46, card.xMax - 38, 22), stat, 14,
                       PurpleCol, bold: true, TextAnchor.UpperLeft);
             if (unfinished)
                 DescriptionLine(
-                  new Rect(ScaleChoiceH, barTop + 72, card.xMax - 38, 26),
+                  new Rect(28, barTop + 72, card.xMax - 38, 26),
                   race.Next, 26);
             Color distColor = new Color32(60, 55, 45, 255);
             bool hover = false;
-            float fit = ScaleChoicePad;
+            float fit = 12;
             if (unfinished && ControlSymbols.MousePoint() is { } at &&
-                new Rect(ScaleChoiceH, barTop + 72, 208, 26).Contains(at))
+                new Rect(28, barTop + 72, 208, 26).Contains(at))
             {
-                int i = Mathf.Clamp((int)((at.x - ScaleChoiceH) / 26), 0, 7);
+                int i = Mathf.Clamp((int)((at.x - 28) / 26), 0, 7);
                 var row = ControlSymbols.Of(c.Controls[race.Next].Feature);
                 if (!ControlSymbols.Empty(row, i))
                 {
@@ -202,11 +202,11 @@ namespace GameOrient
                     hover = true;
                     fit = 14;
 
-                    while (fit > 9 && Gfx.Measure(split, fit, true).x > card.xMax - 38 - ScaleChoiceH) fit -= 0.5f;
+                    while (fit > 9 && Gfx.Measure(split, fit, true).x > card.xMax - 38 - 28) fit -= 0.5f;
                 }
             }
 
-            Gfx.Label(new Rect(ScaleChoiceH, barTop + 72 + lineH, card.xMax - 38, 22), split, fit,
+            Gfx.Label(new Rect(28, barTop + 72 + lineH, card.xMax - 38, 22), split, fit,
                       distColor, bold: hover, TextAnchor.UpperLeft);
         }
 
@@ -247,16 +247,16 @@ namespace GameOrient
             string cap = Lang.T("Spillhastighet: ", "Game speed: ", "Spelhastighet: ") +
               Race.Times(race.PaceSeconds) + "  (Ctrl";
             float bar = 150;
-            float wText = ScaleChoicePad + Gfx.Measure(cap, 13.3f, false).x + 6 + ScaleChoicePad
+            float wText = 12 + Gfx.Measure(cap, 13.3f, false).x + 6 + 12
               + Gfx.Measure(" – Ctrl", 13.3f, false).x + 6 + 8 + Gfx.Measure(")", 13.3f, false).x
-              + ScaleChoicePad;
-            float pText = ScaleChoicePad + bar + ScaleChoicePad + Gfx.Measure("00:00 /km", 13.3f, true).x
-              + ScaleChoicePad;
+              + 12;
+            float pText = 12 + bar + 12 + Gfx.Measure("00:00 /km", 13.3f, true).x
+              + 12;
             float w = Mathf.Max(wText, pText);
             float h = SpeedH;
             float bottom = Height - h - 14;
 
-            if (maxedHud && w > Column.x - ScaleChoiceH) { bar = Mathf.Max(60, bar - (w - (Column.x - ScaleChoiceH))); w = Mathf.Max(wText, ScaleChoicePad + bar + ScaleChoicePad + Gfx.Measure("00:00 /km", 13.3f, true).x + ScaleChoicePad); }
+            if (maxedHud && w > Column.x - 28) { bar = Mathf.Max(60, bar - (w - (Column.x - 28))); w = Mathf.Max(wText, 12 + bar + 12 + Gfx.Measure("00:00 /km", 13.3f, true).x + 12); }
 
             float buttonLeft = Room - HeightW - 14;
             float left = buttonLeft - 8 - w;
@@ -264,7 +264,7 @@ namespace GameOrient
             else DrawKeysButton(new Rect(buttonLeft, bottom, HeightW, h));
             if (speedSpot is { } ss) { left = ss.x; bottom = ss.y; }
 
-            var track = new Rect(left + ScaleChoicePad, bottom + 10, bar, 14);
+            var track = new Rect(left + 12, bottom + 10, bar, 14);
             float ratio = speedShown / top;
             var color = ratio >= 0.95f ? new Color32(60, 150, 60, 255)
                       : ratio >= 0.65f ? new Color32(215, 170, 30, 255) : new Color32(200, 60, 40, 255);
@@ -280,23 +280,23 @@ namespace GameOrient
                      2, new Color32(40, 40, 35, 255));
             Gfx.End();
             string pace = speedShown < 0.3f ? Lang.T("står", "still", "står")
-              : Race.Fmt(LargestScale / (speedShown * race.Warp) * race.ClockRate / race.MapCostNow) +
+              : Race.Fmt(1000f / (speedShown * race.Warp) * race.ClockRate / race.MapCostNow) +
                 " /km";
-            Gfx.Label(new Rect(track.xMax + ScaleChoicePad, bottom + 8, 100, 20), pace, 13.3f,
+            Gfx.Label(new Rect(track.xMax + 12, bottom + 8, 100, 20), pace, 13.3f,
                       new Color32(30, 30, 25, 255), bold: true, TextAnchor.UpperLeft);
 
-            Gfx.Label(new Rect(left + ScaleChoicePad, bottom + RunnerRowH, w - 24, 20), cap, 13.3f, Gfx.Hint,
+            Gfx.Label(new Rect(left + 12, bottom + 30, w - 24, 20), cap, 13.3f, Gfx.Hint,
                       align: TextAnchor.UpperLeft);
 
-            float p = left + ScaleChoicePad + Gfx.Measure(cap, 13.3f, false).x + 6;
+            float p = left + 12 + Gfx.Measure(cap, 13.3f, false).x + 6;
             float y = bottom + 39;
             DrawKeyArrow(p, y, true);
-            p += ScaleChoicePad;
-            Gfx.Label(new Rect(p, bottom + RunnerRowH, 80, 20), " – Ctrl", 13.3f, Gfx.Hint,
+            p += 12;
+            Gfx.Label(new Rect(p, bottom + 30, 80, 20), " – Ctrl", 13.3f, Gfx.Hint,
                       align: TextAnchor.UpperLeft);
             p += Gfx.Measure(" – Ctrl", 13.3f, false).x + 6;
             DrawKeyArrow(p, y, false);
-            Gfx.Label(new Rect(p + 8, bottom + RunnerRowH, 20, 20), ")", 13.3f, Gfx.Hint,
+            Gfx.Label(new Rect(p + 8, bottom + 30, 20, 20), ")", 13.3f, Gfx.Hint,
                       align: TextAnchor.UpperLeft);
         }
 
@@ -306,7 +306,7 @@ namespace GameOrient
             var mirror = new Color32(0, 0, 0, 110);
             Gfx.Begin(shapeMat);
             Gfx.Tri(new Vector2(x - 9 - 1.5f, bottom + 1), new Vector2(x + 9 + 1.5f, bottom + 1),
-                    new Vector2(x, bottom - 16 - BackSeconds), mirror);
+                    new Vector2(x, bottom - 16 - 2.5f), mirror);
             Gfx.Tri(new Vector2(x - 9, bottom), new Vector2(x + 9, bottom),
                     new Vector2(x, bottom - 16), Color.white);
             Gfx.End();
@@ -318,7 +318,7 @@ namespace GameOrient
             float s = up ? -1 : 1;
             Gfx.Begin(shapeMat);
             Gfx.Line(null, new Vector2(x, mid - 5 * s), new Vector2(x, mid + 2 * s), 1.8f, Gfx.Hint);
-            Gfx.Tri(new Vector2(x - ShakeFull, mid + s), new Vector2(x + ShakeFull, mid + s),
+            Gfx.Tri(new Vector2(x - 4.5f, mid + s), new Vector2(x + 4.5f, mid + s),
                     new Vector2(x, mid + 6 * s), Gfx.Hint);
             Gfx.End();
         }
@@ -349,14 +349,14 @@ namespace GameOrient
             var cloud = new Vector2(r.x + w * 1.5f, mid - 3);
             Cloud(cloud, iceCol);
             for (int i = -1; i <= 1; i++)
-                Gfx.Line(null, cloud + new Vector2(i * ShakeFull + 1, 6),
-                         cloud + new Vector2(i * ShakeFull - 1, 11), 1.6f, rainCol);
-            var snow = new Vector2(r.x + w * BackSeconds, mid);
+                Gfx.Line(null, cloud + new Vector2(i * 4.5f + 1, 6),
+                         cloud + new Vector2(i * 4.5f - 1, 11), 1.6f, rainCol);
+            var snow = new Vector2(r.x + w * 2.5f, mid);
             for (int i = -1; i <= 1; i++)
                 Gfx.Line(null, snow + new Vector2(-9 + (i == 0 ? 2 : 0), i * 5), snow + new Vector2(9 - (i == 1 ? 3 : 0), i * 5), 2.2f,
                          iceCol);
 
-            var fog = new Vector2(r.x + w * TrailWidth - 2, mid);
+            var fog = new Vector2(r.x + w * 3.5f - 2, mid);
             for (int i = 0; i < 3; i++)
             {
                 float a = i * Mathf.PI / 3 + Mathf.PI / 2;
@@ -372,8 +372,8 @@ namespace GameOrient
         {
             Gfx.Disc(c + new Vector2(-4.5f, 1), 4, col);
             Gfx.Disc(c + new Vector2(0.5f, -1.5f), 5, col);
-            Gfx.Disc(c + new Vector2(5, 1), TrailWidth, col);
-            Gfx.Fill(new Rect(c.x - 8, c.y + 1, 16, TrailWidth), col);
+            Gfx.Disc(c + new Vector2(5, 1), 3.5f, col);
+            Gfx.Fill(new Rect(c.x - 8, c.y + 1, 16, 3.5f), col);
         }
 
         private void DrawKeysButton(Rect r)
@@ -399,10 +399,10 @@ namespace GameOrient
                 : Walk ? Lang.T("Vandring", "Hiking", "Vandring")
                 : Realistic ? Lang.T("Jeg er O-Løper", "I'm an orienteer", "Jag är orienterare")
                 : "Gaming mode";
-            float panelH = 70 + rows.Count * rhythm + RunnerRowH + 22;
-            float panelX = Mathf.Max(ScaleChoicePad, Mathf.Min(KeysButton.xMax, Room - ScaleChoicePad) - 760);
-            if (maxedHud) panelX = Width - ScaleChoicePad - 760;
-            float panelY = Mathf.Max(ScaleChoicePad, KeysButton.y - 10 - panelH);
+            float panelH = 70 + rows.Count * rhythm + 30 + 22;
+            float panelX = Mathf.Max(12, Mathf.Min(KeysButton.xMax, Room - 12) - 760);
+            if (maxedHud) panelX = Width - 12 - 760;
+            float panelY = Mathf.Max(12, KeysButton.y - 10 - panelH);
             var panel = new Rect(panelX, panelY, 760, panelH);
             KeysPanel = panel;
             Gfx.Begin(shapeMat);

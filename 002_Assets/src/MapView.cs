@@ -197,7 +197,7 @@ namespace GameOrient
             Gfx.Begin(shapeMat);
             Gfx.Fill(new Rect(0f, 0f, Width, Height), new Color32(0, 0, 0, 110));
             string title = Lang.T("Post 1 funnet!", "Control 1 found!", "Kontroll 1 hittad!");
-            Rect box = new Rect(Width / 2f - 280f, 0f, DeskPanelW, 242f);
+            Rect box = new Rect(Width / 2f - 280f, 0f, 560f, 242f);
             box.y = Height / 2f - box.height / 2f;
             Gfx.Panel(box, 250);
             askBack = new Rect(box.x + 28f, box.y + 28f + 40f + 20f, 504f, 56f);
