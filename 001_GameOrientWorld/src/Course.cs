@@ -242,7 +242,7 @@ public sealed class Course
         var finishes = pathPts.Where(p =>
         {
             var d = World.Dist(p, start);
-            return d > Margin && d < 300 && !Inside(nearAvoid, p);
+            return d > 120f && d < 300 && !Inside(nearAvoid, p);
         }).ToList();
         var finish = finishes.Count > 0 ? finishes[rnd.Next(finishes.Count)] : new PointF(start.X + 200, start.Y);
         List<Feature>? best = null;
@@ -356,7 +356,7 @@ public sealed class Course
                 for (var i = 0; i < n; i++)
                 {
                     var left = n - i + 1;
-                    var ideal = Math.Clamp((target - total - World.Dist(pos, finish) * CrossLegCost) / left, minLeg + span / 15, maxLeg - span / 15);
+                    var ideal = Math.Clamp((target - total - World.Dist(pos, finish) * 0.3f) / left, minLeg + span / 15, maxLeg - span / 15);
                     if (rnd.NextDouble() < 0.25)
                         ideal = spec.LongLeg * (1.044f + (float)rnd.NextDouble() * 0.244f);
                     if (shortLegs.Contains(i))
@@ -736,7 +736,7 @@ public sealed class Course
             if (!IsBig(destination)) grade += 1;
             var onPath = w.Paths.Count == 0 ? 1000
                 : w.Paths.SelectMany(p => p).Min(p => World.Dist(p, b));
-            grade += Math.Min(3, onPath / MinGap);
+            grade += Math.Min(3, onPath / 60f);
         }
         var n = Math.Max(2, (int)(dist / 10));
         var tough = 0;

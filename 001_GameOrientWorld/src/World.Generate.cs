@@ -84,18 +84,18 @@ public sealed partial class World
         for (int i = 0; i < MapRecipe.ByLevel(PerArea(55), recipe.Pits, 2f); i++)
         {
             var q = RandomPoint(60);
-            var bottom = Between(FordReach, 3f);
-            var reach = Between(5f, BeyondBridge);
+            var bottom = Between(1.5f, 3f);
+            var reach = Between(5f, 10f);
             var spot = FlattestNear(H, n, q, reach);
             if (spot is not null) { q = spot.Value; bottom = AddDepression(H, w.Damp, n, q, reach, bottom); w.Features.Add(new Feature { Kind = FeatureKind.Depression, X = q.X, Y = q.Y, Size = bottom, Radius = reach, FlagX = q.X, FlagY = q.Y, Where = "bunnen" }); }
         }
 
         for (int f = 0; f < PerArea(26); f++)
             AddCliff(Between, RandomPoint, f, recipe.Cliffs >= 2
-                || recipe.Cliffs == 1 && CliffHash(seed * 7919 + f * 104729, 11) < DepressionLeast);
+                || recipe.Cliffs == 1 && CliffHash(seed * 7919 + f * 104729, 11) < 0.4f);
         if (recipe.Cliffs == 3)
         {
-            var more = new Random(seed * MapVersion + 17);
+            var more = new Random(seed * 31 + 17);
             for (int f = 0; f < PerArea(26); f++)
                 AddCliff((lo, hi) => Between(more, lo, hi), margin => RandomPoint(more, margin), 1000 + f, true);
         }
@@ -122,11 +122,11 @@ public sealed partial class World
             for (int i = 0; i < lobeCount; i++)
             {
                 var t = Between(0, 2 * MathF.PI);
-                var d = i == 0 ? 0 : reach * Between(0.5f, StreamShortcutGain);
-                var r = i == 0 ? reach * Between(0.8f, 1.2f) : reach * Between(0.3f, PlanMargin);
+                var d = i == 0 ? 0 : reach * Between(0.5f, 1.25f);
+                var r = i == 0 ? reach * Between(0.8f, 1.2f) : reach * Between(0.3f, 0.75f);
                 var e = r * Between(0.3f, 0.9f);
                 var a2 = Between(0, 2 * MathF.PI);
-                if (i > 0) d = Math.Min(d, (lobe[0].reach + r) * RingReach);
+                if (i > 0) d = Math.Min(d, (lobe[0].reach + r) * 0.7f);
                 lobe[i] = (c.X + MathF.Cos(t) * d, c.Y + MathF.Sin(t) * d, r, e, MathF.Cos(a2), MathF.Sin(a2));
                 seen = Math.Max(seen, d + r * 1.3f);
             }
@@ -213,7 +213,7 @@ public sealed partial class World
         var filled = new bool[n * n];
         var dry = new bool[n * n];
         var rnd2 = new Random(seed * 7727 + 3);
-        float mSize = Math.Clamp(recipe.Marsh / MouthGap, 0f, 1f);
+        float mSize = Math.Clamp(recipe.Marsh / 15f, 0f, 1f);
         var ridges = new List<Feature>();
         foreach (var (center, reach, level, cells) in basins)
         {
@@ -251,7 +251,7 @@ public sealed partial class World
                 for (int q0 = 0; q0 < w0; q0++)
                 {
                     float d0 = wd[j * w0 + q0];
-                    if (d0 <= 0 || d0 > FordReach) continue;
+                    if (d0 <= 0 || d0 > 1.5f) continue;
 
                     float gap = 0, cross = 0;
                     for (int dy = -6; dy <= 6; dy += 2)
@@ -268,7 +268,7 @@ public sealed partial class World
                     gap /= cl;
                     cross /= cl;
                     float x = q0 + x0 + 0.5f, y = j + y0 + 0.5f;
-                    float rise = H[Math.Clamp((int)(y + cross * MouthGap), 0, n - 1) * n + Math.Clamp((int)(x + gap * MouthGap), 0, n - 1)]
+                    float rise = H[Math.Clamp((int)(y + cross * 15f), 0, n - 1) * n + Math.Clamp((int)(x + gap * 15f), 0, n - 1)]
                         - level;
                     float near = H[Math.Clamp((int)(y + cross * 8f), 0, n - 1) * n + Math.Clamp((int)(x + gap * 8f), 0, n - 1)]
                         - level;
@@ -282,8 +282,8 @@ public sealed partial class World
             if (bestRise <= 3.5f) continue;
             {
                 var cliffRnd = new Random(seed2);
-                float spanA = Math.Min(2 + FlatRange * (float)cliffRnd.NextDouble(), 0.8f * bestRise);
-                float alongB = Math.Min(MouthGap + FlatAcross * (float)cliffRnd.NextDouble(), reach * 1.2f);
+                float spanA = Math.Min(2 + 2.5f * (float)cliffRnd.NextDouble(), 0.8f * bestRise);
+                float alongB = Math.Min(15f + 25f * (float)cliffRnd.NextDouble(), reach * 1.2f);
                 var cliff = new Feature
                 {
                     Kind = FeatureKind.Cliff, Size = spanA, Length = alongB, Seed = seed2, Where = "foten",
@@ -330,7 +330,7 @@ public sealed partial class World
             nm[i] = marsh[i] || filled[i] ? 1 : 0;
         BoxBlur(nm, n, 5, 2);
         for (int i = 0; i < H.Length; i++)
-            if (nm[i] > 0 && !water[i]) H[i] -= DepressionLeast * nm[i] * (H[i] - blur[i]);
+            if (nm[i] > 0 && !water[i]) H[i] -= 0.4f * nm[i] * (H[i] - blur[i]);
 
         var fit = new bool[n * n];
         foreach (var (center, reach, level, cells) in basins)
@@ -355,7 +355,7 @@ public sealed partial class World
                     if (water[gi] || dh > 14.5f || dwater[j * w0 + q0] < dh) continue;
                     rise = Math.Max(rise, level + 0.08f - H[gi]);
                 }
-            float fade = Math.Clamp(BeyondBridge * rise, 12f, 37.5f);
+            float fade = Math.Clamp(10f * rise, 12f, 37.5f);
             for (int j = 0; j < h0; j++)
                 for (int q0 = 0; q0 < w0; q0++)
                 {
@@ -364,9 +364,9 @@ public sealed partial class World
                     if (water[gi] || dh > 40 || dwater[j * w0 + q0] < dh) continue;
                     if (H[gi] < target)
                     {
-                        if (dh > FlatRange + fade) continue;
+                        if (dh > 2.5f + fade) continue;
                         float rim = level + 0.08f;
-                        float t = Math.Max(0, dh - FlatRange) / fade;
+                        float t = Math.Max(0, dh - 2.5f) / fade;
                         H[gi] = rim + (H[gi] - rim) * t * t * (3 - 2 * t);
                     }
                     else
@@ -384,7 +384,7 @@ public sealed partial class World
         if (progress is not null) progress.Report("Former søkk …");
         var picks = Enumerable.Range(0, PerArea(900)).Select(_ => RandomPoint(60))
             .Select(Gradient)
-            .Where(q => q.Item4 > 0.1f && q.Item4 < DepressionLeast)
+            .Where(q => q.Item4 > 0.1f && q.Item4 < 0.4f)
             .OrderByDescending(q => q.Item4).ToList();
         int picked = 0;
         foreach (var (c, gx, gy, rise) in picks)
@@ -397,7 +397,7 @@ public sealed partial class World
                 for (int x = (int)c.X - 30; x <= c.X + 30 && !open; x += 3)
                     open = water[y * n + x] || marsh[y * n + x];
             if (open) continue;
-            float reach2 = Between(55, 95), bottom = Between(7, 12), depth = Between(DepressionMaxRimRise, 3);
+            float reach2 = Between(55, 95), bottom = Between(7, 12), depth = Between(1.6f, 3);
             var line = FallLine(w, c, gx / rise, gy / rise, reach2);
             if (line is null) continue;
             AddReentrant(H, n, line, bottom, depth);
@@ -420,7 +420,7 @@ public sealed partial class World
         progress?.Report("Lager bekker …");
         var streamH = (float[])H.Clone();
         var streamAmount = recipe.Streams == 1 ? 2f : recipe.Streams == 3 ? 0.5f : 1f;
-        w.AddStreams(water, marsh, placed, new Random(seed * MapVersion + 7), null, streamAmount);
+        w.AddStreams(water, marsh, placed, new Random(seed * 31 + 7), null, streamAmount);
 
         progress?.Report("Blåser berget bart …");
         var G = w.G;
@@ -492,7 +492,7 @@ public sealed partial class World
         float streamLength = 0;
         foreach (PointF[] flow in w.Flow)
             for (int k = 1; k < flow.Length; k++)
-                streamLength += Dist(flow[k - 1], flow[k]) / RingArea;
+                streamLength += Dist(flow[k - 1], flow[k]) / 1000f;
         for (int k = 0; k < (int)(streamLength * 30f * ways); k++)
             w.TrailOverStream(rnd, nz, targets);
 
@@ -553,7 +553,7 @@ public sealed partial class World
                 if (w.StreamDistAt(x, y) < w.StreamHalfWidthAt(x, y) + 1.2f) continue;
                 float chance = ground switch
                 {
-                    Ground.Forest => ScreeBare,
+                    Ground.Forest => 0.55f,
                     Ground.Green => 0.9f,
                     Ground.Open => 0.05f,
                     Ground.Marsh => 0.1f,
@@ -578,7 +578,7 @@ public sealed partial class World
                     if (!w.InRockCrevice(x, y) || (hash & 255) > 110) continue;
                     float v = ((hash >> 8) & 255) / 255f;
                     tree = ((hash >> 16) & 1) != 0
-                        ? new Tree { X = x, Y = y, H = FordReach + 2f * v, Type = 2 }
+                        ? new Tree { X = x, Y = y, H = 1.5f + 2f * v, Type = 2 }
                         : new Tree { X = x, Y = y, H = 2f + 3f * v, Type = 1 };
                 }
                 if (kind != PathKind.None)
@@ -611,7 +611,7 @@ public sealed partial class World
                     .Add(new Tree { X = sx, Y = sy, H = 0.6f + 1f * (hash >> 24) / 255f, Type = 1 });
             }
         w.Trees = buckets.Select(b => b.ToArray()).ToArray();
-        w.RemoveTreesNear(w.Boulders.Select(b => new PointF(b.X, b.Y)), FlatRange);
+        w.RemoveTreesNear(w.Boulders.Select(b => new PointF(b.X, b.Y)), 2.5f);
         w.RemoveTreesNear(w.Junctions.Select(j => new PointF(j.X, j.Y)), 3.5f);
 
         if (progress is not null) progress.Report("Maler terrenget …");

@@ -392,7 +392,7 @@ public sealed partial class World
                 if (Dist(p, to) < best) { best = Dist(p, to); from = p; }
         if (best < 15f || best > 600f) return; // already by a way, or too far out for a trail
         var knolls = Features.Where(f => f.Kind == FeatureKind.Knoll && f != goal).ToList();
-        if (PlanWay(from, to, PathKind.Trail, nz, (float)rnd.NextDouble() * RingArea, knolls) is { } plan)
+        if (PlanWay(from, to, PathKind.Trail, nz, (float)rnd.NextDouble() * 1000f, knolls) is { } plan)
             LayWay(plan.pts, plan.on, PathKind.Trail, ShortcutGain);
     }
 
@@ -418,7 +418,7 @@ public sealed partial class World
             var tp = new PointF(t.FlagX, t.FlagY);
             if ((tp.X - c.X) * nx + (tp.Y - c.Y) * ny > 0) a = tp; else b = tp;
         }
-        if (PlanWay(a, b, PathKind.Trail, nz, (float)rnd.NextDouble() * RingArea, null) is { } plan)
+        if (PlanWay(a, b, PathKind.Trail, nz, (float)rnd.NextDouble() * 1000f, null) is { } plan)
             LayWay(plan.pts, plan.on, PathKind.Trail, StreamShortcutGain);
     }
 
@@ -654,7 +654,7 @@ public sealed partial class World
                 }
                 if (LightInTex)
                 {
-                    float light = (ScreeBare + 0.37f * Sun[i] / 255f) / 0.92f * (0.8f + CliffMinSlope * Sky[i] / 255f);
+                    float light = (0.55f + 0.37f * Sun[i] / 255f) / 0.92f * (0.8f + 0.2f * Sky[i] / 255f);
                     c = (c.r * light, c.gr * light, c.b * light);
                 }
                 int R = Math.Clamp((int)c.r, 0, 255), Gr = Math.Clamp((int)c.gr, 0, 255), B = Math.Clamp((int)c.b, 0, 255);

@@ -247,7 +247,7 @@ public sealed partial class World
             w.Features.Add(new Feature
             {
                 Kind = FeatureKind.Cliff, X = x, Y = y, Size = Math.Min(drop, 8f), Angle = MathF.Atan2(-gx, gy),
-                Length = Math.Min(length, 40f), FlagX = x - gx * FlatRange, FlagY = y - gy * FlatRange,
+                Length = Math.Min(length, 40f), FlagX = x - gx * 2.5f, FlagY = y - gy * 2.5f,
                 Where = "foten", Seed = seed, Lean = 0.5f + 1.8f * CliffHash(seed, 9),
             });
             k++;
@@ -265,7 +265,7 @@ public sealed partial class World
         {
             if (p.X < 2f || p.Y < 2f || p.X >= n - 2 || p.Y >= n - 2) continue;
             if (w.GroundAt(p.X, p.Y) is Ground.Marsh or Ground.Water) continue;
-            if (w.PathDistAt(p.X, p.Y) < FlatRange || w.StreamDistAt(p.X, p.Y) < 2f) continue;
+            if (w.PathDistAt(p.X, p.Y) < 2.5f || w.StreamDistAt(p.X, p.Y) < 2f) continue;
             float size = Range(1f, 2f);
             var (where, dx, dy) = Side(rnd);
             boulders.Add(new Feature
@@ -297,8 +297,8 @@ public sealed partial class World
                 float rise = H[i] - broad[i];
                 byte type = w.G[i] == Ground.Marsh ? (byte)1
                     : h < 8f ? (byte)2
-                    : rise > FordReach || rnd.NextDouble() < 0.22 ? (byte)1 : (byte)0;
-                trees.Add(new Tree { X = x, Y = y, H = Math.Clamp(h, FlatRange, 32f), Type = type });
+                    : rise > 1.5f || rnd.NextDouble() < 0.22 ? (byte)1 : (byte)0;
+                trees.Add(new Tree { X = x, Y = y, H = Math.Clamp(h, 2.5f, 32f), Type = type });
             }
         }
         else
@@ -314,13 +314,13 @@ public sealed partial class World
                 if (!TreeFits(x, y, w.PathKindAt(x, y))) continue;
                 float chance = Kind(i) switch
                 {
-                    RealGround.Settled => GorgePower,
+                    RealGround.Settled => 0.12f,
                     RealGround.Paved or RealGround.Building => 0f,
                     _ => cover != null
                         ? 0.9f * cover[i]
                         : ground switch
                         {
-                            Ground.Forest => ScreeBare,
+                            Ground.Forest => 0.55f,
                             Ground.Green => 0.9f,
                             Ground.Open => 0.05f,
                             Ground.Marsh => 0.1f,
@@ -339,7 +339,7 @@ public sealed partial class World
                         tree = new Tree { X = x, Y = y, H = Range(4f, 9f), Type = 1 };
                         break;
                     default:
-                        if (rise > FordReach || rnd.NextDouble() < 0.22)
+                        if (rise > 1.5f || rnd.NextDouble() < 0.22)
                             tree = new Tree { X = x, Y = y, H = Range(14f, 22f), Type = 1 };
                         else
                             tree = new Tree { X = x, Y = y, H = SpruceHeight(Range(11f, 24f)), Type = 0 };
@@ -370,7 +370,7 @@ public sealed partial class World
             buckets[Math.Min((int)(t.Y / 32f), w.Buckets - 1) * w.Buckets + Math.Min((int)(t.X / 32f), w.Buckets - 1)].Add(t);
         }
         w.Trees = buckets.Select(b => b.ToArray()).ToArray();
-        w.RemoveTreesNear(w.Boulders.Select(b => new PointF(b.X, b.Y)), FlatRange);
+        w.RemoveTreesNear(w.Boulders.Select(b => new PointF(b.X, b.Y)), 2.5f);
         w.RemoveTreesNear(w.Junctions.Select(j => new PointF(j.X, j.Y)), 3.5f);
         w.RemoveTreesNear(new[] { w.Start }, 4f);
 

@@ -17,7 +17,7 @@ public sealed partial class World
         int n = Size;
         foreach (var (c, kind) in Crossings())
         {
-            float reach = HalfWidth(kind) + FordReach + FlatRange;
+            float reach = HalfWidth(kind) + FordReach + 2.5f;
             for (int y = Math.Max(0, (int)(c.Y - reach)); y <= Math.Min(n - 1, (int)(c.Y + reach)); y++)
                 for (int x = Math.Max(0, (int)(c.X - reach)); x <= Math.Min(n - 1, (int)(c.X + reach)); x++)
                     if (StreamD[y * n + x] < 100 && Dist(new PointF(x, y), c) < reach)
@@ -86,7 +86,7 @@ public sealed partial class World
                 float dl = MathF.Sqrt(dxx * dxx + dyy * dyy);
                 float across = dl < 1e-3f ? 1f : Math.Max(0.5f, MathF.Abs(dx * dxx + dy * dyy) / dl);
                 float reach = (2 * (wide + BankReach(wide)) + 1.4f) / across;
-                reach = Math.Clamp(reach, FlatRange, 8f);
+                reach = Math.Clamp(reach, 2.5f, 8f);
                 var a = new PointF(p.X - dx * reach / 2, p.Y - dy * reach / 2);
                 var b = new PointF(p.X + dx * reach / 2, p.Y + dy * reach / 2);
                 float hA = Height(a.X, a.Y) + 0.16f, hB = Height(b.X, b.Y) + 0.16f;
@@ -133,7 +133,7 @@ public sealed partial class World
         int n = Size; bool horiz = rnd.Next(2) == 0;
         var start = horiz ? new PointF(R(300, n - 300), 0) : new PointF(0, R(300, n - 300));
         var end   = horiz ? new PointF(R(300, n - 300), n - 1) : new PointF(n - 1, R(300, n - 300));
-        if (PlanWay(start, end, PathKind.Footpath, nz, R(0, RingArea), knolls) is var (pts, on))
+        if (PlanWay(start, end, PathKind.Footpath, nz, R(0, 1000f), knolls) is var (pts, on))
             LayWay(pts, on, PathKind.Footpath);
     }
 
@@ -178,7 +178,7 @@ public sealed partial class World
         int n = Size; bool horiz = rnd.Next(2) == 0;
         var start = horiz ? new PointF(R(250, n - 250), 0) : new PointF(0, R(250, n - 250));
         var end   = horiz ? new PointF(R(250, n - 250), n - 1) : new PointF(n - 1, R(250, n - 250));
-        if (PlanWay(start, end, PathKind.Track, nz, R(0, RingArea), null) is var (pts, on))
+        if (PlanWay(start, end, PathKind.Track, nz, R(0, 1000f), null) is var (pts, on))
             LayWay(pts, on, PathKind.Track);
     }
 
@@ -397,7 +397,7 @@ public sealed partial class World
     /// or worsening the worst gradient on it.
     List<PointF> SmoothWithin(List<PointF> line, int times)
     {
-        var p = Resample(line, FlatRange).ToArray(); int count = p.Length;
+        var p = Resample(line, 2.5f).ToArray(); int count = p.Length;
         if (count < 3) return p.ToList();
         int mask = Size / 5;
         var cliff = planCliff!;

@@ -261,7 +261,7 @@ namespace GameOrient
                     }
                     if (k != 0) { tex[i] = k; continue; }
                     float shade = System.Math.Clamp(0.5f + 0.8f * pert.Fbm(x / 40.0f, y / 40.0f, 3), 0f, 1f);
-                    float s = 0.65f * shade + 0.35f * System.Math.Min(1f, d[i] / FlatAcross);
+                    float s = 0.65f * shade + 0.35f * System.Math.Min(1f, d[i] / 25f);
                     tex[i] = d[i] < 1.5f || s < 0.46f + shiftScore ? LightGreen : DarkGreen;
                 }
             });
@@ -553,7 +553,7 @@ namespace GameOrient
             float sun = Smooth(Sun, x, y);
             float sky = Smooth(Sky, x, y);
             float island = sun + (1 - sun) * overcast;
-            return (ScreeBare + 0.37f * island) / 0.92f * (0.8f + CliffMinSlope * sky);
+            return (0.55f + 0.37f * island) / 0.92f * (0.8f + 0.2f * sky);
         }
 
         public float DampAt(float x, float y) => Smooth(Damp, x, y);
