@@ -15,7 +15,7 @@ namespace GameOrient
     public sealed class Cliffs : IDisposable
     {
         /// <summary>How far in from each end the wall is tapered out: at most six metres.</summary>
-        static float TaperIn(Feature f) => Math.Min(6f, f.Length * Step);
+        static float TaperIn(Feature f) => Math.Min(6f, f.Length * 0.2f);
 
         /// <summary>How far the foot is undercut beneath the cliff, or 0 when the rock is off.</summary>
         internal static float Back => RockOn ? 0.7f : 0f;

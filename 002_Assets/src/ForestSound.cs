@@ -299,7 +299,7 @@ namespace GameOrient
                 foreach (float f in new[] { 1046.5f, 1318.5f, 1568f, 2093f })
                     Bell(s2, tail, f, 0.075f, 1.6f, tremolo: true);
             // Fugler kvitrer etterpå, tettest i starten og svakere mot slutten.
-            float lastNote = first + notes.Length * step * PiecePeak;
+            float lastNote = first + notes.Length * step * 0.6f;
             float quiet = end - lastNote - 0.3f;
             int birds = finish ? 22 : 9;
             for (int i = 0; i < birds; i++)
@@ -328,8 +328,8 @@ namespace GameOrient
                 phase += (140 - 45 * x) / rate; if (phase >= 1) phase -= 1;
                 wind += aLp * ((phase * 2 - 1) - wind);
                 // Stemt andel av pusten, sterkest midt i.
-                float gate = Mathf.Clamp01((t - 0.12f) / 0.25f) * Mathf.Clamp01((1.5f - t) / PiecePeak) * 0.35f;
-                float breath = r * (1 - gate * PiecePeak) + wind * gate;
+                float gate = Mathf.Clamp01((t - 0.12f) / 0.25f) * Mathf.Clamp01((1.5f - t) / 0.6f) * 0.35f;
+                float breath = r * (1 - gate * 0.6f) + wind * gate;
                 float a = 780 - 200 * x, b = 1250 - 330 * x, c = 2550 - 150 * x;
                 float ga = 2 * Mathf.Sin(Mathf.PI * a / rate), gb = 2 * Mathf.Sin(Mathf.PI * b / rate), gc = 2 * Mathf.Sin(Mathf.PI * c / rate);
                 s1 += ga * s2b; s2b += ga * (breath - s1 - 0.16f * s2b);
@@ -362,7 +362,7 @@ namespace GameOrient
             float gap = notes.Length * 0.14f + (last ? 3.2f : 2f);
             var s2 = new float[(int)(rate * gap)];
             for (int b = 0; b < notes.Length; b++)
-                Bell(s2, 0.02f + b * 0.14f, notes[b], 0.05f, PiecePeak);
+                Bell(s2, 0.02f + b * 0.14f, notes[b], 0.05f, 0.6f);
             if (last)
             {
                 float[] voice = { 523.3f, 659.3f, 784f };

@@ -690,8 +690,8 @@ namespace GameOrient {
               var at = i * 2 * Mathf.PI / 16f;
               var cx = Mathf.Sin(at);
               var cz = -Mathf.Cos(at);
-              aheadSum += w.Height(x + cx * FineAhead, z + cz * FineAhead) / 16f;
-              var far = w.Height(x + cx * FineReach, z + cz * FineReach);
+              aheadSum += w.Height(x + cx * 150f, z + cz * 150f) / 16f;
+              var far = w.Height(x + cx * 300f, z + cz * 300f);
               if (far < here - 8f) {
                 steepCount++;
               }
@@ -1224,7 +1224,7 @@ namespace GameOrient {
             var dx = Mathf.Sin(ang);
             var dz = -Mathf.Cos(ang);
             if (i % 1 == 0) {
-              for (float s = 6f; s <= TopAbove; s += 6f) {
+              for (float s = 6f; s <= 30f; s += 6f) {
                 rays++;
                 if (w.OnBareRock(x + dx * s, z + dz * s)) {
                   rocky++;

@@ -473,10 +473,10 @@ namespace GameOrient
             // The contour just under the summit may already ring the knoll; otherwise
             // step down in quarter cells to the lowest level that still closes.
             float ownSeat = MathF.Floor(crest / Equidistance) * Equidistance;
-            if (crest - ownSeat >= RockStep && crest - ownSeat < f.Size && Closes(ownSeat))
+            if (crest - ownSeat >= 1f && crest - ownSeat < f.Size && Closes(ownSeat))
                 return true;
             float lowest = float.NaN;
-            for (float v = crest - RockStep; v >= crest - f.Size; v -= 0.25f)
+            for (float v = crest - 1f; v >= crest - f.Size; v -= 0.25f)
             {
                 if (!Closes(v)) break;
                 lowest = v;

@@ -25,7 +25,7 @@ namespace GameOrient
             bool Mirror, float Blue, float Foot)[] DagsAlps =
         {
             (new[] { "verte", "wetterstein" },
-                7000f, 900f, 3000f, -Mathf.PI / 4f, false, EndFade, 0.3f),
+                7000f, 900f, 3000f, -Mathf.PI / 4f, false, 0.22f, 0.3f),
             (new[] { "chamonix", "glacier" },
                 12500f, 1500f, 4800f, -Mathf.PI / 4f, true, 0.36f, 0.3f),
             (new[] { "matterhorn" },
@@ -36,7 +36,7 @@ namespace GameOrient
             bool Mirror, float Blue, float Foot)[] MontBlanc =
         {
             (new[] { "verte", "drus" },
-                7000f, 900f, 3000f, -Mathf.PI / 4f, false, EndFade, 0.3f),
+                7000f, 900f, 3000f, -Mathf.PI / 4f, false, 0.22f, 0.3f),
             (new[] { "montblanc", "aiguilles", "chamonix" },
                 12500f, 1500f, 4800f, -Mathf.PI / 4f, true, 0.25f, 0.3f)
         };
@@ -45,7 +45,7 @@ namespace GameOrient
             bool Mirror, float Blue, float Foot)[] Innsbruck =
         {
             (new[] { "nordkette_vest", "seegrube", "nordkette_ost" },
-                7000f, 900f, 3000f, -Mathf.PI / 4f, true, EndFade, 0.3f),
+                7000f, 900f, 3000f, -Mathf.PI / 4f, true, 0.22f, 0.3f),
             (new[] { "munde", "tauern" },
                 12500f, 1500f, 4800f, -Mathf.PI / 4f, true, 0.25f, 0.3f)
         };
@@ -55,7 +55,7 @@ namespace GameOrient
             bool Mirror, float Blue, float Foot)[] Dolomites =
         {
             (new[] { "sella", "langkofel" },
-                7000f, 900f, 3000f, -Mathf.PI / 4f, true, EndFade, 0.3f),
+                7000f, 900f, 3000f, -Mathf.PI / 4f, true, 0.22f, 0.3f),
             (new[] { "tindene", "langkofel" },
                 12500f, 1500f, 3600f, -Mathf.PI / 4f, true, 0.36f, 0.3f)
         };
@@ -194,7 +194,7 @@ namespace GameOrient
 
                     float shade = grain * nap * peak * light;
 
-                    float blue = EndFade * Mathf.Clamp01(1f - y / Math.Max(1f, top[x] * 0.5f));
+                    float blue = 0.22f * Mathf.Clamp01(1f - y / Math.Max(1f, top[x] * 0.5f));
                     float rr = Mathf.Lerp(36f * shade, 120f, blue);
                     float gg = Mathf.Lerp(56f * shade, 140f, blue);
                     float bb = Mathf.Lerp(44f * shade, 160f, blue);

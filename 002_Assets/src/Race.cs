@@ -555,7 +555,7 @@ namespace GameOrient
             var a = pts[Next];
             var b = pts[Next + 1];
             float bearing = (Mathf.Atan2(b.X - a.X, -(b.Y - a.Y)) * Mathf.Rad2Deg + 360f) % 360f;
-            int dist = Mathf.RoundToInt(World.Dist(a, b) / TwistMax) * 10;
+            int dist = Mathf.RoundToInt(World.Dist(a, b) / 10f) * 10;
             bool finish = Next == Course.Controls.Count;
             Direction(bearing);
 
@@ -747,7 +747,7 @@ namespace GameOrient
         {
             float behind = World.Height(Pos.x - d.x * 5f, Pos.y - d.y * 5f);
             float ahead = World.Height(Pos.x + d.x * 5f, Pos.y + d.y * 5f);
-            Grade = (ahead - behind) / TwistMax;
+            Grade = (ahead - behind) / 10f;
             return World.HillFactor(Grade);
         }
 
@@ -954,8 +954,8 @@ namespace GameOrient
                 total += d;
                 if (j <= i) flown += d;
             }
-            int distThis = Mathf.RoundToInt(World.Dist(pts[i], pts[i + 1]) / TwistMax) * 10;
-            int distSum = Mathf.RoundToInt(flown / TwistMax) * 10;
+            int distThis = Mathf.RoundToInt(World.Dist(pts[i], pts[i + 1]) / 10f) * 10;
+            int distSum = Mathf.RoundToInt(flown / 10f) * 10;
             int doneAll = total > 0 ? Mathf.RoundToInt(100f * flown / total) : 0;
             bool scored = !Topptur;
             string legName = Topptur ? (i == 0 ? Lang.T("Start → Utsiktspunkt 1", "Start → Viewpoint 1", "Start → Utsiktspunkt 1") : Lang.T("Utsiktspunkt " + i + " → " + (i + 1), "Viewpoint " + i + " → " + (i + 1), "Utsiktspunkt " + i + " → " + (i + 1))) : (i == 0 ? Lang.T("Start → Post 1", "Start → Control 1", "Start → Kontroll 1") : Lang.T("Post " + i + " → " + (i + 1), "Control " + i + " → " + (i + 1), "Kontroll " + i + " → " + (i + 1)));
@@ -1029,7 +1029,7 @@ namespace GameOrient
 
         public static int PaceScore(double secondsPerKm)
         {
-            float diff = (float)secondsPerKm / ViewDist;
+            float diff = (float)secondsPerKm / 60f;
             return Mathf.RoundToInt(diff <= 16f ? Mathf.Lerp(100f, 50f, Mathf.InverseLerp(12f, 16f, diff))
                                                : Mathf.Lerp(50f, 0f, Mathf.InverseLerp(16f, 20f, diff)));
         }

@@ -156,13 +156,13 @@ namespace GameOrient
             }
             Gfx.End();
 
-            Gfx.Label(new Rect(b.x + Pad, b.y + 18, b.width - 48, 36), Lang.T("Hopp til post (test)", "Jump to a control (test)", "Hoppa till kontroll (test)"), Pad, Gfx.Ink, true);
+            Gfx.Label(new Rect(b.x + Pad, b.y + 18, b.width - 48, 36), Lang.T("Hopp til post (test)", "Jump to a control (test)", "Hoppa till kontroll (test)"), 24, Gfx.Ink, true);
 
             if (!unlocked)
             {
                 bool cur = (int)(Time.unscaledTime * 2f) % 2 == 0;
                 Gfx.Label(new Rect(head.x + 14, head.y, head.width - 28, head.height),
-                    new string('•', pw.Length) + (cur ? "|" : ""), Pad, Gfx.Ink, false, TextAnchor.MiddleLeft);
+                    new string('•', pw.Length) + (cur ? "|" : ""), 24, Gfx.Ink, false, TextAnchor.MiddleLeft);
                 Gfx.Label(new Rect(b.x + Pad, head.yMax + 14, b.width - 48, 30),
                     wrong ?? Lang.T("Passord, og Enter. Esc avbryter.", "Password, then Enter. Esc cancels.", "Lösenord, och Enter. Esc avbryter."),
                     18, wrong != null ? Gfx.Red : Gfx.Hint);

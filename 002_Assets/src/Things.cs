@@ -546,7 +546,7 @@ namespace GameOrient
                     var d = v - m;
                     float u = Vector3.Dot(d, lng.normalized) / 1.6f + shift;
                     float s = Mathf.Clamp(Vector3.Dot(d, wid.normalized) / Mathf.Max(1e-4f, wid.magnitude), -1, 1f);
-                    return new Vector2(u, (strip + 0.5f + FenceLeaning * s) / 8f);
+                    return new Vector2(u, (strip + 0.5f + 0.42f * s) / 8f);
                 }
 
                 void Face(Vector3 centre, Vector3 s1, Vector3 s2, float light)
@@ -588,7 +588,7 @@ namespace GameOrient
                         float ground = Ground(a, c);
                         for (int i = 0; i < left; i++)
                         {
-                            float hh = R(0.18f, FenceFallen);
+                            float hh = R(0.18f, 0.28f);
                             var col = Vary(Stone, 0.25f);
                             if (i == left - 1 && rnd.NextDouble() < 0.5) col = GameOrient.Draw.Lerp(col, Moss, 0.6f);
                             Box(P(a + R(-0.05f, 0.05f), c + R(-0.08f, 0.08f), ground - 0.1f + hh + i * 0.36f),
