@@ -65,7 +65,7 @@ internal sealed partial class Menus
         bool nameIsCurrent = makerRow == 0 && !making;
         bool missing = makerName.Trim() == "";
         Gfx.Label(new Rect(panel.x + 28, nameRect.y + 6, 76, 26),
-            Lang.T("Navn:", "Name:", "Namn:"), 16,
+            Lang.T("Navn:", "Name:", "Namn:"), SymTextPx,
             nameIsCurrent ? Gfx.Purple : Gfx.Ink, true);
         Gfx.Begin(shapes);
         Gfx.Fill(nameRect, Color.white);
@@ -99,9 +99,9 @@ internal sealed partial class Menus
         MakerSymbol(new Rect(panel.x + 28, SlotY(0) + 3, 36, 21), 0);
         Gfx.End();
         Gfx.Label(new Rect(panel.x + 76, SlotY(0) + 4, 170, 26), Lang.T("Lettløpt skog", "Easy forest", "Lättlöpt skog"),
-            16, Gfx.Ink, true);
+            SymTextPx, Gfx.Ink, true);
         Gfx.Label(new Rect(valueMid, SlotY(0) + 4, 170, 26), makerRecipe.Forest + "%",
-            16, Gfx.Ink, true);
+            SymTextPx, Gfx.Ink, true);
         Gfx.Label(new Rect(panel.x + MakerValueX + 180, SlotY(0) + 6, width - MakerValueX - 200, 26),
             Lang.T("resten", "the rest", "resten"), 13.3f, Gfx.Hint);
         Color32 rule = new Color32(110, 100, 80, 160);
@@ -120,7 +120,7 @@ internal sealed partial class Menus
             MakerSymbol(new Rect(panel.x + 28, y + 3, 36, 21), i);
             Gfx.End();
             Gfx.Label(new Rect(panel.x + 76, y + 4 + (SymTextPx - namePx) / 2, 170, 26), s.Item1, namePx, ink, true);
-            Gfx.Label(new Rect(panel.x + MakerValueX, y + 4, 170, 26), MakerValue(i), 16, ink, true);
+            Gfx.Label(new Rect(panel.x + MakerValueX, y + 4, 170, 26), MakerValue(i), SymTextPx, ink, true);
             bool level = i >= 9 && i != PowerRow;
             string Shown(int v) { return level ? LevelName(v) : v + s.Item7; }
             Gfx.Label(new Rect(panel.x + MakerValueX + 180, y + 6, width - MakerValueX - 200, 26),
@@ -300,7 +300,7 @@ internal sealed partial class Menus
     private float MakerValueMid(int i)
     {
         return MakerPanel().x + MakerValueX
-            + Gfx.Measure(MakerValue(i), 16, true).x / 2;
+            + Gfx.Measure(MakerValue(i), SymTextPx, true).x / 2;
     }
     /// <summary>
     /// Symbolet til én linje i verkstedet, i ei lita rute.
